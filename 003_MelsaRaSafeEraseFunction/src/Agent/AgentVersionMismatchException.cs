@@ -1,0 +1,14 @@
+using MelsaRa.SafeErase.Function.Agent.Models;
+
+namespace MelsaRa.SafeErase.Function.Agent;
+
+/// <summary>
+/// The Agent service runs an instance with an incompatible protocol version.
+/// </summary>
+public class AgentVersionMismatchException : InvalidOperationException
+{
+    /// <summary>
+    /// The version information the Agent service reported.
+    /// </summary>
+    public AgentVersionInfo? AgentVersion { get; }
+}

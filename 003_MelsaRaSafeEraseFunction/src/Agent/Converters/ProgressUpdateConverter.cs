@@ -1,0 +1,93 @@
+using MelsaRa.SafeErase.Function.Agent.Models;
+using MelsaRa.SafeErase.Function.Platform.Eal;
+
+namespace MelsaRa.SafeErase.Function.Agent.Converters;
+
+/// <summary>
+/// Maps the agent's ProgressUpdate onto the callback data types the tool already consumes; each
+/// method fills only the fields it sets and fixes the rest.
+/// </summary>
+public static class ProgressUpdateConverter
+{
+    public static ListEraseCallbackData ToListEraseCallbackData(ProgressUpdate progress)
+    {
+        return new ListEraseCallbackData
+        {
+            Progress = (int)progress.PercentComplete,
+            PassCurrent = progress.PassCurrent,
+            PassTotal = progress.PassTotal,
+            ItemName = progress.CurrentFile ?? string.Empty,
+            ItemCurrent = progress.CurrentItem,
+            ItemTotal = progress.TotalItems,
+            TotalBytesErase = progress.BytesProcessed,
+            CheckForCancelOnly = false,
+            IsStepChange = false,
+            ProcessStep = ListEraseProcessingStep.Erase,
+            IsItemDone = false,
+            IsItemErase = true,
+            IsItemFound = true,
+            IsErrorOccurred = progress.IsError,
+            Win32Error = (uint)progress.Win32Error
+        };
+    }
+
+    public static ListMoveCallbackData ToListMoveCallbackData(ProgressUpdate progress)
+    {
+        return new ListMoveCallbackData
+        {
+            Progress = (int)progress.PercentComplete,
+            PassCurrent = progress.PassCurrent,
+            PassTotal = progress.PassTotal,
+            ItemCurrent = progress.CurrentItem,
+            ItemTotal = progress.TotalItems,
+            TotalBytesErase = progress.BytesProcessed,
+            IsStepChange = false,
+            ProcessStep = ListMoveProcessingStep.Move,
+            IsItemDone = false,
+            IsErrorOccurred = false
+        };
+    }
+
+    public static FreeSpaceWipingCallbackData ToFreeSpaceWipingCallbackData(ProgressUpdate progress)
+    {
+        return new FreeSpaceWipingCallbackData
+        {
+            Progress = (int)progress.PercentComplete,
+            PassCurrent = progress.PassCurrent,
+            PassTotal = progress.PassTotal,
+            TotalBytesErase = progress.BytesProcessed,
+            ClusterTipFileName = progress.CurrentFile ?? string.Empty,
+            DiskId = progress.DiskId,
+            RegionId = progress.RegionId,
+            ProcessStep = (FreeSpaceWipingProcessingStep)progress.ProcessStep,
+            FreeClusterTotalBytesErase = progress.FreeClusterTotalBytesErase,
+            FreeFSTotalBytesErase = progress.FreeFSTotalBytesErase,
+            CheckForCancelOnly = false,
+            IsStepChange = false,
+            IsErrorOccurred = false
+        };
+    }
+
+    public static DiskEraseCallbackData ToDiskEraseCallbackData(ProgressUpdate progress)
+    {
+        return new DiskEraseCallbackData
+        {
+            Progress = (int)progress.PercentComplete,
+            PassCurrent = progress.PassCurrent,
+            PassTotal = progress.PassTotal,
+            TotalBytesErase = progress.BytesProcessed,
+            IsErrorOccurred = false,
+            Done = progress.PercentComplete >= 100
+        };
+    }
+
+    public static UnEraseScanCallbackData ToUnEraseScanCallbackData(ProgressUpdate progress)
+    {
+        return new UnEraseScanCallbackData
+        {
+            Progress = (int)progress.PercentComplete,
+            PartitionName = progress.CurrentFile ?? string.Empty,
+            Phase = "Scanning"
+        };
+    }
+}

@@ -1,0 +1,87 @@
+using MelsaRa.SafeErase.Function.Browser.Configuration;
+using MelsaRa.SafeErase.Function.Configuration;
+
+namespace MelsaRa.SafeErase.Function.Tasks;
+
+[Serializable]
+public class DeleteInternetFilesTask : BaseTask
+{
+    public static readonly Guid TaskGuid = new Guid("{FF2DC595-D931-4ed0-B2D7-EDC736584816}");
+    private static DeleteInternetFilesTask _instance;
+
+
+    /// <summary>
+    /// Guards against re-entry while the child list below is being built.
+    /// </summary>
+    private static bool inProgress;
+
+    public static DeleteInternetFilesTask Instance
+    {
+        get
+        {
+            // Handle Task is used for Selection Lists
+            if (_instance != null || inProgress) return _instance;
+            inProgress = true;
+
+            _instance = new DeleteInternetFilesTask
+            {
+                Id = TaskGuid,
+                Name = Resources.Properties.Strings.DeleteTempInternetFilesTaskName,
+                NameForAnalyser = string.Empty,
+                Description = Resources.Properties.Strings.DeleteTempInternetFilesTaskDescription,
+                ChildTasks = XmlPrograms.ToTaskList(),
+                IsNotAvailibleInBlueCon = true
+            };
+            // The enabled state is set before registration so the task is never listed as enabled
+            // in the restricted mode.
+            _instance.UpdateEnabledState();
+            AllTasks.Add(TaskGuid, _instance);
+            inProgress = false;
+            return _instance;
+        }
+    }
+
+    /// <summary>
+    ///     Creates an instance og this object if none existed before.
+    /// </summary>
+    public static void Create()
+    {
+        if (_instance != null || inProgress) return;
+
+        //Handle Task is used for Selection Lists
+        inProgress = true;
+
+        _instance = new DeleteInternetFilesTask
+        {
+            Id = TaskGuid,
+            Name = Resources.Properties.Strings.DeleteTempInternetFilesTaskName,
+            NameForAnalyser = string.Empty,
+            Description = Resources.Properties.Strings.DeleteTempInternetFilesTaskDescription,
+            ChildTasks = XmlPrograms.ToTaskList(),
+            IsNotAvailibleInBlueCon = true
+        };
+        _instance.UpdateEnabledState();
+        AllTasks.Add(TaskGuid, _instance);
+        // Only this path sets Parent on the children; the Instance getter leaves it unset.
+        if (_instance != null)
+        {
+            foreach (var t in _instance.ChildTasks)
+            {
+                if (t != null) t.Parent = _instance;
+            }
+        }
+
+        inProgress = false;
+    }
+
+    /// <summary>
+    /// Uses the shared instance, so calling this on any object updates the singleton.
+    /// </summary>
+    public override void UpdateEnabledState()
+    {
+        if (_instance != null)
+        {
+            _instance.Enabled = !SharedConfig.IsBlueCon;
+        }
+    }
+}

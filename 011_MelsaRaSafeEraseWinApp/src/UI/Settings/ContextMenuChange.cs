@@ -1,0 +1,12 @@
+namespace MelsaRa.SafeErase.WinApp.UI.Settings;
+
+/// <summary>Outcome of the Explorer context-menu (un)registration.</summary>
+internal enum ContextMenuChange
+{
+    /// <summary>
+    /// Done is 0, so an unset ContextMenuChange reads as Done.
+    /// </summary>
+    Done,
+    Failed,
+    AfterSignIn
+}
