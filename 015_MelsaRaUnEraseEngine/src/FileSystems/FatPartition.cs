@@ -1088,14 +1088,14 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                         Array.Copy(_dirData, (int)pos, lfnBytes, 0, 32);
 
                         DirEntry entryLFN;
-                        GCHandle handle = GCHandle.Alloc(lfnBytes, GCHandleType.Pinned);
+                        GCHandle lfnHandle = GCHandle.Alloc(lfnBytes, GCHandleType.Pinned);
                         try
                         {
-                            entryLFN = (DirEntry)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(DirEntry))!;
+                            entryLFN = (DirEntry)Marshal.PtrToStructure(lfnHandle.AddrOfPinnedObject(), typeof(DirEntry))!;
                         }
                         finally
                         {
-                            handle.Free();
+                            lfnHandle.Free();
                         }
 
                         bool isLFN = (entryLFN.Attribute & 0x3F) == 0x0F;

@@ -1493,7 +1493,7 @@ internal unsafe class NtfsPartition : PartitionBase
 
 					// Decompress
 					int status = NativeMethods.RtlDecompressBuffer(
-						(ushort)NativeMethods.COMPRESS_ALGORITHM.COMPRESS_ALGORITHM_LZNT1,
+						NativeMethods.COMPRESSION_FORMAT_LZNT1,
 						runClustersBuffer,
 						(uint)unCompClusterBuffer.Length,
 						unCompClusterBuffer,
