@@ -484,6 +484,8 @@ namespace MelsaRa.UnErase.Engine.FileSystems
             }
 
             Console.WriteLine($"Cluster chain reconstruction: {reconstructedCount} succeeded, {reconstructionFailed} failed");
+            _deletedFileCount = (ulong)_fileList.Count(f => f.IsDeleted && !f.IsDirectory);
+            _deletedFolderCount = (ulong)_fileList.Count(f => f.IsDeleted && f.IsDirectory);
             Console.WriteLine($"\nScan completed. Found {_fileList.Count} total entries.");
             Console.WriteLine($"Deleted files: {_fileList.Count(f => f.IsDeleted && !f.IsDirectory)}");
             Console.WriteLine($"Deleted directories: {_fileList.Count(f => f.IsDeleted && f.IsDirectory)}");
@@ -571,7 +573,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         /// <returns>Whether the restore was successful.</returns>
         public override bool RestoreFile(FileInfo file, string targetDirectory, ProgressCallback? progressCallback = null)
         {
-            return false;
+            return base.RestoreFile(file, targetDirectory, progressCallback);
         }
 
         /// <summary>
@@ -584,7 +586,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         /// <returns>Number of bytes read.</returns>
         public override long ReadFile(FileInfo file, byte[] buffer, ulong fileByteIndex = 0, ulong byteLength = 0)
         {
-            return 0;
+            return base.ReadFile(file, buffer, fileByteIndex, byteLength);
         }
 
         /// <summary>
@@ -700,7 +702,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         /// <summary>
         /// Checks the validity of a boot sector.
         /// </summary>
-        private bool CheckBootSector(ref FatBootSector bootSector)
+        private unsafe bool CheckBootSector(ref FatBootSector bootSector)
         {
             // Validate bytes per sector
             if (bootSector.BytesPerSector != _partitionData.BytesPerSector)

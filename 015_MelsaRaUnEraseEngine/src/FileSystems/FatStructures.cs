@@ -55,18 +55,17 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         [FieldOffset(28)]
         public uint FileSize;
 
-        // LFN Specific Fields (Overlapping offsets)
-        [FieldOffset(0)]
-        public byte Ord;
+        // LFN Specific Fields (Overlapping offsets). The runtime refuses an array field that
+        // overlaps another field or sits off pointer alignment, so the ones that would are read
+        // from the short-name fields holding the same bytes.
+        public readonly byte Ord => Name[0];
 
         /// <summary>
         /// Long-name characters are UTF-16LE, 13 per entry, split 5+6+2 across the three arrays.
         /// Ord with 0x40 set marks the last part, and the parts sit in reverse order before their
         /// short entry.
         /// </summary>
-        [FieldOffset(1)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 10)]
-        public byte[] Name1_5;
+        public readonly byte[] Name1_5 => Name[1..11];
 
         [FieldOffset(12)]
         public byte Type;
@@ -78,9 +77,9 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         [FieldOffset(13)]
         public byte ChkSum;
 
-        [FieldOffset(14)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 12)]
-        public byte[] Name6_11;
+        public readonly byte[] Name6_11 =>
+            [.. BitConverter.GetBytes(CrtTime), .. BitConverter.GetBytes(CrtDate), .. BitConverter.GetBytes(AccDate),
+             .. BitConverter.GetBytes(FirstClusterHI), .. BitConverter.GetBytes(WriteTime), .. BitConverter.GetBytes(WriteDate)];
 
         /// <summary>
         /// Always zero in a long-name entry.
@@ -88,9 +87,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         [FieldOffset(26)]
         public ushort FirstClusterLO_LFN;
 
-        [FieldOffset(28)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
-        public byte[] Name12_13;
+        public readonly byte[] Name12_13 => BitConverter.GetBytes(FileSize);
     }
 
     /// <summary>
@@ -98,15 +95,14 @@ namespace MelsaRa.UnErase.Engine.FileSystems
     /// and FATSectors being zero selects the FAT32 set.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Pack = 1, Size = 512)]
-    internal struct FatBootSector
+    internal unsafe struct FatBootSector
     {
+        // Fixed buffers: the runtime refuses array fields at unaligned or shared offsets.
         [FieldOffset(0)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)] 
-        public byte[] JmpBoot;
+        public fixed byte JmpBoot[3];
 
         [FieldOffset(3)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
-        public byte[] OEMName;
+        public fixed byte OEMName[8];
 
         // BPB (BIOS Parameter Block)
         [FieldOffset(11)]
@@ -163,12 +159,10 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         public uint VolID16;
 
         [FieldOffset(43)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 11)]
-        public byte[] VolLab16;
+        public fixed byte VolLab16[11];
 
         [FieldOffset(54)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
-        public byte[] FSType16;
+        public fixed byte FSType16[8];
 
         // FAT32 BPB Ext
         [FieldOffset(36)]
@@ -190,8 +184,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         public ushort BkBootSector;
 
         [FieldOffset(52)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 12)]
-        public byte[] Reserved32;
+        public fixed byte Reserved32[12];
 
         [FieldOffset(64)]
         public byte DrvNum32;
@@ -206,12 +199,10 @@ namespace MelsaRa.UnErase.Engine.FileSystems
         public uint VolID32;
 
         [FieldOffset(71)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 11)]
-        public byte[] VolLab32;
+        public fixed byte VolLab32[11];
 
         [FieldOffset(82)]
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
-        public byte[] FSType32;
+        public fixed byte FSType32[8];
 
         [FieldOffset(510)]
         public byte Signature55; // 0x55

@@ -1,0 +1,110 @@
+using System.Diagnostics;
+using MelsaRa.UnErase.Engine;
+
+namespace MelsaRa.UnErase.Engine.Tests;
+
+/// <summary>
+/// Images are made on the fly with dosfstools/mtools and ntfs-3g, and opened as the partition's
+/// device, the way a volume path is on Windows.
+/// </summary>
+public sealed class UnEraseEngineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("unerase").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static void Run(string tool, string args)
+    {
+        var start = new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["MTOOLS_SKIP_CHECK"] = "1";
+        using var process = Process.Start(start)!;
+        string error = process.StandardError.ReadToEnd();
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, $"{tool} {args}: {error}");
+    }
+
+    private string Write(string name, int size)
+    {
+        var bytes = new byte[size];
+        new Random(size).NextBytes(bytes);
+        string path = Path.Combine(_dir, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
+    private string FatImage()
+    {
+        string image = Path.Combine(_dir, "fat.img");
+        Run("mkfs.fat", $"-C -s 1 \"{image}\" 2048");
+        return image;
+    }
+
+    private string NtfsImage()
+    {
+        string image = Path.Combine(_dir, "ntfs.img");
+        using (var stream = File.Create(image))
+            stream.SetLength(8 << 20);
+        Run("mkntfs", $"-q -F -Q -s 512 -c 4096 \"{image}\"");
+        return image;
+    }
+
+    private static PartitionData Partition(string image, string fileSystem, uint sectorsPerCluster) => new()
+    {
+        DeviceName = image,
+        FileSystemString = fileSystem,
+        BytesPerSector = 512,
+        SectorsPerCluster = sectorsPerCluster,
+    };
+
+    [Fact]
+    public void FatScanFindsDeletedFileAndRestoresItsBytes()
+    {
+        string image = FatImage();
+        string source = Write("secret.bin", 3000);
+        Run("mcopy", $"-i \"{image}\" \"{source}\" ::/SECRET.TXT");
+        Run("mdel", $"-i \"{image}\" ::/SECRET.TXT");
+
+        using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "FAT", 0))!;
+        Assert.True(partition.Scan(null, true));
+
+        // FAT overwrites the first letter of a deleted short name; the scan puts "_" in its place.
+        FileInfo file = Assert.Single(partition.GetFileList(), f => f.Name == "_ECRET.TXT");
+        Assert.True(file.IsDeleted);
+        Assert.Equal(3000ul, file.Size);
+        Assert.Equal("\\_ECRET.TXT", file.GetFullPath(true));
+        Assert.Equal(1ul, partition.DeletedFileCount);
+
+        string target = Path.Combine(_dir, "restored");
+        Assert.True(partition.RestoreFile(file, target));
+        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(target, file.Name)));
+    }
+
+    [Fact]
+    public void NtfsScanListsFiles()
+    {
+        string image = NtfsImage();
+        string source = Write("data.bin", 20000);
+        Run("ntfscp", $"-q \"{image}\" \"{source}\" report.dat");
+
+        using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "NTFS", 8))!;
+        Assert.True(partition.Scan());
+
+        FileInfo file = Assert.Single(partition.GetFileList(), f => f.Name == "report.dat");
+        Assert.False(file.IsDeleted);
+        Assert.Equal(20000ul, file.Size);
+        Assert.Equal("\\report.dat", file.GetFullPath(true));
+        var bytes = new byte[file.Size];
+        Assert.Equal(20000, partition.ReadFile(file, bytes));
+        Assert.Equal(File.ReadAllBytes(source), bytes);
+    }
+
+    [Fact]
+    public void ScanRefusesBootSectorOfAnotherFileSystem()
+    {
+        using (IPartition fatAsNtfs = UnEraseEngine.OpenPartition(Partition(FatImage(), "NTFS", 1))!)
+            Assert.False(fatAsNtfs.Scan());
+        using (IPartition ntfsAsFat = UnEraseEngine.OpenPartition(Partition(NtfsImage(), "FAT", 8))!)
+            Assert.False(ntfsAsFat.Scan());
+    }
+}
