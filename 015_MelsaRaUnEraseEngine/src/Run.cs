@@ -12,6 +12,5 @@ namespace MelsaRa.UnErase.Engine
         public bool IsResident { get; set; }
         public bool IsSparse { get; set; }
         public bool IsCompressed { get; set; }
-        public FileInfo File { get; set; } = null!;
     }
 }

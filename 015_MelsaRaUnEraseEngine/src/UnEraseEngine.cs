@@ -114,7 +114,8 @@ namespace MelsaRa.UnErase.Engine
                 }
             }
 
-            return CreatePartition(partition) != null ? partition : null;
+            bool readable = partition.FileSystemString.Equals("NTFS", StringComparison.OrdinalIgnoreCase) || IsFat(partition.FileSystemString);
+            return readable ? partition : null;
         }
 
         /// <summary>
@@ -134,19 +135,15 @@ namespace MelsaRa.UnErase.Engine
 
         private static PartitionBase? CreatePartition(PartitionData partitionData)
         {
-            switch (partitionData.FileSystemString.ToUpperInvariant())
-            {
-                case "NTFS":
-                    return new NtfsPartition(partitionData);
-                case "FAT":
-                case "FAT12":
-                case "FAT16":
-                case "FAT32":
-                    return new FatPartition(partitionData);
-                default:
-                    return null;
-            }
+            if (partitionData.FileSystemString.Equals("NTFS", StringComparison.OrdinalIgnoreCase))
+                return new NtfsPartition(partitionData);
+            if (IsFat(partitionData.FileSystemString))
+                return new FatPartition(partitionData);
+            return null;
         }
+
+        private static bool IsFat(string fileSystem) =>
+            fileSystem.Equals("FAT", StringComparison.OrdinalIgnoreCase) || fileSystem.Equals("FAT32", StringComparison.OrdinalIgnoreCase);
 
         private static bool DeviceIoControl<T>(SafeFileHandle device, uint controlCode, out T result) where T : struct
         {

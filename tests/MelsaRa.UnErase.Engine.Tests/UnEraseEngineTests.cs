@@ -33,10 +33,11 @@ public sealed class UnEraseEngineTests : IDisposable
         return path;
     }
 
-    private string FatImage()
+    private string FatImage(int fatSize = 12)
     {
         string image = Path.Combine(_dir, "fat.img");
-        Run("mkfs.fat", $"-C -s 1 \"{image}\" 2048");
+        // FAT32 needs at least 65525 clusters: 34000 KiB of one-sector clusters.
+        Run("mkfs.fat", $"-C -s 1 -F {fatSize} \"{image}\" {(fatSize == 32 ? 34000 : 2048)}");
         return image;
     }
 
@@ -57,23 +58,28 @@ public sealed class UnEraseEngineTests : IDisposable
         SectorsPerCluster = sectorsPerCluster,
     };
 
-    [Fact]
-    public void FatScanFindsDeletedFileAndRestoresItsBytes()
+    [Theory]
+    [InlineData(12)]
+    [InlineData(32)]
+    public void FatScanFindsDeletedFilesAndRestoresTheirBytes(int fatSize)
     {
-        string image = FatImage();
+        string image = FatImage(fatSize);
         string source = Write("secret.bin", 3000);
         Run("mcopy", $"-i \"{image}\" \"{source}\" ::/SECRET.TXT");
-        Run("mdel", $"-i \"{image}\" ::/SECRET.TXT");
+        Run("mcopy", $"-i \"{image}\" \"{source}\" \"::/Quarterly report 2024.txt\"");
+        Run("mdel", $"-i \"{image}\" ::/SECRET.TXT \"::/Quarterly report 2024.txt\"");
 
         using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "FAT", 0))!;
         Assert.True(partition.Scan(null, true));
+        Assert.Equal(2ul, partition.DeletedFileCount);
 
         // FAT overwrites the first letter of a deleted short name; the scan puts "_" in its place.
+        // A long name keeps that letter in its own slots, so it comes back whole.
         FileInfo file = Assert.Single(partition.GetFileList(), f => f.Name == "_ECRET.TXT");
+        Assert.Single(partition.GetFileList(), f => f.Name == "Quarterly report 2024.txt" && f.IsDeleted);
         Assert.True(file.IsDeleted);
         Assert.Equal(3000ul, file.Size);
         Assert.Equal("\\_ECRET.TXT", file.GetFullPath(true));
-        Assert.Equal(1ul, partition.DeletedFileCount);
 
         string target = Path.Combine(_dir, "restored");
         Assert.True(partition.RestoreFile(file, target));

@@ -1144,7 +1144,8 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                             len++;
                         }
 
-                        name = new string(str, 0, len) + name;
+                        // Walking back meets the parts first to last, so each one is appended.
+                        name += new string(str, 0, len);
 
                         // Stops at a short slot or at the slot flagged as last, unless the flag
                         // byte itself is the deleted marker.
