@@ -104,7 +104,7 @@ namespace MelsaRa.UnErase.Engine
                 // the "-FVE-FS-" OEM name instead.
                 if (partition.FileSystemString.Length == 0)
                 {
-                    byte[] bootSector = ReadFirstSector(device, partition.BytesPerSector);
+                    byte[]? bootSector = ReadFirstSector(device, partition.BytesPerSector);
                     if (bootSector != null && Encoding.ASCII.GetString(bootSector, 3, 8) == "-FVE-FS-")
                     {
                         partition.IsBitLockerEncrypted = true;
@@ -161,12 +161,12 @@ namespace MelsaRa.UnErase.Engine
             }
         }
 
-        private static byte[] ReadFirstSector(SafeFileHandle device, uint bytesPerSector)
+        private static byte[]? ReadFirstSector(SafeFileHandle device, uint bytesPerSector)
         {
             byte[] sector = new byte[Math.Max(bytesPerSector, 512u)];
             if (!NativeMethods.SetFilePointerEx(device, 0, out _, NativeMethods.FILE_BEGIN) ||
                 !NativeMethods.ReadFile(device, sector, (uint)sector.Length, out uint read, IntPtr.Zero) || read < 512)
-                return null!;
+                return null;
             return sector;
         }
 
@@ -180,7 +180,7 @@ namespace MelsaRa.UnErase.Engine
                 NativeMethods.OPEN_EXISTING, NativeMethods.FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
             if (disk.IsInvalid)
                 return 0;
-            byte[] sector = ReadFirstSector(disk, 512);
+            byte[]? sector = ReadFirstSector(disk, 512);
             return sector != null ? BitConverter.ToUInt32(sector, 440) : 0;
         }
     }

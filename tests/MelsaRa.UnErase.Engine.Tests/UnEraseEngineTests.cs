@@ -66,7 +66,7 @@ public sealed class UnEraseEngineTests : IDisposable
         string image = FatImage(fatSize);
         string source = Write("secret.bin", 3000);
         Run("mcopy", $"-i \"{image}\" \"{source}\" ::/SECRET.TXT");
-        Run("mcopy", $"-i \"{image}\" \"{source}\" \"::/Quarterly report 2024.txt\"");
+        Run("mcopy", $"-i \"{image}\" \"{Write("report.bin", 5000)}\" \"::/Quarterly report 2024.txt\"");
         Run("mdel", $"-i \"{image}\" ::/SECRET.TXT \"::/Quarterly report 2024.txt\"");
 
         using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "FAT", 0))!;
