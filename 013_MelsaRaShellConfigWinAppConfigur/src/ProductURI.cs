@@ -3,7 +3,6 @@ using System.Configuration;
 
 using MelsaRa.Shared.Lib.Base.Config;
 using OOConfig = MelsaRa.Shared.Lib.Base.Config;
-using OOProdConfig = MelsaRa.ShellConfig.Lib.Configuration;
 
 namespace MelsaRa.ShellConfig.WinApp.Configuration
 {

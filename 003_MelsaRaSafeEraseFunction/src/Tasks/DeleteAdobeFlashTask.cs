@@ -1,7 +1,7 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Resources.Properties;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.SafeErase.Function.Tasks
 {

@@ -1,6 +1,6 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Resources.Properties;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.SafeErase.Function.Tasks
 {

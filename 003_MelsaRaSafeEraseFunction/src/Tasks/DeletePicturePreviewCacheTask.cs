@@ -1,5 +1,5 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
 

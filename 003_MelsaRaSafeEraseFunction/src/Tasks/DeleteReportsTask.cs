@@ -1,5 +1,5 @@
 using MelsaRa.SafeErase.Function.Reporting.Xml;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
 

@@ -1,6 +1,6 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Configuration;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 
 namespace MelsaRa.SafeErase.Function.Tasks;

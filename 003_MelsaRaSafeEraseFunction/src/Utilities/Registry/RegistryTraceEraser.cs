@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.SafeErase.Function.Utilities.Registry;
 

@@ -1,6 +1,6 @@
 using System.IO;
 using Microsoft.Win32;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.SafeErase.Function.Utilities.Registry;
 

@@ -7,7 +7,7 @@ using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.Services.Migration;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Fortress;
 
