@@ -6,12 +6,12 @@ namespace MelsaRa.Shared.Lib.Base.Config;
 /// <summary>
 /// The running product: its version and executable, and the web links it opens. A link is the
 /// link server's address with the link's id, the product version and the user's language, e.g.
-/// <c>https://go.melsara.example/?id=91571&amp;version=1.2.3&amp;lang=en</c>.
+/// <c>https://go.melsara.example/?id=91571&amp;lang=en&amp;version=1.2.3</c>.
 /// </summary>
 public static class Product
 {
     /// <summary>Address of the link server that forwards an id to its current page.</summary>
-    public static string LinkServerURI { get; set; } = "https://go.melsara.example/";
+    public const string LinkServerURI = "https://go.melsara.example/";
 
     private static Version Version =>
         (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version ?? new Version(0, 0, 0, 0);
@@ -23,8 +23,6 @@ public static class Product
     public static string VersionStringComplete => Version.ToString(4);
 
     public static string VersionWithoutRevision => VersionString;
-
-    public static string MajorString => Version.Major.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Full path of the running program, or null when it is not known.</summary>
     public static string? ExecutablePath => Environment.ProcessPath;
