@@ -27,7 +27,7 @@ public class SafeEraseExplorerCommand : IExplorerCommand
 
     public uint GetIcon(IShellItemArray psiItemArray, out string ppszIcon)
     {
-        string location = new FileInfo(System.Reflection.Assembly.GetCallingAssembly().Location)?.DirectoryName ?? "";
+        string location = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location)?.DirectoryName ?? "";
         string file = Path.Combine(location, "OOSafeErase.EXE");
         // Icon resource reference in "file,-id" form, where a negative number selects the resource
         // by id rather than by index.
@@ -94,7 +94,7 @@ public class SecureDeleteCommand : IExplorerCommand
 
     public uint GetIcon(IShellItemArray psiItemArray, out string ppszIcon)
     {
-        string location = new FileInfo(System.Reflection.Assembly.GetCallingAssembly().Location)?.DirectoryName ?? "";
+        string location = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location)?.DirectoryName ?? "";
         string file = Path.Combine(location, "OOSafeErase.EXE");
         ppszIcon = file + ",-32512";
         return S_OK;
@@ -125,7 +125,7 @@ public class SecureDeleteCommand : IExplorerCommand
 
     public uint Invoke(IShellItemArray psiItemArray, IBindCtx pbc)
     {
-        string location = new FileInfo(System.Reflection.Assembly.GetCallingAssembly().Location)?.DirectoryName ?? "";
+        string location = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location)?.DirectoryName ?? "";
         string file = Path.Combine(location, "OOSafeErase.EXE");       
 
         string paths = "";
@@ -137,6 +137,9 @@ public class SecureDeleteCommand : IExplorerCommand
             IShellItem item = psiItemArray.GetItemAt((uint)i);
             string filePath;
             filePath = item.GetDisplayName(SIGDN.SIGDN_FILESYSPATH);
+            // A trailing '\' (a drive root such as C:\) is doubled, or it would escape the closing
+            // quote and join the next paths into one broken argument.
+            filePath += new string('\\', filePath.Length - filePath.TrimEnd('\\').Length);
             paths = paths + "\"" +filePath.ToString() + "\"" + "|";            
         }
         // Removes only the separator after the last path; with no items the string stays empty and
