@@ -38,7 +38,7 @@ public class SafeEraseEngine : IDisposable
     /// <summary>
     /// 安全删除文件
     /// </summary>
-    public bool WipeFile(string filePath, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick)
+    public bool WipeFile(string filePath, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros)
     {
         // Instance methods send progress through OnProgressChanged so that both ProgressChanged
         // subscribers and overrides see it. The static methods below take their callbacks directly
@@ -49,7 +49,7 @@ public class SafeEraseEngine : IDisposable
     /// <summary>
     /// 安全删除文件夹
     /// </summary>
-    public bool WipeDirectory(string directoryPath, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick)
+    public bool WipeDirectory(string directoryPath, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros)
     {
         return SafeEraseCore.WipeDirectory(directoryPath, method, OnProgressChanged);
     }
@@ -70,7 +70,7 @@ public class SafeEraseEngine : IDisposable
     /// <summary>
     /// 安全擦除回收站
     /// </summary>
-    public static bool WipeTrash(string? userSid = null, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.ListCallback? callback = null)
+    public static bool WipeTrash(string? userSid = null, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.ListCallback? callback = null)
     {
         return MelsaRa.SafeErase.Function.Platform.Eal.ProcessTrash(userSid, method, analyzeOnly, callback);
     }
@@ -84,7 +84,7 @@ public class SafeEraseEngine : IDisposable
     /// <param name="callback">进度回调</param>
     /// <param name="cancellationToken">取消令牌</param>
     /// <returns>是否成功</returns>
-    public static bool WipeDisk(uint driveId, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.DiskCallback? callback = null, System.Threading.CancellationToken cancellationToken = default)
+    public static bool WipeDisk(uint driveId, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.DiskCallback? callback = null, System.Threading.CancellationToken cancellationToken = default)
     {
         return MelsaRa.SafeErase.Function.Platform.Eal.EraseDisk(driveId, method, analyzeOnly, callback, cancellationToken);
     }
@@ -92,7 +92,7 @@ public class SafeEraseEngine : IDisposable
     /// <summary>
     /// 擦除磁盘的某个区域
     /// </summary>
-    public static bool WipePartition(uint driveId, uint regionNumber, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.DiskCallback? callback = null, System.Threading.CancellationToken cancellationToken = default)
+    public static bool WipePartition(uint driveId, uint regionNumber, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.DiskCallback? callback = null, System.Threading.CancellationToken cancellationToken = default)
     {
         return MelsaRa.SafeErase.Function.Platform.Eal.EraseRegion(driveId, regionNumber, method, analyzeOnly, callback, cancellationToken);
     }
@@ -108,7 +108,7 @@ public class SafeEraseEngine : IDisposable
     /// <summary>
     /// 擦除指定的文件/文件夹列表
     /// </summary>
-    public static bool WipeList(string[] paths, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.ListCallback? callback = null)
+    public static bool WipeList(string[] paths, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros, bool analyzeOnly = false, MelsaRa.SafeErase.Function.Platform.Eal.ListCallback? callback = null)
     {
         // Null or empty path lists are rejected here and never reach Eal.
         if (paths == null || paths.Length == 0)
@@ -127,7 +127,7 @@ public class SafeEraseEngine : IDisposable
     /// <summary>
     /// 移动文件/文件夹并安全擦除原始位置
     /// </summary>
-    public static bool MoveFilesSecurely(string[] paths, string targetDirectory, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick, MelsaRa.SafeErase.Function.Platform.Eal.MoveCallback? callback = null)
+    public static bool MoveFilesSecurely(string[] paths, string targetDirectory, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros, MelsaRa.SafeErase.Function.Platform.Eal.MoveCallback? callback = null)
     {
         if (paths == null || paths.Length == 0)
             return false;
@@ -251,7 +251,7 @@ public class SafeEraseEngine : IDisposable
     /// <param name="method">擦除方法</param>
     /// <param name="options">擦除选项</param>
     /// <returns>是否成功</returns>
-    public bool WipeFreeSpace(string volumePath, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Quick, FreeSpaceWipeOptions? options = null)
+    public bool WipeFreeSpace(string volumePath, MelsaRa.SafeErase.Function.Core.EraseMethod method = MelsaRa.SafeErase.Function.Core.EraseMethod.Zeros, FreeSpaceWipeOptions? options = null)
     {
         if (string.IsNullOrEmpty(volumePath))
             return false;

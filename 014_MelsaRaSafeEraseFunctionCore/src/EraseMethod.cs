@@ -12,4 +12,5 @@ public enum EraseMethod
     Gutmann = 4,
     Random = 5,
     Solid = 6,
+    NistClear = 7,
 }

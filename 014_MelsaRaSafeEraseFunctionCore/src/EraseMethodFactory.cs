@@ -20,6 +20,8 @@ public static class EraseMethodFactory
         switch (method)
         {
             case EraseMethod.Zeros:
+            case EraseMethod.NistClear:
+                // NIST SP 800-88 Clear: one pass of a fixed value.
                 fillMethods.Add(new FillChar(0));
                 break;
             case EraseMethod.Nsa3:

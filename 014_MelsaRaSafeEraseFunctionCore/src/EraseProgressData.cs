@@ -38,7 +38,7 @@ public class EraseProgressData
     public int Win32Error { get; set; }
 
     /// <summary>
-    /// Each phase uses its own 4-bit group (Run bits 0-3, Enum 4-7, Erase 8-11), so values can be
+    /// Each phase uses its own 4-bit group (Run bits 0-3, Enum 4-7, Erase 8-11, FreeSpace 12-15), so values can be
     /// combined and tested per phase.
     /// </summary>
     [System.Flags]
@@ -54,5 +54,8 @@ public class EraseProgressData
         EraseStart = 1 << 8,
         Erase = 2 << 8,
         EraseComplete = 4 << 8,
+        FreeSpaceStartErase = 1 << 12,
+        FreeSpaceErasing = 2 << 12,
+        FreeSpaceCompleteErase = 4 << 12,
     }
 }

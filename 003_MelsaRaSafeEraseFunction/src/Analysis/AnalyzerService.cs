@@ -11,7 +11,7 @@ using MelsaRa.SafeErase.Function.Agent.Executors;
 using MelsaRa.SafeErase.Function.Browser;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Configuration;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;

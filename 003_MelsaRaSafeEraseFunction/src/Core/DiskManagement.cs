@@ -1,7 +1,3 @@
-using MelsaRa.Shared.Lib.Base.Enums;
-using MelsaRa.Shared.Lib.UI.AdminDialog;
-using MelsaRa.Shared.Lib.UI.HelperFunction;
-using MelsaRa.Shared.Lib.UI.MessageBox;
 using MelsaRa.Shared.Lib.WMI;
 using System;
 using System.IO;

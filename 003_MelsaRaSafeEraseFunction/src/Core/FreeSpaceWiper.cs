@@ -1,7 +1,7 @@
 namespace MelsaRa.SafeErase.Function.Core
 {
-    using MelsaRa.Shared.Lib.Base.Logging;
-    using MelsaRa.SafeErase.Function.Platform.Eal;
+    using Logging = MelsaRa.Shared.Lib.Base.Logging;
+    using static MelsaRa.SafeErase.Function.Platform.Eal;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -97,7 +97,7 @@ namespace MelsaRa.SafeErase.Function.Core
                 // Report initialization
                 var initData = new EraseProgressData
                 {
-                    ProcessStep = EraseProgressData.ProcessingStep.Preparing,
+                    ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceStartErase,
                     IsStepChange = true,
                     ItemName = region.DeviceName,
                     ItemTotal = 1,
@@ -121,7 +121,7 @@ namespace MelsaRa.SafeErase.Function.Core
                     // for the writes that step makes.
                     var tipsInitData = new EraseProgressData
                     {
-                        ProcessStep = EraseProgressData.ProcessingStep.Preparing,
+                        ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceStartErase,
                         IsStepChange = true,
                         ItemName = region.DeviceName + " (Cluster Tips)",
                         ItemTotal = 1,
@@ -166,7 +166,7 @@ namespace MelsaRa.SafeErase.Function.Core
                 // Report completion
                 var completeData = new EraseProgressData
                 {
-                    ProcessStep = EraseProgressData.ProcessingStep.WipingDone,
+                    ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceCompleteErase,
                     IsStepChange = true,
                     ItemName = region.DeviceName,
                     PassCurrent = fillMethods.Count,
@@ -299,7 +299,7 @@ namespace MelsaRa.SafeErase.Function.Core
                             int progress = (int)(bytesWritten * 100.0 / spaceToFill);
                             var progressData = new EraseProgressData
                             {
-                                ProcessStep = EraseProgressData.ProcessingStep.Wiping,
+                                ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceErasing,
                                 IsStepChange = false,
                                 ItemName = region.DeviceName,
                                 PassCurrent = passIndex + 1,
@@ -456,7 +456,7 @@ namespace MelsaRa.SafeErase.Function.Core
                 // Report initialization
                 var initData = new EraseProgressData
                 {
-                    ProcessStep = EraseProgressData.ProcessingStep.Preparing,
+                    ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceStartErase,
                     IsStepChange = true,
                     ItemName = region.DeviceName + " (Filesystem Records)",
                     ItemTotal = 1,
@@ -569,7 +569,7 @@ namespace MelsaRa.SafeErase.Function.Core
                                 int progress = (int)((createdCount * 100.0) / smallFilesCount);
                                 var progressData = new EraseProgressData
                                 {
-                                    ProcessStep = EraseProgressData.ProcessingStep.Wiping,
+                                    ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceErasing,
                                     IsStepChange = false,
                                     ItemName = region.DeviceName + " (Filesystem Records)",
                                     ItemTotal = smallFilesCount,
@@ -681,7 +681,7 @@ namespace MelsaRa.SafeErase.Function.Core
         {
             var skipData = new EraseProgressData
             {
-                ProcessStep = EraseProgressData.ProcessingStep.WipingDone,
+                ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceCompleteErase,
                 IsStepChange = true,
                 ItemName = volumePath + " (Filesystem Records - Skipped)",
                 ItemTotal = 1,
@@ -700,7 +700,7 @@ namespace MelsaRa.SafeErase.Function.Core
         {
             var completeData = new EraseProgressData
             {
-                ProcessStep = EraseProgressData.ProcessingStep.WipingDone,
+                ProcessStep = EraseProgressData.ProcessingStep.FreeSpaceCompleteErase,
                 IsStepChange = true,
                 ItemName = volumePath + " (Filesystem Records)",
                 ItemTotal = 1,

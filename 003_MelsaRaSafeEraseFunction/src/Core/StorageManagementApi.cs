@@ -45,7 +45,7 @@ internal static class StorageManagementApi
     using (ManagementBaseObject inParams = setParameters is null ? null : obj.GetMethodParameters(method))
     {
       setParameters?.Invoke(inParams);
-      using (ManagementBaseObject outParams = obj.InvokeMethod(method, inParams, invokeOptions: null))
+      using (ManagementBaseObject outParams = obj.InvokeMethod(method, inParams, options: null))
       {
         // A missing ReturnValue reads as 0 and so counts as success.
         uint returnValue = ToUInt32(outParams["ReturnValue"]);

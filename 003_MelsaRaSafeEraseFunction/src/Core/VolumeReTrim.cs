@@ -1,5 +1,6 @@
 using System.Management;
 using System.Runtime.Versioning;
+using MelsaRa.SafeErase.Function.Utilities.FileSystem;
 
 namespace MelsaRa.SafeErase.Function.Core;
 

@@ -2252,7 +2252,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                     MelsaRa.SafeErase.Function.Core.EraseProgressData.ProcessingStep.RunStart
                         => Eal.FreeSpaceWipingProcessingStep.RunStart,
 
-                    MelsaRa.SafeErase.Function.Core.EraseProgressData.ProcessingStep.Running
+                    MelsaRa.SafeErase.Function.Core.EraseProgressData.ProcessingStep.Run
                         => Eal.FreeSpaceWipingProcessingStep.Run,
 
                     MelsaRa.SafeErase.Function.Core.EraseProgressData.ProcessingStep.RunComplete

@@ -1,5 +1,5 @@
 using System;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 
 namespace MelsaRa.SafeErase.Function.Progress
 {

@@ -57,7 +57,7 @@ namespace MelsaRa.SafeErase.Function.Utilities
 
             public override readonly string ToString()
             {
-                // A single cycle uses the singular template. Method_Gutmann uses the plural one
+                // A single cycle uses the singular template. Gutmann uses the plural one
                 // with 35.
                 return Name + " " + string.Format(Cycles > 1 ? Strings.Cycles_Template_N : Strings.Cycles_Template_1, Cycles);
             }
@@ -141,13 +141,13 @@ namespace MelsaRa.SafeErase.Function.Utilities
             {
                 return new Dictionary<EraseMethod, string>
                 {
-                    { EraseMethod.Method_Zero, Strings.OverwriteWithZeros },
-                    { EraseMethod.Method_NistClear, Strings.Method_NistClear },
-                    { EraseMethod.Method_Dod, LegacyName(Strings.Method_Dod) },
-                    { EraseMethod.Method_BsiPrevious, LegacyName(Strings.Method_BsiPrevious) },
-                    { EraseMethod.Method_DodEce, LegacyName(Strings.Method_DodEce) },
-                    { EraseMethod.Method_Gutmann, LegacyName(Strings.Method_Gutmann) },
-                    { EraseMethod.Method_SolidErase, Strings.Method_SolidErase }
+                    { EraseMethod.Zeros, Strings.OverwriteWithZeros },
+                    { EraseMethod.NistClear, Strings.Method_NistClear },
+                    { EraseMethod.Nsa3, LegacyName(Strings.Method_Dod) },
+                    { EraseMethod.Bsi, LegacyName(Strings.Method_BsiPrevious) },
+                    { EraseMethod.Nsa7, LegacyName(Strings.Method_DodEce) },
+                    { EraseMethod.Gutmann, LegacyName(Strings.Method_Gutmann) },
+                    { EraseMethod.Solid, Strings.Method_SolidErase }
                 };
             }
         }
@@ -165,13 +165,13 @@ namespace MelsaRa.SafeErase.Function.Utilities
             {
                 return new Dictionary<EraseMethod, int>
                 {
-                    { EraseMethod.Method_Zero, 1 },
-                    { EraseMethod.Method_NistClear, 1 },
-                    { EraseMethod.Method_Dod, 3 },
-                    { EraseMethod.Method_BsiPrevious, 6 },
-                    { EraseMethod.Method_DodEce, 7 },
-                    { EraseMethod.Method_Gutmann, 35 },
-                    { EraseMethod.Method_SolidErase, 1 }
+                    { EraseMethod.Zeros, 1 },
+                    { EraseMethod.NistClear, 1 },
+                    { EraseMethod.Nsa3, 3 },
+                    { EraseMethod.Bsi, 6 },
+                    { EraseMethod.Nsa7, 7 },
+                    { EraseMethod.Gutmann, 35 },
+                    { EraseMethod.Solid, 1 }
                 };
             }
         }
@@ -188,13 +188,13 @@ namespace MelsaRa.SafeErase.Function.Utilities
             {
                 return _methodBriefDescriptions ??= new Dictionary<EraseMethod, string>
                 {
-                    { EraseMethod.Method_Zero, Strings.OverwriteWithZerosBriefDescription },
-                    { EraseMethod.Method_NistClear, Strings.Method_NistClear_Description },
-                    { EraseMethod.Method_Dod, Strings.Method_Dod_Description },
-                    { EraseMethod.Method_BsiPrevious, Strings.Method_BsiPrevious_Description },
-                    { EraseMethod.Method_DodEce, Strings.Method_DodEce_Description },
-                    { EraseMethod.Method_Gutmann, Strings.Method_Gutmann_Description },
-                    { EraseMethod.Method_SolidErase, Strings.UseSolidHint }
+                    { EraseMethod.Zeros, Strings.OverwriteWithZerosBriefDescription },
+                    { EraseMethod.NistClear, Strings.Method_NistClear_Description },
+                    { EraseMethod.Nsa3, Strings.Method_Dod_Description },
+                    { EraseMethod.Bsi, Strings.Method_BsiPrevious_Description },
+                    { EraseMethod.Nsa7, Strings.Method_DodEce_Description },
+                    { EraseMethod.Gutmann, Strings.Method_Gutmann_Description },
+                    { EraseMethod.Solid, Strings.UseSolidHint }
                 };
             }
         }

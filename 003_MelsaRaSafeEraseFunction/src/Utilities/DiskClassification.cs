@@ -1,5 +1,5 @@
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 
 namespace MelsaRa.SafeErase.Function.Utilities
 {

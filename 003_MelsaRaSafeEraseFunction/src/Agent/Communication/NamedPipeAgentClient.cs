@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Agent.Models;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using System.Linq;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Base;

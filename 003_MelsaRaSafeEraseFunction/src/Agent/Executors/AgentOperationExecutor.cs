@@ -5,7 +5,7 @@ using MelsaRa.SafeErase.Function.Agent.Communication;
 using MelsaRa.SafeErase.Function.Agent.Converters;
 using MelsaRa.SafeErase.Function.Agent.Models;
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.UnErase.Engine;

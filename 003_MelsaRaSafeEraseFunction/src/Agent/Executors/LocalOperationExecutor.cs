@@ -562,7 +562,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                 var startTime = DateTime.Now;
                 if (System.IO.File.Exists(tempfile))
                 {
-                    _engine.WipeFile(tempfile, EraseMethod.SHREDGUTMANN1PASS);
+                    _engine.WipeFile(tempfile, EraseMethod.Zeros);
                     var elapsed = (DateTime.Now - startTime).TotalMilliseconds;
                     var fileSize = new System.IO.FileInfo(tempfile).Length;
                     // An absent file, an empty file or any exception gives -1, so callers must

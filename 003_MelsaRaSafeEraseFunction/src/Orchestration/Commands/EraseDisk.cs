@@ -149,8 +149,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 				EraseMethod selectedErasureMethod = methode;
 				// the user wants to use SSD erasure method
 				//           IS this a disk object    IS the disk an SSD           IS this a partition object   IS the partition an SSD
-				if (SharedConfig.UserSettings.SolidErase && methode != EraseMethod.NvmeSanitize && ((objectToDelete is DiskTarget oTDisk && oTDisk.DiskType == XmlDiskType.SSD) || (objectToDelete is PartitionTarget oTPartition && oTPartition.DiskType == XmlDiskType.SSD)))
-					selectedErasureMethod = EraseMethod.NvmeSanitize;
+				if (SharedConfig.UserSettings.SolidErase && methode != EraseMethod.Solid && ((objectToDelete is DiskTarget oTDisk && oTDisk.DiskType == XmlDiskType.SSD) || (objectToDelete is PartitionTarget oTPartition && oTPartition.DiskType == XmlDiskType.SSD)))
+					selectedErasureMethod = EraseMethod.Solid;
 
 				switch (objectToDelete)
 				{

@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Diagnostics.CodeAnalysis;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Tasks;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;
 using MelsaRa.SafeErase.Function.Browser.WebCache;

@@ -4,7 +4,7 @@ using System.Threading;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Platform;
-using MelsaRa.SafeErase.Function.Platform.Eal;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Resources.Properties;

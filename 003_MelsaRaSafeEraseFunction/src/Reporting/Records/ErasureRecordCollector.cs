@@ -390,7 +390,7 @@ public sealed class ErasureRecordCollector
             effectiveMethod,
             nist,
             SelectedMethod,
-            effectiveMethod == EraseMethod.FirmwareSanitize
+            effectiveMethod == EraseMethod.Solid
                 ? RecordOverrideReason.SolidEraseForSsd
                 : null);
     }

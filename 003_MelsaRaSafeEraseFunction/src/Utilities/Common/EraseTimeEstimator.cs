@@ -11,10 +11,10 @@ namespace MelsaRa.SafeErase.Function.Utilities.Common
             // 30000, about 30 seconds per GB.
             return method switch
             {
-                EraseMethod.Single => 10000,
-                EraseMethod.Dod3 => 30000,
-                EraseMethod.Dod7 => 70000,
-                EraseMethod.Dod35 => 60000,
+                EraseMethod.Zeros => 10000,
+                EraseMethod.Nsa3 => 30000,
+                EraseMethod.Nsa7 => 70000,
+                EraseMethod.Bsi => 60000,
                 EraseMethod.Gutmann => 350000,
                 EraseMethod.Random => 35000,
                 _ => 30000,
