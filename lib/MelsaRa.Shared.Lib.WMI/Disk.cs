@@ -50,6 +50,16 @@ public class Disk : StorageObject
     public string Model => Get<string>("Model")?.Trim() ?? string.Empty;
     public string FirmwareVersion => Get<string>("FirmwareVersion")?.Trim() ?? string.Empty;
     public BusTypeValues BusType => (BusTypeValues)Get<ushort>("BusType");
+    public string UniqueId => Get<string>("UniqueId") ?? string.Empty;
+    public uint LogicalSectorSize => Get<uint>("LogicalSectorSize");
+    /// <summary>
+    /// The GPT disk GUID; empty on an MBR disk.
+    /// </summary>
+    public string Guid => Get<string>("Guid") ?? string.Empty;
+    /// <summary>
+    /// The MBR disk signature; 0 on a GPT disk.
+    /// </summary>
+    public uint Signature => Get<uint>("Signature");
 
     /// <summary>
     /// Removes the partition information and returns the disk to RAW; returns the method's result

@@ -65,6 +65,12 @@ namespace MelsaRa.SafeErase.Function.Platform
                         Size = (long)disk.Size,
                         Type = DiskManagement.IsSolidStateDrive((int)disk.Number) ? DiskType.SSD : DiskType.Hard,
                         BusType = MapWmiBusType(disk.BusType),
+                        Manufacturer = disk.Manufacturer,
+                        Model = disk.Model,
+                        StorageBusType = (int)disk.BusType,
+                        LogicalSectorSize = (int)disk.LogicalSectorSize,
+                        UniqueId = disk.UniqueId,
+                        LayoutId = !string.IsNullOrEmpty(disk.Guid) ? disk.Guid : disk.Signature != 0 ? disk.Signature.ToString("X8") : string.Empty,
                         Regions = new List<RegionProperty>()
                     });
                 }
@@ -395,6 +401,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                 Size = driveInfo.Size,
                 Type = driveInfo.IsSSD ? DiskType.SSD : DiskType.Hard,
                 BusType = MapStorageBusType(driveInfo.BusType),
+                StorageBusType = driveInfo.BusType,
                 Regions = new List<RegionProperty>() // Will be populated separately
             };
 
@@ -2038,6 +2045,14 @@ namespace MelsaRa.SafeErase.Function.Platform
             private uint _win32Error;
 
             /// <summary>Constructor to initialize data.</summary>
+            /// <summary>
+            /// Shadow copies of the volume found before the wiping (null when they were not looked
+            /// at) and how many of them were deleted.
+            /// </summary>
+            public int? ShadowCopiesFound { get; set; }
+
+            public int ShadowCopiesDeleted { get; set; }
+
             public FreeSpaceWipingCallbackData()
             {
                 // Runs for new FreeSpaceWipingCallbackData { ... }. A default value skips this
@@ -2312,6 +2327,33 @@ namespace MelsaRa.SafeErase.Function.Platform
             public long Size { get; set; }
 
             /// <summary>List of detected regions/partitions from WMI Partition collection.</summary>
+            [Newtonsoft.Json.JsonProperty("Manufacturer")]
+            public string Manufacturer { get; set; } = string.Empty;
+
+            [Newtonsoft.Json.JsonProperty("Model")]
+            public string Model { get; set; } = string.Empty;
+
+            /// <summary>
+            /// The raw storage bus type number (STORAGE_BUS_TYPE, as MSFT_Disk.BusType gives it).
+            /// </summary>
+            [Newtonsoft.Json.JsonProperty("StorageBusType")]
+            public int StorageBusType { get; set; }
+
+            [Newtonsoft.Json.JsonProperty("LogicalSectorSize")]
+            public int LogicalSectorSize { get; set; }
+
+            /// <summary>
+            /// Windows Storage Management's unique ID of the disk.
+            /// </summary>
+            [Newtonsoft.Json.JsonProperty("UniqueId")]
+            public string UniqueId { get; set; } = string.Empty;
+
+            /// <summary>
+            /// The partition table's ID: the GPT disk GUID, or the MBR signature in hex.
+            /// </summary>
+            [Newtonsoft.Json.JsonProperty("LayoutId")]
+            public string LayoutId { get; set; } = string.Empty;
+
             [Newtonsoft.Json.JsonProperty("Regions")]
             public List<RegionProperty> Regions { get; set; } = new List<RegionProperty>();
         }

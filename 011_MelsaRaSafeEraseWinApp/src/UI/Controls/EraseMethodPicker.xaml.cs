@@ -69,8 +69,8 @@ public partial class EraseMethodPicker : UserControl
 
             if (selectedItem is null)
             {
-                // The getter never returns null; an empty or unselected list reports SecureDelete.
-                return EraseMethod.SecureDelete; // default method
+                // The getter never returns null; an empty or unselected list reports Nsa3.
+                return EraseMethod.Nsa3; // default method
             }
 
             return selectedItem.Method;

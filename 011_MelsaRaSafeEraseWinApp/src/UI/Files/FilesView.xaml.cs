@@ -301,7 +301,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Files {
                     _isSsd = task.Result;
                     if (_isJobStep && _isSsd
                         && MelsaRa.SafeErase.Function.Configuration.SharedConfig.UserSettings.SolidErase) {
-                        MethodPicker.SelectedMethod = MelsaRa.SafeErase.Function.Core.EraseMethod.Cryptographic;
+                        MethodPicker.SelectedMethod = MelsaRa.SafeErase.Function.Core.EraseMethod.Solid;
                     }
                 });
             }, TaskScheduler.Default);

@@ -16,13 +16,12 @@ internal static class EraseJobInfo
         EraseMethod method)
         => method switch
         {
-            EraseMethod.PeaceAndQuiet => 1,
-            EraseMethod.USDoD => 3,
-            EraseMethod.BSI_GSA1 => 3,
-            EraseMethod.BSI_GSA2 => 4,
-            EraseMethod.SchneierWipeInfo => 4,
+            EraseMethod.Zeros => 1,
+            EraseMethod.Nsa3 => 3,
+            EraseMethod.Bsi => 3,
+            EraseMethod.Nsa7 => 4,
             EraseMethod.Gutmann => 5,
-            EraseMethod.HMGISS5 => 3,
+            EraseMethod.NistClear => 3,
             _ => 3
         };
 
@@ -60,13 +59,12 @@ internal static class EraseJobInfo
 
     public static IReadOnlyList<Constants.TMethod> AllMethods { get; } =
     [
-        new Constants.TMethod(EraseMethod.USDoD),
-        new Constants.TMethod(EraseMethod.PeaceAndQuiet),
-        new Constants.TMethod(EraseMethod.BSI_GSA1),
-        new Constants.TMethod(EraseMethod.BSI_GSA2),
-        new Constants.TMethod(EraseMethod.SchneierWipeInfo),
+        new Constants.TMethod(EraseMethod.Nsa3),
+        new Constants.TMethod(EraseMethod.Zeros),
+        new Constants.TMethod(EraseMethod.Bsi),
+        new Constants.TMethod(EraseMethod.Nsa7),
         new Constants.TMethod(EraseMethod.Gutmann),
-        new Constants.TMethod(EraseMethod.HMGISS5),
+        new Constants.TMethod(EraseMethod.NistClear),
     ];
 
     public static string EstimateDuration(

@@ -917,7 +917,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
         var method = _request.Method.ToString();
         // The suffix reflects the SSD setting only when the method is not one random pass and the
         // run actually contains an SSD.
-        if (_request.Method != EraseMethod.OneRandomPass && SharedConfig.UserSettings.SolidErase && disks.Any(disk => disk.IsSsd))
+        if (_request.Method != EraseMethod.Solid && SharedConfig.UserSettings.SolidErase && disks.Any(disk => disk.IsSsd))
         {
             method += " SSD:Solid";
         }

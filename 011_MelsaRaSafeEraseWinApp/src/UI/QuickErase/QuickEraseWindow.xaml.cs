@@ -342,7 +342,7 @@ public partial class QuickEraseWindow : IEraseOperationHost
         // A running erase or a choice carried over from a restart keeps its method.
         if (_isSsd && SharedConfig.UserSettings.SolidErase && _operation is null && !_choiceFromRestart)
         {
-            MethodPicker.SelectedMethod = EraseMethod.Deleting;
+            MethodPicker.SelectedMethod = EraseMethod.Solid;
         }
     }
 
