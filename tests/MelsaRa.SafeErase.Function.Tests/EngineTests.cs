@@ -149,4 +149,22 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(3 * 1024 * 1024, erased.Max(d => d.TotalBytesErase));
         Assert.Empty(Directory.GetFileSystemEntries(_root));
     }
+
+    [Fact]
+    public void Cluster_tips_of_an_NTFS_region_are_overwritten_without_changing_the_files()
+    {
+        var file = MakeFile("docs/letter.txt", 5000, 0x33);
+        var written = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        File.SetLastWriteTimeUtc(file, written);
+        var region = new RegionProperty { DeviceName = _root, FileSystem = "NTFS" };
+        var tips = new List<string>();
+
+        Assert.True(new FreeSpaceWiper().WipeFreeSpace(region, EraseMethod.Zeros,
+            new FreeSpaceWipeOptions { WipeFreeSpace = false, WipeClusterTips = true },
+            d => { if (d.ProcessStep == EraseProgressData.ProcessingStep.FreeSpaceErasing) tips.Add(d.ItemName); return true; }));
+
+        Assert.Equal([file], tips);
+        Assert.Equal(Enumerable.Repeat((byte)0x33, 5000), File.ReadAllBytes(file));
+        Assert.Equal(written, File.GetLastWriteTimeUtc(file));
+    }
 }
