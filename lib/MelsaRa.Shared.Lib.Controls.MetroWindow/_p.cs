@@ -1,0 +1,1 @@
+namespace MelsaRa.Shared.Lib.Controls.MetroWindow; internal static class Placeholder {}

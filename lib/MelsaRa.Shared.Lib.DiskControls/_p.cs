@@ -1,0 +1,1 @@
+namespace MelsaRa.Shared.Lib.DiskControls; internal static class Placeholder {}

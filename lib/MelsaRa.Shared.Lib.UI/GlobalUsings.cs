@@ -1,0 +1,2 @@
+global using System.IO;
+global using UIRes = MelsaRa.Shared.Lib.UI.Properties.Resources;

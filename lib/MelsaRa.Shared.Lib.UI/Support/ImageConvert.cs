@@ -1,0 +1,19 @@
+using System.Windows.Media.Imaging;
+
+namespace MelsaRa.Shared.Lib.UI.Support;
+
+public static class ImageConvert
+{
+    /// <summary>The image at a (pack) URI as a frame, e.g. for <c>Window.Icon</c>; null when it can't be loaded.</summary>
+    public static BitmapFrame? PathToBitmapFrame(string uri)
+    {
+        try
+        {
+            return BitmapFrame.Create(new Uri(uri, UriKind.RelativeOrAbsolute));
+        }
+        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or FileFormatException)
+        {
+            return null;
+        }
+    }
+}
