@@ -1,2 +1,1 @@
-global using System.IO;
 global using UIRes = MelsaRa.Shared.Lib.UI.Properties.Resources;

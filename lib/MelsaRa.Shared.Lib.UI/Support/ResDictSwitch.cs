@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using MelsaRa.Shared.Lib.Base.Settings;
