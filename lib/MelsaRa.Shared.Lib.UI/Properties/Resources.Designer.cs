@@ -123,4 +123,6 @@ public class Resources
     public static string Grouping_ThisMonth => ResourceManager.GetString("Grouping_ThisMonth", Culture) ?? string.Empty;
 
     public static string Grouping_Older => ResourceManager.GetString("Grouping_Older", Culture) ?? string.Empty;
+
+    public static string NotAvailableInTrial_TextGeneral => ResourceManager.GetString("NotAvailableInTrial_TextGeneral", Culture) ?? string.Empty;
 }
