@@ -1,1 +1,0 @@
-namespace MelsaRa.Shared.Lib.Controls.MetroWindow; internal static class Placeholder {}

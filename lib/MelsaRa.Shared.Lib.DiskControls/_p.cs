@@ -1,1 +1,0 @@
-namespace MelsaRa.Shared.Lib.DiskControls; internal static class Placeholder {}
