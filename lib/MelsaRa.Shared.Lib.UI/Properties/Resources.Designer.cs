@@ -125,4 +125,6 @@ public class Resources
     public static string Grouping_Older => ResourceManager.GetString("Grouping_Older", Culture) ?? string.Empty;
 
     public static string NotAvailableInTrial_TextGeneral => ResourceManager.GetString("NotAvailableInTrial_TextGeneral", Culture) ?? string.Empty;
+
+    public static string ActionCard_TrialRestricted => ResourceManager.GetString("ActionCard_TrialRestricted", Culture) ?? string.Empty;
 }
