@@ -3,8 +3,8 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using MelsaRa.Shared.Lib.UI.Dialogs.EULADialog;
 using MelsaRa.Shared.Lib.UI.Support;
+using MelsaRa.Shared.Lib.UI.Support.Icons;
 
 namespace MelsaRa.Shared.Lib.UI.Dialogs;
 
@@ -171,7 +171,7 @@ public class AboutDialog : Window
     public bool ShowRegWizard { get; private set; }
 
     private void ShowEula() =>
-        new EULADialog.EULADialog(new EULAOptions { AppName = _parameters.AppName, CallingAssembly = Assembly.GetEntryAssembly(), ShowEULAOnly = true }) { Owner = this }.ShowDialog();
+        new EULADialog(new EULADialog.EULAOptions { AppName = _parameters.AppName, CallingAssembly = Assembly.GetEntryAssembly(), ShowEULAOnly = true }) { Owner = this }.ShowDialog();
 
     private static TextBlock Text(string text, double size = 13, FontWeight? weight = null, double top = 2)
     {

@@ -2,23 +2,23 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace MelsaRa.Shared.Lib.UI.Dialogs.EULADialog;
-
-/// <summary>Which licence agreement to show and how.</summary>
-public class EULAOptions
-{
-    public string AppName { get; set; } = string.Empty;
-
-    /// <summary>The assembly holding the agreement as an embedded resource whose name ends in "EULA.txt".</summary>
-    public Assembly? CallingAssembly { get; set; }
-
-    /// <summary>Only shows the agreement (no accept/decline).</summary>
-    public bool ShowEULAOnly { get; set; }
-}
+namespace MelsaRa.Shared.Lib.UI.Dialogs;
 
 /// <summary>Shows the licence agreement; without <see cref="EULAOptions.ShowEULAOnly"/> it asks to accept (DialogResult).</summary>
 public class EULADialog : Window
 {
+    /// <summary>Which licence agreement to show and how.</summary>
+    public class EULAOptions
+    {
+        public string AppName { get; set; } = string.Empty;
+
+        /// <summary>The assembly holding the agreement as an embedded resource whose name ends in "EULA.txt".</summary>
+        public Assembly? CallingAssembly { get; set; }
+
+        /// <summary>Only shows the agreement (no accept/decline).</summary>
+        public bool ShowEULAOnly { get; set; }
+    }
+
     public EULADialog(EULAOptions options)
     {
         Title = UIRes.EULA_Title + (string.IsNullOrEmpty(options.AppName) ? string.Empty : " - " + options.AppName);

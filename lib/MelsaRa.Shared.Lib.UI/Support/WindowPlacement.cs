@@ -8,7 +8,7 @@ namespace MelsaRa.Shared.Lib.UI.Support;
 /// the window as ten numbers "showCmd,minX,minY,maxX,maxY,left,top,right,bottom,flags". No
 /// WPF types are used, so the list logic runs anywhere.
 /// </summary>
-public static class WindowPlacement
+public static partial class WindowPlacement
 {
     private const int SW_SHOWNORMAL = 1;
     private const int SW_SHOWMINIMIZED = 2;

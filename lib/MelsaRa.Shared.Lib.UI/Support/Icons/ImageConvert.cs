@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows.Media.Imaging;
 
-namespace MelsaRa.Shared.Lib.UI.Support;
+namespace MelsaRa.Shared.Lib.UI.Support.Icons;
 
 public static class ImageConvert
 {

@@ -5,24 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using MelsaRa.Shared.Lib.UI.Support;
 
-namespace MelsaRa.Shared.Lib.UI.Windows.SplashWindow;
-
-/// <summary>How the splash looks: its image, size and the status text's place and colour.</summary>
-public class SplashWindowSettings
-{
-    public string SplashScreenPath { get; set; } = string.Empty;
-
-    public double Width { get; set; }
-
-    public double Height { get; set; }
-
-    public Brush Foreground { get; set; } = Brushes.White;
-
-    public string Text { get; set; } = string.Empty;
-
-    /// <summary>Where the text sits on the image.</summary>
-    public Thickness Margin { get; set; }
-}
+namespace MelsaRa.Shared.Lib.UI.Windows;
 
 /// <summary>
 /// The splash shown while the program starts: the image with a status text, centred on the
@@ -30,6 +13,23 @@ public class SplashWindowSettings
 /// </summary>
 public class SplashWindow : Window
 {
+    /// <summary>How the splash looks: its image, size and the status text's place and colour.</summary>
+    public class SplashWindowSettings
+    {
+        public string SplashScreenPath { get; set; } = string.Empty;
+
+        public double Width { get; set; }
+
+        public double Height { get; set; }
+
+        public Brush Foreground { get; set; } = Brushes.White;
+
+        public string Text { get; set; } = string.Empty;
+
+        /// <summary>Where the text sits on the image.</summary>
+        public Thickness Margin { get; set; }
+    }
+
     public SplashWindow(SplashWindowSettings settings, string? windowPosition)
     {
         WindowStyle = WindowStyle.None;

@@ -1,6 +1,8 @@
 using System.Windows;
 
-namespace MelsaRa.Shared.Lib.UI.Support;
+using MelsaRa.Shared.Lib.UI.Support;
+
+namespace MelsaRa.Shared.Lib.UI.Dialogs;
 
 /// <summary>
 /// Message boxes in the program's look, in front of the active window, optionally with button
