@@ -49,10 +49,8 @@ public abstract class SettingsBase
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename))!);
-            string temp = filename + ".tmp";
-            using (var stream = File.Create(temp))
-                new XmlSerializer(GetType()).Serialize(stream, this);
-            File.Move(temp, filename, overwrite: true);
+            using var stream = File.Create(filename);
+            new XmlSerializer(GetType()).Serialize(stream, this);
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
@@ -75,7 +73,7 @@ public abstract class SettingsBase
         {
             CultureInfo culture = int.TryParse(langCode, out int lcid)
                 ? CultureInfo.GetCultureInfo(lcid)
-                : CultureInfo.GetCultureInfo(langCode.Trim());
+                : CultureInfo.GetCultureInfo(langCode.Trim(), predefinedOnly: true);
             return string.IsNullOrEmpty(culture.Name) ? null : culture.TwoLetterISOLanguageName;
         }
         catch (CultureNotFoundException)
@@ -89,7 +87,7 @@ public abstract class SettingsBase
     {
         try
         {
-            return CultureInfo.GetCultureInfo(culture).NativeName;
+            return CultureInfo.GetCultureInfo(culture, predefinedOnly: true).NativeName;
         }
         catch (CultureNotFoundException)
         {
