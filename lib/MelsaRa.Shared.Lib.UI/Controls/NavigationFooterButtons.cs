@@ -7,9 +7,9 @@ namespace MelsaRa.Shared.Lib.UI.Controls;
 /// <summary>The About and Settings buttons at the foot of the side navigation.</summary>
 public class NavigationFooterButtons : StackPanel
 {
-    public event RoutedEventHandler? AboutClicked;
+    public event EventHandler? AboutClicked;
 
-    public event RoutedEventHandler? SettingsClicked;
+    public event EventHandler? SettingsClicked;
 
     public NavigationFooterButtons()
     {
