@@ -1,6 +1,7 @@
 // The strongly typed access to Properties/Resources.resx, in the form the resource generator
 // writes it (kept in source because the WPF markup pass does not see a generated file).
 using System.Globalization;
+#nullable enable
 using System.Resources;
 
 namespace MelsaRa.Shared.Lib.UI.Properties;

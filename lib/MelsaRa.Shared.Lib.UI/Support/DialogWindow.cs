@@ -43,13 +43,8 @@ public class DialogWindow : Window
     }
 
     /// <summary>The active window of the application, to stay in front of it.</summary>
-    protected static Window? OwnerCandidate()
-    {
-        if (Application.Current == null)
-            return null;
-        return Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w.IsVisible)
-            ?? (Application.Current.MainWindow is { IsVisible: true } main ? main : null);
-    }
+    protected static Window? OwnerCandidate() =>
+        Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w.IsVisible);
 
     /// <summary>Adds a button that closes the window with <paramref name="result"/>.</summary>
     protected Button AddButton(string text, bool? result, bool isDefault = false, bool isCancel = false, Action? clicked = null)
