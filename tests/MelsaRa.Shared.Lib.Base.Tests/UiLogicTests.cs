@@ -1,3 +1,4 @@
+using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Grouping;
 using MelsaRa.Shared.Lib.UI.Support;
 
@@ -35,4 +36,16 @@ public class UiLogicTests
     [InlineData("2026-11-30 12:00", RecencyBucket.Older)]
     public void ReportsAreGroupedByDayWeekAndMonth(string time, RecencyBucket expected)
         => Assert.Equal(expected, RecencyGrouping.Classify(DateTime.Parse(time), new DateTime(2026, 12, 16, 18, 0, 0)));
+
+    [Fact]
+    public void RemainingTimeIsUnknownAtFirstThenFollowsTheProgressSmoothly()
+    {
+        var estimator = new RemainingTimeEstimator();
+
+        Assert.Null(estimator.Update(TimeSpan.FromSeconds(2), 10));
+        Assert.Null(estimator.Update(TimeSpan.FromSeconds(20), 0));
+        Assert.Equal(TimeSpan.FromSeconds(180), estimator.Update(TimeSpan.FromSeconds(20), 10));
+        Assert.Equal(TimeSpan.FromSeconds(152), estimator.Update(TimeSpan.FromSeconds(40), 50));
+        Assert.Equal(TimeSpan.Zero, estimator.Update(TimeSpan.FromSeconds(60), 100));
+    }
 }
