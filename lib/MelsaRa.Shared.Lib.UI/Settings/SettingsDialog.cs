@@ -228,7 +228,7 @@ public sealed class SettingsDialog : Window, ISettingsDialogHost
             {
                 var box = new TextBox { MinWidth = 240, MaxLength = textBox.MaxLength, Margin = new Thickness(0, 4, 0, 0), ToolTip = textBox.Placeholder };
                 bool updating = false;
-                box.LostFocus += (_, _) =>
+                box.TextChanged += (_, _) =>
                 {
                     if (updating || box.Text == (textBox.Getter() ?? string.Empty)) return;
                     textBox.Setter(box.Text);
