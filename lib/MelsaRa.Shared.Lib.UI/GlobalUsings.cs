@@ -1,0 +1,1 @@
+global using UIRes = MelsaRa.Shared.Lib.UI.Properties.Resources;
