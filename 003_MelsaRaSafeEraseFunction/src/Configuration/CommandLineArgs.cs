@@ -1,12 +1,7 @@
 using System.Linq.Expressions;
-using MelsaRa.SafeErase.Function.Account;
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Device;
-using MelsaRa.SafeErase.Function.Loader;
-using MelsaRa.SafeErase.Function.Startup;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Resources;
-using MelsaRa.Shared.Lib.UI;
 
 namespace MelsaRa.SafeErase.Function.Configuration
 {

@@ -1,5 +1,4 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
-using MelsaRa.Shared.Lib.Base.ObjectManagement.Traits;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
 

@@ -4,7 +4,6 @@ using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
-using MelsaRa.Shared.Lib.Base.ObjectManagement.Traits;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
 

@@ -1,7 +1,6 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Configuration.Legacy;
-using MelsaRa.SafeErase.Function.Tasks.Factory;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
 

@@ -14,6 +14,8 @@ namespace MelsaRa.SafeErase.Function.Utilities
         /// rather than assume -1.
         /// </summary>
         public static int DISKID_NOT_DEFINED { get; set; } = -1;
+        // The edition resource (004: Resources.DefaultValues) is not in the code; this build is the Professional edition.
+        public static bool IsProfessionalEdition => true;
         #region actions
 
         /// <summary>

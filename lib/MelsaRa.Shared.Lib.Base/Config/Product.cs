@@ -16,6 +16,9 @@ public static class Product
     private static Version Version =>
         (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version ?? new Version(0, 0, 0, 0);
 
+    /// <summary>The major version, e.g. "1".</summary>
+    public static string MajorString => Version.Major.ToString(CultureInfo.InvariantCulture);
+
     /// <summary>Major.Minor.Build, e.g. "1.2.3".</summary>
     public static string VersionString => Version.ToString(3);
 

@@ -2,7 +2,9 @@ using MelsaRa.Shared.Lib.Base.Online;
 using System;
 using System.Collections.Generic;
 
-namespace MelsaRa.SafeErase.FunctionNano.Configuration
+using MelsaRa.SafeErase.Function.Utilities;
+
+namespace MelsaRa.SafeErase.Function.Configuration
 {
   public class SharedGlobals
 	{
@@ -20,7 +22,8 @@ namespace MelsaRa.SafeErase.FunctionNano.Configuration
     /// Fixed product names; the product, config and log names share the "OOSafeErase" base.
     /// </summary>
     public const string ProductShort = "QUALERIO";
-    public const string AgentName = "OOSafeEraseAgent";
+    // One service name for the whole program: the UAC helper restarts this service.
+    public const string AgentName = "VelmeLioAgent";
     public const string RegWizardName = "O&O RegWizard";
     public const string BlueConName = "O&O BlueCon";
     public const string TotalErase = "O&O TotalErase";
@@ -187,6 +190,8 @@ namespace MelsaRa.SafeErase.FunctionNano.Configuration
 		public const string SafeEraseFunctionDll = "oosefunction.dll";
 		public const string OOSExecutableName = "OOSafeErase.exe";
     public const string OOSEAExecutableName = "OOSafeEraseUAC.exe";
+    // The UAC helper (001), read under this name by the main program.
+    public const string DALRIVIKExecutableName = OOSEAExecutableName;
     public const string DeleteListExtension = ".oosedl";
 
 		#region PublicKeyToken
