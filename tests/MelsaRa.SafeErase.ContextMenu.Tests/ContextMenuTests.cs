@@ -8,7 +8,7 @@ namespace MelsaRa.SafeErase.ContextMenu.Tests;
 /// <summary>
 /// Explorer's side of the calls: a selection as the shell hands it over, without Windows.
 /// </summary>
-public class ContextMenuTests
+public partial class ContextMenuTests
 {
     private sealed class Item(string path, SFGAO attributes) : IShellItem
     {
