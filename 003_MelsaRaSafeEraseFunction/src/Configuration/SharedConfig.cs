@@ -25,7 +25,11 @@ public static class SharedConfig
     public static string CommonApplicationData =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), SharedGlobals.ProductGlobalDataDirectory);
 
-    public static string LoggingPath => Path.Combine(LocalApplicationData, SharedGlobals.LogsFolder);
+    public static string LoggingPath => Path.Combine(LocalApplicationData, SharedGlobals.LogsFolderName);
+
+    public static string LoggingFilenamePath => Path.Combine(LoggingPath, SharedGlobals.LogFilename);
+
+    public static string StartupPath => AppContext.BaseDirectory;
 
     public static string DefaultReportFolderPath => Path.Combine(Constants.PathToSafeErasesMyDocumentsFolder, SharedGlobals.ReportsFolder);
 
@@ -69,10 +73,21 @@ public static class SharedConfig
     {
         public int MaxActionPossibleOneTime { get; set; } = 1;
         public bool LogEnabled { get; set; } = true;
+        /// <summary>The licence as the licence library stores it (encrypted).</summary>
+        public string License { get; set; } = string.Empty;
+        public string LicenseUserID { get; set; } = string.Empty;
+        public UpdateCheckData UpdateCheck { get; set; } = new();
 
         public static string GetConfigFilename() => Path.Combine(CommonApplicationData, SharedGlobals.AppConfigFilename);
 
         public void Save() => Write(GetConfigFilename(), this);
+    }
+
+    public class UpdateCheckData
+    {
+        public bool IgnoreThisUpdate { get; set; }
+        public bool ShowUpdateToUser { get; set; } = true;
+        public string NewVersionAvailable { get; set; } = string.Empty;
     }
 
     public class UserSettingsData
@@ -83,14 +98,35 @@ public static class SharedConfig
         /// <summary>"AlwaysAsk", "AlwaysDelete" or "AlwaysKeep".</summary>
         public string ShadowCopies { get; set; } = "AlwaysAsk";
         public EraseMethod StdMethod { get; set; } = EraseMethod.Random;
-        public bool SolidErase { get; set; }
+        public bool SolidErase { get; set; } = true;
         public bool EraseFreeSpace { get; set; } = true;
         public bool EraseClusterTips { get; set; } = true;
         public bool EraseMFT { get; set; } = true;
-        public bool ShowLocationAndSignatureOnReports { get; set; }
+        public bool ShowLocationAndSignatureOnReports { get; set; } = true;
         public bool AnonymizeReports { get; set; }
         public bool WriteCompleteLog { get; set; }
         public bool FollowLinksInFolders { get; set; }
+        public bool AutomaticSaveReports { get; set; }
+        public bool AutomaticClose { get; set; }
+        public bool MinimizedToTray { get; set; }
+        public bool ShowUnpartitionedAreas { get; set; } = true;
+        public bool ScanFreeSpace { get; set; } = true;
+        public bool AnalyseBrowserData { get; set; } = true;
+        public bool AnalyseTempWinData { get; set; } = true;
+        public bool DelChrome { get; set; } = true;
+        public bool DelFirefox { get; set; } = true;
+        public bool DelEdge { get; set; } = true;
+        public bool Max10000Files { get; set; } = true;
+        public bool TotalErase { get; set; }
+        public bool NavigationPaneCollapsed { get; set; }
+        public int LinesToLoadInAdvance { get; set; } = 100;
+        public int LastRiskInfoIndex { get; set; }
+        public int RecommendationIntervalDays { get; set; } = 30;
+        public string WindowPosition { get; set; } = string.Empty;
+        public string Language { get; set; } = string.Empty;
+        public string MethodForPE { get; set; } = string.Empty;
+        public string? PrivacyCategories { get; set; }
+        public string? ReportGroupsCollapsed { get; set; }
 
         public static string GetConfigFilename() => Path.Combine(LocalApplicationData, SharedGlobals.AppConfigFilename);
 

@@ -46,7 +46,9 @@ namespace MelsaRa.SafeErase.Function.Configuration
     public const string AppBaseName = "OOSafeErase";
     public const string AppConfigBaseName = "OOSafeErase";
     public const string AppConfigFilename = "OOSafeErase.cfg";
-    public const string AppLogFilename = "OOSafeErase.log";
+    public const string LogFilename = "OOSafeErase.log";
+    public const string AgentLogFilename = AppBaseName + "Agent.log";
+    public const string AgentShortName = AppBaseName + "Agent";
     public static string LiveUpdateWindowCaption = "O&O LiveUpdate";
     public static string ProfessionalEdition = "Professional";
     public static string ServerEdition = "Server";
@@ -60,13 +62,15 @@ namespace MelsaRa.SafeErase.Function.Configuration
     /// Plain subfolder names; the full path is joined elsewhere.
     /// </summary>
     public static string ReportsFolder = "Reports";
-    public static string LogsFolder = "Logs";
+    public static string LogsFolderName = "Logs";
     public const string FolderApplicationName = "OO SafeErase";
 
 		//////////////////////////////////////////////////////////////////////
 		// Globals
 		//////////////////////////////////////////////////////////////////////
 		public const string REProductStartPath = @"x:\QUALERIO\OOSafeErase.EXE";
+		// The agent's log in the recovery environment, in the logs folder beside the program.
+		public static string REAgentLogPath => @"x:\QUALERIO\" + LogsFolderName + @"\" + AgentLogFilename;
 
 		/// <summary>
 		/// Relative to a common data root, so no leading backslash; the My Documents variant has
@@ -236,6 +240,13 @@ namespace MelsaRa.SafeErase.Function.Configuration
     static SharedGlobals()
     {
       GoID.SetBaseID(BaseGoID);
+    }
+
+    /// <summary>
+    /// Called first at start, so the static constructor above has run before anything else.
+    /// </summary>
+    public static void Init()
+    {
     }
 
     public static void OpenBuyNow()
