@@ -121,4 +121,16 @@ public sealed class TasksAndCommandLineTests
             SharedConfig.IsBlueCon = false;
         }
     }
+
+    [Fact]
+    public void User_settings_are_saved_and_loaded_again()
+    {
+        Assert.True(Tree.Value); // local app data in the test's home
+        SharedConfig.UserSettings.CbLockVolume = "AlwaysUnlock";
+        SharedConfig.UserSettings.Save();
+
+        Assert.True(SharedConfig.Load(false));
+        Assert.Equal("AlwaysUnlock", SharedConfig.UserSettings.CbLockVolume);
+        Assert.StartsWith(Home, SharedConfig.UserSettingsData.GetConfigFilename());
+    }
 }
