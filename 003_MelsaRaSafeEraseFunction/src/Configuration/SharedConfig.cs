@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Utilities;
 
@@ -77,6 +78,20 @@ public static class SharedConfig
         public string License { get; set; } = string.Empty;
         public string LicenseUserID { get; set; } = string.Empty;
         public UpdateCheckData UpdateCheck { get; set; } = new();
+
+        /// <summary>
+        /// The administrator's policy (the Policies key, as 004 read it); with no value set, free
+        /// space wiping is allowed.
+        /// </summary>
+        [JsonIgnore]
+        public bool Policy_AllowFreeSpaceWiping
+        {
+            get
+            {
+                string value = Legacy.SettingClass_Legacy.ReadFromRegistry(string.Empty, "AllowFreeSpaceWiping", true);
+                return string.IsNullOrEmpty(value) || (bool.TryParse(value, out bool allowed) && allowed);
+            }
+        }
 
         public static string GetConfigFilename() => Path.Combine(CommonApplicationData, SharedGlobals.AppConfigFilename);
 

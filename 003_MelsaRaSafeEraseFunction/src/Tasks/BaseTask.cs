@@ -53,9 +53,10 @@ public class BaseTask
   public string? TargetForFileMove { get; set; }
   public bool SaveTotalEraseReport { get; set; }
 
-  // Installed-program data of the catalog (browser) tasks.
+  // Installed-program data of the catalog (browser) tasks. Their catalog members of the browser
+  // catalog's types (CatalogProgram, CatalogTask, PrivacyCategory, InternetFileType,
+  // SqLiteModifikationObjects) come with issue "Privacy traces".
   public string? ProgramKey { get; set; }
-  public string? PrivacyCategory { get; set; }
   public string? ProgramName { get; set; }
   public string? ProgramInstallationFolder { get; set; }
   public Version? InstalledVersion { get; set; }

@@ -78,7 +78,7 @@ namespace MelsaRa.SafeErase.Function.Tasks
             {
                 Instance.Enabled = (
                     CommonUtilities.UserIsAdministrator &&
-                    Settings.GlobalSettings.Policy_AllowFreeSpaceWiping &&
+                    SharedConfig.GlobalSettings.Policy_AllowFreeSpaceWiping &&
                     !SharedConfig.IsTrial
                 );
             }
