@@ -194,8 +194,8 @@ namespace MelsaRa.SafeErase.Function.Configuration
 		public const string SafeEraseFunctionDll = "oosefunction.dll";
 		public const string OOSExecutableName = "OOSafeErase.exe";
     public const string OOSEAExecutableName = "OOSafeEraseUAC.exe";
-    // The UAC helper (001), read under this name by the main program.
-    public const string DALRIVIKExecutableName = OOSEAExecutableName;
+    // The UAC helper (001) as its project builds it; the main program starts it under this name.
+    public const string DALRIVIKExecutableName = "MelsaRa.SafeErase.UAC.exe";
     public const string DeleteListExtension = ".oosedl";
 
 		#region PublicKeyToken
