@@ -2,7 +2,9 @@ using MelsaRa.Shared.Lib.Base.Online;
 using System;
 using System.Collections.Generic;
 
-namespace MelsaRa.SafeErase.FunctionNano.Configuration
+using MelsaRa.SafeErase.Function.Utilities;
+
+namespace MelsaRa.SafeErase.Function.Configuration
 {
   public class SharedGlobals
 	{
@@ -20,7 +22,8 @@ namespace MelsaRa.SafeErase.FunctionNano.Configuration
     /// Fixed product names; the product, config and log names share the "OOSafeErase" base.
     /// </summary>
     public const string ProductShort = "QUALERIO";
-    public const string AgentName = "OOSafeEraseAgent";
+    // One service name for the whole program: the UAC helper restarts this service.
+    public const string AgentName = "VelmeLioAgent";
     public const string RegWizardName = "O&O RegWizard";
     public const string BlueConName = "O&O BlueCon";
     public const string TotalErase = "O&O TotalErase";
@@ -43,7 +46,9 @@ namespace MelsaRa.SafeErase.FunctionNano.Configuration
     public const string AppBaseName = "OOSafeErase";
     public const string AppConfigBaseName = "OOSafeErase";
     public const string AppConfigFilename = "OOSafeErase.cfg";
-    public const string AppLogFilename = "OOSafeErase.log";
+    public const string LogFilename = "OOSafeErase.log";
+    public const string AgentLogFilename = AppBaseName + "Agent.log";
+    public const string AgentShortName = AppBaseName + "Agent";
     public static string LiveUpdateWindowCaption = "O&O LiveUpdate";
     public static string ProfessionalEdition = "Professional";
     public static string ServerEdition = "Server";
@@ -57,13 +62,15 @@ namespace MelsaRa.SafeErase.FunctionNano.Configuration
     /// Plain subfolder names; the full path is joined elsewhere.
     /// </summary>
     public static string ReportsFolder = "Reports";
-    public static string LogsFolder = "Logs";
+    public static string LogsFolderName = "Logs";
     public const string FolderApplicationName = "OO SafeErase";
 
 		//////////////////////////////////////////////////////////////////////
 		// Globals
 		//////////////////////////////////////////////////////////////////////
 		public const string REProductStartPath = @"x:\QUALERIO\OOSafeErase.EXE";
+		// The agent's log in the recovery environment, in the logs folder beside the program.
+		public static string REAgentLogPath => @"x:\QUALERIO\" + LogsFolderName + @"\" + AgentLogFilename;
 
 		/// <summary>
 		/// Relative to a common data root, so no leading backslash; the My Documents variant has
@@ -187,6 +194,8 @@ namespace MelsaRa.SafeErase.FunctionNano.Configuration
 		public const string SafeEraseFunctionDll = "oosefunction.dll";
 		public const string OOSExecutableName = "OOSafeErase.exe";
     public const string OOSEAExecutableName = "OOSafeEraseUAC.exe";
+    // The UAC helper (001) as its project builds it; the main program starts it under this name.
+    public const string DALRIVIKExecutableName = "MelsaRa.SafeErase.UAC.exe";
     public const string DeleteListExtension = ".oosedl";
 
 		#region PublicKeyToken
@@ -231,6 +240,13 @@ namespace MelsaRa.SafeErase.FunctionNano.Configuration
     static SharedGlobals()
     {
       GoID.SetBaseID(BaseGoID);
+    }
+
+    /// <summary>
+    /// Called first at start, so the static constructor above has run before anything else.
+    /// </summary>
+    public static void Init()
+    {
     }
 
     public static void OpenBuyNow()
