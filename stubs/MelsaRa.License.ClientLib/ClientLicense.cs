@@ -54,6 +54,17 @@ public class ClientLicense
     }
 
     /// <summary>
+    /// Checks a serial entered in the registration wizard; the server's answer is always a
+    /// refusal, so the licence stays invalid.
+    /// </summary>
+    public OOLicenseResult CheckLicenseEntered(string serialNumber) => new();
+
+    /// <summary>
+    /// Registering an entered serial needs the licence server.
+    /// </summary>
+    public void RegisterLicenseEntered(string serialNumber, string email) => throw new InvalidOperationException(NoServer);
+
+    /// <summary>
     /// Validates the stored licence; none is ever held, so the licence stays invalid.
     /// </summary>
     public void ValidateLicense()
@@ -91,4 +102,9 @@ public class ClientLicense
     /// Loads the stored licence; the stand-in reads none, since it could not check it.
     /// </summary>
     protected virtual string LoadEncryptedLicense() => string.Empty;
+
+    /// <summary>
+    /// Language code the licence server answers in.
+    /// </summary>
+    protected virtual string GetLanguage() => string.Empty;
 }
