@@ -93,7 +93,11 @@ public static class WinRE
     /// <returns>Its exit code.</returns>
     public static int BcdEdit(string arguments) => RunTool("bcdedit.exe", arguments);
 
-    private static int RunTool(string fileName, string arguments)
+    /// <summary>
+    /// Runs a tool of the Windows system folder (bcdedit, reagentc, dism …) hidden and waits for it.
+    /// </summary>
+    /// <returns>Its exit code.</returns>
+    public static int RunTool(string fileName, string arguments)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), fileName), arguments)
         {
