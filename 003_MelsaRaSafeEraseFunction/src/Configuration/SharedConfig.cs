@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Utilities;
+using MelsaRa.SafeErase.Function.Configuration.Settings;
 
 namespace MelsaRa.SafeErase.Function.Configuration;
 
@@ -34,7 +35,7 @@ public static class SharedConfig
 
     public static string DefaultReportFolderPath => Path.Combine(Constants.PathToSafeErasesMyDocumentsFolder, SharedGlobals.ReportsFolder);
 
-    public static GlobalSettingsData GlobalSettings { get; private set; } = new();
+    public static GlobalSettings GlobalSettings { get; private set; } = new();
     public static UserSettingsData UserSettings { get; private set; } = new();
 
     /// <summary>
@@ -45,7 +46,7 @@ public static class SharedConfig
     {
         try
         {
-            GlobalSettings = reset ? new() : Read<GlobalSettingsData>(GlobalSettingsData.GetConfigFilename());
+            GlobalSettings = reset ? new() : Read<GlobalSettings>(GlobalSettings.GetConfigFilename());
             UserSettings = reset ? new() : Read<UserSettingsData>(UserSettingsData.GetConfigFilename());
             if (reset)
             {
@@ -61,41 +62,13 @@ public static class SharedConfig
         }
     }
 
-    private static T Read<T>(string fileName) where T : new()
+    internal static T Read<T>(string fileName) where T : new()
         => File.Exists(fileName) ? JsonSerializer.Deserialize<T>(File.ReadAllText(fileName)) ?? new T() : new T();
 
-    private static void Write<T>(string fileName, T settings)
+    internal static void Write<T>(string fileName, T settings)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(fileName)!);
         File.WriteAllText(fileName, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
-    }
-
-    public class GlobalSettingsData
-    {
-        public int MaxActionPossibleOneTime { get; set; } = 1;
-        public bool LogEnabled { get; set; } = true;
-        /// <summary>The licence as the licence library stores it (encrypted).</summary>
-        public string License { get; set; } = string.Empty;
-        public string LicenseUserID { get; set; } = string.Empty;
-        public UpdateCheckData UpdateCheck { get; set; } = new();
-
-        /// <summary>
-        /// The administrator's policy (the Policies key, as 004 read it); with no value set, free
-        /// space wiping is allowed.
-        /// </summary>
-        [JsonIgnore]
-        public bool Policy_AllowFreeSpaceWiping
-        {
-            get
-            {
-                string value = Legacy.SettingClass_Legacy.ReadFromRegistry(string.Empty, "AllowFreeSpaceWiping", true);
-                return string.IsNullOrEmpty(value) || (bool.TryParse(value, out bool allowed) && allowed);
-            }
-        }
-
-        public static string GetConfigFilename() => Path.Combine(CommonApplicationData, SharedGlobals.AppConfigFilename);
-
-        public void Save() => Write(GetConfigFilename(), this);
     }
 
     public class UpdateCheckData

@@ -1,0 +1,41 @@
+using System.Text.Json.Serialization;
+using MelsaRa.SafeErase.Function.Configuration.Legacy;
+
+namespace MelsaRa.SafeErase.Function.Configuration.Settings;
+
+/// <summary>
+/// The settings for every user of this machine, kept as one JSON file in the common data folder.
+/// </summary>
+public class GlobalSettings
+{
+    public int MaxActionPossibleOneTime { get; set; } = 1;
+    public bool LogEnabled { get; set; } = true;
+    /// <summary>The licence as the licence library stores it (encrypted).</summary>
+    public string License { get; set; } = string.Empty;
+    public string LicenseUserID { get; set; } = string.Empty;
+    public SharedConfig.UpdateCheckData UpdateCheck { get; set; } = new();
+    public FortressModeState FortressMode { get; set; } = new();
+    /// <summary>The Fortress mode registration as older versions kept it here (see FortressRegistration).</summary>
+    public string? ExclusiveModeIdentifier { get; set; }
+    public string? ExclusiveModeVersion { get; set; }
+
+    /// <summary>
+    /// The administrator's policy (the Policies key, as 004 read it); with no value set, free
+    /// space wiping is allowed.
+    /// </summary>
+    [JsonIgnore]
+    public bool Policy_AllowFreeSpaceWiping
+    {
+        get
+        {
+            string value = SettingClass_Legacy.ReadFromRegistry(string.Empty, "AllowFreeSpaceWiping", true);
+            return string.IsNullOrEmpty(value) || (bool.TryParse(value, out bool allowed) && allowed);
+        }
+    }
+
+    public static string GetConfigFilename() => Path.Combine(SharedConfig.CommonApplicationData, SharedGlobals.AppConfigFilename);
+
+    public static GlobalSettings Load(string fileName) => SharedConfig.Read<GlobalSettings>(fileName);
+
+    public void Save() => SharedConfig.Write(GetConfigFilename(), this);
+}
