@@ -16,6 +16,7 @@ using MelsaRa.SafeErase.Function.Reporting.Records.Signing;
 using MelsaRa.SafeErase.Function.ResetForSale;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 
 namespace MelsaRa.SafeErase.Function
 {

@@ -3,7 +3,7 @@ namespace MelsaRa.SafeErase.Function.Agent;
 /// <summary>
 /// How an application is using the engine.
 /// </summary>
-public enum OperationMode { Background, Client, OneShot }
+public enum OperationMode { AgentlessOnly, AgentRequired, AgentPreferred }
 
 /// <summary>
 /// An application's declared usage of the engine — its mode and a human-readable

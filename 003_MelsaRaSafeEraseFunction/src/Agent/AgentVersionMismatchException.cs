@@ -7,6 +7,12 @@ namespace MelsaRa.SafeErase.Function.Agent;
 /// </summary>
 public class AgentVersionMismatchException : InvalidOperationException
 {
+    public AgentVersionMismatchException(AgentVersionInfo agentVersion)
+        : base($"The Agent service speaks protocol version {agentVersion.ProtocolVersion} (agent {agentVersion.AgentVersion}), this program version {AgentProtocol.Version}.")
+    {
+        AgentVersion = agentVersion;
+    }
+
     /// <summary>
     /// The version information the Agent service reported.
     /// </summary>

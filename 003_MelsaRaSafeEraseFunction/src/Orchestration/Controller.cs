@@ -19,6 +19,7 @@ using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.Shared.Lib.Base.Logging;
+using DriveInfo = System.IO.DriveInfo;
 
 namespace MelsaRa.SafeErase.Function.Orchestration {
     /// <summary>

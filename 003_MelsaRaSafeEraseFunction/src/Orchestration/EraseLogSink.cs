@@ -3,7 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using MelsaRa.SafeErase.Function.Configuration;
-using MelsaRa.SafeErase.Function.Orchestration.Controller;
+using static MelsaRa.SafeErase.Function.Orchestration.Controller;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 using MelsaRa.SafeErase.Function.Utilities;
 

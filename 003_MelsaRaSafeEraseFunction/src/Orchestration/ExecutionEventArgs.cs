@@ -34,6 +34,8 @@ public class ExecutionEventArgs:EventArgs
 	public string RemainingTime { get; set; }
 	public bool Result { get; set; }
 	public string Status { get; set; }
+	/// <summary>The step finished, but with something the user should look at.</summary>
+	public bool IsWarning { get; set; }
 	public long TotalBytesToDo { get; set; }
 	public int DiskId { get; set; }
 	public BaseTask Task { get; private set; }

@@ -466,6 +466,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                             // itself is not counted.
                             totalSize += file.Length;
                             totalItems++;
+                            ReportFoundItem(callback, file.FullName, file.Length);
                         }
                     }
                     else if (File.Exists(trimmedPath))
@@ -474,6 +475,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                         var fileInfo = new FileInfo(trimmedPath);
                         totalSize += fileInfo.Length;
                         totalItems++;
+                        ReportFoundItem(callback, trimmedPath, fileInfo.Length);
                     }
                 }
                 catch (Exception ex)
@@ -495,13 +497,26 @@ namespace MelsaRa.SafeErase.Function.Platform
                     ItemTotal = totalItems,
                     Progress = 100
                 };
-                // The only callback of the analysis, raised once at the end. Its return value is
-                // ignored.
+                // Raised once at the end, after the found items. Its return value is ignored.
                 callback(callbackData);
             }
 
             // True once the list is non-empty, even if every path was missing or failed.
             return true;
+        }
+
+        /// <summary>
+        /// Tells the caller of an analysis about one object that an erase would take.
+        /// </summary>
+        private static void ReportFoundItem(ListCallback callback, string path, long size)
+        {
+            callback?.Invoke(new ListEraseCallbackData
+            {
+                ProcessStep = ListEraseProcessingStep.Enum,
+                IsItemFound = true,
+                ItemName = path,
+                ItemDoneSize = size
+            });
         }
 
         /// <summary>
@@ -1089,7 +1104,8 @@ namespace MelsaRa.SafeErase.Function.Platform
             {
                 WipeClusterTips = param.DoClusterTips,
                 WipeFileSystemRecords = param.DoFsRecords,
-                WipeFreeSpace = param.DoFreeSpace
+                WipeFreeSpace = param.DoFreeSpace,
+                AdvancedWiping = param.AdvancedWiping
             };
 
             // Create callback adapter to bridge from FreeSpaceWiper to Eal callback signature
@@ -1638,6 +1654,10 @@ namespace MelsaRa.SafeErase.Function.Platform
                 readonly get => _win32Error;
                 set => _win32Error = value;
             }
+            /// <summary>What became of the item, with IsItemDone.</summary>
+            public EraseOutcome Outcome { get; set; }
+            /// <summary>The target of the item when it is a link, with IsItemDone.</summary>
+            public string LinkTarget { get; set; }
         }
 
         /// <summary>
@@ -2453,6 +2473,9 @@ namespace MelsaRa.SafeErase.Function.Platform
 
             /// <summary>Erase method to use.</summary>
             public EraseMethod Method { get; set; }
+
+            /// <summary>The advanced free-space wiping of the task's options.</summary>
+            public bool AdvancedWiping { get; set; }
 
             /// <summary>Path for report output.</summary>
             public string ReportPath { get; set; }

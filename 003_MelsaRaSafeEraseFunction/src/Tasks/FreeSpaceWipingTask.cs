@@ -93,6 +93,7 @@ namespace MelsaRa.SafeErase.Function.Tasks
             public bool EraseClusterTips;
             public bool EraseFreeSpace;
             public bool EraseMFTRecords;
+            public bool AdvancedWiping;
         }
 
         #endregion

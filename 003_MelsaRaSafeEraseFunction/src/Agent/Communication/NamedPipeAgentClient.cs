@@ -6,6 +6,7 @@ using static MelsaRa.SafeErase.Function.Platform.Eal;
 using System.Linq;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Base;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -162,6 +163,30 @@ public class NamedPipeAgentClient : IDisposable
         catch
         {
             return false;
+        }
+    }
+
+    /// <summary>
+    /// The protocol and product version the agent reports; null when it can't be asked.
+    /// </summary>
+    public AgentVersionInfo? GetAgentVersion()
+    {
+        try
+        {
+            var response = _client.SendRequestAsync("GetVersion", null, CancellationToken.None).Result;
+
+            if (response.Success && response.Payload != null &&
+                response.Payload.TryGetValue("ProtocolVersion", out var protocolVersion))
+            {
+                response.Payload.TryGetValue("AgentVersion", out var agentVersion);
+                return new AgentVersionInfo(GetInt32FromPayload(protocolVersion), agentVersion?.ToString() ?? string.Empty);
+            }
+
+            return null;
+        }
+        catch
+        {
+            return null;
         }
     }
 

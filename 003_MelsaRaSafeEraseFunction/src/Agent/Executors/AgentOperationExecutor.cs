@@ -8,7 +8,12 @@ using MelsaRa.SafeErase.Function.Core;
 using static MelsaRa.SafeErase.Function.Platform.Eal;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.UnErase.Engine;
+using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Function.Reporting.Records;
+using MelsaRa.SafeErase.Function.Reporting.Records.Signing;
+using MelsaRa.SafeErase.Function.ResetForSale;
 
 namespace MelsaRa.SafeErase.Function.Agent.Executors;
 
@@ -206,8 +211,13 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
         bool fsRecords,
         bool freeSpace,
         EraseMethod sem,
-        FreeSpaceCallback callback)
+        FreeSpaceCallback callback,
+        EraseTargetIdentity? identity = null,
+        bool advancedWiping = false,
+        bool deleteShadowCopies = false)
     {
+        // The agent's EraseFreespace message carries neither the disk identity nor the advanced
+        // and shadow-copy options; the agent wipes with its defaults.
         RegisterCallback("EraseFreespace", callback);
         try
         {
@@ -220,8 +230,9 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
     }
 
     /// <inheritdoc/>
-    public bool RunList(string[] paths, EraseMethod sem, bool analyzeOnly, ListCallback callback)
+    public bool RunList(string[] paths, EraseMethod sem, bool analyzeOnly, ListCallback callback, bool followLinks = false)
     {
+        // The agent's RunList message has no link option.
         RegisterCallback("RunList", callback);
         try
         {
@@ -254,7 +265,8 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
         EraseMethod sem,
         bool analyzeOnly,
         DiskCallback callback,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        EraseTargetIdentity? identity = null)
     {
         RegisterCallback("EraseRegion", callback);
         try
@@ -273,7 +285,9 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
         EraseMethod sem,
         bool analyzeOnly,
         DiskCallback callback,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        EraseTargetIdentity? identity = null,
+        bool formatAfterErase = false)
     {
         RegisterCallback("EraseDisk", callback);
         try
@@ -623,6 +637,29 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
             return null;
         }
     }
+
+    /// <summary>The agent protocol has no shadow-copy query; null means "not known".</summary>
+    public ShadowCopySummary? GetShadowCopies(uint diskId, uint regionNumber, EraseTargetIdentity identity) => null;
+
+    /// <summary>The agent protocol has no message to move the agent's log; the answer says so.</summary>
+    public string SetAgentLogFolder(string folder) => "The agent does not take a log folder";
+
+    // Erasure-record messages come with issue "Erasure records"; until then none is begun or stored.
+    public Guid? BeginErasureRecord(ErasureRecordStart start) => null;
+    public void SetErasureRecordTask(string task) { }
+    public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
+    public RecordSigningStatus GetErasureRecordSigning() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
+    public ErasureRecordChainReport GetErasureRecordChain() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
+    public string DeleteErasureRecord(Guid recordId) => "Erasure records are not available";
+    public string SetErasureRecordTimestamping(bool enabled, string url) => "Erasure records are not available";
+    public int StampPendingErasureRecords() => 0;
+    public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = "Erasure records are not available";
+
+    // Reset-for-sale messages come with issue "Reset for sale"; until then it is refused.
+    public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
+    public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
+    public bool CancelResetForSale() => false;
+    public string StartResetForSale(string jobId) => "Reset for sale is not available";
 
     /// <summary>
     /// Releases the resources used by this <see cref="AgentOperationExecutor"/>.

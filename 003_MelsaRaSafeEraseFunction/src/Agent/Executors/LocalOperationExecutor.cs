@@ -7,6 +7,10 @@ using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Platform;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Browser.WebCache;
+using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Function.Reporting.Records;
+using MelsaRa.SafeErase.Function.Reporting.Records.Signing;
+using MelsaRa.SafeErase.Function.ResetForSale;
 using MelsaRa.SafeErase.Function.Utilities.FileSystem;
 using MelsaRa.UnErase.Engine;
 using MelsaRa.Shared.Lib.Base.Logging;
@@ -178,7 +182,8 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
         }
 
-        public bool EraseFreespace(uint diskId, uint regionNumber, bool analyzeOnly, bool doClusterTips, bool doFsRecords, bool doFreeSpace, EraseMethod sem, Eal.FreeSpaceCallback callback = null)
+        public bool EraseFreespace(uint diskId, uint regionNumber, bool analyzeOnly, bool doClusterTips, bool doFsRecords, bool doFreeSpace, EraseMethod sem, Eal.FreeSpaceCallback callback = null,
+            EraseTargetIdentity identity = null, bool advancedWiping = false, bool deleteShadowCopies = false)
         {
             Internals.Log?.Info("EraseFreespace");
             if (_isPaused)
@@ -266,8 +271,20 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                 });
 
                 // The callback may be null. It is passed through unchanged in the parameter block.
+                if (!IsSameDisk(diskId, identity))
+                {
+                    return false;
+                }
+
+                // Shadow copies hold old contents of the free space; the caller chose to delete them first.
+                if (deleteShadowCopies)
+                {
+                    VolumeShadowCopies.Instance.Delete(volumePath);
+                }
+
                 var param = new Eal.EraseFreeSpaceParam
                 {
+                    AdvancedWiping = advancedWiping,
                     DriveId = diskId,
                     RegionNumber = regionNumber,
                     Method = sem,
@@ -304,7 +321,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
         }
 
-        public bool RunList(string[] paths, EraseMethod sem, bool analyzeOnly, Eal.ListCallback callback)
+        public bool RunList(string[] paths, EraseMethod sem, bool analyzeOnly, Eal.ListCallback callback, bool followLinks = false)
         {
             Internals.Log?.Info("RunList");
             if (_isPaused)
@@ -344,7 +361,6 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                     {
                         ["pathCount"] = paths.Length
                     });
-                    return true;
                 }
 
                 Internals.Log?.Debug("Processing file paths", new Dictionary<string, object>
@@ -402,7 +418,8 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
         }
 
-        public bool EraseRegion(uint dwDriveId, uint dwRegionNumber, EraseMethod sem, bool analyzeOnly, Eal.DiskCallback callback, System.Threading.CancellationToken cancellationToken = default)
+        public bool EraseRegion(uint dwDriveId, uint dwRegionNumber, EraseMethod sem, bool analyzeOnly, Eal.DiskCallback callback, System.Threading.CancellationToken cancellationToken = default,
+            EraseTargetIdentity identity = null)
         {
             Internals.Log?.Info("EraseRegion");
             if (_isPaused)
@@ -477,7 +494,8 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
         }
 
-        public bool EraseDisk(uint dwDriveId, EraseMethod sem, bool analyzeOnly, Eal.DiskCallback callback, System.Threading.CancellationToken cancellationToken = default)
+        public bool EraseDisk(uint dwDriveId, EraseMethod sem, bool analyzeOnly, Eal.DiskCallback callback, System.Threading.CancellationToken cancellationToken = default,
+            EraseTargetIdentity identity = null, bool formatAfterErase = false)
         {
             Internals.Log?.Info("EraseDisk");
             if (_isPaused)
@@ -527,6 +545,11 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                     ["diskId"] = dwDriveId,
                     ["fileName"] = driveProp.FileName
                 });
+
+                if (!IsSameDisk(dwDriveId, identity))
+                {
+                    return false;
+                }
 
                 // The cancellation token is forwarded to the engine; this method does not check it
                 // itself.
@@ -717,7 +740,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
         }
 
-        public (bool success, ulong deletedFilesCount, ulong deletedFoldersCount, System.Collections.Generic.List<UnEraseFileInfo> deletedFiles) ScanPartitionForDeletedFiles(
+        public (bool success, ulong deletedFileCount, ulong deletedFolderCount, System.Collections.Generic.List<UnEraseFileInfo> files) ScanPartitionForDeletedFiles(
             PartitionData partitionData,
             bool deletedRecordsOnly,
             Eal.UnEraseScanCallback callback)
@@ -838,6 +861,67 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                 openedPartition?.Dispose();
             }
         }
+
+        /// <summary>
+        /// Whether the disk under the number is still the one the target was chosen on (see
+        /// <see cref="EraseTargetIdentity"/>); without an identity any disk is.
+        /// </summary>
+        private bool IsSameDisk(uint diskId, EraseTargetIdentity identity)
+        {
+            if (identity == null)
+            {
+                return true;
+            }
+
+            var drive = GetDriveProperty(diskId);
+            bool same = Matches(identity.DiskSerialNumber, drive.SerialNumber)
+                        && Matches(identity.DiskUniqueId, drive.UniqueId)
+                        && Matches(identity.DiskLayoutId, drive.LayoutId);
+            if (!same)
+            {
+                string err = $"Disk {diskId} is no longer the disk that was chosen";
+                Internals.Log?.Error(err);
+                ServiceInterface.CallServiceCallback(ServiceInterface.ServiceAction.Logging, 0, err);
+            }
+            return same;
+
+            static bool Matches(string expected, string actual)
+                => string.IsNullOrEmpty(expected) || string.Equals(expected.Trim(), actual?.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public ShadowCopySummary GetShadowCopies(uint diskId, uint regionNumber, EraseTargetIdentity identity)
+        {
+            var regionProp = GetRegionProperty(diskId, regionNumber);
+            if (regionProp == null || !IsSameDisk(diskId, identity))
+            {
+                return null;
+            }
+
+            return ShadowCopySummary.Of(VolumeShadowCopies.Instance.List(GetVolumePath(regionProp)));
+        }
+
+        public string SetAgentLogFolder(string folder)
+        {
+            // Without the agent there is no agent log; this process logs where it was set up to.
+            return null;
+        }
+
+        // Erasure records are kept by issue "Erasure records"; until then none is begun or stored.
+        public Guid? BeginErasureRecord(ErasureRecordStart start) => null;
+        public void SetErasureRecordTask(string task) { }
+        public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
+        public RecordSigningStatus GetErasureRecordSigning() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
+        public ErasureRecordChainReport GetErasureRecordChain() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
+        public string DeleteErasureRecord(Guid recordId) => "Erasure records are not available";
+        public string SetErasureRecordTimestamping(bool enabled, string url) => "Erasure records are not available";
+        public int StampPendingErasureRecords() => 0;
+        public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = "Erasure records are not available";
+
+        // Reset for sale comes with issue "Reset for sale"; until then it is refused.
+        public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
+        public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
+        public bool CancelResetForSale() => false;
+        public string StartResetForSale(string jobId) => "Reset for sale is not available";
 
         private string GetPartitionDisplayName(PartitionData partitionData)
         {

@@ -7,8 +7,8 @@ using System.Xml.Serialization;
 [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.1432")]
 [System.SerializableAttribute()]
 [System.ComponentModel.DesignerCategoryAttribute("code")]
-[System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.erase-vendor.example/AnalyserStatusLimits.xsd")]
-[System.Xml.Serialization.XmlRootAttribute(Namespace = "http://www.erase-vendor.example/AnalyserStatusLimits.xsd", IsNullable = false)]
+[System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.melsara.com/AnalyserStatusLimits.xsd")]
+[System.Xml.Serialization.XmlRootAttribute(Namespace = "http://www.melsara.com/AnalyserStatusLimits.xsd", IsNullable = false)]
 public class AnalyserStatusLimits
 {
     private AnalyserStatusLimit warningLevelZeroField;
@@ -85,7 +85,7 @@ public class AnalyserStatusLimits
 [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.1432")]
 [System.SerializableAttribute()]
 [System.ComponentModel.DesignerCategoryAttribute("code")]
-[System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.erase-vendor.example/AnalyserStatusLimits.xsd")]
+[System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.melsara.com/AnalyserStatusLimits.xsd")]
 public class AnalyserStatusLimit
 {
     private long foundInternetFilesThresholdField;

@@ -1,11 +1,11 @@
 using System;
 
-namespace QUALERIO.Function.Engine
+namespace MelsaRa.SafeErase.Function.Orchestration
 {
     /// <summary>
     /// Enum WorkState
     /// </summary>
-    enum WorkState
+    public enum WorkState
     {
         /// <summary>
         /// The none
@@ -60,8 +60,4 @@ namespace QUALERIO.Function.Engine
     /// Delegate EngineFinished
     /// </summary>
     public delegate void EngineFinished(object sender, Controller.EngineProgressEventArgs e);
-    /// <summary>
-    /// Delegate CancelRequested
-    /// </summary>
-    public delegate void CancelRequested(object sender, Controller.CancelRequestedEventArgs e);
 }

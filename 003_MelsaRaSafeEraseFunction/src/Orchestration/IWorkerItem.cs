@@ -1,9 +1,9 @@
-namespace QUALERIO.Function.Engine.Commands
+namespace MelsaRa.SafeErase.Function.Orchestration
 {
     /// <summary>
     /// One unit of work run on a pool worker thread; Start runs to completion there.
     /// </summary>
-    internal interface IWorkerItem
+    public interface IWorkerItem
     {
         /// <summary>
         /// Starts this instance.

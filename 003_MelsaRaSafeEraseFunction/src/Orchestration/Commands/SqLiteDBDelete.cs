@@ -1,14 +1,14 @@
-using MelsaRa.SafeErase.FunctionNative;
-using MelsaRa.SafeErase.FunctionNano.Configuration;
-using MelsaRa.SafeErase.FunctionNano.Logging;
+using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
+using MelsaRa.SafeErase.Function.Configuration;
+using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Resources.Properties;
+using Microsoft.Data.Sqlite;
 using System;
-using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 {
     // This class removes entries from sqlite files
     internal static class SqLiteDBDelete
@@ -44,7 +44,8 @@ namespace MelsaRa.SafeErase.FunctionNano
                         string tempFileName = xmlSqLiteToModifyObject.Path + "_QUALERIO";
                         // In analyze mode the database opens read-only and the script is not run,
                         // but a backup copy is still made and wiped.
-                        using (SQLiteConnection cnn = new SQLiteConnection(string.Format("Data Source={0};Read Only={1};FailIfMissing=True", xmlSqLiteToModifyObject.Path, analyzeOnly)))
+                        // Mode ReadWrite (like ReadOnly) fails if the file is missing, as FailIfMissing did.
+                        using (SqliteConnection cnn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = xmlSqLiteToModifyObject.Path, Mode = analyzeOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite }.ToString()))
                         {
                             try
                             {
@@ -52,26 +53,22 @@ namespace MelsaRa.SafeErase.FunctionNano
 
                                 if (!analyzeOnly)
                                 {
-                                    SQLiteCommand pcommand0 = new SQLiteCommand(cnn)
-                                    {
-                                        CommandText = xmlSqLiteToModifyObject.Script
-                                    };
+                                    SqliteCommand pcommand0 = new SqliteCommand(xmlSqLiteToModifyObject.Script, cnn);
 
-                                    using (SQLiteCommand command = pcommand0)
+                                    using (SqliteCommand command = pcommand0)
                                     {
                                         command.ExecuteNonQuery();
                                     }
                                 }
 
-                                using (SQLiteConnection destination = new SQLiteConnection("Data Source=" + tempFileName + ";"))
+                                using (SqliteConnection destination = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = tempFileName }.ToString()))
                                 {
                                     try
                                     {
                                         destination.Open();
-                                        // Page count -1 copies the whole database in one step, so
-                                        // the temp file is a full copy of the possibly modified
-                                        // database.
-                                        cnn.BackupDatabase(destination, cnn.Database, destination.Database, -1, null, -1);
+                                        // The whole database is copied in one step, so the temp file
+                                        // is a full copy of the possibly modified database.
+                                        cnn.BackupDatabase(destination, destination.Database, cnn.Database);
                                     }
                                     finally
                                     {

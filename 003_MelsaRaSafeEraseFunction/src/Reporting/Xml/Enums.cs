@@ -2,7 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.Xml.Serialization;
 
-namespace QUALERIO.Function.Xml
+namespace MelsaRa.SafeErase.Function.Reporting.Xml
 {
     /// <summary>
     /// The overall status of an execution.
@@ -10,7 +10,7 @@ namespace QUALERIO.Function.Xml
     /// </summary>
     [Serializable]
     [GeneratedCode("xsd", "2.0.50727.1432")]
-    [XmlType(Namespace = "http://www.vendor.example/")]
+    [XmlType(Namespace = "http://www.reports-vendor.example/")]
     public enum XmlReportStatus
     {
         /// <summary>
@@ -36,7 +36,7 @@ namespace QUALERIO.Function.Xml
     /// </summary>
     [Serializable]
     [GeneratedCode("xsd", "2.0.50727.1432")]
-    [XmlType(Namespace = "http://www.vendor.example/")]
+    [XmlType(Namespace = "http://www.reports-vendor.example/")]
     public enum XmlAnalyserReportStatus
     {
         /// <summary>

@@ -1,6 +1,6 @@
 using System;
 
-namespace QUALERIO.Function
+namespace MelsaRa.SafeErase.Function.Orchestration
 {
     /// <summary>
     /// Delegate QuestionEvent
