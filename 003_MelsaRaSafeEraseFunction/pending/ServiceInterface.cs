@@ -9,6 +9,8 @@ namespace MelsaRa.SafeErase.Function
     {
         public static Func<ServiceAction, int, string, int> _interfaceCallback;
 
+        public delegate bool _LogFunc(string s);
+
         public enum ServiceAction
         {
             ServiceError = 0,

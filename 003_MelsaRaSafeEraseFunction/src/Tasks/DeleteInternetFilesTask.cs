@@ -1,4 +1,4 @@
-using MelsaRa.SafeErase.Function.Browser.Configuration;
+using MelsaRa.SafeErase.Function.Browser.Services;
 using MelsaRa.SafeErase.Function.Configuration;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
@@ -29,7 +29,7 @@ public class DeleteInternetFilesTask : BaseTask
                 Name = Resources.Properties.Strings.DeleteTempInternetFilesTaskName,
                 NameForAnalyser = string.Empty,
                 Description = Resources.Properties.Strings.DeleteTempInternetFilesTaskDescription,
-                ChildTasks = XmlPrograms.ToTaskList(),
+                ChildTasks = new TaskConversionService().ToTaskList(),
                 IsNotAvailibleInBlueCon = true
             };
             // The enabled state is set before registration so the task is never listed as enabled
@@ -57,7 +57,7 @@ public class DeleteInternetFilesTask : BaseTask
             Name = Resources.Properties.Strings.DeleteTempInternetFilesTaskName,
             NameForAnalyser = string.Empty,
             Description = Resources.Properties.Strings.DeleteTempInternetFilesTaskDescription,
-            ChildTasks = XmlPrograms.ToTaskList(),
+            ChildTasks = new TaskConversionService().ToTaskList(),
             IsNotAvailibleInBlueCon = true
         };
         _instance.UpdateEnabledState();

@@ -2,18 +2,20 @@
 
 using Microsoft.Win32.TaskScheduler;
 using Microsoft.Win32;
-using MelsaRa.SafeErase.FunctionNative;
-using MelsaRa.SafeErase.FunctionNano.Configuration;
+using MelsaRa.Shared.Lib.Native;
+using MelsaRa.SafeErase.Function.Configuration;
+using MelsaRa.SafeErase.Function.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security;
 using SysProcess = System.Diagnostics.Process;
+using Task = Microsoft.Win32.TaskScheduler.Task;
 
 #endregion
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function.Browser.WebCache
 {
     public class IEHelper
     {

@@ -1,4 +1,4 @@
-namespace MelsaRa.SafeErase.FunctionNano.Config
+namespace MelsaRa.SafeErase.Function.Browser
 {
   /// <summary>
   /// Browser process and display names. Matching is done elsewhere, so the case and the ".EXE"

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Isam.Esent.Interop;
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function.Browser.WebCache
 {
     public class ESENTHelper
     {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function.Browser.Configuration.Models
 {
     [System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://tempuri.org/XmlPrograms.xsd")]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.1432")]

@@ -1,4 +1,4 @@
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function.Browser.Configuration
 {
     /// <summary>
     /// Every property is static and has no initial value, so each stays null until something
