@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Utilities;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
@@ -54,8 +55,8 @@ public class BaseTask
   public bool SaveTotalEraseReport { get; set; }
 
   // Installed-program data of the catalog (browser) tasks. Their catalog members of the browser
-  // catalog's types (CatalogProgram, CatalogTask, PrivacyCategory, InternetFileType,
-  // SqLiteModifikationObjects) come with issue "Privacy traces".
+  // catalog's types (CatalogProgram, CatalogTask, PrivacyCategory, InternetFileType) come with
+  // issue "Privacy traces".
   public string? ProgramKey { get; set; }
   public string? ProgramName { get; set; }
   public string? ProgramInstallationFolder { get; set; }
@@ -66,6 +67,8 @@ public class BaseTask
   public string? AdditionalConfigFile { get; set; }
   public string? UninstallRegistryName { get; set; }
   public string? UninstallRegistryPublisher { get; set; }
+  /// <summary>The browser databases whose entries the task deletes with an SQL script (SqLiteDBDelete).</summary>
+  public List<XmlSqLiteToModifyObject>? SqLiteModifikationObjects { get; set; }
   [DefaultValue(false)]
   public bool AllDeletableObjectsContainedOnSameDisk { get; set; }
 
