@@ -132,6 +132,7 @@ public class SafeEraseCore
 
             // Renaming after overwriting means the scrambled name refers to wiped content; on
             // failure the original path is returned and still deleted.
+            var originalName = fileName;
             fileName = ScrambleFileName(fileName);
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -148,7 +149,8 @@ public class SafeEraseCore
                 ProcessStep = EraseProgressData.ProcessingStep.EraseComplete,
                 IsStepChange = true,
                 IsItemDone = true,
-                ItemName = fileName,
+                // The object as the caller knows it, not its scrambled last name.
+                ItemName = originalName,
                 ItemDoneSize = fileSize,
                 Progress = 100,
             });

@@ -93,7 +93,9 @@ public sealed class EngineTests : IDisposable
         Assert.True(SafeEraseEngine.WipeList([file, Path.Combine(_root, "folder")], EraseMethod.Gutmann, analyzeOnly: true,
             callback: d => { reports.Add(d); return true; }));
 
-        var report = Assert.Single(reports);
+        // Each found object is reported, then the summary.
+        Assert.Equal(3, reports.Count(r => r.IsItemFound));
+        var report = reports[^1];
         Assert.Equal(ListEraseProcessingStep.EnumComplete, report.ProcessStep);
         Assert.Equal((600, 3), (report.TotalBytesAnalyze, report.ItemTotal));
         Assert.True(File.Exists(file));

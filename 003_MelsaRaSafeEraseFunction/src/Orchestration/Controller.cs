@@ -217,7 +217,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             Internals.Log?.Info($"Starting task processing: method={method}, analyzeOnly={onlyAnalyze}, autoSave={autoSaveReportAfterExecution}");
 
             // Prevent OS sleep during wipe operations
-            SetThreadExecutionState(
+            if (OperatingSystem.IsWindows()) SetThreadExecutionState(
                 NativeTypes.EXECUTION_STATE.ES_SYSTEM_REQUIRED |
                 NativeTypes.EXECUTION_STATE.ES_CONTINUOUS);
 
@@ -235,7 +235,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             MessageChannel.StopProcessingRequested = false;
             MessageChannel.ImmediateStopRequested = false;
             _report = new XmlReport {
-                Username = WindowsIdentity.GetCurrent().Name,
+                Username = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName,
                 DeleteMethod = Constants.MethodTranslations[method],
                 DeleteMethodBriefDescription = Constants.MethodBriefDescriptions[method],
                 ProductName = Constants.ProductName,
@@ -789,7 +789,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             // The final summary sends 0 percent rather than 100.
             e.ProgressInPercent = 0;
             // Allow the OS to sleep again
-            SetThreadExecutionState(NativeTypes.EXECUTION_STATE.ES_CONTINUOUS);
+            if (OperatingSystem.IsWindows()) SetThreadExecutionState(NativeTypes.EXECUTION_STATE.ES_CONTINUOUS);
             SaveReport(e);
             e.DataGridLogMessage = $"{Strings.AllTasksCompleted}";
             e.Result = true;
@@ -832,7 +832,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             e.ProgressInPercent = 0;
             // ES_CONTINUOUS on its own clears the ES_SYSTEM_REQUIRED set at the start of the run,
             // so the machine may sleep again.
-            SetThreadExecutionState(NativeTypes.EXECUTION_STATE.ES_CONTINUOUS);
+            if (OperatingSystem.IsWindows()) SetThreadExecutionState(NativeTypes.EXECUTION_STATE.ES_CONTINUOUS);
             SaveReport(e);
             e.DataGridLogMessage = Strings.CancelledByUser;
             e.TaskExecutionFinished = true;

@@ -59,9 +59,11 @@ internal static class ExplorerImageCache
     {
       return false;
     }
-    string name = Path.GetFileName(path);
-    string folder = Path.GetDirectoryName(path) ?? string.Empty;
-    return folder.Replace('/', '\\').EndsWith(@"\Microsoft\Windows\Explorer", StringComparison.OrdinalIgnoreCase)
+    string normalized = path.Replace('/', '\\');
+    int cut = normalized.LastIndexOf('\\');
+    string name = normalized[(cut + 1)..];
+    string folder = cut < 0 ? string.Empty : normalized[..cut];
+    return folder.EndsWith(@"\Microsoft\Windows\Explorer", StringComparison.OrdinalIgnoreCase)
            && name.EndsWith(".db", StringComparison.OrdinalIgnoreCase)
            && (name.StartsWith("thumbcache_", StringComparison.OrdinalIgnoreCase) || name.StartsWith("iconcache_", StringComparison.OrdinalIgnoreCase));
   }

@@ -1,0 +1,168 @@
+using System.Collections.ObjectModel;
+using MelsaRa.SafeErase.Function.Agent.Executors;
+using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Orchestration;
+using MelsaRa.SafeErase.Function.Orchestration.Commands;
+using MelsaRa.SafeErase.Function.Tasks;
+using MelsaRa.SafeErase.Resources.Properties;
+using static MelsaRa.SafeErase.Function.Orchestration.Controller;
+
+namespace MelsaRa.SafeErase.Function.Tests;
+
+/// <summary>
+/// Erase runs through Controller.Start over temp files, with the engine in this process. The
+/// controller's state is static, so these run one after the other.
+/// </summary>
+[Collection("Erase run")]
+public sealed class EraseRunTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("erase-run").FullName;
+
+    public EraseRunTests() => ServiceInterface.Initialize(new LocalOperationExecutor());
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private string MakeFile(string relative, int size)
+    {
+        var path = Path.Combine(_root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, new byte[size]);
+        return path;
+    }
+
+    private static BaseTask FilesAndFolders(params EraseTarget[] targets)
+    {
+        var task = DeleteFilesFoldersTask.Instance;
+        task.UserSelectedEraseTargets = new Collection<EraseTarget>(targets.ToList());
+        return task;
+    }
+
+    /// <summary>Runs the tasks and returns the progress messages and the finished message.</summary>
+    private static (List<EngineProgressEventArgs.EngineProgress> Progress, EngineProgressEventArgs.EngineProgress Finished) Run(
+        bool analyzeOnly, BaseTask task, Action<EngineProgressEventArgs.EngineProgress>? onProgress = null)
+    {
+        var progress = new List<EngineProgressEventArgs.EngineProgress>();
+        EngineProgressEventArgs.EngineProgress? finished = null;
+        using var done = new ManualResetEventSlim();
+        EngineProgressMessage onMessage = (_, e) => { lock (progress) progress.Add(e.Progress); onProgress?.Invoke(e.Progress); };
+        EngineFinished onFinished = (_, e) => { finished = e.Progress; done.Set(); };
+        Controller.EngineProgressMessage += onMessage;
+        Controller.EngineFinished += onFinished;
+        try
+        {
+            Controller.Start([task], EraseMethod.Nsa3, analyzeOnly, false, null!, false);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+        }
+        finally
+        {
+            Controller.EngineProgressMessage -= onMessage;
+            Controller.EngineFinished -= onFinished;
+        }
+        return (progress, finished!);
+    }
+
+    private string SavedReport()
+    {
+        string path = Controller.SaveReport(Path.Combine(_root, "report.xml"));
+        Assert.False(string.IsNullOrEmpty(path));
+        return File.ReadAllText(path);
+    }
+
+    [Fact]
+    public void Files_and_folders_are_erased_with_progress_and_a_report_of_each_object()
+    {
+        string file = MakeFile("secret.doc", 70000);
+        string folderFile = MakeFile("folder/inner.txt", 3000);
+
+        var (progress, finished) = Run(false, FilesAndFolders(new FileTarget(file, 70000), new FolderTarget(Path.Combine(_root, "folder"), false)));
+
+        Assert.False(File.Exists(file));
+        Assert.False(Directory.Exists(Path.Combine(_root, "folder")));
+        Assert.Contains(progress, p => p.ProgressInPercent > 0);
+        Assert.True(finished.TaskExecutionFinished && finished.Result);
+        Assert.StartsWith(Strings.AllTasksCompleted, finished.CurrentStatus);
+        string report = SavedReport();
+        Assert.Contains(file, report);
+        Assert.Contains(folderFile, report);
+        Assert.Contains(Strings.SecurelyDeleted, report);
+    }
+
+    [Fact]
+    public void Analysis_leaves_the_files_and_reports_what_an_erase_would_take()
+    {
+        string file = MakeFile("keep.doc", 1234);
+
+        var (_, finished) = Run(true, FilesAndFolders(new FileTarget(file, 1234)));
+
+        Assert.True(File.Exists(file));
+        Assert.True(finished.TaskExecutionFinished);
+        string report = SavedReport();
+        Assert.Contains(file, report);
+        Assert.Contains(Strings.CanSecurelyDeleted, report);
+        Assert.DoesNotContain(Strings.SecurelyDeleted + "<", report);
+    }
+
+    [Fact]
+    public void Cancelling_stops_the_run_and_reports_it_as_cancelled()
+    {
+        string[] files = Enumerable.Range(0, 20).Select(i => MakeFile($"many/{i}.bin", 200000)).ToArray();
+
+        var (_, finished) = Run(false, FilesAndFolders(files.Select(f => (EraseTarget)new FileTarget(f, 200000)).ToArray()),
+            p => { if (p.CurrentObject?.Length > 0) Controller.CancelOperation(false); });
+
+        Assert.Equal(Strings.CancelledByUser, finished.CurrentStatus);
+        Assert.Contains(files, File.Exists);
+        Assert.Contains("Aborted", SavedReport());
+    }
+
+    private sealed class FakeRestartManager : IRestartManager, IRestartManagerSession
+    {
+        public List<string> Calls = [];
+        public IRestartManagerSession StartSession() => this;
+        public void RegisterFiles(IReadOnlyCollection<string> paths) { }
+        public IReadOnlyCollection<string> GetLockingProcesses() => ["explorer"];
+        public void Shutdown() => Calls.Add("Shutdown");
+        public void Restart() => Calls.Add("Restart");
+        public void Dispose() { }
+    }
+
+    private sealed class FakeShell : IExplorerShell
+    {
+        public bool IsElevated => false;
+        public void Start() { }
+        public bool WaitForTaskbar(TimeSpan timeout) => true;
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void A_cache_file_locked_by_File_Explorer_asks_the_user_and_follows_the_answer(bool yes)
+    {
+        string cacheFile = MakeFile("Microsoft/Windows/Explorer/thumbcache_256.db", 10);
+        var restartManager = new FakeRestartManager();
+        var asked = new List<string>();
+        QuestionEvent onQuestion = (_, e) =>
+        {
+            asked.Add(e.QuestionParameters.MessageText);
+            MessageChannel.SendAnswer(yes ? Strings.Yes : Strings.No);
+        };
+        MessageChannel.QuestionEvent += onQuestion;
+        bool erased = false;
+        try
+        {
+            var result = new ExplorerRestartForImageCache(restartManager, new FakeShell(), FileFoldersWiping.AskToRestartExplorer, (_, _) => { })
+                .Erase([cacheFile], true, () => erased = true);
+
+            Assert.Equal(yes ? ExplorerRestartResult.Restarted : ExplorerRestartResult.Declined, result);
+        }
+        finally
+        {
+            MessageChannel.QuestionEvent -= onQuestion;
+        }
+
+        Assert.Equal([Strings.RestartFileExplorerQuestion], asked);
+        Assert.True(erased);
+        Assert.Equal(yes ? ["Shutdown", "Restart"] : [], restartManager.Calls);
+    }
+}
