@@ -105,8 +105,9 @@ public sealed class SafeEraseAgentClient : IDisposable
           continue;
         }
 
+        // A heartbeat only tells that the agent is still working; it carries no progress to raise.
         ProgressUpdate? progress = message.ToObject<ProgressUpdate>();
-        if (progress != null)
+        if (progress != null && !progress.IsHeartbeat)
         {
           ProgressChanged?.Invoke(this, new ProgressEventArgs(progress));
         }

@@ -23,9 +23,13 @@ public static class ProgressUpdateConverter
             CheckForCancelOnly = false,
             IsStepChange = false,
             ProcessStep = ListEraseProcessingStep.Erase,
-            IsItemDone = false,
-            IsItemErase = true,
-            IsItemFound = true,
+            // A finished item carries its outcome and size, so the report lists it as erased.
+            IsItemDone = progress.IsItemDone,
+            ItemDoneSize = progress.IsItemDone ? progress.BytesProcessed : 0,
+            Outcome = progress.Outcome,
+            LinkTarget = progress.LinkTarget,
+            IsItemErase = !progress.IsItemDone,
+            IsItemFound = !progress.IsItemDone,
             IsErrorOccurred = progress.IsError,
             Win32Error = (uint)progress.Win32Error
         };
