@@ -33,9 +33,13 @@ public sealed class EraseRunTests : IDisposable
 
     private static BaseTask FilesAndFolders(params EraseTarget[] targets)
     {
-        var task = DeleteFilesFoldersTask.Instance;
-        task.UserSelectedEraseTargets = new Collection<EraseTarget>(targets.ToList());
-        return task;
+        // A task of its own: the shared instance is what the command-line tests fill.
+        return new DeleteFilesFoldersTask
+        {
+            Id = DeleteFilesFoldersTask.TaskGuid,
+            Name = Strings.DeleteFilesFoldersTaskName,
+            UserSelectedEraseTargets = new Collection<EraseTarget>(targets.ToList())
+        };
     }
 
     /// <summary>Runs the tasks and returns the progress messages and the finished message.</summary>
