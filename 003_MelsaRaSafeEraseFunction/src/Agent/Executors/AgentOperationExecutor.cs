@@ -655,11 +655,27 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
     public int StampPendingErasureRecords() => 0;
     public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = "Erasure records are not available";
 
-    // Reset-for-sale messages come with issue "Reset for sale"; until then it is refused.
-    public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
-    public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
-    public bool CancelResetForSale() => false;
-    public string StartResetForSale(string jobId) => "Reset for sale is not available";
+    // Reset for sale: the agent (running as SYSTEM) checks, keeps the prepared reset and starts it.
+    public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => SendResetForSale("CheckResetForSale", request);
+
+    public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request) => SendResetForSale("PrepareResetForSale", request);
+
+    public bool CancelResetForSale() => _client.SendRequestAsync("CancelResetForSale", new Dictionary<string, object>(), CancellationToken.None).Result.Success;
+
+    public string StartResetForSale(string jobId)
+    {
+        var response = _client.SendRequestAsync("StartResetForSale", new Dictionary<string, object> { ["jobId"] = jobId }, CancellationToken.None).Result;
+        return response.Success ? null : response.ErrorMessage ?? "The agent did not start the reset";
+    }
+
+    /// <summary>The agent's check, or null when it refused the request or sent none.</summary>
+    private ResetForSaleCheck SendResetForSale(string messageType, ResetForSaleRequest request)
+    {
+        var response = _client.SendRequestAsync(messageType, new Dictionary<string, object> { ["request"] = JObject.FromObject(request) }, CancellationToken.None).Result;
+        return response.Success && response.Payload != null && response.Payload.TryGetValue("check", out var check) && check != null
+            ? JToken.FromObject(check).ToObject<ResetForSaleCheck>()
+            : null;
+    }
 
     /// <summary>
     /// Releases the resources used by this <see cref="AgentOperationExecutor"/>.

@@ -28,6 +28,8 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
         private List<string> _trashFileList;
         private bool _isPaused;
         private bool _disposed;
+        private readonly object _resetLock = new object();
+        private (string JobId, ResetForSaleRequest Request, ResetForSaleCheck Check)? _resetJob;
 
         public LocalOperationExecutor()
         {
@@ -917,11 +919,52 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
         public int StampPendingErasureRecords() => 0;
         public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = "Erasure records are not available";
 
-        // Reset for sale comes with issue "Reset for sale"; until then it is refused.
-        public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
-        public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
-        public bool CancelResetForSale() => false;
-        public string StartResetForSale(string jobId) => "Reset for sale is not available";
+        public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => ResetForSaleMachine.Check(request);
+
+        /// <summary>
+        /// Checks again and keeps the request as the one prepared reset, under a new id, when the
+        /// preconditions are met; a later prepare replaces it.
+        /// </summary>
+        public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request)
+        {
+            var check = ResetForSaleMachine.Check(request);
+            lock (_resetLock)
+            {
+                _resetJob = null;
+                if (check.CanPrepare)
+                {
+                    check.JobId = Guid.NewGuid().ToString();
+                    _resetJob = (check.JobId, request, check);
+                }
+            }
+            Internals.Log?.Info("Reset for sale " + (check.JobId != null ? "prepared: " + check.JobId : "not prepared: " + string.Join(", ", check.Unmet)));
+            return check;
+        }
+
+        public bool CancelResetForSale()
+        {
+            lock (_resetLock)
+            {
+                bool prepared = _resetJob != null;
+                _resetJob = null;
+                return prepared;
+            }
+        }
+
+        public string StartResetForSale(string jobId)
+        {
+            (string JobId, ResetForSaleRequest Request, ResetForSaleCheck Check) job;
+            lock (_resetLock)
+            {
+                if (_resetJob == null || _resetJob.Value.JobId != jobId)
+                {
+                    return $"No reset was prepared under {jobId}";
+                }
+                job = _resetJob.Value;
+                _resetJob = null;
+            }
+            return ResetForSaleMachine.Start(job.Request, job.Check);
+        }
 
         private string GetPartitionDisplayName(PartitionData partitionData)
         {

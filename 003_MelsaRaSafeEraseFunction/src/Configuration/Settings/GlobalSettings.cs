@@ -33,6 +33,17 @@ public class GlobalSettings
         }
     }
 
+    /// <summary>The administrator's policy for Reset for sale, read like the one above.</summary>
+    [JsonIgnore]
+    public bool Policy_AllowResetForSale
+    {
+        get
+        {
+            string value = SettingClass_Legacy.ReadFromRegistry(string.Empty, "AllowResetForSale", true);
+            return string.IsNullOrEmpty(value) || (bool.TryParse(value, out bool allowed) && allowed);
+        }
+    }
+
     public static string GetConfigFilename() => Path.Combine(SharedConfig.CommonApplicationData, SharedGlobals.AppConfigFilename);
 
     public static GlobalSettings Load(string fileName) => SharedConfig.Read<GlobalSettings>(fileName);
