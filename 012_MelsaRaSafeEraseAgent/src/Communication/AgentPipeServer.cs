@@ -221,7 +221,11 @@ namespace MelsaRa.SafeErase.Agent.Communication
                 "WhoIsLocking" => new WhoIsLockingOperation(id, _engine, payload),
                 "QueryPartitions" => new QueryPartitionsOperation(id),
                 "ScanPartition" => new ScanPartitionOperation(id, _engine, payload),
-                // Erasure-record and reset-for-sale messages come with their own issues.
+                "CheckResetForSale" => new CheckResetForSaleOperation(id, _engine, payload),
+                "PrepareResetForSale" => new PrepareResetForSaleOperation(id, _engine, payload),
+                "StartResetForSale" => new StartResetForSaleOperation(id, _engine, payload),
+                "CancelResetForSale" => new CancelResetForSaleOperation(id, _engine, payload),
+                // Erasure-record messages come with their own issue.
                 _ => null
             };
         }

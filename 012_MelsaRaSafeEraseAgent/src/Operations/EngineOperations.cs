@@ -5,6 +5,7 @@ using MelsaRa.SafeErase.Agent.Core;
 using MelsaRa.SafeErase.Function.Agent.Executors;
 using MelsaRa.SafeErase.Function.Agent.Models;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.ResetForSale;
 using MelsaRa.UnErase.Engine;
 using static MelsaRa.SafeErase.Function.Platform.Eal;
 
@@ -313,5 +314,31 @@ namespace MelsaRa.SafeErase.Agent.Operations
             }
             return OperationResult.Successful(data);
         }
+    }
+
+    public sealed class CheckResetForSaleOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "CheckResetForSale", engine, payload, "request")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Result("check", Engine.CheckResetForSale(Get<ResetForSaleRequest>("request")));
+    }
+
+    /// <summary>The check comes back either way: with a job id when the reset was prepared, with the unmet preconditions when not.</summary>
+    public sealed class PrepareResetForSaleOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "PrepareResetForSale", engine, payload, "request")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Result("check", Engine.PrepareResetForSale(Get<ResetForSaleRequest>("request")));
+    }
+
+    public sealed class StartResetForSaleOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "StartResetForSale", engine, payload, "jobId")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken)
+            => Engine.StartResetForSale(Get<string>("jobId")) is { } failure ? OperationResult.Failed(failure) : OperationResult.Successful();
+    }
+
+    public sealed class CancelResetForSaleOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "CancelResetForSale", engine, payload)
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Done(Engine.CancelResetForSale());
     }
 }
