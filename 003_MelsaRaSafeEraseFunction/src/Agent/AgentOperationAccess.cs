@@ -59,6 +59,7 @@ public static class AgentOperationAccess
       "StampPendingErasureRecords" => false,
       "GetVersion" => false,
       "Ping" => false,
+      "CheckResetForSale" => false,
       _ => true,
     };
 

@@ -951,19 +951,22 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             }
         }
 
+        /// <summary>Starts the prepared reset; it stays prepared (and can be taken back) when Windows refuses it.</summary>
         public string StartResetForSale(string jobId)
         {
-            (string JobId, ResetForSaleRequest Request, ResetForSaleCheck Check) job;
             lock (_resetLock)
             {
                 if (_resetJob == null || _resetJob.Value.JobId != jobId)
                 {
                     return $"No reset was prepared under {jobId}";
                 }
-                job = _resetJob.Value;
-                _resetJob = null;
+                string failure = ResetForSaleMachine.Start(_resetJob.Value.Request, _resetJob.Value.Check);
+                if (failure == null)
+                {
+                    _resetJob = null;
+                }
+                return failure;
             }
-            return ResetForSaleMachine.Start(job.Request, job.Check);
         }
 
         private string GetPartitionDisplayName(PartitionData partitionData)
