@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using MelsaRa.SafeErase.Function.Reporting.Records;
 
 /// <summary>How the erasure log is stored.</summary>
 public enum SupportLogLocation

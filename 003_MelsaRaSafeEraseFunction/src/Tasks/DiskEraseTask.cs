@@ -12,6 +12,9 @@ public class DiskEraseTask : BaseTask
     public static readonly Guid TaskGuid = new Guid("{24EE8C9D-2E7C-456f-8933-5777B6CB55CF}");
     private static DiskEraseTask _instance;
 
+    /// <summary>How sensitive the erased data was, as the erasure record states it.</summary>
+    public MelsaRa.SafeErase.Function.Reporting.Records.RecordClassification? ErasureClassification { get; set; }
+
 
     /// <summary>
     /// Set only during construction so a re-entrant call gets null and not a second instance.

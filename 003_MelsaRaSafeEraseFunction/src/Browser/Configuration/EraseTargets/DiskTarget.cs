@@ -43,6 +43,14 @@ public class DiskTarget : EraseTarget
   [XmlIgnore]
   public StorageDeviceInfo? Device { get; set; }
 
+  /// <summary>The owner's inventory tag, carried into the erasure record.</summary>
+  [XmlIgnore]
+  public string? AssetTag { get; set; }
+
+  /// <summary>Where the disk goes after the erasure, carried into the erasure record.</summary>
+  [XmlIgnore]
+  public MelsaRa.SafeErase.Function.Reporting.Records.RecordDisposition? Disposition { get; set; }
+
   [XmlIgnore]
   public override string TargetType => "Disk";
 
