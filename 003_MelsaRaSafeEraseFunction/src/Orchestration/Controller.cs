@@ -14,6 +14,7 @@ using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Orchestration.Commands;
 using MelsaRa.SafeErase.Function.Orchestration.Models;
 using MelsaRa.SafeErase.Function.Platform;
+using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities;
@@ -169,6 +170,15 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 /// Default: DISKID_NOT_DEFINED.
                 /// </summary>
                 public int DiskId { get; set; }
+
+                /// <summary>Where the run's erasure record was kept; empty when none was written.</summary>
+                public string SavedErasureRecordPath { get; set; }
+
+                /// <summary>A note on the erasure record (its signing or timestamp).</summary>
+                public string ErasureRecordNote { get; set; }
+
+                /// <summary>Why the erasure record could not be written.</summary>
+                public string ErasureRecordError { get; set; }
             }
         }
 
@@ -202,6 +212,9 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
         private static volatile int _errorCount;
         private static bool _onlyAnalyze; //dryRun
         private static XmlReport _report;
+        // The run's erasure record: begun with the run (not for an analysis), completed when it ends.
+        private static Guid? _erasureRecordId;
+        private static ErasureRecordCollector _erasureRecord;
         // Per-run rotating erase log. Opened in StartProcessing and disposed when the run ends.
         private static EraseLogSink _eraseLog;
         private static string _saveReportFolder;
@@ -250,6 +263,16 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             if (onlyAnalyze) {
                 _report.AnalyzeOnlyWarning = Strings.AnalyseOnlyWarning;
             }
+            _erasureRecord = onlyAnalyze ? null : new ErasureRecordCollector(method);
+            _erasureRecordId = onlyAnalyze ? null : ServiceInterface.BeginErasureRecord(new ErasureRecordStart {
+                Product = _report.ProductName,
+                ProductVersion = _report.ProductVersion,
+                Computer = _report.ComputerName,
+                User = _report.Username,
+                Method = _report.DeleteMethod,
+                Classification = tasksToDo.OfType<DiskEraseTask>().FirstOrDefault()?.ErasureClassification,
+                StartedUtc = DateTime.UtcNow,
+            });
 
             // Open the per-run rotating erase log and write its header eagerly, so the
             // log carries the user and start time even if the run dies mid-flight.
@@ -346,8 +369,11 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             ReportProgress(0,new WorkProgress(task, WorkState.NewTask));
             ReportProgress(0, new WorkProgress(task, WorkState.CalculatingObjects));
 
+            if (_erasureRecordId != null) ServiceInterface.SetErasureRecordTask(task.Name);
+
             //Liste der zu löschenden Objekte im Task holen
-            string[] eraseTargets = EraseTarget.CreateListForSafeEraseEngine(task.ResolveEraseTargets(), [typeof(FolderTarget), typeof(FileTarget), typeof(RegistryTarget)]);
+            List<EraseTarget> resolvedTargets = task.ResolveEraseTargets();
+            string[] eraseTargets = EraseTarget.CreateListForSafeEraseEngine(resolvedTargets, [typeof(FolderTarget), typeof(FileTarget), typeof(RegistryTarget)]);
 
             // SQLITE
             if (task.SqLiteModifikationObjects != null && task.SqLiteModifikationObjects.Count != 0) {
@@ -427,7 +453,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 ServiceInterface.WriteToLog($"Task is FreeSpaceWiping");
                 FreeSpaceWiping.FreeSpaceWipingChangedState += Task_ReportProgress;
                 FreeSpaceWiping.InsertItemsIntoReport += Task_InsertItemsIntoReport;
-                FreeSpaceWiping.StartProcessing(task, _engineMethod, _onlyAnalyze);
+                RecordTargets(resolvedTargets, RecordTargetKind.FreeSpace, () => FreeSpaceWiping.StartProcessing(task, _engineMethod, _onlyAnalyze));
                 FreeSpaceWiping.FreeSpaceWipingChangedState -= Task_ReportProgress;
                 FreeSpaceWiping.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
             }
@@ -437,7 +463,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             {
                 EraseDisk.DiskEraseChangedState += Task_ReportProgress;
                 EraseDisk.InsertItemsIntoReport += Task_InsertItemsIntoReport;
-                EraseDisk.StartProcessing(task, _engineMethod, _onlyAnalyze, cancellationToken);
+                RecordTargets(resolvedTargets, RecordTargetKind.Disk, () => EraseDisk.StartProcessing(task, _engineMethod, _onlyAnalyze, cancellationToken));
                 EraseDisk.DiskEraseChangedState -= Task_ReportProgress;
                 EraseDisk.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
             }
@@ -445,6 +471,35 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             // The error count is read only after every handler has been detached, so it covers all
             // failures reported while this task ran.
             ReportProgress(100, new WorkProgress(task, WorkState.TaskFinished, _errorCount));
+        }
+
+        /// <summary>
+        /// Runs a disk or free-space command with the erasure record observing its disk and
+        /// partition targets: finished without an error, or stopped.
+        /// </summary>
+        private static void RecordTargets(List<EraseTarget> targets, RecordTargetKind kind, Action run) {
+            var recorded = _erasureRecord == null ? [] : targets.Where(t => t is DiskTarget or PartitionTarget).ToList();
+            recorded.ForEach(t => _erasureRecord.BeginTarget(t, kind, _engineMethod));
+            int errorsBefore = _errorCount;
+            run();
+            foreach (var target in recorded) {
+                if (_errorCount == errorsBefore && !MessageChannel.StopProcessingRequested) _erasureRecord.Complete(target);
+                else _erasureRecord.End(target, MessageChannel.StopProcessingRequested);
+            }
+        }
+
+        /// <summary>Completes the run's erasure record and tells the finished message where it went.</summary>
+        private static void CompleteErasureRecord(EngineProgressEventArgs.EngineProgress e) {
+            if (_erasureRecordId is not { } recordId) return;
+            _erasureRecordId = null;
+            ErasureRecordResult result = ServiceInterface.CompleteErasureRecord(recordId, new ErasureRecordEnd {
+                EndedUtc = DateTime.UtcNow,
+                Status = _report?.Status.ToString(),
+                Targets = _erasureRecord?.BuildTargets() ?? [],
+            });
+            e.SavedErasureRecordPath = result?.Path ?? string.Empty;
+            e.ErasureRecordNote = result?.Note ?? string.Empty;
+            e.ErasureRecordError = result == null ? Strings.ErrorOccured : result.Error ?? string.Empty;
         }
 
         private void Task_ReportProgress(object sender, ExecutionEventArgs e) {
@@ -791,6 +846,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             // Allow the OS to sleep again
             if (OperatingSystem.IsWindows()) SetThreadExecutionState(NativeTypes.EXECUTION_STATE.ES_CONTINUOUS);
             SaveReport(e);
+            CompleteErasureRecord(e);
             e.DataGridLogMessage = $"{Strings.AllTasksCompleted}";
             e.Result = true;
             e.TaskExecutionFinished = true;
@@ -834,6 +890,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             // so the machine may sleep again.
             if (OperatingSystem.IsWindows()) SetThreadExecutionState(NativeTypes.EXECUTION_STATE.ES_CONTINUOUS);
             SaveReport(e);
+            CompleteErasureRecord(e);
             e.DataGridLogMessage = Strings.CancelledByUser;
             e.TaskExecutionFinished = true;
             // A cancelled run is still shown as a successful UI row. The abort is carried by

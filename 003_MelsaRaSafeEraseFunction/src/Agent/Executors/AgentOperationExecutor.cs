@@ -644,16 +644,32 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
     /// <summary>The agent protocol has no message to move the agent's log; the answer says so.</summary>
     public string SetAgentLogFolder(string folder) => "The agent does not take a log folder";
 
-    // Erasure-record messages come with issue "Erasure records"; until then none is begun or stored.
-    public Guid? BeginErasureRecord(ErasureRecordStart start) => null;
-    public void SetErasureRecordTask(string task) { }
-    public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-    public RecordSigningStatus GetErasureRecordSigning() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-    public ErasureRecordChainReport GetErasureRecordChain() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-    public string DeleteErasureRecord(Guid recordId) => "Erasure records are not available";
-    public string SetErasureRecordTimestamping(bool enabled, string url) => "Erasure records are not available";
-    public int StampPendingErasureRecords() => 0;
-    public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = "Erasure records are not available";
+    // Erasure records: the agent keeps them; each call is one message, its answer under one key.
+    public Guid? BeginErasureRecord(ErasureRecordStart start) => RecordRequest<Guid?>("BeginErasureRecord", new() { ["start"] = start }, "recordId");
+    public void SetErasureRecordTask(string task) => RecordRequest<object>("SetErasureRecordTask", new() { ["task"] = task }, "task");
+    public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => RecordRequest<ErasureRecordResult>("CompleteErasureRecord", new() { ["recordId"] = recordId, ["end"] = end }, "result");
+    public RecordSigningStatus GetErasureRecordSigning() => RecordRequest<RecordSigningStatus>("GetErasureRecordSigning", null, "signing");
+    public ErasureRecordChainReport GetErasureRecordChain() => RecordRequest<ErasureRecordChainReport>("GetErasureRecordChain", null, "chain");
+    public string DeleteErasureRecord(Guid recordId) => RecordRequest<string>("DeleteErasureRecord", new() { ["recordId"] = recordId }, "error");
+    public string SetErasureRecordTimestamping(bool enabled, string url) => RecordRequest<string>("SetErasureRecordTimestamping", new() { ["enabled"] = enabled, ["url"] = url }, "error");
+    public int StampPendingErasureRecords() => RecordRequest<int>("StampPendingErasureRecords", null, "count");
+    public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = RecordRequest<string>("SetErasureRecordSigningCertificate", new() { ["thumbprint"] = thumbprint }, "error");
+
+    /// <summary>Sends one erasure-record message; a refused one throws with the agent's error.</summary>
+    private T RecordRequest<T>(string messageType, Dictionary<string, object>? payload, string replyKey)
+    {
+        var response = _client.SendRequestAsync(messageType, payload!, CancellationToken.None).GetAwaiter().GetResult();
+        if (!response.Success)
+            throw new InvalidOperationException(response.ErrorMessage ?? messageType + " failed");
+        if (response.Payload == null || !response.Payload.TryGetValue(replyKey, out var value) || value == null)
+            return default!;
+        // Plain values come as JSON strings, which GetObjectFromPayload would parse once more.
+        if (typeof(T) == typeof(string))
+            return (T)(object)value.ToString()!;
+        if (typeof(T) == typeof(Guid?))
+            return (T)(object)(Guid?)Guid.Parse(value.ToString()!);
+        return Helper.GetObjectFromPayload<T>(value);
+    }
 
     // Reset-for-sale messages come with issue "Reset for sale"; until then it is refused.
     public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");

@@ -906,16 +906,16 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             return null;
         }
 
-        // Erasure records are kept by issue "Erasure records"; until then none is begun or stored.
-        public Guid? BeginErasureRecord(ErasureRecordStart start) => null;
-        public void SetErasureRecordTask(string task) { }
-        public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-        public RecordSigningStatus GetErasureRecordSigning() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-        public ErasureRecordChainReport GetErasureRecordChain() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-        public string DeleteErasureRecord(Guid recordId) => "Erasure records are not available";
-        public string SetErasureRecordTimestamping(bool enabled, string url) => "Erasure records are not available";
-        public int StampPendingErasureRecords() => 0;
-        public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = "Erasure records are not available";
+        // Erasure records: kept in this process's record store.
+        public Guid? BeginErasureRecord(ErasureRecordStart start) => ErasureRecordStore.Default.Begin(start);
+        public void SetErasureRecordTask(string task) => ErasureRecordStore.Default.SetTask(task);
+        public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => ErasureRecordStore.Default.Complete(recordId, end);
+        public RecordSigningStatus GetErasureRecordSigning() => ErasureRecordStore.Default.GetSigning();
+        public ErasureRecordChainReport GetErasureRecordChain() => ErasureRecordStore.Default.GetChain();
+        public string DeleteErasureRecord(Guid recordId) => ErasureRecordStore.Default.Delete(recordId);
+        public string SetErasureRecordTimestamping(bool enabled, string url) => ErasureRecordStore.Default.SetTimestamping(enabled, url);
+        public int StampPendingErasureRecords() => ErasureRecordStore.Default.StampPending();
+        public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = ErasureRecordStore.Default.SetSigningCertificate(thumbprint);
 
         // Reset for sale comes with issue "Reset for sale"; until then it is refused.
         public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
