@@ -221,6 +221,15 @@ namespace MelsaRa.SafeErase.Agent.Communication
                 "WhoIsLocking" => new WhoIsLockingOperation(id, _engine, payload),
                 "QueryPartitions" => new QueryPartitionsOperation(id),
                 "ScanPartition" => new ScanPartitionOperation(id, _engine, payload),
+                "BeginErasureRecord" => new BeginErasureRecordOperation(id, _engine, payload),
+                "SetErasureRecordTask" => new SetErasureRecordTaskOperation(id, _engine, payload),
+                "CompleteErasureRecord" => new CompleteErasureRecordOperation(id, _engine, payload),
+                "GetErasureRecordSigning" => new GetErasureRecordSigningOperation(id, _engine, payload),
+                "GetErasureRecordChain" => new GetErasureRecordChainOperation(id, _engine, payload),
+                "DeleteErasureRecord" => new DeleteErasureRecordOperation(id, _engine, payload),
+                "SetErasureRecordTimestamping" => new SetErasureRecordTimestampingOperation(id, _engine, payload),
+                "StampPendingErasureRecords" => new StampPendingErasureRecordsOperation(id, _engine, payload),
+                "SetErasureRecordSigningCertificate" => new SetErasureRecordSigningCertificateOperation(id, _engine, payload),
                 // Erasure-record and reset-for-sale messages come with their own issues.
                 _ => null
             };

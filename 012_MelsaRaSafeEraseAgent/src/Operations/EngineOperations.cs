@@ -5,6 +5,7 @@ using MelsaRa.SafeErase.Agent.Core;
 using MelsaRa.SafeErase.Function.Agent.Executors;
 using MelsaRa.SafeErase.Function.Agent.Models;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.UnErase.Engine;
 using static MelsaRa.SafeErase.Function.Platform.Eal;
 
@@ -267,6 +268,70 @@ namespace MelsaRa.SafeErase.Agent.Operations
         : EngineOperation(requestId, "WhoIsLocking", engine, payload, "path")
     {
         protected override OperationResult Execute(CancellationToken cancellationToken) => Result("processes", Engine.WhoIsLocking(Get<string>("path")));
+    }
+
+    public sealed class BeginErasureRecordOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "BeginErasureRecord", engine, payload, "start")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Result("recordId", Engine.BeginErasureRecord(Get<ErasureRecordStart>("start"))!);
+    }
+
+    public sealed class SetErasureRecordTaskOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "SetErasureRecordTask", engine, payload, "task")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken)
+        {
+            Engine.SetErasureRecordTask(Get<string>("task"));
+            return OperationResult.Successful();
+        }
+    }
+
+    public sealed class CompleteErasureRecordOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "CompleteErasureRecord", engine, payload, "recordId", "end")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) =>
+            Result("result", Engine.CompleteErasureRecord(Get<Guid>("recordId"), Get<ErasureRecordEnd>("end")));
+    }
+
+    public sealed class GetErasureRecordSigningOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "GetErasureRecordSigning", engine, payload)
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Result("signing", Engine.GetErasureRecordSigning());
+    }
+
+    public sealed class GetErasureRecordChainOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "GetErasureRecordChain", engine, payload)
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Result("chain", Engine.GetErasureRecordChain());
+    }
+
+    public sealed class DeleteErasureRecordOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "DeleteErasureRecord", engine, payload, "recordId")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Result("error", Engine.DeleteErasureRecord(Get<Guid>("recordId")));
+    }
+
+    public sealed class SetErasureRecordTimestampingOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "SetErasureRecordTimestamping", engine, payload, "enabled")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) =>
+            Result("error", Engine.SetErasureRecordTimestamping(Get<bool>("enabled"), Get("url", string.Empty)));
+    }
+
+    public sealed class StampPendingErasureRecordsOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "StampPendingErasureRecords", engine, payload)
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken) => Result("count", Engine.StampPendingErasureRecords());
+    }
+
+    public sealed class SetErasureRecordSigningCertificateOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "SetErasureRecordSigningCertificate", engine, payload)
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken)
+        {
+            Engine.SetErasureRecordSigningCertificate(Get("thumbprint", string.Empty), out string message);
+            return Result("error", message);
+        }
     }
 
     public sealed class ScanPartitionOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
