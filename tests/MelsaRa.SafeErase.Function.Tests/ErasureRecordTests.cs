@@ -1,0 +1,192 @@
+using System.Collections.ObjectModel;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using MelsaRa.SafeErase.Function.Agent.Executors;
+using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Orchestration;
+using MelsaRa.SafeErase.Function.Reporting.Records;
+using MelsaRa.SafeErase.Function.Reporting.Records.Signing;
+using MelsaRa.SafeErase.Function.Tasks;
+using MelsaRa.SafeErase.Resources.Properties;
+using TimestampAuthority;
+using static MelsaRa.SafeErase.Function.Orchestration.Controller;
+
+namespace MelsaRa.SafeErase.Function.Tests;
+
+/// <summary>
+/// Erasure records kept by the engine in this process, in a record store of a temp folder.
+/// </summary>
+[Collection("Erase run")]
+public sealed class ErasureRecordTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("records").FullName;
+
+    public ErasureRecordTests()
+    {
+        ErasureRecordStore.Default = new ErasureRecordStore(Path.Combine(_root, "records"));
+        ServiceInterface.Initialize(new LocalOperationExecutor());
+    }
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private static Guid Record(string task)
+    {
+        Guid id = ServiceInterface.BeginErasureRecord(new ErasureRecordStart { Computer = "PC", StartedUtc = DateTime.UtcNow })!.Value;
+        ServiceInterface.SetErasureRecordTask(task);
+        Assert.Null(ServiceInterface.CompleteErasureRecord(id, new ErasureRecordEnd { Status = "Success" }).Error);
+        return id;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void An_erase_run_leaves_a_signed_record_that_the_chain_lists_and_verifies()
+    {
+        string file = Path.Combine(_root, "secret.doc");
+        File.WriteAllBytes(file, new byte[5000]);
+        var task = new DeleteFilesFoldersTask
+        {
+            Id = DeleteFilesFoldersTask.TaskGuid,
+            Name = Strings.DeleteFilesFoldersTaskName,
+            UserSelectedEraseTargets = new Collection<EraseTarget>([new FileTarget(file, 5000)])
+        };
+        EngineProgressEventArgs.EngineProgress? finished = null;
+        using var done = new ManualResetEventSlim();
+        EngineFinished onFinished = (_, e) => { finished = e.Progress; done.Set(); };
+        Controller.EngineFinished += onFinished;
+        try
+        {
+            Controller.Start([task], EraseMethod.Zeros, false, false, null!, false);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+        }
+        finally
+        {
+            Controller.EngineFinished -= onFinished;
+        }
+
+        Assert.False(File.Exists(file));
+        Assert.True(File.Exists(finished!.SavedErasureRecordPath));
+        var chain = ServiceInterface.GetErasureRecordChain();
+        var record = Assert.Single(chain.Records);
+        Assert.True(chain.IsValid);
+        Assert.Equal(RecordCheckState.Valid, record.State);
+        Assert.Equal([Strings.DeleteFilesFoldersTaskName], record.Tasks);
+        Assert.Equal(RecordTimestampState.NotRequested, record.Timestamp!.State);
+
+        // The signing status names the key the record was signed with.
+        var signing = ServiceInterface.GetErasureRecordSigning();
+        Assert.Equal(RecordSigningKeyStorage.MachineKeyStore, signing.Signer!.Storage);
+        Assert.Equal(signing.Signer.Fingerprint, record.SignerInfo!.Fingerprint);
+
+        // An analysis erases nothing and records nothing.
+        File.WriteAllBytes(file, new byte[10]);
+        done.Reset();
+        Controller.EngineFinished += onFinished;
+        try
+        {
+            Controller.Start([task], EraseMethod.Zeros, true, false, null!, false);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+        }
+        finally
+        {
+            Controller.EngineFinished -= onFinished;
+        }
+        Assert.Single(ServiceInterface.GetErasureRecordChain().Records);
+    }
+
+    [Fact]
+    public void A_changed_record_no_longer_verifies_and_a_deleted_one_leaves_a_gap()
+    {
+        Record("first");
+        Guid second = Record("second");
+        Guid third = Record("third");
+        Assert.True(ServiceInterface.GetErasureRecordChain().IsValid);
+
+        string secondPath = ServiceInterface.GetErasureRecordChain().Records.Single(r => r.RecordId == second).Path!;
+        File.WriteAllText(secondPath, File.ReadAllText(secondPath).Replace("second", "other"));
+        Assert.Null(ServiceInterface.DeleteErasureRecord(third));
+        Assert.NotNull(ServiceInterface.DeleteErasureRecord(third));
+
+        var chain = ServiceInterface.GetErasureRecordChain();
+        Assert.False(chain.IsValid);
+        Assert.Equal([RecordCheckState.Valid, RecordCheckState.Changed], chain.Records.Select(r => r.State));
+        Assert.Equal([3L], chain.Gaps);
+
+        // The next record follows the last one kept in the chain; the gap stays.
+        Record("fourth");
+        chain = ServiceInterface.GetErasureRecordChain();
+        Assert.Equal(4, chain.Records.Single(r => r.Tasks.Contains("fourth")).Sequence);
+        Assert.Equal([3L], chain.Gaps);
+    }
+
+    [Fact]
+    public void Pending_records_are_stamped_once_timestamping_reaches_an_authority()
+    {
+        Assert.NotNull(ServiceInterface.SetErasureRecordTimestamping(true, "not an address"));
+        Assert.Null(ServiceInterface.SetErasureRecordTimestamping(true, $"http://127.0.0.1:{FreePort()}/"));
+
+        Guid id = ServiceInterface.BeginErasureRecord(new ErasureRecordStart())!.Value;
+        var result = ServiceInterface.CompleteErasureRecord(id, new ErasureRecordEnd());
+        Assert.Contains("pending", result.Note);
+        Assert.Equal(0, ServiceInterface.StampPendingErasureRecords());
+        Assert.Equal(RecordTimestampState.Pending, ServiceInterface.GetErasureRecordChain().Records[0].Timestamp!.State);
+
+        using var authority = TimestampServer.Start(FreePort());
+        Assert.Null(ServiceInterface.SetErasureRecordTimestamping(true, authority.Url));
+        Assert.Equal(1, ServiceInterface.StampPendingErasureRecords());
+        Assert.Equal(0, ServiceInterface.StampPendingErasureRecords());
+
+        var record = Assert.Single(ServiceInterface.GetErasureRecordChain().Records);
+        Assert.Equal(RecordCheckState.Valid, record.State);
+        Assert.Equal(RecordTimestampState.Verified, record.Timestamp!.State);
+        Assert.True(record.Timestamp.AddedLater);
+
+        // A record completed while the authority answers is stamped at once.
+        Record("stamped");
+        var stamped = ServiceInterface.GetErasureRecordChain().Records.Single(r => r.Tasks.Contains("stamped")).Timestamp!;
+        Assert.Equal(RecordTimestampState.Verified, stamped.State);
+        Assert.False(stamped.AddedLater);
+    }
+
+    [Fact]
+    public void An_enterprise_certificate_set_by_thumbprint_signs_the_records()
+    {
+        Assert.NotNull(ServiceInterface.SetErasureRecordSigningCertificate("00112233445566778899AABBCCDDEEFF00112233"));
+
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var certificate = new CertificateRequest("CN=Records Test", key, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        using var persisted = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+        store.Add(persisted);
+        try
+        {
+            Assert.Null(ServiceInterface.SetErasureRecordSigningCertificate(certificate.Thumbprint));
+            var signer = ServiceInterface.GetErasureRecordSigning().Signer!;
+            Assert.Equal(RecordSigningKeyStorage.EnterpriseCertificate, signer.Storage);
+            Assert.Equal(certificate.Thumbprint, signer.Fingerprint);
+
+            Record("enterprise");
+            var record = Assert.Single(ServiceInterface.GetErasureRecordChain().Records);
+            Assert.Equal(RecordCheckState.Valid, record.State);
+            Assert.Equal(certificate.Thumbprint, record.SignerInfo!.Fingerprint);
+        }
+        finally
+        {
+            store.Remove(persisted);
+        }
+        Assert.Null(ServiceInterface.SetErasureRecordSigningCertificate(""));
+        Assert.Equal(RecordSigningKeyStorage.MachineKeyStore, ServiceInterface.GetErasureRecordSigning().Signer!.Storage);
+    }
+}
