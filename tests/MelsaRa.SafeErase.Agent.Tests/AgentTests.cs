@@ -11,6 +11,7 @@ using MelsaRa.SafeErase.Function.Agent.Communication;
 using MelsaRa.SafeErase.Function.Agent.Executors;
 using MelsaRa.SafeErase.Function.Agent.Models;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Reporting.Records;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.UnErase.Engine;
 using static MelsaRa.SafeErase.Function.Platform.Eal;
@@ -84,6 +85,27 @@ public sealed class AgentTests : IAsyncLifetime
 
         Assert.False(File.Exists(source));
         Assert.Equal("moved content", File.ReadAllText(Path.Combine(target, "me.txt")));
+    }
+
+    [Fact]
+    public void The_agent_keeps_the_erasure_records_the_engine_sends()
+    {
+        ErasureRecordStore.Default = new ErasureRecordStore(Path.Combine(_dir, "records"));
+        AgentMode();
+
+        Guid id = ServiceInterface.BeginErasureRecord(new ErasureRecordStart { Computer = "PC", Classification = RecordClassification.High })!.Value;
+        ServiceInterface.SetErasureRecordTask("Disks");
+        var result = ServiceInterface.CompleteErasureRecord(id, new ErasureRecordEnd
+        {
+            Targets = [new RecordTarget { Kind = RecordTargetKind.FreeSpace, Result = RecordTargetResult.Stopped }]
+        });
+
+        Assert.True(File.Exists(result.Path));
+        var record = Assert.Single(ServiceInterface.GetErasureRecordChain().Records);
+        Assert.Equal((id, RecordCheckState.Valid, "Disks"), (record.RecordId, record.State, record.Tasks.Single()));
+        Assert.Equal(record.SignerInfo!.Fingerprint, ServiceInterface.GetErasureRecordSigning().Signer!.Fingerprint);
+        Assert.Contains("FreeSpace", File.ReadAllText(result.Path));
+        Assert.NotNull(ServiceInterface.SetErasureRecordTimestamping(true, "not an address"));
     }
 
     [Fact]

@@ -19,7 +19,12 @@ public sealed class EraseRunTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("erase-run").FullName;
 
-    public EraseRunTests() => ServiceInterface.Initialize(new LocalOperationExecutor());
+    public EraseRunTests()
+    {
+        ServiceInterface.Initialize(new LocalOperationExecutor());
+        // Erase runs write erasure records; they go to the temp folder, not the machine's data.
+        Reporting.Records.ErasureRecordStore.Default = new Reporting.Records.ErasureRecordStore(Path.Combine(_root, "records"));
+    }
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
