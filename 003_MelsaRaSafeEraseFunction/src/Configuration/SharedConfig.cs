@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using MelsaRa.SafeErase.Function.Browser.Cookies;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Configuration.Settings;
@@ -115,6 +116,7 @@ public static class SharedConfig
         public string MethodForPE { get; set; } = string.Empty;
         public string? PrivacyCategories { get; set; }
         public string? ReportGroupsCollapsed { get; set; }
+        public List<CookieKeepEntry> CookiesToKeep { get; set; } = [];
 
         public static string GetConfigFilename() => Path.Combine(LocalApplicationData, SharedGlobals.AppConfigFilename);
 

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
+using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Utilities;
 
 namespace MelsaRa.SafeErase.Function.Tasks;
@@ -53,9 +54,12 @@ public class BaseTask
   public string? TargetForFileMove { get; set; }
   public bool SaveTotalEraseReport { get; set; }
 
-  // Installed-program data of the catalog (browser) tasks. Their catalog members of the browser
-  // catalog's types (CatalogProgram, CatalogTask, PrivacyCategory, InternetFileType,
-  // SqLiteModifikationObjects) come with issue "Privacy traces".
+  // Installed-program data of the catalog (browser) tasks.
+  public XmlProgram? CatalogProgram { get; set; }
+  public XmlTask? CatalogTask { get; set; }
+  public XmlPrivacyCategory PrivacyCategory { get; set; }
+  public XmlInternetFileType InternetFileType { get; set; }
+  public List<XmlSqLiteToModifyObject>? SqLiteModifikationObjects { get; set; }
   public string? ProgramKey { get; set; }
   public string? ProgramName { get; set; }
   public string? ProgramInstallationFolder { get; set; }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function.Browser.Services
 {
     public class ProgramSpecific
     {
@@ -86,9 +86,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                 return new[] { whereToReplace };
             }
             // Known tags in the ini path are expanded first so the file can be found on disk.
-            foreach (var xmlTag in XmlPrograms.BasicKnownXmlTags.Keys)
+            foreach (var xmlTag in PathResolutionService.BasicKnownXmlTags.Keys)
             {
-                var replaceValue = XmlPrograms.BasicKnownXmlTags[xmlTag];
+                var replaceValue = PathResolutionService.BasicKnownXmlTags[xmlTag];
                 if (pathToIniFileWithProfiles?.Contains(xmlTag) == true)
                 {
                     pathToIniFileWithProfiles = pathToIniFileWithProfiles.Replace(xmlTag, replaceValue);

@@ -1,8 +1,8 @@
 using Microsoft.Win32;
 using System.Collections.Generic;
-using System.Data;
+using MelsaRa.SafeErase.Function.Browser.WebCache;
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function.Utilities.Registry
 {
     using System;
     
@@ -31,22 +31,22 @@ namespace MelsaRa.SafeErase.FunctionNano
                 const string strKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths";
                 const string strNode = @"SOFTWARE\WoW6432Node\Microsoft\Windows\CurrentVersion\App Paths";
                 
-                var hkeyProgam = Registry.LocalMachine.OpenSubKey(strKey);
+                var hkeyProgam = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strKey);
                 installLocation = GetProgramPathFromAppRegistryPath(hkeyProgam, executableName);
 
                 if(Environment.Is64BitOperatingSystem && string.IsNullOrEmpty(installLocation))
                 {
-                    var hkeyProgamX32 = Registry.LocalMachine.OpenSubKey(strNode);
+                    var hkeyProgamX32 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strNode);
                     installLocation = GetProgramPathFromAppRegistryPath(hkeyProgamX32, executableName);
                 }
                 if(string.IsNullOrEmpty(installLocation))
                 {
-                    hkeyProgam = Registry.CurrentUser.OpenSubKey(strKey);
+                    hkeyProgam = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strKey);
                     installLocation = GetProgramPathFromAppRegistryPath(hkeyProgam, executableName);
                 }
                 if(Environment.Is64BitOperatingSystem && string.IsNullOrEmpty(installLocation))
                 {
-                    var hkeyProgamX32 = Registry.CurrentUser.OpenSubKey(strNode);
+                    var hkeyProgamX32 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strNode);
                     installLocation = GetProgramPathFromAppRegistryPath(hkeyProgamX32, executableName);
                 }
 
@@ -55,7 +55,7 @@ namespace MelsaRa.SafeErase.FunctionNano
             }
             catch (Exception ex)
             {
-                LogClass.WriteToLog(ex.ToString());
+                ServiceInterface.WriteToLog(ex.ToString());
                 return;
             }
         }
@@ -120,13 +120,13 @@ namespace MelsaRa.SafeErase.FunctionNano
             {
                 const string productListRegKeyName = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
                 const string productListRegKeyNode = @"SOFTWARE\WoW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
-                GetProgramInfosFromRegistryPath(Registry.LocalMachine.OpenSubKey(productListRegKeyName), productName, supportedMajorVersions, publisher, out installLocation, out installedVersion, out versionIsSupported);
+                GetProgramInfosFromRegistryPath(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(productListRegKeyName), productName, supportedMajorVersions, publisher, out installLocation, out installedVersion, out versionIsSupported);
 
                 // find the wanted application in both 
                 // install directories and version info
                 if (System.Environment.Is64BitOperatingSystem && (string.IsNullOrEmpty(installLocation) || !versionIsSupported))
                 {
-                    GetProgramInfosFromRegistryPath(Registry.LocalMachine.OpenSubKey(productListRegKeyNode), productName, supportedMajorVersions, publisher, out var installLocationTemp, out var installedVersionTemp, out var versionIsSupportedTemp);
+                    GetProgramInfosFromRegistryPath(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(productListRegKeyNode), productName, supportedMajorVersions, publisher, out var installLocationTemp, out var installedVersionTemp, out var versionIsSupportedTemp);
                     if (versionIsSupportedTemp)
                     {
                         installLocation = installLocationTemp;
@@ -145,7 +145,7 @@ namespace MelsaRa.SafeErase.FunctionNano
                 //if install location is still not found or not supported version -> do another round in other directory
                 if (string.IsNullOrEmpty(installLocation) || !versionIsSupported)
                 {
-                    GetProgramInfosFromRegistryPath(Registry.CurrentUser.OpenSubKey(productListRegKeyName), 
+                    GetProgramInfosFromRegistryPath(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(productListRegKeyName), 
                         productName, supportedMajorVersions, publisher, 
                         out var installLocationTemp, out var installedVersionTemp, out var versionIsSupportedTemp);
                     if (versionIsSupportedTemp)
@@ -169,7 +169,7 @@ namespace MelsaRa.SafeErase.FunctionNano
                 {
                     if (string.IsNullOrEmpty(installLocation) || !versionIsSupported)
                     {
-                        GetProgramInfosFromRegistryPath(Registry.CurrentUser.OpenSubKey(productListRegKeyNode), 
+                        GetProgramInfosFromRegistryPath(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(productListRegKeyNode), 
                             productName, supportedMajorVersions, publisher, 
                             out var installLocationTemp, out var installedVersionTemp, out var versionIsSupportedTemp);
                         if (versionIsSupportedTemp)
