@@ -1,4 +1,5 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
+using MelsaRa.SafeErase.Function.Browser.Cookies;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Resources.Properties;
@@ -50,6 +51,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                             try
                             {
                                 cnn.Open();
+                                // The cookie scripts spare the cookies the user keeps through keep_cookie().
+                                CookieKeepList.Register(cnn);
 
                                 if (!analyzeOnly)
                                 {
