@@ -300,9 +300,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
 
             try
             {
-                // The executor is disposed when this try block ends, after all partitions are
-                // scanned.
-                using var executor = ServiceInterface.GetExecutor();
+                var executor = ServiceInterface.GetExecutor();
                 if (executor == null || !executor.IsAvailable)
                 {
                     Log("Operation executor not available for UnErase analysis", LogLevel.Warning);
@@ -510,7 +508,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
             {
                 ProductName = Constants.ProductName,
                 ProductVersion = Constants.AssemblyFileVersion,
-                Username = WindowsIdentity.GetCurrent().Name,
+                Username = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName,
                 ComputerName = Environment.MachineName,
                 DeleteMethod = "Analysis",
                 DeleteMethodBriefDescription = string.Empty,
@@ -779,7 +777,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
                 // A listed file that no longer exists is still recorded, with size 0 and no date.
                 if (File.Exists(fileTarget.Path))
                 {
-                    var fileInfo = new FileInfo(fileTarget.Path);
+                    var fileInfo = new System.IO.FileInfo(fileTarget.Path);
                     AddFileResult(fileTarget.Path, fileTarget, resultsList, fileInfo.Length, fileInfo.LastWriteTime);
                 }
                 else
@@ -817,7 +815,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
                     // A file that disappears or cannot be read during enumeration is skipped.
                     try
                     {
-                        var fileInfo = new FileInfo(file);
+                        var fileInfo = new System.IO.FileInfo(file);
                         AddFileResult(file, folderTarget, resultsList, fileInfo.Length, fileInfo.LastWriteTime);
                     }
                     catch

@@ -165,7 +165,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
             // Only the internet and Windows file lists are counted by size; the not properly
             // deleted figure is read as a precomputed count.
             long windowsFiles = result.FoundWindowsFiles.Count;
-            long notProperlyDeleted = result.FoundNotProperlyDeletedFilesCount;
+            long notProperlyDeleted = (long)result.FoundNotProperlyDeletedFilesCount;
 
             // Check warning level 4 first (highest severity)
             if (CheckThreshold(_statusLimits.WarningLevelFour, internetFiles, windowsFiles, notProperlyDeleted))
@@ -202,14 +202,14 @@ namespace MelsaRa.SafeErase.Function.Analysis
             if (limit == null)
                 return false;
 
-            // -1 means unlimited (treated as always exceeded for WarningLevelFour)
-            bool internetExceeded = limit.FoundInternetFilesThreshold == -1 ||
+            // -1 turns that count's check off: it never reaches the level.
+            bool internetExceeded = limit.FoundInternetFilesThreshold != -1 &&
                                    internetFiles >= limit.FoundInternetFilesThreshold;
 
-            bool windowsExceeded = limit.FoundWindowsFilesThreshold == -1 ||
+            bool windowsExceeded = limit.FoundWindowsFilesThreshold != -1 &&
                                   windowsFiles >= limit.FoundWindowsFilesThreshold;
 
-            bool notDeletedExceeded = limit.FoundNotProperlyDeletedFilesThreshold == -1 ||
+            bool notDeletedExceeded = limit.FoundNotProperlyDeletedFilesThreshold != -1 &&
                                      notProperlyDeleted >= limit.FoundNotProperlyDeletedFilesThreshold;
 
             // A level is reached when any one of the three counts reaches its threshold, not all

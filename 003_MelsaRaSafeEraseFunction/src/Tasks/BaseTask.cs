@@ -109,6 +109,28 @@ public class BaseTask
   }
 
   /// <summary>
+  /// The task's existing targets as chosen (folders stay whole) and the browser databases it
+  /// modifies, as files; each is reported to <paramref name="progress"/> as it is found.
+  /// </summary>
+  public Task<List<EraseTarget>> EnumerateTargetsAsync(IProgress<EraseTarget>? progress, CancellationToken cancellationToken)
+  {
+    return Task.Run(() =>
+    {
+      var found = new List<EraseTarget>();
+      var databases = SqLiteModifikationObjects?.Select(o => (EraseTarget)new FileTarget(o.Path, 0)) ?? [];
+      foreach (var target in GetAllTargets().Concat(databases))
+      {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!target.Exists || found.Contains(target))
+          continue;
+        found.Add(target);
+        progress?.Report(target);
+      }
+      return found;
+    }, cancellationToken);
+  }
+
+  /// <summary>
   /// Expands targets to erasable items; entries that do not exist are skipped. A folder becomes
   /// its files and subfolders (and itself unless PreserveRoot is set), unless
   /// DoNotResolveTargetObjects keeps it whole.

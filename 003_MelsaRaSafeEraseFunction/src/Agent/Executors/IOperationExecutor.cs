@@ -17,6 +17,7 @@ public interface IOperationExecutor : IDisposable
 {
     bool Ping();
     bool IsEalReady();
+    bool IsAvailable { get; }
     void RefreshDrives();
     uint GetDriveCount();
     uint GetDriveRegionsCount(uint diskId);
