@@ -1,5 +1,6 @@
 using System.Globalization;
 using MelsaRa.SafeErase.Function.Agent.Executors;
+using MelsaRa.SafeErase.Function.Browser;
 using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Browser.Cookies;
 using MelsaRa.SafeErase.Function.Browser.Services;
@@ -103,6 +104,7 @@ public sealed class PrivacyTracesTests : IDisposable
         Assert.Equal([history], tasks[0].SqLiteModifikationObjects!.Select(o => o.Path));
         Assert.Equal([cookies], tasks[1].SqLiteModifikationObjects!.Select(o => o.Path));
         Assert.Equal([Path.Combine(profile, "Cache")], tasks[2].PredefinedEraseTargets!.Select(t => t.Path));
+        Assert.Equal(1, BrowserProfiles.CountProfilesOf("Chrome", paths));
 
         // The keep-list dialog sees what is stored.
         var scan = CookieHostReader.Read(CookieHostReader.FindSources(tasks));
