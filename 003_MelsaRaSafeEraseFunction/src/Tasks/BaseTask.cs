@@ -54,9 +54,12 @@ public class BaseTask
   public string? TargetForFileMove { get; set; }
   public bool SaveTotalEraseReport { get; set; }
 
-  // Installed-program data of the catalog (browser) tasks. Their catalog members of the browser
-  // catalog's types (CatalogProgram, CatalogTask, PrivacyCategory, InternetFileType) come with
-  // issue "Privacy traces".
+  // Installed-program data of the catalog (browser) tasks.
+  public XmlProgram? CatalogProgram { get; set; }
+  public XmlTask? CatalogTask { get; set; }
+  public XmlPrivacyCategory PrivacyCategory { get; set; }
+  public XmlInternetFileType InternetFileType { get; set; }
+  public List<XmlSqLiteToModifyObject>? SqLiteModifikationObjects { get; set; }
   public string? ProgramKey { get; set; }
   public string? ProgramName { get; set; }
   public string? ProgramInstallationFolder { get; set; }
@@ -67,8 +70,6 @@ public class BaseTask
   public string? AdditionalConfigFile { get; set; }
   public string? UninstallRegistryName { get; set; }
   public string? UninstallRegistryPublisher { get; set; }
-  /// <summary>The browser databases whose entries the task deletes with an SQL script (SqLiteDBDelete).</summary>
-  public List<XmlSqLiteToModifyObject>? SqLiteModifikationObjects { get; set; }
   [DefaultValue(false)]
   public bool AllDeletableObjectsContainedOnSameDisk { get; set; }
 
@@ -105,6 +106,28 @@ public class BaseTask
 
   public virtual void AddObjectNamesToSelectedObjects(string[] objectsToAdd)
   {
+  }
+
+  /// <summary>
+  /// The task's existing targets as chosen (folders stay whole) and the browser databases it
+  /// modifies, as files; each is reported to <paramref name="progress"/> as it is found.
+  /// </summary>
+  public Task<List<EraseTarget>> EnumerateTargetsAsync(IProgress<EraseTarget>? progress, CancellationToken cancellationToken)
+  {
+    return Task.Run(() =>
+    {
+      var found = new List<EraseTarget>();
+      var databases = SqLiteModifikationObjects?.Select(o => (EraseTarget)new FileTarget(o.Path, 0)) ?? [];
+      foreach (var target in GetAllTargets().Concat(databases))
+      {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!target.Exists || found.Contains(target))
+          continue;
+        found.Add(target);
+        progress?.Report(target);
+      }
+      return found;
+    }, cancellationToken);
   }
 
   /// <summary>
