@@ -49,38 +49,50 @@ public sealed class ErasureRecordTests : IDisposable
         return port;
     }
 
-    [Fact]
-    public void An_erase_run_leaves_a_signed_record_that_the_chain_lists_and_verifies()
+    private static EngineProgressEventArgs.EngineProgress Run(BaseTask task, bool analyzeOnly)
     {
-        string file = Path.Combine(_root, "secret.doc");
-        File.WriteAllBytes(file, new byte[5000]);
-        var task = new DeleteFilesFoldersTask
-        {
-            Id = DeleteFilesFoldersTask.TaskGuid,
-            Name = Strings.DeleteFilesFoldersTaskName,
-            UserSelectedEraseTargets = new Collection<EraseTarget>([new FileTarget(file, 5000)])
-        };
         EngineProgressEventArgs.EngineProgress? finished = null;
         using var done = new ManualResetEventSlim();
         EngineFinished onFinished = (_, e) => { finished = e.Progress; done.Set(); };
         Controller.EngineFinished += onFinished;
         try
         {
-            Controller.Start([task], EraseMethod.Zeros, false, false, null!, false);
+            Controller.Start([task], EraseMethod.Zeros, analyzeOnly, false, null!, false);
             Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
         }
         finally
         {
             Controller.EngineFinished -= onFinished;
         }
+        return finished!;
+    }
 
+    [Fact]
+    public void A_free_space_run_leaves_a_signed_record_that_the_chain_lists_and_verifies()
+    {
+        // A file-only run records no disk or free-space target, so it writes no record.
+        string file = Path.Combine(_root, "secret.doc");
+        File.WriteAllBytes(file, new byte[5000]);
+        Assert.Null(Run(new DeleteFilesFoldersTask { UserSelectedEraseTargets = new Collection<EraseTarget>([new FileTarget(file, 5000)]) }, false).SavedErasureRecordPath);
         Assert.False(File.Exists(file));
-        Assert.True(File.Exists(finished!.SavedErasureRecordPath));
+        Assert.Empty(ServiceInterface.GetErasureRecordChain().Records);
+
+        var task = new FreeSpaceWipingTask
+        {
+            Name = Strings.FreeSpaceWipingTaskName,
+            UserSelectedEraseTargets = new Collection<EraseTarget>([new PartitionTarget { DeviceName = _root, FileSystem = "FAT32" }])
+        };
+        // Here the wipe itself stops at the administrator check (Windows only); the run still records its region.
+        FreeSpaceWipingTask.Parameter.EraseFreeSpace = true;
+        var finished = Run(task, false);
+        FreeSpaceWipingTask.Parameter.EraseFreeSpace = false;
+
+        Assert.True(File.Exists(finished.SavedErasureRecordPath));
         var chain = ServiceInterface.GetErasureRecordChain();
         var record = Assert.Single(chain.Records);
         Assert.True(chain.IsValid);
         Assert.Equal(RecordCheckState.Valid, record.State);
-        Assert.Equal([Strings.DeleteFilesFoldersTaskName], record.Tasks);
+        Assert.Equal([Strings.FreeSpaceWipingTaskName], record.Tasks);
         Assert.Equal(RecordTimestampState.NotRequested, record.Timestamp!.State);
 
         // The signing status names the key the record was signed with.
@@ -89,18 +101,7 @@ public sealed class ErasureRecordTests : IDisposable
         Assert.Equal(signing.Signer.Fingerprint, record.SignerInfo!.Fingerprint);
 
         // An analysis erases nothing and records nothing.
-        File.WriteAllBytes(file, new byte[10]);
-        done.Reset();
-        Controller.EngineFinished += onFinished;
-        try
-        {
-            Controller.Start([task], EraseMethod.Zeros, true, false, null!, false);
-            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
-        }
-        finally
-        {
-            Controller.EngineFinished -= onFinished;
-        }
+        Run(task, true);
         Assert.Single(ServiceInterface.GetErasureRecordChain().Records);
     }
 

@@ -212,8 +212,9 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
         private static volatile int _errorCount;
         private static bool _onlyAnalyze; //dryRun
         private static XmlReport _report;
-        // The run's erasure record: begun with the run (not for an analysis), completed when it ends.
+        // The run's erasure record: begun with its first disk or partition target (not for an analysis), completed when it ends.
         private static Guid? _erasureRecordId;
+        private static ErasureRecordStart _erasureRecordStart;
         private static ErasureRecordCollector _erasureRecord;
         // Per-run rotating erase log. Opened in StartProcessing and disposed when the run ends.
         private static EraseLogSink _eraseLog;
@@ -264,7 +265,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 _report.AnalyzeOnlyWarning = Strings.AnalyseOnlyWarning;
             }
             _erasureRecord = onlyAnalyze ? null : new ErasureRecordCollector(method);
-            _erasureRecordId = onlyAnalyze ? null : ServiceInterface.BeginErasureRecord(new ErasureRecordStart {
+            _erasureRecordId = null;
+            _erasureRecordStart = onlyAnalyze ? null : new ErasureRecordStart {
                 Product = _report.ProductName,
                 ProductVersion = _report.ProductVersion,
                 Computer = _report.ComputerName,
@@ -272,7 +274,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 Method = _report.DeleteMethod,
                 Classification = tasksToDo.OfType<DiskEraseTask>().FirstOrDefault()?.ErasureClassification,
                 StartedUtc = DateTime.UtcNow,
-            });
+            };
 
             // Open the per-run rotating erase log and write its header eagerly, so the
             // log carries the user and start time even if the run dies mid-flight.
@@ -369,8 +371,6 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             ReportProgress(0,new WorkProgress(task, WorkState.NewTask));
             ReportProgress(0, new WorkProgress(task, WorkState.CalculatingObjects));
 
-            if (_erasureRecordId != null) ServiceInterface.SetErasureRecordTask(task.Name);
-
             //Liste der zu löschenden Objekte im Task holen
             List<EraseTarget> resolvedTargets = task.ResolveEraseTargets();
             string[] eraseTargets = EraseTarget.CreateListForSafeEraseEngine(resolvedTargets, [typeof(FolderTarget), typeof(FileTarget), typeof(RegistryTarget)]);
@@ -453,7 +453,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 ServiceInterface.WriteToLog($"Task is FreeSpaceWiping");
                 FreeSpaceWiping.FreeSpaceWipingChangedState += Task_ReportProgress;
                 FreeSpaceWiping.InsertItemsIntoReport += Task_InsertItemsIntoReport;
-                RecordTargets(resolvedTargets, RecordTargetKind.FreeSpace, () => FreeSpaceWiping.StartProcessing(task, _engineMethod, _onlyAnalyze));
+                RecordTargets(task, resolvedTargets, RecordTargetKind.FreeSpace, () => FreeSpaceWiping.StartProcessing(task, _engineMethod, _onlyAnalyze));
                 FreeSpaceWiping.FreeSpaceWipingChangedState -= Task_ReportProgress;
                 FreeSpaceWiping.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
             }
@@ -463,7 +463,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             {
                 EraseDisk.DiskEraseChangedState += Task_ReportProgress;
                 EraseDisk.InsertItemsIntoReport += Task_InsertItemsIntoReport;
-                RecordTargets(resolvedTargets, RecordTargetKind.Disk, () => EraseDisk.StartProcessing(task, _engineMethod, _onlyAnalyze, cancellationToken));
+                RecordTargets(task, resolvedTargets, RecordTargetKind.Disk, () => EraseDisk.StartProcessing(task, _engineMethod, _onlyAnalyze, cancellationToken));
                 EraseDisk.DiskEraseChangedState -= Task_ReportProgress;
                 EraseDisk.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
             }
@@ -477,8 +477,10 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
         /// Runs a disk or free-space command with the erasure record observing its disk and
         /// partition targets: finished without an error, or stopped.
         /// </summary>
-        private static void RecordTargets(List<EraseTarget> targets, RecordTargetKind kind, Action run) {
+        private static void RecordTargets(BaseTask task, List<EraseTarget> targets, RecordTargetKind kind, Action run) {
             var recorded = _erasureRecord == null ? [] : targets.Where(t => t is DiskTarget or PartitionTarget).ToList();
+            // A run that records nothing writes no record, so the record is begun with its first target.
+            if (recorded.Count > 0 && (_erasureRecordId ??= ServiceInterface.BeginErasureRecord(_erasureRecordStart)) != null) ServiceInterface.SetErasureRecordTask(task.Name);
             recorded.ForEach(t => _erasureRecord.BeginTarget(t, kind, _engineMethod));
             int errorsBefore = _errorCount;
             run();
