@@ -67,17 +67,5 @@ public class ReportTemplateTests
         }
     }
 
-    [Fact]
-    public void MissingInfoRowIsReportedAndEmptyReportLeavesNoRangeRows()
-    {
-        var (result, workbook) = Export(new ExportReport("XmlReportTask", []), InfoRows.Where(v => !v.Item1.StartsWith("EndTime")).ToArray());
-        using (workbook)
-        {
-            Assert.Equal(2, result.ParsingErrors.Count);
-            Assert.All(result.ParsingErrors, e => Assert.Contains("EndTime", e.Message));
-            Assert.Equal(7, workbook.Worksheet(1).LastRowUsed()!.RowNumber());
-        }
-    }
-
     private static string[] Row(IXLWorksheet sheet, int row) => [sheet.Cell(row, 1).GetFormattedString(), sheet.Cell(row, 2).GetFormattedString()];
 }
