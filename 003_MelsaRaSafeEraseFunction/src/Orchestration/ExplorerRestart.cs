@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using static MelsaRa.SafeErase.Function.Utilities.FileSystem.FileUtil;
 
 namespace MelsaRa.SafeErase.Function.Orchestration;
 
@@ -205,42 +206,6 @@ internal sealed class RestartManager : IRestartManager
       }
     }
   }
-
-  private const int ErrorMoreData = 234;
-
-  [StructLayout(LayoutKind.Sequential)]
-  private struct RM_UNIQUE_PROCESS
-  {
-    public int dwProcessId;
-    public System.Runtime.InteropServices.ComTypes.FILETIME ProcessStartTime;
-  }
-
-  [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-  private struct RM_PROCESS_INFO
-  {
-    public RM_UNIQUE_PROCESS Process;
-    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
-    public string strAppName;
-    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
-    public string strServiceShortName;
-    public int ApplicationType;
-    public uint AppStatus;
-    public uint TSSessionId;
-    [MarshalAs(UnmanagedType.Bool)]
-    public bool bRestartable;
-  }
-
-  [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-  private static extern int RmStartSession(out uint pSessionHandle, int dwSessionFlags, string strSessionKey);
-
-  [DllImport("rstrtmgr.dll")]
-  private static extern int RmEndSession(uint pSessionHandle);
-
-  [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-  private static extern int RmRegisterResources(uint pSessionHandle, uint nFiles, string[] rgsFilenames, uint nApplications, RM_UNIQUE_PROCESS[]? rgApplications, uint nServices, string[]? rgsServiceNames);
-
-  [DllImport("rstrtmgr.dll")]
-  private static extern int RmGetList(uint dwSessionHandle, out uint pnProcInfoNeeded, ref uint pnProcInfo, [In, Out] RM_PROCESS_INFO[]? rgAffectedApps, ref uint lpdwRebootReasons);
 
   [DllImport("rstrtmgr.dll")]
   private static extern int RmShutdown(uint dwSessionHandle, uint lActionFlags, IntPtr fnStatus);

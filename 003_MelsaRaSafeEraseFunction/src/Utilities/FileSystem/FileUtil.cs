@@ -54,17 +54,17 @@ public static class FileUtil
     }
   }
 
-  private const int ErrorMoreData = 234;
+  internal const int ErrorMoreData = 234;
 
   [StructLayout(LayoutKind.Sequential)]
-  private struct RM_UNIQUE_PROCESS
+  internal struct RM_UNIQUE_PROCESS
   {
     public int dwProcessId;
     public System.Runtime.InteropServices.ComTypes.FILETIME ProcessStartTime;
   }
 
   [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-  private struct RM_PROCESS_INFO
+  internal struct RM_PROCESS_INFO
   {
     public RM_UNIQUE_PROCESS Process;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
@@ -79,14 +79,14 @@ public static class FileUtil
   }
 
   [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-  private static extern int RmStartSession(out uint pSessionHandle, int dwSessionFlags, string strSessionKey);
+  internal static extern int RmStartSession(out uint pSessionHandle, int dwSessionFlags, string strSessionKey);
 
   [DllImport("rstrtmgr.dll")]
-  private static extern int RmEndSession(uint pSessionHandle);
+  internal static extern int RmEndSession(uint pSessionHandle);
 
   [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-  private static extern int RmRegisterResources(uint pSessionHandle, uint nFiles, string[] rgsFilenames, uint nApplications, RM_UNIQUE_PROCESS[] rgApplications, uint nServices, string[] rgsServiceNames);
+  internal static extern int RmRegisterResources(uint pSessionHandle, uint nFiles, string[] rgsFilenames, uint nApplications, RM_UNIQUE_PROCESS[]? rgApplications, uint nServices, string[]? rgsServiceNames);
 
   [DllImport("rstrtmgr.dll")]
-  private static extern int RmGetList(uint dwSessionHandle, out uint pnProcInfoNeeded, ref uint pnProcInfo, [In, Out] RM_PROCESS_INFO[] rgAffectedApps, ref uint lpdwRebootReasons);
+  internal static extern int RmGetList(uint dwSessionHandle, out uint pnProcInfoNeeded, ref uint pnProcInfo, [In, Out] RM_PROCESS_INFO[]? rgAffectedApps, ref uint lpdwRebootReasons);
 }
