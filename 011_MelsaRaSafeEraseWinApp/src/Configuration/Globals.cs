@@ -1,9 +1,9 @@
-using MelsaRa.SafeErase.FunctionNano.Configuration;
+using MelsaRa.SafeErase.Function.Configuration;
 using System.Windows;
 using System.Windows.Media;
 using MelsaRa.SafeErase.Resources.Properties;
-using MelsaRa.Shared.Lib.UI.Windows.SplashWindow;
-using MelsaRa.Shared.Lib.UI.Dialogs.EULADialog;
+using static MelsaRa.Shared.Lib.UI.Windows.SplashWindow;
+using static MelsaRa.Shared.Lib.UI.Dialogs.EULADialog;
 
 namespace MelsaRa.SafeErase.WinApp.Configuration;
 

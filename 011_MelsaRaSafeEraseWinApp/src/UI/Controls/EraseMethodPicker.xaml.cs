@@ -2,7 +2,7 @@ using System;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Utilities.Constants;
+using static MelsaRa.SafeErase.Function.Utilities.Constants;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Controls;

@@ -24,7 +24,6 @@ using MelsaRa.SafeErase.WinApp.UI.Controls.Support;
 using MelsaRa.SafeErase.WinApp.UI.Dialogs;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 using MelsaRa.Shared.Lib.DiskControls.Drives;
-using MelsaRa.Shared.Lib.Native.Util;
 using MelsaRa.Shared.Lib.UI.Controls;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Drives;

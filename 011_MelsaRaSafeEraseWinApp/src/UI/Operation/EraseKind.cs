@@ -14,22 +14,3 @@ public enum EraseKind
     CleanAll,
     TotalErase
 }
-
-/// <summary>
-/// What the hosting workspace can do for a running erase operation.
-/// </summary>
-public interface IEraseOperationHost
-{
-    /// <summary>Hide to the background.</summary>
-    void RunInBackground();
-
-    bool CloseWhenFinished { get; }
-
-    string LeaveResultText { get; }
-
-    /// <summary>Close the whole application.</summary>
-    void CloseApplication();
-
-    /// <summary>True for a compact instance.</summary>
-    bool IsCompact { get; }
-}

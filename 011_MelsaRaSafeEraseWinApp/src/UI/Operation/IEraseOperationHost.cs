@@ -20,6 +20,3 @@ public interface IEraseOperationHost
     /// <summary>True in the background mode, where the host is the small in-progress window.</summary>
     bool IsCompact { get; }
 }
-
-/// <summary>The kind of erase operation.</summary>
-public enum EraseKind { Files, FreeSpace, Drives, Privacy, CleanAll, TotalErase }

@@ -1,7 +1,7 @@
 using System.Windows;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.Function.Core;
-using MelsaRa.SafeErase.Function.Utilities.Constants;
+using static MelsaRa.SafeErase.Function.Utilities.Constants;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Start

@@ -1,5 +1,5 @@
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.SafeErase.FunctionNano.Configuration;
+using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Resources.Config;
 using MelsaRa.SafeErase.Resources.Properties;
 using System.Windows;
