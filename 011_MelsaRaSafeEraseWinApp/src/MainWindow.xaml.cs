@@ -1004,12 +1004,12 @@ public partial class MainWindow : IEraseOperationHost
 	/// <summary>
 	/// Any value not listed is shown as not licensed.
 	/// </summary>
-	private static AboutDialog.Parameters.LicenseValidityEnum MapLicenseValidity(DraroRio.LicenseValidityEnum validity) => validity switch
+	private static AboutDialog.Parameters.LicenseValidityEnum MapLicenseValidity(OOLicenseResult.LicenseValidityEnum validity) => validity switch
 	{
-		DraroRio.LicenseValidityEnum.NotLicensed => AboutDialog.Parameters.LicenseValidityEnum.NotLicensed,
-		DraroRio.LicenseValidityEnum.InvalidState => AboutDialog.Parameters.LicenseValidityEnum.InvalidState,
-		DraroRio.LicenseValidityEnum.Superseded => AboutDialog.Parameters.LicenseValidityEnum.Superseded,
-		DraroRio.LicenseValidityEnum.Ok => AboutDialog.Parameters.LicenseValidityEnum.Ok,
+		OOLicenseResult.LicenseValidityEnum.NotLicensed => AboutDialog.Parameters.LicenseValidityEnum.NotLicensed,
+		OOLicenseResult.LicenseValidityEnum.InvalidState => AboutDialog.Parameters.LicenseValidityEnum.InvalidState,
+		OOLicenseResult.LicenseValidityEnum.Superseded => AboutDialog.Parameters.LicenseValidityEnum.Superseded,
+		OOLicenseResult.LicenseValidityEnum.Ok => AboutDialog.Parameters.LicenseValidityEnum.Ok,
 		_ => AboutDialog.Parameters.LicenseValidityEnum.NotLicensed
 	};
 
