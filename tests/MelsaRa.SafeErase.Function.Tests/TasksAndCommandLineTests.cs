@@ -131,6 +131,6 @@ public sealed class TasksAndCommandLineTests
 
         Assert.True(SharedConfig.Load(false));
         Assert.Equal("AlwaysUnlock", SharedConfig.UserSettings.CbLockVolume);
-        Assert.StartsWith(Home, SharedConfig.UserSettingsData.GetConfigFilename());
+        Assert.StartsWith(Home, SharedConfig.UserSettings.GetConfigFilename());
     }
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
-using System.Text.Json;
-using System.Text.Json.Serialization;
+using Microsoft.Win32;
+using MelsaRa.Shared.Lib.Base.Settings;
+using MelsaRa.Shared.Lib.DiskControls.Drives;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Configuration.Settings;
@@ -9,8 +10,8 @@ namespace MelsaRa.SafeErase.Function.Configuration;
 
 /// <summary>
 /// The program's settings: global ones for every user of this machine and the user's own, each
-/// kept as a JSON file below the program's data folder, and the run state decided at start
-/// (trial, Fortress mode, BlueCon).
+/// kept as an XML settings file (<see cref="SettingsBase"/>) below the program's data folder, and
+/// the run state decided at start (trial, Fortress mode, BlueCon).
 /// </summary>
 public static class SharedConfig
 {
@@ -35,51 +36,92 @@ public static class SharedConfig
 
     public static string DefaultReportFolderPath => Path.Combine(Constants.PathToSafeErasesMyDocumentsFolder, SharedGlobals.ReportsFolder);
 
-    public static GlobalSettings GlobalSettings { get; private set; } = new();
-    public static UserSettingsData UserSettings { get; private set; } = new();
+    public static GlobalSettings GlobalSettings { get; private set; } = New<GlobalSettings>(GlobalSettingsFilename);
+    public static UserSettingsData UserSettings { get; private set; } = New<UserSettingsData>(UserSettingsFilename);
 
-    /// <summary>
-    /// Reads both settings files; a missing file gives the defaults. False when a file cannot be
-    /// read. With reset, the defaults are taken and saved.
-    /// </summary>
-    public static bool Load(bool reset)
+    public static string GlobalSettingsFilename => Path.Combine(CommonApplicationData, SharedGlobals.AppConfigFilename);
+    public static string UserSettingsFilename => Path.Combine(LocalApplicationData, SharedGlobals.AppConfigFilename);
+
+    /// <summary>The installer's language (the product key's Language value), or null.</summary>
+    public static string? InstallLanguage
     {
-        try
+        get
         {
-            GlobalSettings = reset ? new() : Read<GlobalSettings>(GlobalSettings.GetConfigFilename());
-            UserSettings = reset ? new() : Read<UserSettingsData>(UserSettingsData.GetConfigFilename());
-            if (reset)
-            {
-                GlobalSettings.Save();
-                UserSettings.Save();
-            }
-            return true;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-            MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error(ex, "Settings could not be loaded");
-            return false;
+            string value = Legacy.SettingClass_Legacy.ReadFromRegistry($@"{Registry.LocalMachine}\SOFTWARE\{SharedGlobals.SafeEraseRegistryPath}", SharedGlobals.LanguageRegKeyname, false);
+            return string.IsNullOrEmpty(value) ? null : value;
         }
     }
 
-    internal static T Read<T>(string fileName) where T : new()
-        => File.Exists(fileName) ? JsonSerializer.Deserialize<T>(File.ReadAllText(fileName)) ?? new T() : new T();
+    /// <summary>The language set for the medium the program was started from, if any; it comes before the installer's.</summary>
+    public static string? MediumLanguage { get; set; }
 
-    internal static void Write<T>(string fileName, T settings)
+    /// <summary>The installer writes the product key; a copy started from anywhere else runs portable.</summary>
+    public static bool IsInstalled
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(fileName)!);
-        File.WriteAllText(fileName, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+        get
+        {
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\{SharedGlobals.SafeEraseRegistryPath}");
+            return key != null;
+        }
+    }
+
+    public static string InstallPath => StartupPath;
+
+    /// <summary>Windows PE / the recovery environment (the MiniNT key exists only there).</summary>
+    public static bool IsRecoveryEnvironment
+    {
+        get
+        {
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\MiniNT");
+            return key != null;
+        }
+    }
+
+    /// <summary>
+    /// Reads both settings files; a missing or unreadable file gives the defaults. With reset, the
+    /// defaults are taken and saved; false when they cannot be saved.
+    /// </summary>
+    public static bool Load(bool reset)
+    {
+        GlobalSettings = (reset ? null : SettingsBase.Load<GlobalSettings>(GlobalSettingsFilename)) ?? New<GlobalSettings>(GlobalSettingsFilename);
+        UserSettings = (reset ? null : SettingsBase.Load<UserSettingsData>(UserSettingsFilename)) ?? New<UserSettingsData>(UserSettingsFilename);
+        return !reset || (GlobalSettings.Save() & UserSettings.Save());
+    }
+
+    /// <summary>
+    /// A stored reports folder that no longer exists (a removed drive, another computer's path)
+    /// falls back to the default one.
+    /// </summary>
+    public static void UpdatePaths()
+    {
+        string? root = string.IsNullOrEmpty(UserSettings.ReportsFolder) ? null : Path.GetPathRoot(UserSettings.ReportsFolder);
+        if (string.IsNullOrEmpty(root) || !Directory.Exists(root))
+            UserSettings.ReportsFolder = DefaultReportFolderPath;
+    }
+
+    private static T New<T>(string fileName) where T : SettingsBase, new()
+    {
+        T settings = new();
+        settings.SetConfigFilename(fileName);
+        return settings;
     }
 
     public class UpdateCheckData
     {
+        public bool DoCheckOnline { get; set; } = true;
+        public bool IgnoreAllUpdates { get; set; }
+        /// <summary>What the last update check found.</summary>
+        public bool IsUpdateAvailable { get; set; }
+        public bool IsProductCurrent { get; set; } = true;
         public bool IgnoreThisUpdate { get; set; }
         public bool ShowUpdateToUser { get; set; } = true;
         public string NewVersionAvailable { get; set; } = string.Empty;
     }
 
-    public class UserSettingsData
+    public class UserSettingsData : SettingsBase
     {
+        public AppViewModeEnum AppViewMode { get; set; }
+        public DrivesViewMode DrivesView { get; set; }
         public string ReportsFolder { get; set; } = DefaultReportFolderPath;
         /// <summary>"AlwaysAsk", "AlwaysUnlock" or "AlwaysIgnore".</summary>
         public string CbLockVolume { get; set; } = "AlwaysAsk";
@@ -115,9 +157,5 @@ public static class SharedConfig
         public string MethodForPE { get; set; } = string.Empty;
         public string? PrivacyCategories { get; set; }
         public string? ReportGroupsCollapsed { get; set; }
-
-        public static string GetConfigFilename() => Path.Combine(LocalApplicationData, SharedGlobals.AppConfigFilename);
-
-        public void Save() => Write(GetConfigFilename(), this);
     }
 }

@@ -3,14 +3,6 @@ using System.Windows.Media;
 
 namespace MelsaRa.Shared.Lib.DiskControls.Drives;
 
-/// <summary>The views a drive list shows.</summary>
-public enum DrivesViewMode
-{
-    Simple,
-    List,
-    Partitions
-}
-
 /// <summary>A drive or one of its partitions as the <see cref="DriveSelectionControl"/> shows it.</summary>
 public interface IDriveRow : INotifyPropertyChanged
 {

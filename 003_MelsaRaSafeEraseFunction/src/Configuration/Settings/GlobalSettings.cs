@@ -1,12 +1,13 @@
-using System.Text.Json.Serialization;
+using System.Xml.Serialization;
+using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.SafeErase.Function.Configuration.Legacy;
 
 namespace MelsaRa.SafeErase.Function.Configuration.Settings;
 
 /// <summary>
-/// The settings for every user of this machine, kept as one JSON file in the common data folder.
+/// The settings for every user of this machine, kept as one XML file in the common data folder.
 /// </summary>
-public class GlobalSettings
+public class GlobalSettings : SettingsBase
 {
     public int MaxActionPossibleOneTime { get; set; } = 1;
     public bool LogEnabled { get; set; } = true;
@@ -23,7 +24,7 @@ public class GlobalSettings
     /// The administrator's policy (the Policies key, as 004 read it); with no value set, free
     /// space wiping is allowed.
     /// </summary>
-    [JsonIgnore]
+    [XmlIgnore]
     public bool Policy_AllowFreeSpaceWiping
     {
         get
@@ -33,9 +34,5 @@ public class GlobalSettings
         }
     }
 
-    public static string GetConfigFilename() => Path.Combine(SharedConfig.CommonApplicationData, SharedGlobals.AppConfigFilename);
-
-    public static GlobalSettings Load(string fileName) => SharedConfig.Read<GlobalSettings>(fileName);
-
-    public void Save() => SharedConfig.Write(GetConfigFilename(), this);
+    public static GlobalSettings Load(string fileName) => SettingsBase.Load<GlobalSettings>(fileName) ?? new();
 }
