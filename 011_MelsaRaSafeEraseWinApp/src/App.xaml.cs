@@ -83,7 +83,7 @@ namespace MelsaRa.SafeErase.WinApp
 
         private void ShowSplashScreen()
         {
-            StaticSplash = new SplashWindow(SharedGlobals.SplashWindowSettings,
+            StaticSplash = new SplashWindow(Configuration.Globals.SplashWindowSettings,
                                             BasicUserSettings.WindowPosition);
             StaticSplash.Show();
         }
@@ -143,7 +143,7 @@ namespace MelsaRa.SafeErase.WinApp
                 // Launch provenance is forwarded on every relaunch (CompatMode flows
                 // through the same path). A confirmed erase is not propagated.
                 var args = CommandLineArgs.BuildRestartArguments(
-                    LaunchOrigin.ForRestart(ConfirmedErase.ForRestart(arguments)),
+                    LaunchOrigin.ForRestart(ConfirmedErase.ForRestart(arguments, null)),
                     restartService,
                     useCompatMode);
 
@@ -994,11 +994,11 @@ namespace MelsaRa.SafeErase.WinApp
 
         private static void CreateQuickTaskInstances()
         {
-            _ = DeleteFilesFoldersTask.Create();
-            _ = DeleteReportsTask.Create();
-            _ = DiskEraseTask.Create();
-            _ = FreeSpaceWipingTask.Create();
-            _ = SecureMoveTask.Create();
+            DeleteFilesFoldersTask.Create();
+            DeleteReportsTask.Create();
+            DiskEraseTask.Create();
+            FreeSpaceWipingTask.Create();
+            SecureMoveTask.Create();
         }
 
         /// <summary>
@@ -1010,12 +1010,12 @@ namespace MelsaRa.SafeErase.WinApp
         {
             switch (_contextMenuFunction)
             {
-                case ContextMenuFunction.DeleteRecyclerBin:
+                case ContextMenuFunction.RecycleBin:
                     // Touch the static Instance to trigger construction
                     _ = DeleteRecyclerTask.Instance;
                     break;
                 default:
-                    _ = DeleteFilesFoldersTask.Create();
+                    DeleteFilesFoldersTask.Create();
                     break;
             }
         }

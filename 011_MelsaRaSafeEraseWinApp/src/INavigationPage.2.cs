@@ -9,7 +9,7 @@ public interface INavigationPage
     int HelpTopicId { get; }
 
     /// <summary>Called immediately before the host switches to this page.</summary>
-    void OnNavigatedTo(object? parameter);
+    void OnNavigatedTo(object? parameter = null);
 
     /// <summary>Lets the page veto leaving it (for example a running erase).</summary>
     bool CanNavigateAway();

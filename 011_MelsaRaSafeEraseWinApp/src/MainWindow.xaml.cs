@@ -938,7 +938,7 @@ public partial class MainWindow : IEraseOperationHost
 		}
 
 		// ensure that EULA options are ok
-		EULADialog.EULAOptions options = SharedGlobals.DefaultEULAOptions;
+		EULADialog.EULAOptions options = Configuration.Globals.DefaultEULAOptions;
 		options.CallingAssembly = Assembly.GetExecutingAssembly();
 		options.ShowEULAOnly = true;
 

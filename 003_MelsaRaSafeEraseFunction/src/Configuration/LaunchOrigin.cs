@@ -81,5 +81,8 @@ public static class LaunchOrigin
         StartedByThisProgram = true;
         RestartingProcessId = processId;
         Requester = comma < 0 ? null : value.Substring(comma + 1);
+
+        // The restarting program waits until its parent has been read here.
+        MelsaRa.Shared.Lib.Base.Support.RestartHandshake.ConfirmParentRead(processId);
     }
 }

@@ -107,6 +107,9 @@ public class BaseTask
   {
   }
 
+  /// <summary>Drops the user's selection; the predefined targets stay.</summary>
+  public void ClearSelectedObjects() => UserSelectedEraseTargets?.Clear();
+
   /// <summary>
   /// Expands targets to erasable items; entries that do not exist are skipped. A folder becomes
   /// its files and subfolders (and itself unless PreserveRoot is set), unless

@@ -24,7 +24,7 @@ internal static class FilesEraseJob
         task?.ClearSelectedObjects();
 
         if (paths.Count > 0)
-            task?.AddObjectNamesToSelectedObjects([.. paths], addToDatabase: true);
+            task?.AddObjectNamesToSelectedObjects([.. paths], true);
 
         // The count is checked on the task rather than on the paths, because the task decides
         // which names become erase targets.

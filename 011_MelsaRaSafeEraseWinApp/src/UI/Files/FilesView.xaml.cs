@@ -62,7 +62,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Files {
         public int HelpTopicId => _isJobStep ? 205 : 201;
 
         public void OnNavigatedTo(object? parameter) {
-            if (parameter is FilesStep step && step == FilesStep.Add) {
+            if (parameter is FilesStep step && step == FilesStep.ReviewJob) {
                 _ = LoadFromTaskAsync();
             } else if (_isJobStep) {
                 UpdateHeader();

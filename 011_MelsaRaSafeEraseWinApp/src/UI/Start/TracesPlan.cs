@@ -6,7 +6,6 @@ using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities.Common;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.Services.Migration;
-using MelsaRa.SafeErase.WinApp.UI.Binding;
 using MelsaRa.SafeErase.WinApp.UI.Controls;
 using MelsaRa.SafeErase.WinApp.UI.Privacy;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using MelsaRa.SafeErase.WinApp.UI.Workflows;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.Shared.Lib.UI.Controls;
 
