@@ -916,7 +916,7 @@ public partial class MainWindow : IEraseOperationHost
 
 		bool success;
 		using (new WaitCursor())
-			success = await Task.Run(App.RestartService);
+			success = await Task.Run(App.RestartService) == App.ServiceRestartResult.Restarted;
 
 		if (!success)
 			MessageBoxEx.Show(Strings.RestartServiceFailed, SharedGlobals.ApplicationName, icon: MessageBoxImage.Error);
@@ -1147,9 +1147,9 @@ public partial class MainWindow : IEraseOperationHost
 		Close();
 	}
 
-	private static void Shutdown() => App.RequestPowerAction(reboot: false, waitForChoice: true);
+	private static void Shutdown() => App.RequestPowerAction(restart: false);
 
-	private static void Restart() => App.RequestPowerAction(reboot: true, waitForChoice: true);
+	private static void Restart() => App.RequestPowerAction(restart: true);
 
 	// ---------------------------------------------------------------- Logic
 

@@ -10,6 +10,10 @@ namespace MelsaRa.SafeErase.WinApp.Licensing;
 /// </summary>
 class AppLiveUpdate : LiveUpdate
 {
+	public AppLiveUpdate(AppClientLicense license) : base(license)
+	{
+	}
+
 	/// <inheritdoc />
 	/// <returns>True if update check is done, otherwise false.</returns>
 	internal bool DoUpdateCheck(bool force)

@@ -40,7 +40,11 @@ public static class ProcessManager
     }
 
     /// <summary>Restarts Windows; <paramref name="force"/> closes programs without asking.</summary>
-    public static void Restart(bool force) => RunShutdown("/r", force);
+    public static void Restart(bool force)
+    {
+        RestartWatchdog.Arm();
+        RunShutdown("/r", force);
+    }
 
     /// <summary>Shuts Windows down; <paramref name="force"/> closes programs without asking.</summary>
     public static void Shutdown(bool force) => RunShutdown("/s", force);

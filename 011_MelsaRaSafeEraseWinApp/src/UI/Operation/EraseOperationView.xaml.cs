@@ -16,6 +16,7 @@ using MelsaRa.SafeErase.Function.Progress;
 using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities.Common;
+using MelsaRa.SafeErase.Function.Utilities;
 using static MelsaRa.SafeErase.Function.Utilities.Constants;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.EldaDor;
