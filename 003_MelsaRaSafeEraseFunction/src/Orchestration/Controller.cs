@@ -169,6 +169,23 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 /// Default: DISKID_NOT_DEFINED.
                 /// </summary>
                 public int DiskId { get; set; }
+
+                /// <summary>A problem that does not fail the item (from the command's IsWarning).</summary>
+                public bool IsWarning { get; set; }
+
+                /// <summary>A failed result that adds to the run's error count.</summary>
+                public bool CountsAsFailedItem { get; set; }
+
+                /// <summary>The Win32 error the command reported for the failed item; 0 when none.</summary>
+                public uint ErrorCode { get; set; }
+
+                /// <summary>Why the complete erase log could not be written (where it was to go); empty otherwise.</summary>
+                public string EraseLogError { get; set; }
+
+                /// <summary>The erasure record of the run: where it was saved, a note, or why it failed.</summary>
+                public string SavedErasureRecordPath { get; set; }
+                public string ErasureRecordNote { get; set; }
+                public string ErasureRecordError { get; set; }
             }
         }
 
@@ -204,6 +221,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
         private static XmlReport _report;
         // Per-run rotating erase log. Opened in StartProcessing and disposed when the run ends.
         private static EraseLogSink _eraseLog;
+        private static string _eraseLogError = string.Empty;
         private static string _saveReportFolder;
         private CancellationTokenSource _cancellationTokenSource;
         private Task _processingTask;
@@ -265,6 +283,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     209715200L);
                 // TryCreate may return null. The run then goes on without an erase log.
                 _eraseLog?.WriteHeader(_report);
+                _eraseLogError = _eraseLog == null ? eraseLogFolder : string.Empty;
             }
 
             ServiceInterface.WriteToLog($"Starting task processing");
@@ -551,6 +570,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     progress.DataAmount = Helper.GetReadableFileSize(execState.TotalBytesToDo);
                     progress.DiskId = execState.DiskId;
                     progress.DataGridStatusMessage = progress.ItemCount;
+                    progress.IsWarning = execState.IsWarning;
+                    progress.ErrorCode = execState.ErrorCode;
                     // Reine Fortschritts-Aktualisierungen (ohne Fehler, Log-Nachricht oder Status)
                     // erzeugen keine neue Zeile.
                     if (!string.IsNullOrEmpty(execState.ErrMsg)) {
@@ -676,7 +697,10 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     InvokeEngineProgressMessage(progress);
                 }
                 else {
-                    if (progress.Result == false) Interlocked.Increment(ref _errorCount);
+                    if (progress.Result == false) {
+                        Interlocked.Increment(ref _errorCount);
+                        progress.CountsAsFailedItem = true;
+                    }
                     InvokeEngineProgressMessage(progress);
                 }
             }
@@ -796,6 +820,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             e.TaskExecutionFinished = true;
             // Pass the erase log path to the UI.
             e.SavedEraseLogPath = _eraseLog?.PrimaryPath ?? string.Empty;
+            e.EraseLogError = _eraseLogError;
             InvokeEngineProgressMessage(e);
             SendEngineFinished(e);
         }
@@ -841,6 +866,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             e.Result = true;
             // Reveal the (partial) erase log for aborted runs too.
             e.SavedEraseLogPath = _eraseLog?.PrimaryPath ?? string.Empty;
+            e.EraseLogError = _eraseLogError;
             InvokeEngineProgressMessage(e);
             SendEngineFinished(e);
         }

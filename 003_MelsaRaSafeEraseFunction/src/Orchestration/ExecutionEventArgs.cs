@@ -36,6 +36,8 @@ public class ExecutionEventArgs:EventArgs
 	public string Status { get; set; }
 	/// <summary>The step finished, but with something the user should look at.</summary>
 	public bool IsWarning { get; set; }
+	/// <summary>The Win32 error of a failed item; 0 when none.</summary>
+	public uint ErrorCode { get; set; }
 	public long TotalBytesToDo { get; set; }
 	public int DiskId { get; set; }
 	public BaseTask Task { get; private set; }

@@ -61,7 +61,7 @@ public partial class DrivesView : UserControl, INavigationPage
         InitializeComponent();
         _componentsCreated = true;
         DrivesGrid.ItemsSource = _rows;
-        Footer.MovePreviousCallback = () => MainWindow.Instance?.NavigateTo(NavTarget.Start, null, canceling: true);
+        Footer.MovePreviousCallback = () => MainWindow.Instance?.NavigateTo(NavTarget.Start, null, askToLeave: true);
         Footer.MoveNextCallback = StartErase;
         LockPanel.OpenSettingsCallback = () => MainWindow.Instance?.OpenSettingsDialog("freespace");
         MethodPicker.SelectedMethod = SharedConfig.UserSettings.StdMethod;

@@ -113,7 +113,7 @@ public static class FortressLogs
 			ShareCopyOutcome outcome = await Task.Run(() =>
 			{
 				// Bis zu 30 s warten, bis kein Lauf mehr aktiv ist.
-				for (int i = 0; i < 300 && Controller.IsRunInProgress; i++) Thread.Sleep(100);
+				for (int i = 0; i < 300 && Controller.IsBusy; i++) Thread.Sleep(100);
 				List<string> sources = new();
 				sources.AddRange(SafeEntries(run.Folder));
 				sources.AddRange(AppLogFiles());

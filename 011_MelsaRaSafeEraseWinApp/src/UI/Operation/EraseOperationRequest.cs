@@ -8,8 +8,8 @@ namespace MelsaRa.SafeErase.WinApp.UI.Operation;
 public sealed record EraseOperationRequest(
     EraseMethod Method,
     bool IsSsd,
-    bool OnlyAnalyze,
-    bool ShutdownAfter,
+    bool OnlyAnalyze = false,
+    bool ShutdownAfter = false,
     bool? SaveReport = null)
 {
     /// <summary>

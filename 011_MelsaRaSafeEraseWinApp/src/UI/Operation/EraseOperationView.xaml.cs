@@ -306,7 +306,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
         _started = true;
         // The refusal is checked before any state is set, so a refused start never touches the
         // timers, the counters or the task list.
-        if (Controller.IsRunInProgress)
+        if (Controller.IsBusy)
         {
             ShowStartRefused();
             return;

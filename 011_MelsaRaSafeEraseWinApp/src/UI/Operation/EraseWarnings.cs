@@ -37,7 +37,7 @@ internal static class EraseWarnings
 
     /// <summary>True while an erase operation is running.</summary>
     public static bool IsEraseRunning =>
-        MelsaRa.SafeErase.Function.Orchestration.Controller.IsRunInProgress
+        MelsaRa.SafeErase.Function.Orchestration.Controller.IsBusy
         || (MainWindow.Instance?.IsEraseOperationRunning ?? false);
 
     /// <summary>
@@ -87,7 +87,7 @@ internal static class EraseWarnings
         if (continueWith != null)
         {
             LoggingService.WriteToLog("Erase start: the program runs without elevation, the Agent service erases only for administrators; restarting as administrator, the new program continues with the confirmed erase");
-            if (!((App)Application.Current).RestartApp(runAsAdmin: true, steps: continueWith))
+            if (!((App)Application.Current).RestartApp(restartAsAdmin: true, continueWith: continueWith))
                 LoggingService.WriteToLog("Restart as administrator failed or the UAC prompt was declined, nothing is erased");
             // Returns false even after a successful restart. When elevation is needed, this
             // process never starts the erase.
@@ -109,7 +109,7 @@ internal static class EraseWarnings
 
         // Restarts without steps, unlike the path above, so the elevated program does not continue
         // the erase by itself.
-        if (!((App)Application.Current).RestartApp(runAsAdmin: true))
+        if (!((App)Application.Current).RestartApp(restartAsAdmin: true))
             LoggingService.WriteToLog("Restart as administrator failed or the UAC prompt was declined, nothing is erased");
         return false;
     }
