@@ -60,7 +60,9 @@ namespace MelsaRa.SafeErase.Function
             CopySafeEraseToRecoveryWim = 4,
             UnmountRecoveryWim = 5,
             // the Recovery Manager completed the wim work and stopped the service.
-            RecoveryReady = 6
+            RecoveryReady = 6,
+            // The engine (agent or local executor) cannot be reached; the program closes.
+            CannotAccessEngine = 7
         }
         #endregion public types
 

@@ -22,7 +22,7 @@ namespace MelsaRa.SafeErase.Function.Utilities
         /// The constructor indexes MethodBriefDescriptions and MethodCycles, so an EraseMethod
         /// missing from either throws KeyNotFoundException. HelpId is always 11.
         /// </summary>
-        public struct TMethod
+        public class TMethod
         {
             public readonly string Description;
             public readonly EraseMethod Method;
@@ -41,11 +41,11 @@ namespace MelsaRa.SafeErase.Function.Utilities
 
             public bool IsSolidErase
             {
-                readonly get { return sp; }
+                get { return sp; }
                 set { sp = value; }
             }
 
-            public readonly string Name
+            public string Name
             {
                 get
                 {
@@ -55,9 +55,9 @@ namespace MelsaRa.SafeErase.Function.Utilities
                 }
             }
 
-            public readonly string CyclesText { get { return Cycles.ToString(); } }
+            public string CyclesText { get { return Cycles.ToString(); } }
 
-            public override readonly string ToString()
+            public override string ToString()
             {
                 // A single cycle uses the singular template. Gutmann uses the plural one
                 // with 35.

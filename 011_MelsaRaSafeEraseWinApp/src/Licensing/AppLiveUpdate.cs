@@ -24,7 +24,7 @@ class AppLiveUpdate : LiveUpdate
 			return false;
 
 		// Don't perform update check if running erase.
-		if (EraseActivity.IsActive)
+		if (MelsaRa.SafeErase.Function.Orchestration.Controller.IsBusy)
 			return false;
 
 		base.DoUpdateCheck(force);
@@ -42,7 +42,7 @@ class AppLiveUpdate : LiveUpdate
 			return false;
 
 		// Don't perform update check if running erase.
-		if (EraseActivity.IsActive)
+		if (MelsaRa.SafeErase.Function.Orchestration.Controller.IsBusy)
 			return false;
 
 		base.CheckForLiveUpdateAfterExit();

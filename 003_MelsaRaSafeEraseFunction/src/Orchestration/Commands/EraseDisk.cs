@@ -155,7 +155,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 				switch (objectToDelete)
 				{
 					case DiskTarget dTarget:
-						ServiceInterface.EraseDisk(dTarget.DiskId, (int)selectedErasureMethod, analyzeOnly, cancellationToken);
+						ServiceInterface.EraseDisk(dTarget.DiskId, (int)selectedErasureMethod, analyzeOnly, cancellationToken, formatAfterErase: dTarget.FormatAfterErase);
 						break;
 					case PartitionTarget pTarget:
 						ServiceInterface.EraseRegion(pTarget.DiskId, pTarget.RegionId, (int)selectedErasureMethod, analyzeOnly, cancellationToken);

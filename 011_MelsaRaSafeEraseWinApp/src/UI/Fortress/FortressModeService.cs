@@ -402,7 +402,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Fortress
 			// main window or the emergency activity alone.
 			if (!Controller.IsBusy
 				&& MainWindow.Instance?.IsEraseOperationRunning != true
-				&& !EraseActivity.IsActive)
+				&& !MelsaRa.SafeErase.Function.Orchestration.Controller.IsBusy)
 			{
 				return true;
 			}

@@ -985,7 +985,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
                 ButtonMiddleResult = Strings.ContinueStop,
                 ButtonLeftText = Strings.StopNow,
                 ButtonLeftResult = Strings.StopNow,
-                MessageIcon = Function.Orchestration.MessageChannel.EIcon.QUESTION,
+                MessageIcon = Function.Orchestration.MessageChannel.EIcon.Question,
                 DefaultDialogResult = Strings.DontStop
             });
             msgBox.ShowDialog();

@@ -576,12 +576,12 @@ namespace MelsaRa.SafeErase.WinApp.UI.Start
                 string tasks = last.XmlReportTasks.Count > 0
                                    ? string.Join(", ", last.XmlReportTasks.Take(2))
                                    : string.Empty;
-                // Any status other than OK, Warning or Exception reads as aborted.
+                // Any status other than Success, Warning or Error reads as aborted.
                 string result = last.ReportStatus switch
                                     {
-                                        XmlReportStatus.OK        => Strings.Status_Cleanup_Success,
+                                        XmlReportStatus.Success   => Strings.Status_Cleanup_Success,
                                         XmlReportStatus.Warning   => Strings.Status_Cleanup_Warnings,
-                                        XmlReportStatus.Exception => Strings.Status_Cleanup_Failed,
+                                        XmlReportStatus.Error     => Strings.Status_Cleanup_Failed,
                                         _                         => Strings.Status_Cleanup_Aborted,
                                     };
                 return string.Format(Strings.Status_LastCleanup, last.CreationDate.ToString("g"), tasks, result);

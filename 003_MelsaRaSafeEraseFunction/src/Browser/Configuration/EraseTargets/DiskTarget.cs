@@ -40,6 +40,9 @@ public class DiskTarget : EraseTarget
   [XmlIgnore]
   public DiskConnection? Connection { get; set; }
 
+  /// <summary>Format the disk once it is erased (the drive page's option).</summary>
+  public bool FormatAfterErase { get; set; }
+
   [XmlIgnore]
   public StorageDeviceInfo? Device { get; set; }
 

@@ -9,5 +9,11 @@ public enum XmlBusType
   ebtBusTypeUsb,
   ebtBusTypeSd,
   ebtBusTypeMmc,
-  ebtBusTypeFileBackedVirtual
+  ebtBusTypeFileBackedVirtual,
+
+  /// <summary>
+  /// The BlueCon device's data partition, where the WinApp keeps the reports in BlueCon mode. The
+  /// engine's disk list (ManagedMethods) reports no such bus.
+  /// </summary>
+  MultiData
 }

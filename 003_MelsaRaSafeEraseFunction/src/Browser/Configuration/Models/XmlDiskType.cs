@@ -8,5 +8,12 @@ public enum XmlDiskType
   Unknown,
   HDD,
   SSD,
-  FLOPPY
+  FLOPPY,
+
+  // The names the WinApp reads the same kinds under. Solid erase (the SSD method) is offered for
+  // every SSD.
+  Ssd = SSD,
+  SolidStateDrive = SSD,
+  DiskTypeSSD_SolidErase = SSD,
+  FloppyDisk = FLOPPY
 }

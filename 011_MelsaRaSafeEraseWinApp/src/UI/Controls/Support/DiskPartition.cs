@@ -252,8 +252,8 @@ public class DiskPartition : ObservableObject
     // Item may be a DiskTarget or a PartitionTarget; each carries its own
     // BusType and DiskType.
     public bool IsNotBusTypeUsb =>
-        (Item as DiskTarget)?.BusType != DiskTarget.TDiskBusTypes.USB
-        && (Item as PartitionTarget)?.BusType != DiskTarget.TDiskBusTypes.USB;
+        (Item as DiskTarget)?.BusType != XmlBusType.ebtBusTypeUsb
+        && (Item as PartitionTarget)?.BusType != XmlBusType.ebtBusTypeUsb;
 
     public bool IsNotDiskTypeFloppy =>
         (Item as DiskTarget)?.DiskType != XmlDiskType.FloppyDisk

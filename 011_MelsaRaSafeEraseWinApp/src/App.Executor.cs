@@ -1,0 +1,26 @@
+using MelsaRa.SafeErase.Function;
+
+namespace MelsaRa.SafeErase.WinApp;
+
+public partial class App
+{
+    /// <summary>
+    /// Creates the operation executor (agent or in-process, see CreateOperationExecutor) before
+    /// anything needs it. Without one the program cannot erase: the agent error is shown and the
+    /// program closes.
+    /// </summary>
+    private bool InitializeOperationExecutor()
+    {
+        try
+        {
+            ServiceInterface.GetExecutor();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Internals.Log?.Error(ex, "The operation executor could not be created");
+            InterfaceCallback(ServiceInterface.ServiceAction.CannotAccessEngine, 0, ex.Message);
+            return false;
+        }
+    }
+}
