@@ -315,8 +315,12 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             }
         }
 
-        public static void Start(Collection<BaseTask> tasksToDo, EraseMethod method, bool onlyAnalyze, bool autoSaveReportAfterExecution, string reportSaveFolder, bool isAutoClean) {
+        /// <summary>False, with nothing started, while another run is in progress.</summary>
+        public static bool Start(Collection<BaseTask> tasksToDo, EraseMethod method, bool onlyAnalyze, bool autoSaveReportAfterExecution, string reportSaveFolder, bool isAutoClean) {
+            if (IsBusy)
+                return false;
             Instance.StartProcessing(tasksToDo, method, onlyAnalyze, autoSaveReportAfterExecution, reportSaveFolder, isAutoClean);
+            return true;
         }
 
         /// <summary>

@@ -174,7 +174,7 @@ namespace MelsaRa.SafeErase.Function.Utilities
         /// comes last. Adding the disk after its regions lets its disabled flag reflect them.
         /// </summary>
         public static List<EraseTarget> GetDrivesAndRegions(bool excludeRawPartitions, bool excludeUnpartitionedAreas,
-            bool disableDisks, bool disableRegions)
+            bool disableDisks = false, bool disableRegions = false)
         {
             var fileSystemObjectList = new List<EraseTarget>();
 
