@@ -157,5 +157,16 @@ public static class SharedConfig
         public string MethodForPE { get; set; } = string.Empty;
         public string? PrivacyCategories { get; set; }
         public string? ReportGroupsCollapsed { get; set; }
+        /// <summary>The browsers (catalog keys) the user took out of the privacy clean-up; all others are in.</summary>
+        public List<string> DeselectedBrowsers { get; set; } = [];
+
+        public bool IsBrowserSelected(string browserKey) => !DeselectedBrowsers.Contains(browserKey, StringComparer.OrdinalIgnoreCase);
+
+        public void SetBrowserSelected(string browserKey, bool selected)
+        {
+            DeselectedBrowsers.RemoveAll(key => string.Equals(key, browserKey, StringComparison.OrdinalIgnoreCase));
+            if (!selected)
+                DeselectedBrowsers.Add(browserKey);
+        }
     }
 }
