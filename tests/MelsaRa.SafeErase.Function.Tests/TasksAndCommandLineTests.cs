@@ -126,8 +126,9 @@ public sealed class TasksAndCommandLineTests
     public void User_settings_are_saved_and_loaded_again()
     {
         Assert.True(Tree.Value); // local app data in the test's home
+        Assert.True(SharedConfig.Load(false)); // the settings files of that home
         SharedConfig.UserSettings.CbLockVolume = "AlwaysUnlock";
-        SharedConfig.UserSettings.Save();
+        Assert.True(SharedConfig.UserSettings.Save());
 
         Assert.True(SharedConfig.Load(false));
         Assert.Equal("AlwaysUnlock", SharedConfig.UserSettings.CbLockVolume);

@@ -83,6 +83,7 @@ public static class LaunchOrigin
         Requester = comma < 0 ? null : value.Substring(comma + 1);
 
         // The restarting program waits until its parent has been read here.
-        MelsaRa.Shared.Lib.Base.Support.RestartHandshake.ConfirmParentRead(processId);
+        if (OperatingSystem.IsWindows())
+            MelsaRa.Shared.Lib.Base.Support.RestartHandshake.ConfirmParentRead(processId);
     }
 }
