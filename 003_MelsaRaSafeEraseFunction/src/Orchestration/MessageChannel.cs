@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using MelsaRa.SafeErase.Function.Utilities;
+using MelsaRa.SafeErase.Resources.Properties;
 
 namespace MelsaRa.SafeErase.Function.Orchestration;
 
@@ -152,6 +153,14 @@ public class MessageChannel
 		_pressedButtonResult=res??string.Empty;
 		WaitHandle.Set();
 	}
+
+	/// <summary>
+	/// The answer a question closed without a button (Escape, the close button) counts as: the
+	/// result of its No button, or no answer (empty) when it has none.
+	/// </summary>
+	public static string CancelResult(QuestionParameter parameter) =>
+		new[] { parameter.ButtonRightResult, parameter.ButtonMiddleResult, parameter.ButtonLeftResult }
+			.FirstOrDefault(result => result == Strings.No) ?? string.Empty;
 
 	public static string PressedButtonResult
 	{
