@@ -872,6 +872,7 @@ namespace MelsaRa.SafeErase.WinApp
 
             Internals.Log?.Info("Instanzen der Tasks anlegen");
             
+            CreatingInstances = true;
             try 
             {
                 if (IsContextMenuStart)
@@ -895,6 +896,10 @@ namespace MelsaRa.SafeErase.WinApp
             catch (Exception ex) 
             {
                 Internals.Log?.Error("Failed to create task instances", ex);
+            }
+            finally
+            {
+                CreatingInstances = false;
             }
 
             // Set default reports folder if not yet initialized
