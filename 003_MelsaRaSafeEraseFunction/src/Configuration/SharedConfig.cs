@@ -88,6 +88,10 @@ public static class SharedConfig
         return !reset || (GlobalSettings.Save() & UserSettings.Save());
     }
 
+    /// <summary>The settings files there are, for a copy of the program elsewhere (Fortress mode).</summary>
+    public static IEnumerable<string> GetSettingsFiles()
+        => new[] { GlobalSettingsFilename, UserSettingsFilename }.Where(File.Exists).ToList();
+
     /// <summary>
     /// A stored reports folder that no longer exists (a removed drive, another computer's path)
     /// falls back to the default one.
@@ -157,6 +161,16 @@ public static class SharedConfig
         public string MethodForPE { get; set; } = string.Empty;
         public string? PrivacyCategories { get; set; }
         public string? ReportGroupsCollapsed { get; set; }
+        /// <summary>Free-space wiping's advanced mode (FreeSpaceWipingTask.Parameter.AdvancedWiping).</summary>
+        public bool AdvancedFreeSpaceWiping { get; set; }
+
+        /// <summary>Who erases, as the reports name them (a policy value wins, see GlobalSettings).</summary>
+        public string ReportOperatorName { get; set; } = string.Empty;
+        public string ReportOperatorTitle { get; set; } = string.Empty;
+        public string ReportOperatorOrganization { get; set; } = string.Empty;
+        public string ReportOperatorLocation { get; set; } = string.Empty;
+        public string ReportOperatorContact { get; set; } = string.Empty;
+
         /// <summary>The browsers (catalog keys) the user took out of the privacy clean-up; all others are in.</summary>
         public List<string> DeselectedBrowsers { get; set; } = [];
 

@@ -36,6 +36,7 @@ namespace MelsaRa.SafeErase.Function.Tasks
                     Parameter.EraseClusterTips = SharedConfig.UserSettings.EraseClusterTips;
                     Parameter.EraseFreeSpace = SharedConfig.UserSettings.EraseFreeSpace && CommonUtilities.UserIsAdministrator;
                     Parameter.EraseMFTRecords = SharedConfig.UserSettings.EraseMFT;
+                    Parameter.AdvancedWiping = SharedConfig.UserSettings.AdvancedFreeSpaceWiping;
 
                     AllTasks.Add(TaskGuid, _instance);
 
@@ -66,6 +67,7 @@ namespace MelsaRa.SafeErase.Function.Tasks
             Parameter.EraseClusterTips = SharedConfig.UserSettings.EraseClusterTips;
             Parameter.EraseFreeSpace = SharedConfig.UserSettings.EraseFreeSpace && CommonUtilities.UserIsAdministrator;
             Parameter.EraseMFTRecords = SharedConfig.UserSettings.EraseMFT;
+            Parameter.AdvancedWiping = SharedConfig.UserSettings.AdvancedFreeSpaceWiping;
 
             AllTasks.Add(TaskGuid, _instance);
 

@@ -34,5 +34,17 @@ public class GlobalSettings : SettingsBase
         }
     }
 
+    /// <summary>
+    /// The report operator as the administrator's policy sets it (Policies key); empty when not
+    /// set, and then the user's own entry (UserSettings.ReportOperator*) is used.
+    /// </summary>
+    public static string Policy_ReportOperatorName => ReadPolicy("ReportOperatorName");
+    public static string Policy_ReportOperatorTitle => ReadPolicy("ReportOperatorTitle");
+    public static string Policy_ReportOperatorOrganization => ReadPolicy("ReportOperatorOrganization");
+    public static string Policy_ReportOperatorLocation => ReadPolicy("ReportOperatorLocation");
+    public static string Policy_ReportOperatorContact => ReadPolicy("ReportOperatorContact");
+
+    private static string ReadPolicy(string valueName) => SettingClass_Legacy.ReadFromRegistry(string.Empty, valueName, true);
+
     public static GlobalSettings Load(string fileName) => SettingsBase.Load<GlobalSettings>(fileName) ?? new();
 }
