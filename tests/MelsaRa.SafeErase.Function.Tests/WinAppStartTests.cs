@@ -1,6 +1,7 @@
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Reporting;
 
 namespace MelsaRa.SafeErase.Function.Tests;
 
@@ -50,5 +51,22 @@ public sealed class WinAppStartTests
         FreeSpaceLeftovers.RemoveFrom(root);
 
         Assert.Equal(["keep.tmp"], Directory.EnumerateFileSystemEntries(root).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void Logs_are_copied_into_a_run_folder_and_a_missing_source_is_listed_as_failed()
+    {
+        string source = Directory.CreateTempSubdirectory("logs").FullName;
+        File.WriteAllText(Path.Combine(source, "app.log"), "x");
+        Directory.CreateDirectory(Path.Combine(source, "run", "sub"));
+        File.WriteAllText(Path.Combine(source, "run", "sub", "erase.log"), "y");
+        string folder = LogFolder.Create(Directory.CreateTempSubdirectory("target").FullName, "PC", new DateTime(2026, 1, 2, 3, 4, 5));
+
+        LogCopyResult result = LogFolder.Copy([Path.Combine(source, "app.log"), Path.Combine(source, "run"), Path.Combine(source, "gone.log")], folder);
+
+        Assert.Equal("PC_2026-01-02_03-04-05", Path.GetFileName(folder));
+        Assert.Equal((2, false), (result.Copied, result.Success));
+        Assert.Equal([Path.Combine(source, "gone.log")], result.Failed);
+        Assert.True(File.Exists(Path.Combine(folder, "run", "sub", "erase.log")));
     }
 }
