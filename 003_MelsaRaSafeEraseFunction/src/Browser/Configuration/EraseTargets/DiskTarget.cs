@@ -41,10 +41,15 @@ public class DiskTarget : EraseTarget
   public DiskConnection? Connection { get; set; }
 
   /// <summary>Format the disk once it is erased (the drive page's option).</summary>
+  [XmlIgnore]
   public bool FormatAfterErase { get; set; }
 
   [XmlIgnore]
   public StorageDeviceInfo? Device { get; set; }
+
+  /// <summary>The device's storage bus (STORAGE_BUS_TYPE), 0 when the device is not known.</summary>
+  [XmlIgnore]
+  public int StorageBusType => Device?.StorageBusType ?? 0;
 
   [XmlIgnore]
   public override string TargetType => "Disk";
