@@ -8,5 +8,8 @@ public enum FortressActionKind
     /// </summary>
     Primary,
     Secondary,
-    Danger
+    Danger,
+
+    // FortressView's name for the destructive confirmation.
+    Destructive = Danger
 }

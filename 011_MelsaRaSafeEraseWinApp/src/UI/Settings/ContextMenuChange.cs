@@ -8,5 +8,9 @@ internal enum ContextMenuChange
     /// </summary>
     Done,
     Failed,
-    AfterSignIn
+    AfterSignIn,
+
+    // ShellIntegration's names for the same outcome: registered, shown once the shell picks it up.
+    DoneAfterRestart = AfterSignIn,
+    DoneNotImmediately = AfterSignIn
 }
