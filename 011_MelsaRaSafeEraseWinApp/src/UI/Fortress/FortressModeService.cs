@@ -427,7 +427,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Fortress
 				if (MessageBoxEx.Show(Strings.Msg_RestartAsAdmin, Strings.Msg_RestartAsAdmin_Title,
 						MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
 				{
-					((App)System.Windows.Application.Current).RestartApp(asAdministrator: true);
+					((App)System.Windows.Application.Current).RestartApp(restartAsAdmin: true);
 				}
 
 				return false;

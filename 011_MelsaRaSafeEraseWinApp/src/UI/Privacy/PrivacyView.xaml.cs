@@ -57,7 +57,7 @@ public partial class PrivacyView : UserControl, INavigationPage
         BrowserDataList.ItemsSource = _browserDataRows;
         WindowsList.ItemsSource = _windowsRows;
         Footer.NextText = Strings.Privacy_Action;
-        Footer.MovePreviousCallback = () => MainWindow.Instance?.NavigateTo(NavTarget.Start, cancel: true);
+        Footer.MovePreviousCallback = () => MainWindow.Instance?.NavigateTo(NavTarget.Start, askToLeave: true);
         Footer.MoveNextCallback = StartErase;
 
         if (SessionUser.IsOtherUser)
