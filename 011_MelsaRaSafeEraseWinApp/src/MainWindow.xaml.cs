@@ -916,7 +916,7 @@ public partial class MainWindow : IEraseOperationHost
 
 		bool success;
 		using (new WaitCursor())
-			success = await Task.Run(App.RestartService);
+			success = await Task.Run(App.RestartService) == App.ServiceRestartResult.Restarted;
 
 		if (!success)
 			MessageBoxEx.Show(Strings.RestartServiceFailed, SharedGlobals.ApplicationName, icon: MessageBoxImage.Error);
@@ -938,7 +938,7 @@ public partial class MainWindow : IEraseOperationHost
 		}
 
 		// ensure that EULA options are ok
-		EULADialog.EULAOptions options = SharedGlobals.DefaultEULAOptions;
+		EULADialog.EULAOptions options = Configuration.Globals.DefaultEULAOptions;
 		options.CallingAssembly = Assembly.GetExecutingAssembly();
 		options.ShowEULAOnly = true;
 
@@ -1004,12 +1004,12 @@ public partial class MainWindow : IEraseOperationHost
 	/// <summary>
 	/// Any value not listed is shown as not licensed.
 	/// </summary>
-	private static AboutDialog.Parameters.LicenseValidityEnum MapLicenseValidity(DraroRio.LicenseValidityEnum validity) => validity switch
+	private static AboutDialog.Parameters.LicenseValidityEnum MapLicenseValidity(OOLicenseResult.LicenseValidityEnum validity) => validity switch
 	{
-		DraroRio.LicenseValidityEnum.NotLicensed => AboutDialog.Parameters.LicenseValidityEnum.NotLicensed,
-		DraroRio.LicenseValidityEnum.InvalidState => AboutDialog.Parameters.LicenseValidityEnum.InvalidState,
-		DraroRio.LicenseValidityEnum.Superseded => AboutDialog.Parameters.LicenseValidityEnum.Superseded,
-		DraroRio.LicenseValidityEnum.Ok => AboutDialog.Parameters.LicenseValidityEnum.Ok,
+		OOLicenseResult.LicenseValidityEnum.NotLicensed => AboutDialog.Parameters.LicenseValidityEnum.NotLicensed,
+		OOLicenseResult.LicenseValidityEnum.InvalidState => AboutDialog.Parameters.LicenseValidityEnum.InvalidState,
+		OOLicenseResult.LicenseValidityEnum.Superseded => AboutDialog.Parameters.LicenseValidityEnum.Superseded,
+		OOLicenseResult.LicenseValidityEnum.Ok => AboutDialog.Parameters.LicenseValidityEnum.Ok,
 		_ => AboutDialog.Parameters.LicenseValidityEnum.NotLicensed
 	};
 
@@ -1147,9 +1147,9 @@ public partial class MainWindow : IEraseOperationHost
 		Close();
 	}
 
-	private static void Shutdown() => App.RequestPowerAction(reboot: false, waitForChoice: true);
+	private static void Shutdown() => App.RequestPowerAction(restart: false);
 
-	private static void Restart() => App.RequestPowerAction(reboot: true, waitForChoice: true);
+	private static void Restart() => App.RequestPowerAction(restart: true);
 
 	// ---------------------------------------------------------------- Logic
 

@@ -171,13 +171,21 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 /// </summary>
                 public int DiskId { get; set; }
 
-                /// <summary>Where the run's erasure record was kept; empty when none was written.</summary>
+                /// <summary>A problem that does not fail the item (from the command's IsWarning).</summary>
+                public bool IsWarning { get; set; }
+
+                /// <summary>A failed result that adds to the run's error count.</summary>
+                public bool CountsAsFailedItem { get; set; }
+
+                /// <summary>The Win32 error the command reported for the failed item; 0 when none.</summary>
+                public uint ErrorCode { get; set; }
+
+                /// <summary>Why the complete erase log could not be written (where it was to go); empty otherwise.</summary>
+                public string EraseLogError { get; set; }
+
+                /// <summary>The erasure record of the run: where it was saved, a note, or why it failed.</summary>
                 public string SavedErasureRecordPath { get; set; }
-
-                /// <summary>A note on the erasure record (its signing or timestamp).</summary>
                 public string ErasureRecordNote { get; set; }
-
-                /// <summary>Why the erasure record could not be written.</summary>
                 public string ErasureRecordError { get; set; }
             }
         }
@@ -218,6 +226,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
         private static ErasureRecordCollector _erasureRecord;
         // Per-run rotating erase log. Opened in StartProcessing and disposed when the run ends.
         private static EraseLogSink _eraseLog;
+        private static string _eraseLogError = string.Empty;
         private static string _saveReportFolder;
         private CancellationTokenSource _cancellationTokenSource;
         private Task _processingTask;
@@ -290,6 +299,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     209715200L);
                 // TryCreate may return null. The run then goes on without an erase log.
                 _eraseLog?.WriteHeader(_report);
+                _eraseLogError = _eraseLog == null ? eraseLogFolder : string.Empty;
             }
 
             ServiceInterface.WriteToLog($"Starting task processing");
@@ -321,8 +331,12 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             }
         }
 
-        public static void Start(Collection<BaseTask> tasksToDo, EraseMethod method, bool onlyAnalyze, bool autoSaveReportAfterExecution, string reportSaveFolder, bool isAutoClean) {
+        /// <summary>False, with nothing started, while another run is in progress.</summary>
+        public static bool Start(Collection<BaseTask> tasksToDo, EraseMethod method, bool onlyAnalyze, bool autoSaveReportAfterExecution, string reportSaveFolder, bool isAutoClean) {
+            if (IsBusy)
+                return false;
             Instance.StartProcessing(tasksToDo, method, onlyAnalyze, autoSaveReportAfterExecution, reportSaveFolder, isAutoClean);
+            return true;
         }
 
         /// <summary>
@@ -608,6 +622,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     progress.DataAmount = Helper.GetReadableFileSize(execState.TotalBytesToDo);
                     progress.DiskId = execState.DiskId;
                     progress.DataGridStatusMessage = progress.ItemCount;
+                    progress.IsWarning = execState.IsWarning;
+                    progress.ErrorCode = execState.ErrorCode;
                     // Reine Fortschritts-Aktualisierungen (ohne Fehler, Log-Nachricht oder Status)
                     // erzeugen keine neue Zeile.
                     if (!string.IsNullOrEmpty(execState.ErrMsg)) {
@@ -733,7 +749,10 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     InvokeEngineProgressMessage(progress);
                 }
                 else {
-                    if (progress.Result == false) Interlocked.Increment(ref _errorCount);
+                    if (progress.Result == false) {
+                        Interlocked.Increment(ref _errorCount);
+                        progress.CountsAsFailedItem = true;
+                    }
                     InvokeEngineProgressMessage(progress);
                 }
             }
@@ -854,6 +873,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             e.TaskExecutionFinished = true;
             // Pass the erase log path to the UI.
             e.SavedEraseLogPath = _eraseLog?.PrimaryPath ?? string.Empty;
+            e.EraseLogError = _eraseLogError;
             InvokeEngineProgressMessage(e);
             SendEngineFinished(e);
         }
@@ -900,6 +920,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             e.Result = true;
             // Reveal the (partial) erase log for aborted runs too.
             e.SavedEraseLogPath = _eraseLog?.PrimaryPath ?? string.Empty;
+            e.EraseLogError = _eraseLogError;
             InvokeEngineProgressMessage(e);
             SendEngineFinished(e);
         }

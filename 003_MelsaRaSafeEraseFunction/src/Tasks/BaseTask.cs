@@ -108,6 +108,9 @@ public class BaseTask
   {
   }
 
+  /// <summary>Drops the user's selection; the predefined targets stay.</summary>
+  public void ClearSelectedObjects() => UserSelectedEraseTargets?.Clear();
+
   /// <summary>
   /// The task's existing targets as chosen (folders stay whole) and the browser databases it
   /// modifies, as files; each is reported to <paramref name="progress"/> as it is found.

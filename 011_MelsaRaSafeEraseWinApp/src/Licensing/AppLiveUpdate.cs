@@ -10,6 +10,10 @@ namespace MelsaRa.SafeErase.WinApp.Licensing;
 /// </summary>
 class AppLiveUpdate : LiveUpdate
 {
+	public AppLiveUpdate(AppClientLicense license) : base(license)
+	{
+	}
+
 	/// <inheritdoc />
 	/// <returns>True if update check is done, otherwise false.</returns>
 	internal bool DoUpdateCheck(bool force)
@@ -20,7 +24,7 @@ class AppLiveUpdate : LiveUpdate
 			return false;
 
 		// Don't perform update check if running erase.
-		if (EraseActivity.IsActive)
+		if (MelsaRa.SafeErase.Function.Orchestration.Controller.IsBusy)
 			return false;
 
 		base.DoUpdateCheck(force);
@@ -38,7 +42,7 @@ class AppLiveUpdate : LiveUpdate
 			return false;
 
 		// Don't perform update check if running erase.
-		if (EraseActivity.IsActive)
+		if (MelsaRa.SafeErase.Function.Orchestration.Controller.IsBusy)
 			return false;
 
 		base.CheckForLiveUpdateAfterExit();

@@ -16,8 +16,13 @@ public sealed class CookieKeepEntry : IEquatable<CookieKeepEntry>
         IncludeSubdomains = includeSubdomains;
     }
 
-    public string Domain { get; }
-    public bool IncludeSubdomains { get; }
+    /// <summary>For the XML settings file, which reads entries through their properties.</summary>
+    public CookieKeepEntry() : this(string.Empty, false)
+    {
+    }
+
+    public string Domain { get; set; }
+    public bool IncludeSubdomains { get; set; }
 
     public CookieKeepEntry Clone() => new(Domain, IncludeSubdomains);
 

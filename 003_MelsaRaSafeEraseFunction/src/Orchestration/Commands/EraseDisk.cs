@@ -155,7 +155,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 				switch (objectToDelete)
 				{
 					case DiskTarget dTarget:
-						ServiceInterface.EraseDisk(dTarget.DiskId, (int)selectedErasureMethod, analyzeOnly, cancellationToken);
+						ServiceInterface.EraseDisk(dTarget.DiskId, (int)selectedErasureMethod, analyzeOnly, cancellationToken, formatAfterErase: dTarget.FormatAfterErase);
 						break;
 					case PartitionTarget pTarget:
 						ServiceInterface.EraseRegion(pTarget.DiskId, pTarget.RegionId, (int)selectedErasureMethod, analyzeOnly, cancellationToken);
@@ -412,6 +412,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 					callBackArgs.Result = true; // random pass on the entire drive can return errmsgid:6 (also IF USER CLICK STOP IN VIEW FRMLOG)
 				callBackArgs.ExecutionFinished = true;
 				callBackArgs.ErrMsg = ManagedMethods.GetWin32ErrMsg(args.Win32Error);
+				callBackArgs.ErrorCode = (uint)args.Win32Error;
 				callBackArgs.DatagridViewLogRowMessage = callBackArgs.ErrMsg;
 				string serialNum = xMLFileSystemObject switch
 				{

@@ -24,7 +24,6 @@ using MelsaRa.SafeErase.WinApp.UI.Controls.Support;
 using MelsaRa.SafeErase.WinApp.UI.Dialogs;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 using MelsaRa.Shared.Lib.DiskControls.Drives;
-using MelsaRa.Shared.Lib.Native.Util;
 using MelsaRa.Shared.Lib.UI.Controls;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Drives;
@@ -62,7 +61,7 @@ public partial class DrivesView : UserControl, INavigationPage
         InitializeComponent();
         _componentsCreated = true;
         DrivesGrid.ItemsSource = _rows;
-        Footer.MovePreviousCallback = () => MainWindow.Instance?.NavigateTo(NavTarget.Start, null, canceling: true);
+        Footer.MovePreviousCallback = () => MainWindow.Instance?.NavigateTo(NavTarget.Start, null, askToLeave: true);
         Footer.MoveNextCallback = StartErase;
         LockPanel.OpenSettingsCallback = () => MainWindow.Instance?.OpenSettingsDialog("freespace");
         MethodPicker.SelectedMethod = SharedConfig.UserSettings.StdMethod;

@@ -16,7 +16,8 @@ using MelsaRa.SafeErase.Function.Progress;
 using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities.Common;
-using MelsaRa.SafeErase.Function.Utilities.Constants;
+using MelsaRa.SafeErase.Function.Utilities;
+using static MelsaRa.SafeErase.Function.Utilities.Constants;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.EldaDor;
 using MelsaRa.SafeErase.WinApp.Services.Migration;
@@ -305,7 +306,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
         _started = true;
         // The refusal is checked before any state is set, so a refused start never touches the
         // timers, the counters or the task list.
-        if (Controller.IsRunInProgress)
+        if (Controller.IsBusy)
         {
             ShowStartRefused();
             return;
@@ -984,7 +985,7 @@ public partial class EraseOperationView : UserControl, INavigationPage
                 ButtonMiddleResult = Strings.ContinueStop,
                 ButtonLeftText = Strings.StopNow,
                 ButtonLeftResult = Strings.StopNow,
-                MessageIcon = Function.Orchestration.MessageChannel.EIcon.QUESTION,
+                MessageIcon = Function.Orchestration.MessageChannel.EIcon.Question,
                 DefaultDialogResult = Strings.DontStop
             });
             msgBox.ShowDialog();

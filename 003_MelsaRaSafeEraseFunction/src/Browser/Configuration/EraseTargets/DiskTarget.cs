@@ -40,6 +40,10 @@ public class DiskTarget : EraseTarget
   [XmlIgnore]
   public DiskConnection? Connection { get; set; }
 
+  /// <summary>Format the disk once it is erased (the drive page's option).</summary>
+  [XmlIgnore]
+  public bool FormatAfterErase { get; set; }
+
   [XmlIgnore]
   public StorageDeviceInfo? Device { get; set; }
 
@@ -50,6 +54,9 @@ public class DiskTarget : EraseTarget
   /// <summary>Where the disk goes after the erasure, carried into the erasure record.</summary>
   [XmlIgnore]
   public MelsaRa.SafeErase.Function.Reporting.Records.RecordDisposition? Disposition { get; set; }
+  /// <summary>The device's storage bus (STORAGE_BUS_TYPE), 0 when the device is not known.</summary>
+  [XmlIgnore]
+  public int StorageBusType => Device?.StorageBusType ?? 0;
 
   [XmlIgnore]
   public override string TargetType => "Disk";
