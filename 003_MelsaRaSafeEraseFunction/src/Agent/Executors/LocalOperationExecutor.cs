@@ -28,6 +28,8 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
         private List<string> _trashFileList;
         private bool _isPaused;
         private bool _disposed;
+        private readonly object _resetLock = new object();
+        private (string JobId, ResetForSaleRequest Request, ResetForSaleCheck Check)? _resetJob;
 
         public LocalOperationExecutor()
         {
@@ -906,22 +908,66 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             return null;
         }
 
-        // Erasure records are kept by issue "Erasure records"; until then none is begun or stored.
-        public Guid? BeginErasureRecord(ErasureRecordStart start) => null;
-        public void SetErasureRecordTask(string task) { }
-        public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-        public RecordSigningStatus GetErasureRecordSigning() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-        public ErasureRecordChainReport GetErasureRecordChain() => throw new NotSupportedException("Erasure records come with issue \"Erasure records\".");
-        public string DeleteErasureRecord(Guid recordId) => "Erasure records are not available";
-        public string SetErasureRecordTimestamping(bool enabled, string url) => "Erasure records are not available";
-        public int StampPendingErasureRecords() => 0;
-        public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = "Erasure records are not available";
+        // Erasure records: kept in this process's record store.
+        public Guid? BeginErasureRecord(ErasureRecordStart start) => ErasureRecordStore.Default.Begin(start);
+        public void SetErasureRecordTask(string task) => ErasureRecordStore.Default.SetTask(task);
+        public ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end) => ErasureRecordStore.Default.Complete(recordId, end);
+        public RecordSigningStatus GetErasureRecordSigning() => ErasureRecordStore.Default.GetSigning();
+        public ErasureRecordChainReport GetErasureRecordChain() => ErasureRecordStore.Default.GetChain();
+        public string DeleteErasureRecord(Guid recordId) => ErasureRecordStore.Default.Delete(recordId);
+        public string SetErasureRecordTimestamping(bool enabled, string url) => ErasureRecordStore.Default.SetTimestamping(enabled, url);
+        public int StampPendingErasureRecords() => ErasureRecordStore.Default.StampPending();
+        public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = ErasureRecordStore.Default.SetSigningCertificate(thumbprint);
 
-        // Reset for sale comes with issue "Reset for sale"; until then it is refused.
-        public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
-        public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request) => throw new NotSupportedException("Reset for sale comes with issue \"Reset for sale\".");
-        public bool CancelResetForSale() => false;
-        public string StartResetForSale(string jobId) => "Reset for sale is not available";
+        public ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request) => ResetForSaleMachine.Check(request);
+
+        /// <summary>
+        /// Checks again and keeps the request as the one prepared reset, under a new id, when the
+        /// preconditions are met; a later prepare replaces it.
+        /// </summary>
+        public ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request)
+        {
+            var check = ResetForSaleMachine.Check(request);
+            lock (_resetLock)
+            {
+                _resetJob = null;
+                if (check.CanPrepare)
+                {
+                    check.JobId = Guid.NewGuid().ToString();
+                    _resetJob = (check.JobId, request, check);
+                }
+            }
+            Internals.Log?.Info("Reset for sale " + (check.JobId != null ? "prepared: " + check.JobId : "not prepared: " + string.Join(", ", check.Unmet)));
+            return check;
+        }
+
+        public bool CancelResetForSale()
+        {
+            lock (_resetLock)
+            {
+                bool prepared = _resetJob != null;
+                _resetJob = null;
+                return prepared;
+            }
+        }
+
+        /// <summary>Starts the prepared reset; it stays prepared (and can be taken back) when Windows refuses it.</summary>
+        public string StartResetForSale(string jobId)
+        {
+            lock (_resetLock)
+            {
+                if (_resetJob == null || _resetJob.Value.JobId != jobId)
+                {
+                    return $"No reset was prepared under {jobId}";
+                }
+                string failure = ResetForSaleMachine.Start(_resetJob.Value.Request, _resetJob.Value.Check);
+                if (failure == null)
+                {
+                    _resetJob = null;
+                }
+                return failure;
+            }
+        }
 
         private string GetPartitionDisplayName(PartitionData partitionData)
         {

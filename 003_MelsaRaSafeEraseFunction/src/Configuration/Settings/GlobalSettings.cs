@@ -44,6 +44,17 @@ public class GlobalSettings : SettingsBase
     public static string Policy_ReportOperatorLocation => ReadPolicy("ReportOperatorLocation");
     public static string Policy_ReportOperatorContact => ReadPolicy("ReportOperatorContact");
 
+    /// <summary>The administrator's policy for Reset for sale, read like the one above.</summary>
+    [XmlIgnore]
+    public bool Policy_AllowResetForSale
+    {
+        get
+        {
+            string value = SettingClass_Legacy.ReadFromRegistry(string.Empty, "AllowResetForSale", true);
+            return string.IsNullOrEmpty(value) || (bool.TryParse(value, out bool allowed) && allowed);
+        }
+    }
+
     private static string ReadPolicy(string valueName) => SettingClass_Legacy.ReadFromRegistry(string.Empty, valueName, true);
 
     public static GlobalSettings Load(string fileName) => SettingsBase.Load<GlobalSettings>(fileName) ?? new();
