@@ -21,6 +21,11 @@ public enum SupportDiskResult
     Pending,
     Erased,
     Failed,
+
+    // The erase run view's names for the same results.
+    NoChange = Pending,
+    Success = Erased,
+    Error = Failed,
 }
 
 /// <summary>Overall result of the run.</summary>
@@ -30,6 +35,11 @@ public enum SupportRunStatus
     Warnings,
     Errors,
     Aborted,
+
+    // The erase run view's names for the same states.
+    Warning = Warnings,
+    Error = Errors,
+    Cancelled = Aborted,
 }
 
 /// <summary>One erase target.</summary>
