@@ -1,8 +1,8 @@
 using System.Globalization;
-using MelsaRa.SafeErase.Function.Browser.Cookies;
 using Microsoft.Win32;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.DiskControls.Drives;
+using MelsaRa.SafeErase.Function.Browser.Cookies;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Configuration.Settings;
@@ -162,9 +162,9 @@ public static class SharedConfig
         public string MethodForPE { get; set; } = string.Empty;
         public string? PrivacyCategories { get; set; }
         public string? ReportGroupsCollapsed { get; set; }
-        public List<CookieKeepEntry> CookiesToKeep { get; set; } = [];
         /// <summary>Free-space wiping's advanced mode (FreeSpaceWipingTask.Parameter.AdvancedWiping).</summary>
         public bool AdvancedFreeSpaceWiping { get; set; }
+        public List<CookieKeepEntry> CookiesToKeep { get; set; } = [];
 
         /// <summary>Who erases, as the reports name them (a policy value wins, see GlobalSettings).</summary>
         public string ReportOperatorName { get; set; } = string.Empty;

@@ -183,9 +183,13 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 /// <summary>Why the complete erase log could not be written (where it was to go); empty otherwise.</summary>
                 public string EraseLogError { get; set; }
 
-                /// <summary>The erasure record of the run: where it was saved, a note, or why it failed.</summary>
+                /// <summary>Where the run's erasure record was kept; empty when none was written.</summary>
                 public string SavedErasureRecordPath { get; set; }
+
+                /// <summary>A note on the erasure record (its signing or timestamp).</summary>
                 public string ErasureRecordNote { get; set; }
+
+                /// <summary>Why the erasure record could not be written.</summary>
                 public string ErasureRecordError { get; set; }
             }
         }

@@ -16,7 +16,7 @@ public sealed class CookieKeepEntry : IEquatable<CookieKeepEntry>
         IncludeSubdomains = includeSubdomains;
     }
 
-    /// <summary>For the XML settings file, which reads entries through their properties.</summary>
+    /// <summary>For the settings file (the user settings are an XML file).</summary>
     public CookieKeepEntry() : this(string.Empty, false)
     {
     }

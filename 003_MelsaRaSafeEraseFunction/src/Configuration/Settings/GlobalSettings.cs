@@ -34,6 +34,16 @@ public class GlobalSettings : SettingsBase
         }
     }
 
+    /// <summary>
+    /// The report operator as the administrator's policy sets it (Policies key); empty when not
+    /// set, and then the user's own entry (UserSettings.ReportOperator*) is used.
+    /// </summary>
+    public static string Policy_ReportOperatorName => ReadPolicy("ReportOperatorName");
+    public static string Policy_ReportOperatorTitle => ReadPolicy("ReportOperatorTitle");
+    public static string Policy_ReportOperatorOrganization => ReadPolicy("ReportOperatorOrganization");
+    public static string Policy_ReportOperatorLocation => ReadPolicy("ReportOperatorLocation");
+    public static string Policy_ReportOperatorContact => ReadPolicy("ReportOperatorContact");
+
     /// <summary>The administrator's policy for Reset for sale, read like the one above.</summary>
     [XmlIgnore]
     public bool Policy_AllowResetForSale
@@ -44,18 +54,6 @@ public class GlobalSettings : SettingsBase
             return string.IsNullOrEmpty(value) || (bool.TryParse(value, out bool allowed) && allowed);
         }
     }
-
-    public static string GetConfigFilename() => Path.Combine(SharedConfig.CommonApplicationData, SharedGlobals.AppConfigFilename);
-
-    /// <summary>
-    /// The report operator as the administrator's policy sets it (Policies key); empty when not
-    /// set, and then the user's own entry (UserSettings.ReportOperator*) is used.
-    /// </summary>
-    public static string Policy_ReportOperatorName => ReadPolicy("ReportOperatorName");
-    public static string Policy_ReportOperatorTitle => ReadPolicy("ReportOperatorTitle");
-    public static string Policy_ReportOperatorOrganization => ReadPolicy("ReportOperatorOrganization");
-    public static string Policy_ReportOperatorLocation => ReadPolicy("ReportOperatorLocation");
-    public static string Policy_ReportOperatorContact => ReadPolicy("ReportOperatorContact");
 
     private static string ReadPolicy(string valueName) => SettingClass_Legacy.ReadFromRegistry(string.Empty, valueName, true);
 

@@ -47,6 +47,10 @@ public class DiskTarget : EraseTarget
   [XmlIgnore]
   public StorageDeviceInfo? Device { get; set; }
 
+  /// <summary>The device's storage bus (STORAGE_BUS_TYPE), 0 when the device is not known.</summary>
+  [XmlIgnore]
+  public int StorageBusType => Device?.StorageBusType ?? 0;
+
   /// <summary>The owner's inventory tag, carried into the erasure record.</summary>
   [XmlIgnore]
   public string? AssetTag { get; set; }
@@ -54,9 +58,6 @@ public class DiskTarget : EraseTarget
   /// <summary>Where the disk goes after the erasure, carried into the erasure record.</summary>
   [XmlIgnore]
   public MelsaRa.SafeErase.Function.Reporting.Records.RecordDisposition? Disposition { get; set; }
-  /// <summary>The device's storage bus (STORAGE_BUS_TYPE), 0 when the device is not known.</summary>
-  [XmlIgnore]
-  public int StorageBusType => Device?.StorageBusType ?? 0;
 
   [XmlIgnore]
   public override string TargetType => "Disk";
