@@ -12,10 +12,8 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.SafeErase.Function.Reporting.Triage;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 using MelsaRa.SafeErase.Function.Reporting.Records;
-using MelsaRa.SafeErase.Function.Reporting.Records.ESP;
 using MelsaRa.SafeErase.Function.Reporting.Records.Signing;
 
 namespace MelsaRa.SafeErase.WinApp.EldaDor

@@ -12,7 +12,6 @@ using MelsaRa.SafeErase.WinApp.Licensing;
 using MelsaRa.SafeErase.WinApp.Services.Migration;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.SafeErase.Resources.Properties;
-using MelsaRa.SafeErase.Emergency;
 using MelsaRa.Shared.FortressMode.Properties;
 using MelsaRa.SafeErase.Function.Orchestration;
 using MelsaRa.SafeErase.Function.Utilities;
