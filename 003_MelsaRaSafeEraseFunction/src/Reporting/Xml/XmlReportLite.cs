@@ -25,6 +25,9 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 
         public Collection<string> XmlReportTasks;
 
+        /// <summary>Set by the report list from <see cref="ReportVerification.Evaluate"/>.</summary>
+        public ReportSignatureState SignatureState;
+
 
         /// <summary>
         /// Private so instances come only from GetAllReports; the task list starts empty rather
@@ -93,6 +96,9 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
                 throw;
             }
         }
+
+        /// <summary>The task names a report file's metadata lists.</summary>
+        public static string[] GetTasks(string pathToReport) => GetTasksOutOfReport(pathToReport);
 
         private static string[] GetTasksOutOfReport(string pathToReport)
         {
