@@ -926,7 +926,7 @@ namespace MelsaRa.SafeErase.WinApp
                 // The folder is read here, before the task starts, so later changes to the setting
                 // do not affect this stamping run.
                 string reportsFolder = SharedConfig.UserSettings.ReportsFolder;
-                Task.Run(() => PendingTimestamps.StampOnProgramStart(reportsFolder, null, null));
+                Task.Run(() => ServiceInterface.StampPendingErasureRecords());
             }
 
             // Start initialization in different ways depending on execution environment

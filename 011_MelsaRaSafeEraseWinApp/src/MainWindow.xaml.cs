@@ -1037,7 +1037,7 @@ public partial class MainWindow : IEraseOperationHost
 		supportText.AddSeparator();
 		supportText.AddFile("UserSettings", SharedConfig.UserSettings.GetConfigFilename());
 		supportText.AddSeparator();
-		supportText.AddFile("GlobalSettings", SharedConfig.GlobalSettings.GetConfigFilename());
+		supportText.AddFile("GlobalSettings", MelsaRa.SafeErase.Function.Configuration.Settings.GlobalSettings.GetConfigFilename());
 
 		return supportText.Text;
 	}

@@ -121,9 +121,9 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
                         // Status is compared by enum name, so Cancelled, Failed and Unknown turn
                         // the text to the warning brush. The brush is looked up from the main
                         // window's resources, so it must resolve there.
-                        if (infoRow.Data == XmlReportStatus.Cancelled.ToString()
-                            || infoRow.Data == XmlReportStatus.Failed.ToString()
-                            || infoRow.Data == XmlReportStatus.Unknown.ToString())
+                        if (infoRow.Data == XmlReportStatus.Aborted.ToString()
+                            || infoRow.Data == XmlReportStatus.Error.ToString()
+                            || infoRow.Data == XmlReportStatus.Warning.ToString())
                         {
                             Status.Foreground = (SolidColorBrush)Application.Current.MainWindow.FindResource("TextBlockWarningBrush");
                         }

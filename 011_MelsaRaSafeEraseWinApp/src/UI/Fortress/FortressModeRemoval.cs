@@ -33,7 +33,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Fortress
         {
             try
             {
-                var configFile = MelsaRa.SafeErase.Function.Configuration.SharedConfig.GlobalSettings.GetConfigFilename();
+                var configFile = MelsaRa.SafeErase.Function.Configuration.Settings.GlobalSettings.GetConfigFilename();
                 GlobalSettings? config = null;
 
                 if (!File.Exists(configFile))

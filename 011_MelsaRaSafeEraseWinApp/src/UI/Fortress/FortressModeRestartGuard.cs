@@ -66,7 +66,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Fortress
             {
                 // This dialog is matched by the localized button text, so the comparison breaks if
                 // the caption resource changes.
-                if (!Equals(button.Content, Resources.RestartSystemNow))
+                if (!Equals(button.Content, MelsaRa.Shared.FortressMode.Properties.Resources.RestartSystemNow))
                     return;
 
                 if (!mayRestart())

@@ -10,6 +10,7 @@ using MelsaRa.SafeErase.Function.Configuration.Settings;
 using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities.Common;
+using MelsaRa.SafeErase.Function.Utilities.FileSystem;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.Services.Migration;
 using MelsaRa.SafeErase.WinApp.UI.Operation;

@@ -8,6 +8,7 @@ using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.SafeErase.Function.Utilities.Common;
+using MelsaRa.SafeErase.Function.Utilities.FileSystem;
 using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.SafeErase.WinApp.UI.Operation;
 
@@ -96,7 +97,7 @@ public sealed class LogTargetOption
             }
             catch (System.Exception ex)
             {
-                ex.LogException();
+                CommonUtilities.LogException(ex);
             }
         }
 
@@ -111,7 +112,7 @@ public sealed class LogTargetOption
         }
         catch (System.Exception ex)
         {
-            ex.LogException();
+            CommonUtilities.LogException(ex);
             return Array.Empty<DriveInfo>();
         }
     }
@@ -138,7 +139,7 @@ public sealed class LogTargetOption
         }
         catch (System.Exception ex)
         {
-            ex.LogException();
+            CommonUtilities.LogException(ex);
             return null;
         }
     }

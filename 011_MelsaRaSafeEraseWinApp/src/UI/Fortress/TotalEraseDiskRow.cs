@@ -52,9 +52,9 @@ public sealed class TotalEraseDiskRow : MelsaRa.Shared.Lib.UI.MVVM.ObservableObj
 
     public string BusText => Disk.Connection switch
     {
-        DiskConnection.USB => Strings.TotalErase_External,
-        DiskConnection.SD => Strings.TotalErase_MemoryCard,
-        DiskConnection.ExternalOther => Strings.TotalErase_ExternalOther,
+        DiskConnection.Usb => Strings.TotalErase_External,
+        DiskConnection.MemoryCard => Strings.TotalErase_MemoryCard,
+        DiskConnection.External => Strings.TotalErase_ExternalOther,
         DiskConnection.Virtual => Strings.TotalErase_Virtual,
         DiskConnection.Network => Strings.TotalErase_Network,
         _ => Disk.IsHotplug ? Strings.TotalErase_InternalHotplug : Strings.TotalErase_Internal,

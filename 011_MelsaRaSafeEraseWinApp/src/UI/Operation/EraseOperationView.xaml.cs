@@ -910,8 +910,8 @@ public partial class EraseOperationView : UserControl, INavigationPage
                 disk.Size,
                 disk.StorageBusType,
                 disk.DiskType == XmlDiskType.SolidStateDrive,
-                _failedDisks.ContainsKey(disk.DiskId) ? SupportDiskResult.Error :
-                    _erasedDisks.Contains(disk.DiskId) ? SupportDiskResult.Success : SupportDiskResult.NoChange,
+                _failedDisks.ContainsKey(disk.DiskId) ? SupportDiskResult.Failed :
+                    _erasedDisks.Contains(disk.DiskId) ? SupportDiskResult.Erased : SupportDiskResult.Pending,
                 _failedDisks.GetValueOrDefault(disk.DiskId))).ToList();
         }
 
@@ -935,9 +935,9 @@ public partial class EraseOperationView : UserControl, INavigationPage
             Status = symbol switch
             {
                 StatusCardSymbol.Success => SupportRunStatus.Success,
-                StatusCardSymbol.Warning => SupportRunStatus.Warning,
-                StatusCardSymbol.Error => SupportRunStatus.Error,
-                _ => SupportRunStatus.Cancelled
+                StatusCardSymbol.Warning => SupportRunStatus.Warnings,
+                StatusCardSymbol.Error => SupportRunStatus.Errors,
+                _ => SupportRunStatus.Aborted
             },
             ErrorCount = _errors,
             Logs = _request.Logs is not { Folder.Length: > 0 } logs ? SupportLogLocation.None :

@@ -183,7 +183,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Reports
                 if (count > 0)
                     parts.Add(string.Format(format, count));
             }
-            Part(XmlReportStatus.Ok, MelsaRa.SafeErase.Resources.Properties.Strings.Reports_Summary_Ok);
+            Part(XmlReportStatus.Success, MelsaRa.SafeErase.Resources.Properties.Strings.Reports_Summary_Ok);
             Part(XmlReportStatus.Warning, MelsaRa.SafeErase.Resources.Properties.Strings.Reports_Summary_Warning);
             Part(XmlReportStatus.Error, MelsaRa.SafeErase.Resources.Properties.Strings.Reports_Summary_Error);
             Part(XmlReportStatus.Aborted, MelsaRa.SafeErase.Resources.Properties.Strings.Reports_Summary_Aborted);
@@ -366,7 +366,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Reports
                     foreach (ReportRowViewModel row in rows) {
                         // The loop stops at the first failure; later reports are not attempted.
                         // "error" is written on the worker thread and read only after the await.
-                        if (!DeleteReportsTask.DeleteReportList(row.Report, method)) {
+                        if (!DeleteReportsTask.DeleteReportList(row.Report)) {
                             error = MelsaRa.SafeErase.Resources.Properties.Strings.ReportCouldnotBeDeleted;
                             return;
                         }
