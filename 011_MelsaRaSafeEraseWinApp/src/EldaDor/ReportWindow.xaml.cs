@@ -474,7 +474,7 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
                                 // AllItems holds strings for DataAnalyser groups and
                                 // XmlReportDeletedObject otherwise; any other element type fails
                                 // the cast.
-                                li.AddData(li.Type == ReportItemType.DataAnalyser ? DataItem.CreateAnalyserItem(li, (string)li.AllItems[li.CurrentItemsCount])
+                                li.AddData(li.Type == DataGroup.DataGroupType.XmlAnalyserReportTask ? DataItem.CreateAnalyserItem(li, (string)li.AllItems[li.CurrentItemsCount])
                                                                                   : DataItem.CreateDeletedItem(li, (XmlReportDeletedObject)li.AllItems[li.CurrentItemsCount]));
                                 li.CurrentItemsCount++;
                             }

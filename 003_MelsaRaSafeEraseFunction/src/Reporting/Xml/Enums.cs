@@ -75,6 +75,10 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
         /// <summary>
         /// A value for UnsafeDeletedFiles
         /// </summary>
-        UnsafeDeletedFiles
+        UnsafeDeletedFiles,
+        /// <summary>
+        /// A value for AdditionalErrors
+        /// </summary>
+        AdditionalErrors
     }
 }

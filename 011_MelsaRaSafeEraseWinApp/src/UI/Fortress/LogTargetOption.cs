@@ -65,7 +65,7 @@ public sealed class LogTargetOption
     /// </summary>
     public static List<LogTargetOption> FindExternal(IEnumerable<PartitionTarget> partitions) =>
         [.. partitions
-            .Where(partition => DiskClassification.CanHoldLogs(partition.Connection) && !string.IsNullOrEmpty(partition.VolumeLetter))
+            .Where(partition => DiskClassification.CanHoldLogs(partition.Connection ?? DiskConnection.Internal) && !string.IsNullOrEmpty(partition.VolumeLetter))
             .Select(partition => Create(partition.VolumeLetter!, partition.DiskId, partition.VolumeName))
             .OfType<LogTargetOption>()];
 

@@ -120,9 +120,8 @@ public partial class TotalEraseDialog
             {
                 RefreshDrives(); // fresh disks, partitions and volumes
                 var targets = PartitionHelper.GetPartitionCollection(
-                        erasePrercheck: false,
-                        excludeWithoutVolume: false,
-                        excludeSystemDisk: false)
+                        excludeRawPartitions: false,
+                        excludeUnpartitionedAreas: false)
                     .ToList();
                 return (targets.OfType<DiskTarget>().ToList(),
                     LogTargetOption.FindExternal(targets.OfType<PartitionTarget>()));

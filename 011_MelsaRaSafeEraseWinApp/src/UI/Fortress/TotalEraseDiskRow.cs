@@ -17,11 +17,11 @@ public sealed class TotalEraseDiskRow : MelsaRa.Shared.Lib.UI.MVVM.ObservableObj
         Disk = disk;
         // "External" means the disk is optional in a Total Erase, as decided by its connection
         // type alone.
-        IsExternal = DiskClassification.IsOptionalInTotalErase(disk.Connection);
-        IsDeselectable = DiskClassification.IsDeselectableInTotalErase(disk.Connection, disk.IsHotplug);
+        IsExternal = DiskClassification.IsOptionalInTotalErase(disk.Connection ?? DiskConnection.Internal);
+        IsDeselectable = DiskClassification.IsDeselectableInTotalErase(disk.Connection ?? DiskConnection.Internal, disk.IsHotplug);
         // The starting selection depends only on the connection, not on whether the disk is
         // hot-pluggable.
-        _isChecked = DiskClassification.InitialTotalEraseSelection(disk.Connection);
+        _isChecked = DiskClassification.InitialTotalEraseSelection(disk.Connection ?? DiskConnection.Internal);
     }
 
     public DiskTarget Disk { get; }
@@ -30,7 +30,7 @@ public sealed class TotalEraseDiskRow : MelsaRa.Shared.Lib.UI.MVVM.ObservableObj
 
     public bool IsDeselectable { get; }
 
-    public bool CanHoldLogs => DiskClassification.CanHoldLogs(Disk.Connection);
+    public bool CanHoldLogs => DiskClassification.CanHoldLogs(Disk.Connection ?? DiskConnection.Internal);
 
     public bool IsSsd => Disk.DiskType == MelsaRa.SafeErase.Function.Browser.Configuration.Models.XmlDiskType.SSD;
 
@@ -41,7 +41,7 @@ public sealed class TotalEraseDiskRow : MelsaRa.Shared.Lib.UI.MVVM.ObservableObj
         // The setter passes the requested value through the connection rules, so a disk that
         // cannot be deselected may keep its old state and the stored value can differ from what
         // was asked.
-        set => SetProperty(ref _isChecked, DiskClassification.TotalEraseSelection(Disk.Connection, Disk.IsHotplug, value));
+        set => SetProperty(ref _isChecked, DiskClassification.TotalEraseSelection(Disk.Connection ?? DiskConnection.Internal, Disk.IsHotplug, value));
     }
 
     /// <summary>The disk's user-assigned name (if any) plus its disk number, as one grid cell.</summary>

@@ -3,6 +3,7 @@ using MelsaRa.SafeErase.Function.Browser.Configuration.Models;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Tasks;
 using MelsaRa.SafeErase.Function.Utilities.Common;
+using MelsaRa.SafeErase.Function.Utilities;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.SafeErase.Resources.Properties;
@@ -227,6 +228,18 @@ public partial class PrivacyView : UserControl, INavigationPage
     }
 
     private IEnumerable<PrivacyRowViewModel> CategoryRows => _browserDataRows.Concat(_windowsRows);
+
+    // Checks the categories that cover the given tasks, for this run only.
+    private void ApplyPreselection(IReadOnlyCollection<Guid> taskIds)
+    {
+        foreach (var row in CategoryRows)
+        {
+            row.IsChecked = row.Category.AllTaskIds.Any(taskIds.Contains);
+        }
+
+        _oneTimeSelection = true;
+        UpdateState();
+    }
 
     private void Row_Click(object sender, RoutedEventArgs e)
     {

@@ -40,6 +40,10 @@ public class DiskTarget : EraseTarget
   [XmlIgnore]
   public DiskConnection? Connection { get; set; }
 
+  /// <summary>An internal disk that was plugged in while Windows ran (so the user may leave it out).</summary>
+  [XmlIgnore]
+  public bool IsHotplug { get; set; }
+
   /// <summary>Format the disk once it is erased (the drive page's option).</summary>
   [XmlIgnore]
   public bool FormatAfterErase { get; set; }
