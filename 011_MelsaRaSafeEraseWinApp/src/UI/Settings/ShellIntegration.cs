@@ -95,11 +95,11 @@ namespace MelsaRa.SafeErase.WinApp.UI.Settings
         {
             // The 64-bit view makes a 32-bit process read the same key.
             using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var key = hklm.OpenSubKey(@"SOFTWARE\O&O\O&O SafeErase\{627F6893-0A43-4018-9CD7-B912EEAAF8F0}");
+            using var key = hklm.OpenSubKey(ContextMenuPackage.AllUsersKey);
 
             // Only a nonzero DWORD counts. A missing key or value, another value type, or 0 means
             // not provisioned.
-            return key?.GetValue("ContextMenuAllUsers") is int value && value != 0;
+            return key?.GetValue(ContextMenuPackage.AllUsersValueName) is int value && value != 0;
         }
 
         /// <summary>
