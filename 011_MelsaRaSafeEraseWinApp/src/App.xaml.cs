@@ -52,6 +52,9 @@ namespace MelsaRa.SafeErase.WinApp
         /// before the instance check.
         /// </summary>
         private bool _unhandledErrorShown = false;
+
+        /// <summary>Whether an unhandled-error dialog is already up; shared with <see cref="Services.GlobalExceptionHandler"/>.</summary>
+        internal static bool UnhandledErrorShown { get => ((App)Current)._unhandledErrorShown; set => ((App)Current)._unhandledErrorShown = value; }
         /// <summary>
         /// Set for a silent-mode start and cleared when the quick window hands over to the main
         /// window.

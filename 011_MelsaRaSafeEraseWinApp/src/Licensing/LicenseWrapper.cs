@@ -1,5 +1,5 @@
 using MelsaRa.License.ClientLib;
-using MelsaRa.SafeErase.FunctionNano.Configuration;
+using MelsaRa.SafeErase.Function.Configuration;
 
 namespace MelsaRa.SafeErase.WinApp.Licensing;
 

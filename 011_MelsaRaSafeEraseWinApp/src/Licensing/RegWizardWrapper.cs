@@ -1,8 +1,7 @@
 using MelsaRa.License.RegWizardLib.Logic;
 using MelsaRa.License.SharedLib;
-using MelsaRa.SafeErase.FunctionNano.Configuration;
+using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.Shared.Lib.Base.Config;
-using MelsaRa.Shared.Lib.UI.Base;
 using MelsaRa.Shared.Lib.UI.Support.Icons;
 
 namespace MelsaRa.SafeErase.WinApp.Licensing

@@ -4,8 +4,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using MelsaRa.SafeErase.FunctionNano;
-using MelsaRa.SafeErase.FunctionNano.Configuration;
+using MelsaRa.SafeErase.Function;
+using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Resources.Properties;
 
 namespace MelsaRa.SafeErase.WinApp.Services;
@@ -30,7 +30,7 @@ public static class GlobalExceptionHandler
         // The report is written before the early return, so occurrences are still counted while a
         // dialog is already up or a power action is pending.
         var report = ErrorReport.Write(ErrorReport.GetLastExceptionOfCurrentThread(), "ServiceError (" + data + ")", !fortressMode, false);
-        if (AppLogic.UnhandledErrorShown || App.IsPowerActionPending) return;
+        if (App.UnhandledErrorShown || App.IsPowerActionPending) return;
 
         if (fortressMode)
         {
@@ -42,7 +42,7 @@ public static class GlobalExceptionHandler
         {
             // Set before queuing so a second service error cannot queue another dialog and
             // shutdown.
-            AppLogic.UnhandledErrorShown = true;
+            App.UnhandledErrorShown = true;
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
             {
                 ShowAgentError(data + Environment.NewLine + Environment.NewLine + Describe(report));
@@ -69,7 +69,7 @@ public static class GlobalExceptionHandler
         var report = ErrorReport.Write(e.Exception, "UI thread", !fortressMode, false);
 
         // Only the first unhandled error may show a dialog; later ones are just recorded.
-        if (AppLogic.UnhandledErrorShown) return;
+        if (App.UnhandledErrorShown) return;
 
         var serviceRunning = true;
         try
@@ -84,7 +84,7 @@ public static class GlobalExceptionHandler
 
         if (!serviceRunning)
         {
-            AppLogic.UnhandledErrorShown = true;
+            App.UnhandledErrorShown = true;
             ShowAgentError(AppendReportPath("Service not available", report));
             Application.Current.Shutdown();
         }
@@ -99,7 +99,7 @@ public static class GlobalExceptionHandler
 
             if (shutdown)
             {
-                AppLogic.UnhandledErrorShown = true;
+                App.UnhandledErrorShown = true;
                 Application.Current.Shutdown();
             }
         }

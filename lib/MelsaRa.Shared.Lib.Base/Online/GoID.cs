@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using MelsaRa.Shared.Lib.Base.Config;
 
 namespace MelsaRa.Shared.Lib.Base.Online;
@@ -32,15 +31,5 @@ public static class GoID
     public static void OpenLiveUpdateMoreInfoID(Version newVersion) =>
         OpenUri(Product.GetURI(_baseId + (int)Page.LiveUpdateMoreInfo) + "&newversion=" + Uri.EscapeDataString(newVersion.ToString()));
 
-    private static void OpenUri(string uri)
-    {
-        try
-        {
-            using var _ = Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
-        {
-            Logging.Internals.Log?.Error(ex, "Could not open {0}", uri);
-        }
-    }
+    private static void OpenUri(string uri) => Web.Browser.OpenBrowser(uri);
 }

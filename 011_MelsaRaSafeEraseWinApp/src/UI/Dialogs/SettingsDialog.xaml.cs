@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using MelsaRa.Shared.Lib.Base.Settings;
  using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.Shared.Lib.Base.Extensions;
 
 namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
 {
@@ -308,13 +307,9 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
         /// </summary>
         private void InitMethodList()
         {
-            SetStandardMethod.Items.Add(new TMethod(EraseMethod.Schneier));
-            SetStandardMethod.Items.Add(new TMethod(EraseMethod.BSI));
-            SetStandardMethod.Items.Add(new TMethod(EraseMethod.GutmannOf35));
-            SetStandardMethod.Items.Add(new TMethod(EraseMethod.RCMPTSSIT));
-            SetStandardMethod.Items.Add(new TMethod(EraseMethod.BeyondCorporateSecret));
-            SetStandardMethod.Items.Add(new TMethod(EraseMethod.Random));
-            SetStandardMethod.Items.Add(new TMethod(EraseMethod.Zero));
+            // The methods the engine offers, in the order the current screens show them.
+            foreach (TMethod method in MelsaRa.SafeErase.WinApp.UI.Operation.EraseJobInfo.AllMethods)
+                SetStandardMethod.Items.Add(method);
         }
 
         /// <summary>
@@ -470,7 +465,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
             {
                 // The completed handler reads this field. If the restart throws, the field keeps
                 // its earlier value, which starts as false.
-                RestartServiceSuccess = App.RestartService();
+                RestartServiceSuccess = App.RestartService() == App.ServiceRestartResult.Restarted;
             }
         }
 

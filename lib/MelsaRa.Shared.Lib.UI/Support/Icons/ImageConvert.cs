@@ -17,4 +17,18 @@ public static class ImageConvert
             return null;
         }
     }
+
+    /// <summary>The frame of an icon at a (pack) URI whose width comes nearest <paramref name="size"/>; null when it can't be loaded.</summary>
+    public static BitmapSource? PathToIconSource(string uri, System.Drawing.Size size)
+    {
+        try
+        {
+            var decoder = BitmapDecoder.Create(new Uri(uri, UriKind.RelativeOrAbsolute), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            return decoder.Frames.OrderBy(frame => Math.Abs(frame.PixelWidth - size.Width)).FirstOrDefault();
+        }
+        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException or FileFormatException)
+        {
+            return null;
+        }
+    }
 }

@@ -1,4 +1,5 @@
 using MelsaRa.Shared.Lib.UI.Support;
+using MelsaRa.Shared.Lib.Web;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Resources.Config;
 using MelsaRa.SafeErase.Resources.Properties;

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function
 {
     /// <summary>
     /// Static helper for the diagnostic log. Nothing is written unless LogGui is true.

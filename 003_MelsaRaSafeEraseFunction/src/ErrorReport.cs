@@ -4,9 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Text;
-using MelsaRa.SafeErase.FunctionNano.Configuration;
+using MelsaRa.SafeErase.Function.Configuration;
+using MelsaRa.SafeErase.Function.Utilities;
 
-namespace MelsaRa.SafeErase.FunctionNano
+namespace MelsaRa.SafeErase.Function
 {
     public class ErrorReportEventArgs : EventArgs
     {
