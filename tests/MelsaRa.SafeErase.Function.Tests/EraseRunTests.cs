@@ -95,6 +95,17 @@ public sealed class EraseRunTests : IDisposable
         Assert.Contains(file, report);
         Assert.Contains(folderFile, report);
         Assert.Contains(Strings.SecurelyDeleted, report);
+        // The report list shows the run's method and duration from the saved report.
+        string reportsFolder = Configuration.SharedConfig.UserSettings.ReportsFolder;
+        Configuration.SharedConfig.UserSettings.ReportsFolder = _root;
+        var listed = Reporting.Xml.XmlReportLite.GetAllReports();
+        Configuration.SharedConfig.UserSettings.ReportsFolder = reportsFolder;
+        var summary = Reporting.ReportSummary.FromReport(Assert.Single(listed));
+        Assert.Equal(Utilities.Constants.MethodTranslations[EraseMethod.Nsa3], summary.Method);
+        Assert.NotNull(summary.Duration);
+        // Deleting it from the list wipes the file with the chosen method.
+        Assert.True(Tasks.DeleteReportsTask.DeleteReportList(listed[0], EraseMethod.Nsa3));
+        Assert.False(File.Exists(listed[0].FileName));
     }
 
     [Fact]

@@ -68,9 +68,9 @@ public class DeleteReportsTask : BaseTask
     /// <summary>
     /// Returns the result of the secure delete on the given report list; a null argument throws.
     /// </summary>
-    public static bool DeleteReportList(XmlReportLite fileNamesOfReportsToDelete)
+    public static bool DeleteReportList(XmlReportLite fileNamesOfReportsToDelete, Core.EraseMethod method)
     {
-        if (!fileNamesOfReportsToDelete.SecureDeleteReport())
+        if (!fileNamesOfReportsToDelete.SecureDeleteReport(method))
             return false;
 
         return true;

@@ -39,16 +39,17 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
         }
 
         /// <summary>
-        /// Returns true when the file is gone, including when it did not exist; any IO failure is
-        /// logged and rethrown, never turned into false.
+        /// Overwrites the report with <paramref name="method"/> and deletes it. Returns true when the
+        /// file is gone, including when it did not exist, false when the wipe failed; any IO
+        /// failure is logged and rethrown.
         /// </summary>
-        public bool SecureDeleteReport()
+        public bool SecureDeleteReport(Core.EraseMethod method)
         {
             try
             {
                 if (File.Exists(FileName))
                 {
-                    File.Delete(FileName);
+                    return Core.SafeEraseCore.WipeFile(FileName, method);
                 }
                 return true;
             }

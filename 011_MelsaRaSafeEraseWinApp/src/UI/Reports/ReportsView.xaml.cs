@@ -366,7 +366,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Reports
                     foreach (ReportRowViewModel row in rows) {
                         // The loop stops at the first failure; later reports are not attempted.
                         // "error" is written on the worker thread and read only after the await.
-                        if (!DeleteReportsTask.DeleteReportList(row.Report)) {
+                        if (!DeleteReportsTask.DeleteReportList(row.Report, method)) {
                             error = MelsaRa.SafeErase.Resources.Properties.Strings.ReportCouldnotBeDeleted;
                             return;
                         }
