@@ -1,6 +1,8 @@
 using System.Security;
 using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.SafeErase.Function.Reporting.Records;
+using MelsaRa.SafeErase.Function.Utilities;
+using static MelsaRa.SafeErase.Function.Platform.Eal;
 
 namespace MelsaRa.SafeErase.Function.Tests;
 
@@ -56,6 +58,43 @@ public sealed class FortressLogsAndReportsTests
         finally
         {
             File.Delete(report);
+        }
+    }
+
+    /// <summary>An engine that lists the given disks and answers every other call with a default.</summary>
+    public class DiskListExecutor : System.Reflection.DispatchProxy
+    {
+        public DriveProperty[] Drives = [];
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
+            method!.Name == nameof(Agent.Executors.IOperationExecutor.GetAllDriveProperties) ? Drives
+            : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+    }
+
+    [Fact]
+    public void Total_erase_always_takes_internal_disks_and_usb_disks_only_when_chosen()
+    {
+        var engine = System.Reflection.DispatchProxy.Create<Agent.Executors.IOperationExecutor, DiskListExecutor>();
+        ((DiskListExecutor)(object)engine).Drives =
+        [
+            new() { FileName = @"\\.\PhysicalDrive0", DiskNumber = 0, StorageBusType = 11, BusType = BusType.Legacy, Regions = [new() { Type = RegionType.Allocated, FileSystem = "NTFS", DriveLetter = 'C' }] },
+            new() { FileName = @"\\.\PhysicalDrive1", DiskNumber = 1, StorageBusType = 7, BusType = BusType.USB, Regions = [new() { Type = RegionType.Allocated, FileSystem = "NTFS", DriveLetter = 'E' }] },
+        ];
+        ServiceInterface.Initialize(engine);
+        try
+        {
+            var targets = ManagedMethods.GetDrivesAndRegions(false, false);
+            var disks = targets.OfType<Browser.Configuration.EraseTargets.DiskTarget>().ToDictionary(disk => disk.DiskId, disk => disk.Connection);
+            Assert.Equal(DiskConnection.Internal, disks[0]);
+            Assert.Equal(DiskConnection.Usb, disks[1]);
+            // The USB disk's volume can take the logs; only the internal disk is erased by default and can't be left out.
+            Assert.Equal(DiskConnection.Usb, targets.OfType<Browser.Configuration.EraseTargets.PartitionTarget>().Single(p => p.DiskId == 1).Connection);
+            Assert.True(DiskClassification.InitialTotalEraseSelection(DiskConnection.Internal) && DiskClassification.TotalEraseSelection(DiskConnection.Internal, hotplug: false, requested: false));
+            Assert.False(DiskClassification.InitialTotalEraseSelection(DiskConnection.Usb) || DiskClassification.TotalEraseSelection(DiskConnection.Usb, hotplug: false, requested: false));
+            Assert.False(DiskClassification.TotalEraseSelection(DiskConnection.Internal, hotplug: true, requested: false));
+        }
+        finally
+        {
+            ServiceInterface.Initialize(new Agent.Executors.LocalOperationExecutor());
         }
     }
 }

@@ -201,6 +201,8 @@ namespace MelsaRa.SafeErase.Function.Utilities
                     SerialNumber = drive.SerialNumber,
                     IsDisabled = disableDisks,
                     DiskId = (int)drive.DiskNumber,
+                    // The media-removable bit isn't among the enumerated properties.
+                    Connection = DiskClassification.Classify(drive.StorageBusType, drive.BusType, false),
                 };
 
                 switch (drive.Type)
@@ -275,7 +277,8 @@ namespace MelsaRa.SafeErase.Function.Utilities
                         DiskId = (int)drive.DiskNumber,
                         DiskType = diskObject.DiskType,
                         BusType = diskObject.BusType,
-                        RegionId = (int)region.RegionId
+                        RegionId = (int)region.RegionId,
+                        Connection = diskObject.Connection
                     };
                     if (regionObject.IsActive || region.IsSystem)
                     {
