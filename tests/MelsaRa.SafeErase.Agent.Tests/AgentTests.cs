@@ -74,6 +74,29 @@ public sealed class AgentTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Links_in_a_folder_are_only_removed_unless_the_setting_follows_them()
+    {
+        AgentMode();
+        string kept = Write("outside/kept.doc", 4000), followed = Write("outside/followed.doc", 4000);
+        File.WriteAllText(kept, "keep me");
+        Write("plain/a.txt", 100);
+        Write("linked/a.txt", 100);
+        File.CreateSymbolicLink(Path.Combine(_dir, "plain", "link.doc"), kept);
+        File.CreateSymbolicLink(Path.Combine(_dir, "linked", "link.doc"), followed);
+        var done = new List<ListEraseCallbackData>();
+        ServiceInterface._listCallback = data => { if (data.IsItemDone) lock (done) done.Add(data); return true; };
+
+        Assert.True(ServiceInterface.RunList([Path.Combine(_dir, "plain")], EraseMethod.Zeros, false));
+        Assert.True(ServiceInterface.RunList([Path.Combine(_dir, "linked")], EraseMethod.Zeros, false, followLinks: true));
+
+        Assert.Equal("keep me", File.ReadAllText(kept));
+        Assert.False(File.Exists(followed));
+        Assert.False(Directory.Exists(Path.Combine(_dir, "plain")) || Directory.Exists(Path.Combine(_dir, "linked")));
+        Assert.Contains(done, d => d.Outcome == EraseOutcome.LinkRemoved && d.LinkTarget == kept);
+        Assert.Contains(done, d => d.Outcome == EraseOutcome.LinkFollowed && d.LinkTarget == followed);
+    }
+
+    [Fact]
     public void The_engine_moves_a_file_securely_through_the_agent()
     {
         AgentMode();

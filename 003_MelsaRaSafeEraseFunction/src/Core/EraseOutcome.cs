@@ -9,7 +9,13 @@ namespace MelsaRa.SafeErase.Function.Core;
 public enum EraseOutcome
 {
     /// <summary>The object was overwritten and deleted.</summary>
-    Erased
+    Erased,
+
+    /// <summary>A link inside a folder: only the link was removed, what it leads to was left.</summary>
+    LinkRemoved,
+
+    /// <summary>A link inside a folder: what it leads to was erased, then the link removed.</summary>
+    LinkFollowed
 }
 
 /// <summary>
@@ -22,9 +28,15 @@ public static class EraseOutcomeTexts
         => string.IsNullOrEmpty(linkTarget) ? objectName : objectName + " -> " + linkTarget;
 
     /// <summary>The result column of the report.</summary>
-    public static string ReportResult(EraseOutcome outcome) => Strings.SecurelyDeleted;
+    public static string ReportResult(EraseOutcome outcome) => outcome switch
+    {
+        EraseOutcome.LinkRemoved => Strings.LinkRemoved,
+        EraseOutcome.LinkFollowed => Strings.LinkFollowed,
+        _ => Strings.SecurelyDeleted
+    };
 
     /// <summary>The log line of the erase run.</summary>
-    public static string LogLine(EraseOutcome outcome, string objectName)
-        => string.Format(CultureInfo.CurrentCulture, Strings.DeletedObject, objectName);
+    public static string LogLine(EraseOutcome outcome, string objectName) => outcome == EraseOutcome.Erased
+        ? string.Format(CultureInfo.CurrentCulture, Strings.DeletedObject, objectName)
+        : objectName + " " + ReportResult(outcome);
 }

@@ -432,6 +432,50 @@ namespace MelsaRa.SafeErase.Function.Platform
         /// <param name="list">Array of file or directory paths to analyze.</param>
         /// <param name="callback">Callback function for analysis progress reporting.</param>
         /// <returns>True if analysis was successful.</returns>
+        /// <summary>
+        /// Takes the links (symbolic links, junctions) out of a folder before it is wiped: followed,
+        /// what they lead to is erased as well; otherwise only the link is removed. Each is reported
+        /// as a finished item with its target. False when one could not be handled.
+        /// </summary>
+        private static bool ProcessLinksInFolder(string folder, EraseMethod method, bool followLinks, int currentItem, int totalItems, ListCallback callback)
+        {
+            var success = true;
+            // The enumeration does not descend into links, so each one is met once, in its own folder.
+            var links = new DirectoryInfo(folder).EnumerateFileSystemInfos("*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
+                .Where(entry => entry.LinkTarget != null).ToList();
+            foreach (var link in links)
+            {
+                string target = link.ResolveLinkTarget(false)?.FullName ?? link.LinkTarget!;
+                bool done;
+                try
+                {
+                    done = !followLinks
+                        || (Directory.Exists(target) ? SafeErase.Function.Core.SafeEraseCore.WipeDirectory(target, method, null)
+                            : !File.Exists(target) || SafeErase.Function.Core.SafeEraseCore.WipeFile(target, method));
+                    link.Delete();
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error(ex, $"RunList: Failed to process link: {link.FullName}");
+                    done = false;
+                }
+                success &= done;
+                callback?.Invoke(new ListEraseCallbackData
+                {
+                    ProcessStep = ListEraseProcessingStep.Erase,
+                    ItemName = link.FullName,
+                    ItemCurrent = currentItem,
+                    ItemTotal = totalItems,
+                    IsItemFound = true,
+                    IsItemDone = done,
+                    IsErrorOccurred = !done,
+                    Outcome = followLinks ? EraseOutcome.LinkFollowed : EraseOutcome.LinkRemoved,
+                    LinkTarget = target
+                });
+            }
+            return success;
+        }
+
         public static bool AnalyzeList(string[] list, ListCallback callback)
         {
             // An empty list counts as a failed analysis. A null list throws here instead of
@@ -527,7 +571,7 @@ namespace MelsaRa.SafeErase.Function.Platform
         /// <param name="analyzeOnly">If true, only analyzes the list without erasing.</param>
         /// <param name="callback">Callback function for erase progress reporting.</param>
         /// <returns>True if operations were successful.</returns>
-        public static bool RunList(string[] list, EraseMethod method, bool analyzeOnly, ListCallback callback)
+        public static bool RunList(string[] list, EraseMethod method, bool analyzeOnly, ListCallback callback, bool followLinks = false)
         {
             // Analysis is checked before the empty-list test, so the empty-list rule of
             // AnalyzeList applies in this case.
@@ -571,6 +615,8 @@ namespace MelsaRa.SafeErase.Function.Platform
 
                     if (Directory.Exists(trimmedPath))
                     {
+                        // The links inside are handled first, so the wipe below never overwrites what they lead to.
+                        bool linksHandled = ProcessLinksInFolder(trimmedPath, method, followLinks, currentItem, totalItems, callback);
                         // Erase directory
                         itemSuccess = SafeErase.Function.Core.SafeEraseCore.WipeDirectory(trimmedPath, method,
                             new EraseProgressCallback(data =>
@@ -593,6 +639,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                                 // return value decides whether to go on.
                                 return callback?.Invoke(cbData) ?? true;
                             }));
+                        itemSuccess &= linksHandled;
                     }
                     else if (File.Exists(trimmedPath))
                     {

@@ -210,6 +210,7 @@ namespace MelsaRa.SafeErase.Agent.Communication
                 "EnumerateTrashFiles" => new EnumerateTrashFilesOperation(id, _engine, payload),
                 "ProcessTrash" => new ProcessTrashOperation(id, _engine, payload),
                 "EraseFreespace" => new EraseFreespaceOperation(id, _engine, payload),
+                "GetShadowCopies" => new GetShadowCopiesOperation(id, _engine, payload),
                 "RunList" => new RunListOperation(id, _engine, payload),
                 "MoveFiles" => new MoveFilesOperation(id, _engine, payload),
                 "EraseRegion" => new EraseRegionOperation(id, _engine, payload),

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using MelsaRa.SafeErase.Agent.Core;
 using MelsaRa.SafeErase.Function.Agent.Executors;
 using MelsaRa.SafeErase.Function.Agent.Models;
+using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Core;
 using MelsaRa.SafeErase.Function.ResetForSale;
 using MelsaRa.SafeErase.Function.Reporting.Records;
@@ -205,14 +206,22 @@ namespace MelsaRa.SafeErase.Agent.Operations
     {
         protected override OperationResult Execute(CancellationToken cancellationToken)
             => Done(Engine.EraseFreespace(Get<uint>("diskId"), Get<uint>("regionNumber"), Get("analyzeOnly", false), Get("doClusterTips", false),
-                                          Get("doFsRecords", false), Get("doFreeSpace", true), (EraseMethod)Get<int>("method"), FreeSpaceProgress(cancellationToken)));
+                                          Get("doFsRecords", false), Get("doFreeSpace", true), (EraseMethod)Get<int>("method"), FreeSpaceProgress(cancellationToken),
+                                          Get<EraseTargetIdentity?>("identity", null), Get("advancedWiping", false), Get("deleteShadowCopies", false)));
+    }
+
+    public sealed class GetShadowCopiesOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
+        : EngineOperation(requestId, "GetShadowCopies", engine, payload, "diskId", "regionNumber")
+    {
+        protected override OperationResult Execute(CancellationToken cancellationToken)
+            => Result("shadowCopies", Engine.GetShadowCopies(Get<uint>("diskId"), Get<uint>("regionNumber"), Get<EraseTargetIdentity?>("identity", null)!));
     }
 
     public sealed class RunListOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
         : EngineOperation(requestId, "RunList", engine, payload, "files", "method")
     {
         protected override OperationResult Execute(CancellationToken cancellationToken)
-            => Done(Engine.RunList(Get<string[]>("files"), (EraseMethod)Get<int>("method"), Get("analyzeOnly", false), ListProgress(cancellationToken)));
+            => Done(Engine.RunList(Get<string[]>("files"), (EraseMethod)Get<int>("method"), Get("analyzeOnly", false), ListProgress(cancellationToken), Get("followLinks", false)));
     }
 
     public sealed class MoveFilesOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
@@ -227,14 +236,15 @@ namespace MelsaRa.SafeErase.Agent.Operations
     {
         protected override OperationResult Execute(CancellationToken cancellationToken)
             => Done(Engine.EraseRegion(Get<uint>("driveId"), Get<uint>("regionNumber"), (EraseMethod)Get<int>("method"), Get("analyzeOnly", false),
-                                       DiskProgress(cancellationToken), cancellationToken));
+                                       DiskProgress(cancellationToken), cancellationToken, Get<EraseTargetIdentity?>("identity", null)));
     }
 
     public sealed class EraseDiskOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)
         : EngineOperation(requestId, "EraseDisk", engine, payload, "driveId", "method")
     {
         protected override OperationResult Execute(CancellationToken cancellationToken)
-            => Done(Engine.EraseDisk(Get<uint>("driveId"), (EraseMethod)Get<int>("method"), Get("analyzeOnly", false), DiskProgress(cancellationToken), cancellationToken));
+            => Done(Engine.EraseDisk(Get<uint>("driveId"), (EraseMethod)Get<int>("method"), Get("analyzeOnly", false), DiskProgress(cancellationToken), cancellationToken,
+                                     Get<EraseTargetIdentity?>("identity", null), Get("formatAfterErase", false)));
     }
 
     public sealed class GetMillisecondsForGigabyteDeletionOperation(string requestId, LocalOperationExecutor engine, Dictionary<string, object>? payload)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Agent.Models;
 using static MelsaRa.SafeErase.Function.Platform.Eal;
 using System.Linq;
@@ -388,7 +389,8 @@ public class NamedPipeAgentClient : IDisposable
     /// The doClusterTips, doFsRecords and doFreeSpace flags select the free-space stages, and
     /// analyzeOnly is forwarded for the agent to interpret.
     /// </summary>
-    public bool EraseFreespace(uint diskId, uint regionNumber, bool analyzeOnly, bool doClusterTips, bool doFsRecords, bool doFreeSpace, EraseMethod sem)
+    public bool EraseFreespace(uint diskId, uint regionNumber, bool analyzeOnly, bool doClusterTips, bool doFsRecords, bool doFreeSpace, EraseMethod sem,
+        EraseTargetIdentity? identity = null, bool advancedWiping = false, bool deleteShadowCopies = false)
     {
         try
         {
@@ -400,7 +402,10 @@ public class NamedPipeAgentClient : IDisposable
                 { "doClusterTips", doClusterTips },
                 { "doFsRecords", doFsRecords },
                 { "doFreeSpace", doFreeSpace },
-                { "method", (int)sem }
+                { "method", (int)sem },
+                { "identity", identity! },
+                { "advancedWiping", advancedWiping },
+                { "deleteShadowCopies", deleteShadowCopies }
             };
             var response = _client.SendRequestAsync("EraseFreespace", payload, CancellationToken.None).Result;
             return response.Success;
@@ -413,7 +418,7 @@ public class NamedPipeAgentClient : IDisposable
         }
     }
 
-    public bool RunList(string[] paths, EraseMethod sem, bool bAnalyzeOnly)
+    public bool RunList(string[] paths, EraseMethod sem, bool bAnalyzeOnly, bool followLinks = false)
     {
         try
         {
@@ -421,7 +426,8 @@ public class NamedPipeAgentClient : IDisposable
             {
                 { "files", paths },
                 { "method", (int)sem },
-                { "analyzeOnly", bAnalyzeOnly }
+                { "analyzeOnly", bAnalyzeOnly },
+                { "followLinks", followLinks }
             };
             var response = _client.SendRequestAsync("RunList", payload, CancellationToken.None).Result;
             return response.Success;
@@ -451,7 +457,8 @@ public class NamedPipeAgentClient : IDisposable
         }
     }
 
-    public bool EraseRegion(uint dwDriveId, uint dwRegionNumber, EraseMethod sem, bool bAnalyzeOnly, CancellationToken cancellationToken = default(CancellationToken))
+    public bool EraseRegion(uint dwDriveId, uint dwRegionNumber, EraseMethod sem, bool bAnalyzeOnly, CancellationToken cancellationToken = default(CancellationToken),
+        EraseTargetIdentity? identity = null)
     {
         try
         {
@@ -462,7 +469,8 @@ public class NamedPipeAgentClient : IDisposable
                 { "driveId", dwDriveId },
                 { "regionNumber", dwRegionNumber },
                 { "method", (int)sem },
-                { "analyzeOnly", bAnalyzeOnly }
+                { "analyzeOnly", bAnalyzeOnly },
+                { "identity", identity! }
             };
             // The token is handed to the request, but because the wait is synchronous,
             // cancellation shows up as an exception and becomes false.
@@ -475,7 +483,8 @@ public class NamedPipeAgentClient : IDisposable
         }
     }
 
-    public bool EraseDisk(uint dwDriveId, EraseMethod sem, bool analyzeOnly, CancellationToken cancellationToken = default(CancellationToken))
+    public bool EraseDisk(uint dwDriveId, EraseMethod sem, bool analyzeOnly, CancellationToken cancellationToken = default(CancellationToken),
+        EraseTargetIdentity? identity = null, bool formatAfterErase = false)
     {
         try
         {
@@ -483,7 +492,9 @@ public class NamedPipeAgentClient : IDisposable
             {
                 { "driveId", dwDriveId },
                 { "method", (int)sem },
-                { "analyzeOnly", analyzeOnly }
+                { "analyzeOnly", analyzeOnly },
+                { "identity", identity! },
+                { "formatAfterErase", formatAfterErase }
             };
             var response = _client.SendRequestAsync("EraseDisk", payload, cancellationToken).Result;
             return response.Success;

@@ -216,12 +216,10 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
         bool advancedWiping = false,
         bool deleteShadowCopies = false)
     {
-        // The agent's EraseFreespace message carries neither the disk identity nor the advanced
-        // and shadow-copy options; the agent wipes with its defaults.
         RegisterCallback("EraseFreespace", callback);
         try
         {
-            return _client.EraseFreespace(disk, region, analyzeOnly, clusterTips, fsRecords, freeSpace, sem);
+            return _client.EraseFreespace(disk, region, analyzeOnly, clusterTips, fsRecords, freeSpace, sem, identity, advancedWiping, deleteShadowCopies);
         }
         finally
         {
@@ -232,11 +230,10 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
     /// <inheritdoc/>
     public bool RunList(string[] paths, EraseMethod sem, bool analyzeOnly, ListCallback callback, bool followLinks = false)
     {
-        // The agent's RunList message has no link option.
         RegisterCallback("RunList", callback);
         try
         {
-            return _client.RunList(paths, sem, analyzeOnly);
+            return _client.RunList(paths, sem, analyzeOnly, followLinks);
         }
         finally
         {
@@ -271,7 +268,7 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
         RegisterCallback("EraseRegion", callback);
         try
         {
-            return _client.EraseRegion(dwDriveId, dwRegionNumber, sem, analyzeOnly, cancellationToken);
+            return _client.EraseRegion(dwDriveId, dwRegionNumber, sem, analyzeOnly, cancellationToken, identity);
         }
         finally
         {
@@ -292,7 +289,7 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
         RegisterCallback("EraseDisk", callback);
         try
         {
-            return _client.EraseDisk(dwDriveId, sem, analyzeOnly, cancellationToken);
+            return _client.EraseDisk(dwDriveId, sem, analyzeOnly, cancellationToken, identity, formatAfterErase);
         }
         finally
         {
@@ -638,8 +635,9 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
         }
     }
 
-    /// <summary>The agent protocol has no shadow-copy query; null means "not known".</summary>
-    public ShadowCopySummary? GetShadowCopies(uint diskId, uint regionNumber, EraseTargetIdentity identity) => null;
+    /// <summary>The shadow copies on a volume as the agent finds them; null means "not known".</summary>
+    public ShadowCopySummary? GetShadowCopies(uint diskId, uint regionNumber, EraseTargetIdentity identity) =>
+        RecordRequest<ShadowCopySummary>("GetShadowCopies", new() { ["diskId"] = diskId, ["regionNumber"] = regionNumber, ["identity"] = identity }, "shadowCopies");
 
     /// <summary>The agent protocol has no message to move the agent's log; the answer says so.</summary>
     public string SetAgentLogFolder(string folder) => "The agent does not take a log folder";
@@ -655,7 +653,7 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
     public int StampPendingErasureRecords() => RecordRequest<int>("StampPendingErasureRecords", null, "count");
     public void SetErasureRecordSigningCertificate(string thumbprint, out string message) => message = RecordRequest<string>("SetErasureRecordSigningCertificate", new() { ["thumbprint"] = thumbprint }, "error");
 
-    /// <summary>Sends one erasure-record message; a refused one throws with the agent's error.</summary>
+    /// <summary>Sends one message (erasure records, shadow copies); a refused one throws with the agent's error.</summary>
     private T RecordRequest<T>(string messageType, Dictionary<string, object>? payload, string replyKey)
     {
         var response = _client.SendRequestAsync(messageType, payload!, CancellationToken.None).GetAwaiter().GetResult();

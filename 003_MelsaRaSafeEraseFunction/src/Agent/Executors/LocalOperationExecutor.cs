@@ -371,7 +371,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                     ["method"] = sem.ToString()
                 });
 
-                bool result = Eal.RunList(paths, sem, analyzeOnly, callback);
+                bool result = Eal.RunList(paths, sem, analyzeOnly, callback, followLinks);
 
                 Internals.Log?.Info("File list processing completed", new Dictionary<string, object>
                 {
