@@ -3,6 +3,7 @@ using System.Runtime.Versioning;
 using MelsaRa.SafeErase.Function.Agent;
 using MelsaRa.SafeErase.Function.Configuration;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Reporting;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.WinRE;
 
@@ -40,7 +41,10 @@ internal static class ResetForSaleMachine
         Add(ResetPreconditionId.RemoteWipeAvailable, () => OperatingSystem.IsWindows() && RemoteWipeNode() is { } node && Dispose(node));
         Add(ResetPreconditionId.OnAcPower, () => OperatingSystem.IsWindows() && IsOnAcPower());
         Add(ResetPreconditionId.EnoughFreeSpace, () => windowsDrive != null && windowsDrive.AvailableFreeSpace >= RequiredFreeBytes);
-        Add(ResetPreconditionId.TargetReachable, () => !string.IsNullOrWhiteSpace(request.Target) && Directory.Exists(request.Target));
+        // A share is reached with the request's account, as the agent's own account has no access to it.
+        Add(ResetPreconditionId.TargetReachable, () => request.IsShare
+            ? Dispose(ConnectShare(request).Session)
+            : !string.IsNullOrWhiteSpace(request.Target) && Directory.Exists(request.Target));
         if (request.IsShare)
             Add(ResetPreconditionId.SharePasswordProvided, () => !string.IsNullOrEmpty(request.SharePassword));
 
@@ -65,6 +69,9 @@ internal static class ResetForSaleMachine
 
         try
         {
+            using var share = request.IsShare ? ConnectShare(request).Session : null;
+            if (request.IsShare && share == null)
+                return "The share could not be reached";
             WriteLog(request.Target!, check);
             using var node = RemoteWipeNode();
             if (node == null)
@@ -110,10 +117,20 @@ internal static class ResetForSaleMachine
         }
     }
 
-    private static bool Dispose(IDisposable node)
+    /// <summary>Disposes the object; false when there is none.</summary>
+    private static bool Dispose(IDisposable? node)
     {
-        node.Dispose();
-        return true;
+        node?.Dispose();
+        return node != null;
+    }
+
+    /// <summary>Connects the request's share with its user and password.</summary>
+    private static NetworkLogConnectResult ConnectShare(ResetForSaleRequest request)
+    {
+        using var password = new System.Security.SecureString();
+        foreach (char c in request.SharePassword ?? string.Empty)
+            password.AppendChar(c);
+        return NetworkLogSession.Connect(request.SharePath!, request.ShareUser ?? string.Empty, password, NetworkShareConnector.Instance);
     }
 
     /// <summary>Whether Windows RE is enabled, as reagentc reports it.</summary>
