@@ -190,4 +190,48 @@ public sealed class ErasureRecordTests : IDisposable
         Assert.Null(ServiceInterface.SetErasureRecordSigningCertificate(""));
         Assert.Equal(RecordSigningKeyStorage.MachineKeyStore, ServiceInterface.GetErasureRecordSigning().Signer!.Storage);
     }
+
+    /// <summary>The engine in this process, except that wiping free space fails on disk 1; it keeps the completed record's end.</summary>
+    public class DiskOneFailsExecutor : System.Reflection.DispatchProxy
+    {
+        public IOperationExecutor Inner = null!;
+        public ErasureRecordEnd? End;
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(IOperationExecutor.EraseFreespace))
+                return (uint)args![0]! != 1;
+            if (method.Name == nameof(IOperationExecutor.CompleteErasureRecord))
+                End = (ErasureRecordEnd)args![1]!;
+            return method.Invoke(Inner, args);
+        }
+    }
+
+    [Fact]
+    public void A_region_that_fails_fails_only_its_own_disk_in_the_record()
+    {
+        var engine = System.Reflection.DispatchProxy.Create<IOperationExecutor, DiskOneFailsExecutor>();
+        var proxy = (DiskOneFailsExecutor)(object)engine;
+        proxy.Inner = new LocalOperationExecutor();
+        ServiceInterface.Initialize(engine);
+        var task = new FreeSpaceWipingTask
+        {
+            Name = Strings.FreeSpaceWipingTaskName,
+            UserSelectedEraseTargets = new Collection<EraseTarget>([
+                new PartitionTarget { DeviceName = _root, FileSystem = "FAT32", DiskId = 0 },
+                new PartitionTarget { DeviceName = _root, FileSystem = "FAT32", DiskId = 1 }])
+        };
+        // The shared task sets its options from the settings when it is first made (here its policy,
+        // read from the Windows registry, throws once; the task is made all the same).
+        try { _ = FreeSpaceWipingTask.Instance; } catch (PlatformNotSupportedException) { }
+        FreeSpaceWipingTask.Parameter.EraseFreeSpace = true;
+        Run(task, false);
+        FreeSpaceWipingTask.Parameter.EraseFreeSpace = false;
+
+        Assert.Equal([RecordTargetResult.Success, RecordTargetResult.Failed], proxy.End!.Targets.Select(target => target.Result));
+        Assert.Contains(Strings.FreeSpaceNotErased, proxy.End.Targets[1].Errors.Single().Message);
+
+        // With no free-space option on, the regions are passed over and recorded as skipped.
+        Run(task, false);
+        Assert.All(proxy.End.Targets, target => Assert.Equal(RecordTargetResult.Skipped, target.Result));
+    }
 }

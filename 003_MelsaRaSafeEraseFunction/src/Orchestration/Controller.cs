@@ -228,6 +228,9 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
         private static Guid? _erasureRecordId;
         private static ErasureRecordStart _erasureRecordStart;
         private static ErasureRecordCollector _erasureRecord;
+        // The targets the record observes while their command runs, and the failures that name no disk of them.
+        private static List<EraseTarget> _recordedTargets = [];
+        private static int _unattributedErrorCount;
         // Per-run rotating erase log. Opened in StartProcessing and disposed when the run ends.
         private static EraseLogSink _eraseLog;
         private static string _eraseLogError = string.Empty;
@@ -499,13 +502,30 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             var recorded = _erasureRecord == null ? [] : targets.Where(t => t is DiskTarget or PartitionTarget).ToList();
             // A run that records nothing writes no record, so the record is begun with its first target.
             if (recorded.Count > 0 && (_erasureRecordId ??= ServiceInterface.BeginErasureRecord(_erasureRecordStart)) != null) ServiceInterface.SetErasureRecordTask(task.Name);
+            // With no free-space option on, the command passes every region over.
+            if (kind == RecordTargetKind.FreeSpace && !(FreeSpaceWipingTask.Parameter.EraseClusterTips || FreeSpaceWipingTask.Parameter.EraseFreeSpace || FreeSpaceWipingTask.Parameter.EraseMFTRecords)) {
+                recorded.ForEach(t => _erasureRecord.Skip(t, kind, Strings.WillBeIgnoredOnClean));
+                run();
+                return;
+            }
             recorded.ForEach(t => _erasureRecord.BeginTarget(t, kind, _engineMethod));
-            int errorsBefore = _errorCount;
+            int errorsBefore = _unattributedErrorCount;
+            _recordedTargets = recorded;
             run();
+            _recordedTargets = [];
+            // A failure reported on a target's disk fails that target alone (ReportError); one that
+            // names no recorded disk leaves every target unfinished.
             foreach (var target in recorded) {
-                if (_errorCount == errorsBefore && !MessageChannel.StopProcessingRequested) _erasureRecord.Complete(target);
+                if (_unattributedErrorCount == errorsBefore && !MessageChannel.StopProcessingRequested) _erasureRecord.Complete(target);
                 else _erasureRecord.End(target, MessageChannel.StopProcessingRequested);
             }
+        }
+
+        /// <summary>Notes a failed item on the recorded targets of its disk.</summary>
+        private static void RecordError(EngineProgressEventArgs.EngineProgress progress) {
+            var onDisk = _recordedTargets.Where(t => (t as DiskTarget)?.DiskId == progress.DiskId || (t as PartitionTarget)?.DiskId == progress.DiskId).ToList();
+            if (progress.DiskId < 0 || onDisk.Count == 0) Interlocked.Increment(ref _unattributedErrorCount);
+            else onDisk.ForEach(t => _erasureRecord?.ReportError(t, progress.DataGridLogMessage, progress.ErrorCode));
         }
 
         /// <summary>Completes the run's erasure record and tells the finished message where it went.</summary>
@@ -756,6 +776,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     if (progress.Result == false) {
                         Interlocked.Increment(ref _errorCount);
                         progress.CountsAsFailedItem = true;
+                        RecordError(progress);
                     }
                     InvokeEngineProgressMessage(progress);
                 }
