@@ -74,6 +74,19 @@ public sealed class AgentTests : IAsyncLifetime
     }
 
     [Fact]
+    public void A_stop_during_a_list_stops_the_agent_as_well()
+    {
+        AgentMode();
+        string[] files = [Write("stop/a.doc", 8_000_000), Write("stop/b.doc", 8_000_000), Write("stop/c.doc", 8_000_000)];
+        // The engine stops a job by answering its progress with false.
+        ServiceInterface._listCallback = _ => false;
+
+        Assert.False(ServiceInterface.RunList(files, EraseMethod.Nsa7, false));
+
+        Assert.True(File.Exists(files[2]));
+    }
+
+    [Fact]
     public void Links_in_a_folder_are_only_removed_unless_the_setting_follows_them()
     {
         AgentMode();
@@ -103,11 +116,15 @@ public sealed class AgentTests : IAsyncLifetime
         string source = Write("move/me.txt", 3000);
         File.WriteAllText(source, "moved content");
         string target = Path.Combine(_dir, "target");
+        var done = new List<string>();
+        ServiceInterface._listMoveCallback = data => { if (data.IsItemDone) lock (done) done.Add(data.ItemDoneName); return true; };
 
         Assert.True(ServiceInterface.MoveFiles([source], target, (int)EraseMethod.Zeros));
 
         Assert.False(File.Exists(source));
         Assert.Equal("moved content", File.ReadAllText(Path.Combine(target, "me.txt")));
+        // The agent's progress names each finished item, as the report lists it.
+        Assert.Contains(source, done);
     }
 
     [Fact]

@@ -786,7 +786,13 @@ namespace MelsaRa.SafeErase.Function.Platform
                                 ItemTotal = totalItems,
                                 PassCurrent = data.PassCurrent,
                                 PassTotal = data.PassTotal,
-                                Progress = data.Progress
+                                Progress = data.Progress,
+                                // A wiped original is reported as moved, by its name.
+                                IsItemDone = data.IsItemDone,
+                                ItemDoneName = data.ItemName,
+                                ItemDoneSize = data.ItemDoneSize,
+                                IsErrorOccurred = data.IsError,
+                                Win32Error = (uint)data.Win32Error
                             };
                             // With no callback the wipe continues. Otherwise the caller's return
                             // value decides whether to go on.
@@ -818,7 +824,13 @@ namespace MelsaRa.SafeErase.Function.Platform
                                 ItemTotal = totalItems,
                                 PassCurrent = data.PassCurrent,
                                 PassTotal = data.PassTotal,
-                                Progress = data.Progress
+                                Progress = data.Progress,
+                                // A wiped original is reported as moved, by its name.
+                                IsItemDone = data.IsItemDone,
+                                ItemDoneName = data.ItemName,
+                                ItemDoneSize = data.ItemDoneSize,
+                                IsErrorOccurred = data.IsError,
+                                Win32Error = (uint)data.Win32Error
                             };
                             return callback?.Invoke(cbData) ?? true;
                         })))

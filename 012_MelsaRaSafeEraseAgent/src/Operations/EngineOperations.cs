@@ -87,7 +87,7 @@ namespace MelsaRa.SafeErase.Agent.Operations
             {
                 PercentComplete = data.Progress, PassCurrent = data.PassCurrent, PassTotal = data.PassTotal,
                 BytesProcessed = data.TotalBytesErase, CurrentFile = data.ItemDoneName, CurrentItem = data.ItemCurrent,
-                TotalItems = data.ItemTotal, IsError = data.IsErrorOccurred, IsItemDone = data.IsItemDone,
+                TotalItems = data.ItemTotal, IsError = data.IsErrorOccurred, Win32Error = (int)data.Win32Error, IsItemDone = data.IsItemDone,
                 ProcessStep = (int)data.ProcessStep, IsStepChange = data.IsStepChange
             });
             return !token.IsCancellationRequested;
@@ -99,7 +99,7 @@ namespace MelsaRa.SafeErase.Agent.Operations
             {
                 PercentComplete = data.Progress, PassCurrent = data.PassCurrent, PassTotal = data.PassTotal,
                 BytesProcessed = data.TotalBytesErase, CurrentFile = data.ClusterTipFileName, DiskId = data.DiskId,
-                RegionId = data.RegionId, ProcessStep = (int)data.ProcessStep, IsError = data.IsErrorOccurred,
+                RegionId = data.RegionId, ProcessStep = (int)data.ProcessStep, IsError = data.IsErrorOccurred, Win32Error = (int)data.Win32Error,
                 FreeClusterTotalBytesErase = data.FreeClusterTotalBytesErase, FreeFSTotalBytesErase = data.FreeFSTotalBytesErase,
                 ShadowCopiesFound = data.ShadowCopiesFound, ShadowCopiesDeleted = data.ShadowCopiesDeleted, IsStepChange = data.IsStepChange
             });
@@ -111,7 +111,7 @@ namespace MelsaRa.SafeErase.Agent.Operations
             ReportProgress(new ProgressUpdate
             {
                 PercentComplete = data.Progress, PassCurrent = data.PassCurrent, PassTotal = data.PassTotal,
-                BytesProcessed = data.TotalBytesErase, DiskId = data.DiskId, RegionId = data.RegionId, IsError = data.IsErrorOccurred,
+                BytesProcessed = data.TotalBytesErase, DiskId = data.DiskId, RegionId = data.RegionId, IsError = data.IsErrorOccurred, Win32Error = (int)data.Win32Error,
                 SectorCurrent = data.SectorCurrent, SectorTotal = data.SectorTotal, Done = data.Done
             });
             return !token.IsCancellationRequested;

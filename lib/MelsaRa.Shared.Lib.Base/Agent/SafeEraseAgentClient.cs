@@ -119,7 +119,8 @@ public sealed class SafeEraseAgentClient : IDisposable
     }
   }
 
-  private void SendCancel(string requestId)
+  /// <summary>Asks the agent to stop the request <paramref name="requestId"/>.</summary>
+  public void SendCancel(string requestId)
   {
     try
     {

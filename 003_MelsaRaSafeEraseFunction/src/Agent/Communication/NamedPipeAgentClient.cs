@@ -46,6 +46,9 @@ public class NamedPipeAgentClient : IDisposable
         await _client.ConnectAsync(timeoutMs, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>Asks the agent to stop a running request (its id comes with each progress update).</summary>
+    public void CancelRequest(string requestId) => _client.SendCancel(requestId);
+
     // Expose IsConnected property
     public bool IsConnected => _client.IsConnected;
 

@@ -45,10 +45,12 @@ public static class ProgressUpdateConverter
             ItemCurrent = progress.CurrentItem,
             ItemTotal = progress.TotalItems,
             TotalBytesErase = progress.BytesProcessed,
-            IsStepChange = false,
-            ProcessStep = ListMoveProcessingStep.Move,
-            IsItemDone = false,
-            IsErrorOccurred = false
+            IsStepChange = progress.IsStepChange,
+            ProcessStep = (ListMoveProcessingStep)progress.ProcessStep,
+            IsItemDone = progress.IsItemDone,
+            ItemDoneName = progress.CurrentFile ?? string.Empty,
+            IsErrorOccurred = progress.IsError,
+            Win32Error = (uint)progress.Win32Error
         };
     }
 
@@ -67,8 +69,11 @@ public static class ProgressUpdateConverter
             FreeClusterTotalBytesErase = progress.FreeClusterTotalBytesErase,
             FreeFSTotalBytesErase = progress.FreeFSTotalBytesErase,
             CheckForCancelOnly = false,
-            IsStepChange = false,
-            IsErrorOccurred = false
+            IsStepChange = progress.IsStepChange,
+            IsErrorOccurred = progress.IsError,
+            Win32Error = (uint)progress.Win32Error,
+            ShadowCopiesFound = progress.ShadowCopiesFound,
+            ShadowCopiesDeleted = progress.ShadowCopiesDeleted
         };
     }
 
@@ -80,8 +85,13 @@ public static class ProgressUpdateConverter
             PassCurrent = progress.PassCurrent,
             PassTotal = progress.PassTotal,
             TotalBytesErase = progress.BytesProcessed,
-            IsErrorOccurred = false,
-            Done = progress.PercentComplete >= 100
+            DiskId = progress.DiskId,
+            RegionId = progress.RegionId,
+            SectorCurrent = progress.SectorCurrent,
+            SectorTotal = progress.SectorTotal,
+            IsErrorOccurred = progress.IsError,
+            Win32Error = (uint)progress.Win32Error,
+            Done = progress.Done
         };
     }
 

@@ -124,9 +124,10 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
             // If callback returns false, remove it from active callbacks
             if (!continueOperation)
             {
-                // Removing the entry stops further progress from reaching this callback. Whether
-                // the agent also stops the job depends on the client, not on this method.
+                // Removing the entry stops further progress from reaching this callback; the agent
+                // is asked to stop the job, as the engine stops when its callback says so.
                 _activeCallbacks.TryRemove(progress.OperationType, out _);
+                _client.CancelRequest(progress.RequestId);
             }
         }
         catch (Exception ex)
