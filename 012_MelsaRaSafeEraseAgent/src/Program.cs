@@ -22,11 +22,16 @@ namespace MelsaRa.SafeErase.Agent
             {
                 builder.Logging.AddEventLog();
             }
-            builder.Logging.AddFile(config =>
+            // The program's "Enable logging" setting (it restarts the service when it changes).
+            SharedConfig.Load(false);
+            if (SharedConfig.GlobalSettings.LogEnabled)
             {
-                config.LogFilePath = builder.Configuration["LogFile"] ?? string.Empty;
-                config.MinLogLevel = LogLevel.Information;
-            });
+                builder.Logging.AddFile(config =>
+                {
+                    config.LogFilePath = builder.Configuration["LogFile"] ?? string.Empty;
+                    config.MinLogLevel = LogLevel.Information;
+                });
+            }
 
             string pipeName = builder.Configuration["PipeName"] ?? SafeEraseAgentClient.PipeName;
             builder.Services.AddHostedService(services => new AgentPipeServer(

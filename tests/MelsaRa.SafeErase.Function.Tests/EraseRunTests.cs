@@ -49,7 +49,7 @@ public sealed class EraseRunTests : IDisposable
 
     /// <summary>Runs the tasks and returns the progress messages and the finished message.</summary>
     private static (List<EngineProgressEventArgs.EngineProgress> Progress, EngineProgressEventArgs.EngineProgress Finished) Run(
-        bool analyzeOnly, BaseTask task, Action<EngineProgressEventArgs.EngineProgress>? onProgress = null)
+        bool analyzeOnly, BaseTask task, Action<EngineProgressEventArgs.EngineProgress>? onProgress = null, string? saveReportFolder = null)
     {
         var progress = new List<EngineProgressEventArgs.EngineProgress>();
         EngineProgressEventArgs.EngineProgress? finished = null;
@@ -60,7 +60,7 @@ public sealed class EraseRunTests : IDisposable
         Controller.EngineFinished += onFinished;
         try
         {
-            Controller.Start([task], EraseMethod.Nsa3, analyzeOnly, false, null!, false);
+            Controller.Start([task], EraseMethod.Nsa3, analyzeOnly, saveReportFolder != null, saveReportFolder!, false);
             Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
         }
         finally
@@ -113,11 +113,14 @@ public sealed class EraseRunTests : IDisposable
     {
         string file = MakeFile("keep.doc", 1234);
 
-        var (_, finished) = Run(true, FilesAndFolders(new FileTarget(file, 1234)));
+        string logs = Path.Combine(_root, "logs");
+        var (_, finished) = Run(true, FilesAndFolders(new FileTarget(file, 1234)), saveReportFolder: logs);
 
         Assert.True(File.Exists(file));
         Assert.True(finished.TaskExecutionFinished);
-        string report = SavedReport();
+        // A run given a folder saves its report into it.
+        Assert.Equal(logs, Path.GetDirectoryName(finished.SavedReportPath));
+        string report = File.ReadAllText(finished.SavedReportPath);
         Assert.Contains(file, report);
         Assert.Contains(Strings.CanSecurelyDeleted, report);
         Assert.DoesNotContain(Strings.SecurelyDeleted + "<", report);

@@ -191,14 +191,15 @@ public sealed class ErasureRecordTests : IDisposable
         Assert.Equal(RecordSigningKeyStorage.MachineKeyStore, ServiceInterface.GetErasureRecordSigning().Signer!.Storage);
     }
 
-    /// <summary>The engine in this process, except that wiping free space fails on disk 1; it keeps the completed record's end.</summary>
+    /// <summary>The engine in this process, except that wiping free space or a disk fails on disk 1 (the disk
+    /// erasure without a failed step); it keeps the completed record's end.</summary>
     public class DiskOneFailsExecutor : System.Reflection.DispatchProxy
     {
         public IOperationExecutor Inner = null!;
         public ErasureRecordEnd? End;
         protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
         {
-            if (method!.Name == nameof(IOperationExecutor.EraseFreespace))
+            if (method!.Name is nameof(IOperationExecutor.EraseFreespace) or nameof(IOperationExecutor.EraseDisk))
                 return (uint)args![0]! != 1;
             if (method.Name == nameof(IOperationExecutor.CompleteErasureRecord))
                 End = (ErasureRecordEnd)args![1]!;
@@ -220,9 +221,10 @@ public sealed class ErasureRecordTests : IDisposable
                 new PartitionTarget { DeviceName = _root, FileSystem = "FAT32", DiskId = 0 },
                 new PartitionTarget { DeviceName = _root, FileSystem = "FAT32", DiskId = 1 }])
         };
-        // The shared task sets its options from the settings when it is first made (here its policy,
-        // read from the Windows registry, throws once; the task is made all the same).
+        // The shared tasks set their options from the settings when first made (here their policy,
+        // read from the Windows registry, throws once; each task is made all the same).
         try { _ = FreeSpaceWipingTask.Instance; } catch (PlatformNotSupportedException) { }
+        try { _ = DiskEraseTask.Instance; } catch (PlatformNotSupportedException) { }
         FreeSpaceWipingTask.Parameter.EraseFreeSpace = true;
         Run(task, false);
         FreeSpaceWipingTask.Parameter.EraseFreeSpace = false;
@@ -233,5 +235,10 @@ public sealed class ErasureRecordTests : IDisposable
         // With no free-space option on, the regions are passed over and recorded as skipped.
         Run(task, false);
         Assert.All(proxy.End.Targets, target => Assert.Equal(RecordTargetResult.Skipped, target.Result));
+
+        // A disk the engine could not erase, though it reported no failed step, is not taken as erased.
+        Run(new DiskEraseTask { Name = Strings.WipePartitionTaskName, UserSelectedEraseTargets = new Collection<EraseTarget>([new DiskTarget { DiskId = 0 }, new DiskTarget { DiskId = 1 }]) }, false);
+        Assert.Equal([RecordTargetResult.Success, RecordTargetResult.Failed], proxy.End.Targets.Select(target => target.Result));
+        Assert.Contains(Strings.EraseRequestFailed, File.ReadAllText(Controller.SaveReport(Path.Combine(_root, "report.xml"))));
     }
 }

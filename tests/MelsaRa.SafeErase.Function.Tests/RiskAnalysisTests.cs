@@ -104,6 +104,10 @@ public sealed class RiskAnalysisTests : IDisposable
         Assert.Equal([XmlAnalyserReportTaskType.Internet, XmlAnalyserReportTaskType.Windows], read.XmlAnalyserReportTask.Select(t => t.XmlAnalyserReportTaskType));
         Assert.Equal(["/p/Cache/a", "/p/Cache/b"], read.XmlAnalyserReportTask[0].XMLAnalyserReportObject);
         Assert.Equal(path, service.LastReportPath);
+
+        // "Limit reports to 10,000 entries" (on by default) keeps each list of found files to that many.
+        var many = new AnalyzerResult { FoundWindowsFiles = [.. Enumerable.Range(0, 10001).Select(i => new AnalyzerFileResult { FileName = "/f" + i })] };
+        Assert.Equal(10000, AnalyzerService.GenerateReport(many, options).XmlAnalyserReportTask.Single().XMLAnalyserReportObject.Length);
     }
 
     [Fact]

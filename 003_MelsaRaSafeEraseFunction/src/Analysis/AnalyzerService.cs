@@ -521,6 +521,8 @@ namespace MelsaRa.SafeErase.Function.Analysis
             };
 
             var tasks = new List<XmlAnalyserReportTask>();
+            // "Limit reports to 10,000 entries" keeps each list of found files to that many.
+            int limit = SharedConfig.UserSettings.Max10000Files ? 10000 : int.MaxValue;
 
             if (options.AnalyzeInternetFiles && result.FoundInternetFiles.Count > 0)
             {
@@ -528,7 +530,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
                 {
                     Name = "Internet Files",
                     XmlAnalyserReportTaskType = XmlAnalyserReportTaskType.Internet,
-                    XMLAnalyserReportObject = result.FoundInternetFiles.Select(f => f.FileName).ToArray()
+                    XMLAnalyserReportObject = result.FoundInternetFiles.Select(f => f.FileName).Take(limit).ToArray()
                 };
                 tasks.Add(task);
             }
@@ -539,7 +541,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
                 {
                     Name = "Windows and Application Files",
                     XmlAnalyserReportTaskType = XmlAnalyserReportTaskType.Windows,
-                    XMLAnalyserReportObject = result.FoundWindowsFiles.Select(f => f.FileName).ToArray()
+                    XMLAnalyserReportObject = result.FoundWindowsFiles.Select(f => f.FileName).Take(limit).ToArray()
                 };
                 tasks.Add(task);
             }
@@ -550,7 +552,7 @@ namespace MelsaRa.SafeErase.Function.Analysis
                 {
                     Name = "Recoverable Files",
                     XmlAnalyserReportTaskType = XmlAnalyserReportTaskType.UnsafeDeletedFiles,
-                    XMLAnalyserReportObject = result.FoundRecoverableFiles.Select(f => f.FileName).ToArray()
+                    XMLAnalyserReportObject = result.FoundRecoverableFiles.Select(f => f.FileName).Take(limit).ToArray()
                 };
                 tasks.Add(task);
             }

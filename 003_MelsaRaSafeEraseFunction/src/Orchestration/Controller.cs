@@ -911,9 +911,10 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             retVal.TaskExecutionFinished = true;
             retVal.Result = true;
             try {
-                // The SaveReport(string) overload returns an empty string rather than throwing
-                // when there is no report or the folder setting is empty.
-                retVal.SavedReportPath = SaveReport(_saveReportFolder);
+                // The report goes into the given folder under its dated name. SaveReport(string)
+                // returns an empty string rather than throwing when there is no report or the
+                // folder setting is empty.
+                retVal.SavedReportPath = SaveReport(string.IsNullOrEmpty(_saveReportFolder) ? _saveReportFolder : XmlReport.CreateFullReportNameWithPath(_saveReportFolder));
             } catch(Exception ex) {
                 retVal.Result =  false;
                 retVal.DataGridLogMessage = Strings.ReportCannotWriteToGivenPath;

@@ -471,6 +471,11 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                     return false;
                 }
 
+                if (!IsSameDisk(dwDriveId, identity))
+                {
+                    return false;
+                }
+
                 bool result = SafeEraseEngine.WipePartition(dwDriveId, dwRegionNumber, sem, analyzeOnly, callback, cancellationToken);
 
                 Internals.Log?.Info("Region erasure completed", new Dictionary<string, object>

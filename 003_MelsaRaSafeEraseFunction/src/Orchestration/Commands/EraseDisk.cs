@@ -29,6 +29,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 
 		private static readonly CultureInfo CurrentCulture = SharedConfig.CurrentCulture;
 		private static List<int> _stopProcessingSentToDisk;
+		// The disks an error row was reported for by the engine's callback in this run.
+		private static HashSet<int> _disksWithReportedError;
 		private readonly bool _analyseOnly;
 		private readonly EraseMethod _eraseMethod;
 
@@ -152,16 +154,44 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 				if (SharedConfig.UserSettings.SolidErase && methode != EraseMethod.Solid && ((objectToDelete is DiskTarget oTDisk && oTDisk.DiskType == XmlDiskType.SSD) || (objectToDelete is PartitionTarget oTPartition && oTPartition.DiskType == XmlDiskType.SSD)))
 					selectedErasureMethod = EraseMethod.Solid;
 
+				// The identity makes sure the number still names the disk that was chosen.
+				bool erased = true;
 				switch (objectToDelete)
 				{
 					case DiskTarget dTarget:
-						ServiceInterface.EraseDisk(dTarget.DiskId, (int)selectedErasureMethod, analyzeOnly, cancellationToken, formatAfterErase: dTarget.FormatAfterErase);
+						erased = ServiceInterface.EraseDisk(dTarget.DiskId, (int)selectedErasureMethod, analyzeOnly, cancellationToken, EraseTargetIdentity.From(dTarget), dTarget.FormatAfterErase);
 						break;
 					case PartitionTarget pTarget:
-						ServiceInterface.EraseRegion(pTarget.DiskId, pTarget.RegionId, (int)selectedErasureMethod, analyzeOnly, cancellationToken);
+						erased = ServiceInterface.EraseRegion(pTarget.DiskId, pTarget.RegionId, (int)selectedErasureMethod, analyzeOnly, cancellationToken, EraseTargetIdentity.From(pTarget));
 						break;
 				}
+				if (!erased && !MessageChannel.StopProcessingRequested)
+					ReportRequestFailure(objectToDelete);
 			}
+		}
+
+		/// <summary>
+		/// A disk or region whose erasure failed without the engine reporting a failed step (not
+		/// found, not opened, another disk under its number) gets its failure row, so it is never
+		/// reported as erased.
+		/// </summary>
+		private static void ReportRequestFailure(EraseTarget target)
+		{
+			int diskId = target is DiskTarget disk ? disk.DiskId : ((PartitionTarget)target).DiskId;
+			if (_disksWithReportedError?.Contains(diskId) == true)
+				return;
+
+			InsertItemsIntoReport?.Invoke(null, new InsertItemsIntoReportEventArgs(target.DisplayName, 0, Strings.EraseRequestFailed, diskId));
+			DiskEraseChangedState?.Invoke(null, new ExecutionEventArgs(DiskEraseTask.Instance)
+			{
+				Result = false,
+				ExecutionFinished = true,
+				ObjectName = target.DisplayName,
+				ErrMsg = Strings.EraseRequestFailed,
+				DatagridViewLogRowMessage = target.DisplayName + " " + Strings.EraseRequestFailed,
+				DiskId = diskId,
+				RemainingTime = string.Empty
+			});
 		}
 
 		internal static void StartProcessing(BaseTask task, EraseMethod engineMethod, bool analyzeOnly, CancellationToken cancellationToken = default)
@@ -178,6 +208,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 			Thread.CurrentThread.CurrentUICulture = CurrentCulture;
 			// Reset per run so a stop request is sent to each disk once per run.
 			_stopProcessingSentToDisk = [];
+			_disksWithReportedError = [];
 			List<IWorkerItem> objectsToWorkOn = [];
 			foreach (KeyValuePair<int, List<EraseTarget>> pair in diskDictionary)
 				objectsToWorkOn.Add(new EraseDisk(pair.Value, engineMethod, analyzeOnly, cancellationToken));
@@ -423,6 +454,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 				string withSerialNr = callBackArgs.ObjectName + " (" + serialNum + ")";
 				InsertItemsIntoReportEventArgs insertItemsIntoReportEventArgs = new (withSerialNr, 0, callBackArgs.ErrMsg, args.DiskId);
 				InsertItemsIntoReport?.Invoke(null, insertItemsIntoReportEventArgs);
+				if (!callBackArgs.Result)
+					_disksWithReportedError?.Add(args.DiskId);
 				DiskEraseChangedState?.Invoke(null, callBackArgs);
 				// Returns true even after an error: the error path has already finished the item
 				// and raised both events, so the Done branch below must not run for it.

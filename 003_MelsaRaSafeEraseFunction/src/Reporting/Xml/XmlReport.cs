@@ -465,13 +465,14 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml {
             // see ReportCreator.XmlReport -> XmlSerializer.Deserialize), stop appending
             // deleted-object entries once the configured cap is reached. A single notice
             // entry is added the first time the cap is hit.
-            if (_totalReportObjectCount >= MaxReportObjects)
+            int maxReportObjects = SharedConfig.UserSettings.Max10000Files ? 10000 : MaxReportObjects;
+            if (_totalReportObjectCount >= maxReportObjects)
             {
                 if (_reportTruncated) return;
                 _reportTruncated = true;
                 InsertIntoBuffer(buffer, new XmlReportDeletedObject
                 {
-                    ObjectName = string.Format(Resources.Properties.Strings.ReportTruncatedNote, MaxReportObjects),
+                    ObjectName = string.Format(Resources.Properties.Strings.ReportTruncatedNote, maxReportObjects),
                     DiskId = Constants.DISKID_NOT_DEFINED
                 }, Constants.DISKID_NOT_DEFINED);
                 return;

@@ -407,6 +407,10 @@ public partial class DrivesView : UserControl, INavigationPage
             SharedConfig.UserSettings.EraseClusterTips = DeepEraseSwitch.IsChecked == true;
             SharedConfig.UserSettings.EraseMFT = MftSwitch.IsChecked == true;
             SharedConfig.UserSettings.Save(false);
+            // The run takes the free-space options from the task, as the settings dialog sets them.
+            FreeSpaceWipingTask.Parameter.EraseFreeSpace = SharedConfig.UserSettings.EraseFreeSpace && CommonUtilities.UserIsAdministrator;
+            FreeSpaceWipingTask.Parameter.EraseClusterTips = SharedConfig.UserSettings.EraseClusterTips;
+            FreeSpaceWipingTask.Parameter.EraseMFTRecords = SharedConfig.UserSettings.EraseMFT;
             LockPanel.Lock = FeatureLockedPanel.GetEraseLock(true);
         }
 

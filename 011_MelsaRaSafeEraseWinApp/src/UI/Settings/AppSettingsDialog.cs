@@ -218,7 +218,7 @@ public sealed class AppSettingsDialog
 
     private GeneralSettingsPage AddGeneralPage()
     {
-        GeneralSettingsPage general = _model.AddGeneralPage(_draft, SharedGlobals.Localizations,
+        GeneralSettingsPage general = _model.AddGeneralPage(_draft, App.AvailableLocalizations,
             new GeneralSettingsPageOptions
             {
                 ViewModes = GeneralSettingsPage.AllViewModes,
