@@ -126,6 +126,32 @@ public sealed class EraseRunTests : IDisposable
         Assert.DoesNotContain(Strings.SecurelyDeleted + "<", report);
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void A_secure_move_over_a_file_in_the_target_asks_first(bool yes)
+    {
+        string source = MakeFile("move/same.txt", 10);
+        File.WriteAllText(source, "new");
+        string target = Path.Combine(_root, "target");
+        File.WriteAllText(MakeFile("target/same.txt", 10), "old");
+        var asked = new List<string>();
+        QuestionEvent onQuestion = (_, e) => { asked.Add(e.QuestionParameters.MessageText); MessageChannel.SendAnswer(yes ? Strings.Yes : Strings.No); };
+        MessageChannel.QuestionEvent += onQuestion;
+        try
+        {
+            Run(false, new SecureMoveTask { Name = Strings.SecureMoveFiles, TargetForFileMove = target, UserSelectedEraseTargets = new Collection<EraseTarget>([new FileTarget(source, 3)]) });
+        }
+        finally
+        {
+            MessageChannel.QuestionEvent -= onQuestion;
+        }
+
+        Assert.Contains(Path.Combine(target, "same.txt"), Assert.Single(asked));
+        Assert.Equal(yes ? "new" : "old", File.ReadAllText(Path.Combine(target, "same.txt")));
+        Assert.Equal(!yes, File.Exists(source));
+    }
+
     [Fact]
     public void Cancelling_stops_the_run_and_reports_it_as_cancelled()
     {

@@ -476,6 +476,30 @@ namespace MelsaRa.SafeErase.Function.Platform
             return success;
         }
 
+        /// <summary>
+        /// Asks the user (ServiceInterface._userPrompt) before a file is moved over one in the target,
+        /// or a read-only or system file is moved; false when the answer is to leave the file.
+        /// </summary>
+        private static bool MayMove(string source, string destination, ref bool allowAlways)
+        {
+            var attributes = File.GetAttributes(source);
+            NativeMethods.ESafeErasePrompt? reason = File.Exists(destination) ? NativeMethods.ESafeErasePrompt.sepSecuremoveFileExisting
+                : attributes.HasFlag(FileAttributes.ReadOnly) ? NativeMethods.ESafeErasePrompt.sepSecuremoveReadonly
+                : attributes.HasFlag(FileAttributes.System) ? NativeMethods.ESafeErasePrompt.sepSecuremoveSystemfile
+                : null;
+            if (reason == null || allowAlways || ServiceInterface._userPrompt == null)
+                return true;
+
+            var answer = ServiceInterface._userPrompt(new NativeMethods.PROMPT_CALLBACK
+            {
+                iPromptReason = reason.Value,
+                szFilepath = reason == NativeMethods.ESafeErasePrompt.sepSecuremoveFileExisting ? destination : source
+            });
+            allowAlways = answer == NativeMethods.ESafeErasePromptAnswer.sepaAllowAllways;
+            // A prompt handler that does not answer this reason (sepaUnknown) leaves the move as it was.
+            return answer != NativeMethods.ESafeErasePromptAnswer.sepaIgnore;
+        }
+
         public static bool AnalyzeList(string[] list, ListCallback callback)
         {
             // An empty list counts as a failed analysis. A null list throws here instead of
@@ -745,6 +769,7 @@ namespace MelsaRa.SafeErase.Function.Platform
             int currentItem = 0;
             int totalItems = list.Length;
             var success = true;
+            bool allowAlways = false;
 
             // Call start callback
             callback?.Invoke(new ListMoveCallbackData
@@ -771,6 +796,8 @@ namespace MelsaRa.SafeErase.Function.Platform
                         // Files from different source folders that share a name land on the same
                         // target path, and the later copy overwrites the earlier one.
                         var newFilePath = Path.Combine(target, fileName);
+                        if (!MayMove(trimmedPath, newFilePath, ref allowAlways))
+                            continue;
 
                         // Copy file to target (overwrite if exists)
                         File.Copy(trimmedPath, newFilePath, true);
