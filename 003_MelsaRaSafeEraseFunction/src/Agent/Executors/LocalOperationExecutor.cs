@@ -569,6 +569,14 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                     ["success"] = result
                 });
 
+                // "Format afterwards": a format failure is logged; the erasure itself stands.
+                if (result && formatAfterErase && !analyzeOnly && OperatingSystem.IsWindows()
+                    && DiskFormat.Run(dwDriveId) is { } formatError)
+                {
+                    Internals.Log?.Error($"Formatting disk {dwDriveId} after its erasure failed: {formatError}");
+                    ServiceInterface.CallServiceCallback(ServiceInterface.ServiceAction.Logging, 0, formatError);
+                }
+
                 return result;
             }
             catch (Exception ex)
