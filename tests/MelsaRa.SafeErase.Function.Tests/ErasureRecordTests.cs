@@ -199,7 +199,9 @@ public sealed class ErasureRecordTests : IDisposable
         public ErasureRecordEnd? End;
         protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
         {
-            if (method!.Name is nameof(IOperationExecutor.EraseFreespace) or nameof(IOperationExecutor.EraseDisk))
+            if (method!.Name is nameof(IOperationExecutor.EraseDisk) && (uint)args![0]! == 1)
+                ((Platform.Eal.DiskCallback)args[3]!)(new Platform.Eal.DiskEraseCallbackData { DiskId = 1, PassCurrent = 1, SectorCurrent = 1000, SectorTotal = 2000 });
+            if (method.Name is nameof(IOperationExecutor.EraseFreespace) or nameof(IOperationExecutor.EraseDisk))
                 return (uint)args![0]! != 1;
             if (method.Name == nameof(IOperationExecutor.CompleteErasureRecord))
                 End = (ErasureRecordEnd)args![1]!;
@@ -239,6 +241,8 @@ public sealed class ErasureRecordTests : IDisposable
         // A disk the engine could not erase, though it reported no failed step, is not taken as erased.
         Run(new DiskEraseTask { Name = Strings.WipePartitionTaskName, UserSelectedEraseTargets = new Collection<EraseTarget>([new DiskTarget { DiskId = 0 }, new DiskTarget { DiskId = 1 }]) }, false);
         Assert.Equal([RecordTargetResult.Success, RecordTargetResult.Failed], proxy.End.Targets.Select(target => target.Result));
+        // The failed disk's record tells how far the erasure got: 1000 sectors of 512 bytes.
+        Assert.Equal(512_000, proxy.End.Targets[1].BytesWritten);
         Assert.Contains(Strings.EraseRequestFailed, File.ReadAllText(Controller.SaveReport(Path.Combine(_root, "report.xml"))));
     }
 }

@@ -228,6 +228,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
         private static Guid? _erasureRecordId;
         private static ErasureRecordStart _erasureRecordStart;
         private static ErasureRecordCollector _erasureRecord;
+        /// <summary>The run's erasure record, which the commands tell what their callbacks report.</summary>
+        internal static ErasureRecordCollector ErasureRecord => _erasureRecord;
         // The targets the record observes while their command runs, and the failures that name no disk of them.
         private static List<EraseTarget> _recordedTargets = [];
         private static int _unattributedErrorCount;

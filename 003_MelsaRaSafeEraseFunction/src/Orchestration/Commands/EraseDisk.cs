@@ -411,6 +411,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 			}
 
 			EraseTarget xMLFileSystemObject = GetXmlFileSystemObjectByDiskIdAndRegionId(args.DiskId, args.RegionId);
+			if (xMLFileSystemObject != null)
+				Controller.ErasureRecord?.ReportSectorProgress(xMLFileSystemObject, args.PassCurrent, args.SectorCurrent, args.SectorTotal);
 
 			string strDiskInformation = string.Empty;
 			if (xMLFileSystemObject is DiskTarget dt)

@@ -957,6 +957,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
             // deleted 5 gives 3 deleted and 0 remaining. Found 4 and deleted 1 gives 3 remaining.
             var deleted = Math.Min(args.ShadowCopiesDeleted, followed);
             var remaining = followed - deleted;
+            Controller.ErasureRecord?.ReportShadowCopies(target, followed, deleted);
+            Controller.ErasureRecord?.ReportShadowCopiesRemaining(target, remaining);
             var volumeName = GetVolumeItemName(target, Strings.ShadowCopies);
 
             if (deleted > 0)
