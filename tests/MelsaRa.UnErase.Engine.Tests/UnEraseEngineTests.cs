@@ -92,6 +92,10 @@ public sealed class UnEraseEngineTests : IDisposable
         string image = NtfsImage();
         string source = Write("data.bin", 20000);
         Run("ntfscp", $"-q \"{image}\" \"{source}\" report.dat");
+        // A named stream is not the file's content; a small file lies inside its MFT record.
+        Run("ntfscp", $"-q -N Zone.Identifier \"{image}\" \"{Write("zone.bin", 50)}\" report.dat");
+        string small = Write("small.bin", 300);
+        Run("ntfscp", $"-q \"{image}\" \"{small}\" small.dat");
 
         using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "NTFS", 8))!;
         Assert.True(partition.Scan());
@@ -103,6 +107,34 @@ public sealed class UnEraseEngineTests : IDisposable
         var bytes = new byte[file.Size];
         Assert.Equal(20000, partition.ReadFile(file, bytes));
         Assert.Equal(File.ReadAllBytes(source), bytes);
+
+        FileInfo resident = Assert.Single(partition.GetFileList(), f => f.Name == "small.dat");
+        bytes = new byte[resident.Size];
+        Assert.Equal(300, partition.ReadFile(resident, bytes));
+        Assert.Equal(File.ReadAllBytes(small), bytes);
+    }
+
+    [Fact]
+    public void FatScanFindsDeletedFilesInsideLiveAndDeletedFolders()
+    {
+        string image = FatImage();
+        string inLive = Write("gone.bin", 700), inDeleted = Write("inner.bin", 900);
+        Run("mmd", $"-i \"{image}\" ::/SUB ::/DIR");
+        Run("mcopy", $"-i \"{image}\" \"{inLive}\" ::/SUB/GONE.TXT");
+        Run("mcopy", $"-i \"{image}\" \"{inDeleted}\" ::/DIR/INNER.TXT");
+        Run("mdel", $"-i \"{image}\" ::/SUB/GONE.TXT");
+        Run("mdeltree", $"-i \"{image}\" ::/DIR");
+
+        // The analysis scans for deleted records only; live folders are still walked.
+        using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "FAT", 0))!;
+        Assert.True(partition.Scan(null, true));
+        Assert.Single(partition.GetFileList(), f => f.Name == "_ONE.TXT" && f.IsDeleted);
+
+        // A file found in a deleted folder gets its clusters and comes back whole.
+        FileInfo inner = Assert.Single(partition.GetFileList(), f => f.Name == "_NNER.TXT");
+        string target = Path.Combine(_dir, "restored");
+        Assert.True(partition.RestoreFile(inner, target));
+        Assert.Equal(File.ReadAllBytes(inDeleted), File.ReadAllBytes(Path.Combine(target, inner.Name)));
     }
 
     [Fact]

@@ -243,8 +243,9 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                             break;
                         }
 
-                        // Skip if deleted records only and not deleted
-                        if (deletedRecordsOnly && !dirDeleted && !dir.IsDeleted)
+                        // Skip if deleted records only and not deleted; live folders are still
+                        // walked for the deleted entries inside them.
+                        if (deletedRecordsOnly && !dirDeleted && !dir.IsDeleted && (entry.Attribute & 0x10) == 0)
                             continue;
 
                         // Skip . and .. entries
@@ -406,8 +407,10 @@ namespace MelsaRa.UnErase.Engine.FileSystems
             int reconstructedCount = 0;
             int reconstructionFailed = 0;
 
-            foreach (var file in deletedFiles)
+            // By index, as the entries found in a deleted folder join the list and are rebuilt in turn.
+            for (int i = 0; i < deletedFiles.Count; i++)
             {
+                var file = deletedFiles[i];
                 if (_clusterCount > 0)
                 {
                     byte progress = (byte)Math.Min(100, (_clustersFinished * 100.0) / _clusterCount);
@@ -466,6 +469,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                                 {
                                     file.Children.Add(childFile);
                                     _fileList.Add(childFile);
+                                    deletedFiles.Add(childFile);
                                     recoveredInDir++;
                                 }
                             }

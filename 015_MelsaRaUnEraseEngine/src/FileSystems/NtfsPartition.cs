@@ -1129,7 +1129,9 @@ internal unsafe class NtfsPartition : PartitionBase
 						break;
 
 					case 0x80: // $DATA
-						ParseDataAttribute(currentOffset, attrHeader, fileInfo);
+						// Only the unnamed stream is the file's content; named streams (e.g. Zone.Identifier) are not.
+						if (attrHeader.NameLength == 0)
+							ParseDataAttribute(currentOffset, attrHeader, fileInfo);
 						break;
 				}
 
@@ -1365,8 +1367,67 @@ internal unsafe class NtfsPartition : PartitionBase
 			return ReadCompressedFile(file, buffer, fileByteIndex, byteLength);
 		}
 
+		// Resident data lies in the file's MFT record, whose number its run holds.
+		if (file.Runs.Find(r => r.IsResident) is { } resident)
+		{
+			return ReadResidentFile(resident.Start, buffer, fileByteIndex, byteLength);
+		}
+
 		// Default behaviour - return data as is
 		return base.ReadFile(file, buffer, fileByteIndex, byteLength);
+	}
+
+	/// <summary>
+	/// Reads the value of the unnamed resident $DATA attribute of an MFT record, from fileByteIndex on.
+	/// </summary>
+	private long ReadResidentFile(ulong recordNumber, byte[] buffer, ulong fileByteIndex, ulong byteLength)
+	{
+		if (buffer == null || !ReadMftRecord(recordNumber))
+		{
+			return 0;
+		}
+
+		MftRecordHeader header;
+		fixed (byte* pRecord = &_recordBuffer![0])
+		{
+			header = Marshal.PtrToStructure<MftRecordHeader>((IntPtr)pRecord);
+		}
+
+		int offset = header.OffsetFirstAttribute;
+		while (offset + Marshal.SizeOf<AttributeHeader>() < _recordBuffer.Length)
+		{
+			AttributeHeader attrHeader;
+			fixed (byte* pAttr = &_recordBuffer[offset])
+			{
+				attrHeader = Marshal.PtrToStructure<AttributeHeader>((IntPtr)pAttr);
+			}
+			if (attrHeader.Type == 0xFFFFFFFF || attrHeader.Length == 0)
+			{
+				return 0;
+			}
+			if (attrHeader.Type == 0x80 && attrHeader.NameLength == 0 && attrHeader.NonResident == 0)
+			{
+				ResidentAttributeInfo info;
+				fixed (byte* pInfo = &_recordBuffer[offset + Marshal.SizeOf<AttributeHeader>()])
+				{
+					info = Marshal.PtrToStructure<ResidentAttributeInfo>((IntPtr)pInfo);
+				}
+				if (fileByteIndex >= info.AttributeLength)
+				{
+					return 0;
+				}
+				ulong length = info.AttributeLength - fileByteIndex;
+				if (byteLength != 0 && byteLength < length)
+				{
+					length = byteLength;
+				}
+				length = Math.Min(length, (ulong)buffer.Length);
+				Array.Copy(_recordBuffer, offset + info.OffsetAttribute + (long)fileByteIndex, buffer, 0, (long)length);
+				return (long)length;
+			}
+			offset += (int)attrHeader.Length;
+		}
+		return 0;
 	}
 
 	/// <summary>
