@@ -137,6 +137,8 @@ public sealed class PrivacyTracesTests : IDisposable
         Assert.Equal(2, Count(cookies, "SELECT COUNT(*) FROM cookies WHERE host_key LIKE '%keep.example' AND host_key NOT LIKE '%notkeep%'"));
         Assert.Equal(2, Count(cookies, "SELECT COUNT(*) FROM cookies"));
         Assert.False(File.Exists(history + "_QUALERIO"));
+        // The deleted rows are gone from the database's pages too.
+        Assert.DoesNotContain("b.example", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(history)));
     }
 
     [Theory]

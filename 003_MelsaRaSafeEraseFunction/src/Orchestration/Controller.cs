@@ -431,7 +431,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 }
             } else {
                 // Sonderfall: bestimmte Tasks werden auch ohne Pfadliste behandelt
-                if (task.Id == new Guid("{F2451503-CF67-401c-B6EB-1B933781939A}")) {
+                if (task.Id == new Guid("{F2451503-CF67-401c-B6EB-1B933781939A}") || task.Id == new Guid("{452BA196-319E-4AE4-BB10-CB1118838062}")) {
                     FileFoldersWiping.FileFoldersWipingChangedState += Task_ReportProgress;
                     FileFoldersWiping.InsertItemsIntoReport += Task_InsertItemsIntoReport;
                     FileFoldersWiping.StartProcessing(_engineMethod, _onlyAnalyze, eraseTargets, task);

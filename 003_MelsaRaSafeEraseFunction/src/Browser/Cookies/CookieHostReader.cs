@@ -51,7 +51,7 @@ public static class CookieHostReader
         {
             try
             {
-                using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = source.Path, Mode = SqliteOpenMode.ReadOnly }.ToString());
+                using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = source.Path, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
                 connection.Open();
                 using var command = connection.CreateCommand();
                 // Table and column come from the catalog's own script (word characters only).

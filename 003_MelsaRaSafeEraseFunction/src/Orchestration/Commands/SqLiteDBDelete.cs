@@ -46,7 +46,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                         // In analyze mode the database opens read-only and the script is not run,
                         // but a backup copy is still made and wiped.
                         // Mode ReadWrite (like ReadOnly) fails if the file is missing, as FailIfMissing did.
-                        using (SqliteConnection cnn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = xmlSqLiteToModifyObject.Path, Mode = analyzeOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite }.ToString()))
+                        // Without pooling, closing releases the file, which is then wiped and replaced.
+                        using (SqliteConnection cnn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = xmlSqLiteToModifyObject.Path, Mode = analyzeOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite, Pooling = false }.ToString()))
                         {
                             try
                             {
@@ -56,6 +57,9 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 
                                 if (!analyzeOnly)
                                 {
+                                    // Deleted rows are overwritten in the pages, so the copy below keeps none of them.
+                                    using (SqliteCommand secureDelete = new SqliteCommand("PRAGMA secure_delete = ON;", cnn))
+                                        secureDelete.ExecuteNonQuery();
                                     SqliteCommand pcommand0 = new SqliteCommand(xmlSqLiteToModifyObject.Script, cnn);
 
                                     using (SqliteCommand command = pcommand0)
@@ -64,7 +68,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                                     }
                                 }
 
-                                using (SqliteConnection destination = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = tempFileName }.ToString()))
+                                using (SqliteConnection destination = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = tempFileName, Pooling = false }.ToString()))
                                 {
                                     try
                                     {
