@@ -132,7 +132,7 @@ public static class SharedConfig
         public string CbLockVolume { get; set; } = "AlwaysAsk";
         /// <summary>"AlwaysAsk", "AlwaysDelete" or "AlwaysKeep".</summary>
         public string ShadowCopies { get; set; } = "AlwaysAsk";
-        public EraseMethod StdMethod { get; set; } = EraseMethod.Random;
+        public EraseMethod StdMethod { get; set; } = EraseMethod.Nsa3;
         public bool SolidErase { get; set; } = true;
         public bool EraseFreeSpace { get; set; } = true;
         public bool EraseClusterTips { get; set; } = true;

@@ -240,10 +240,10 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
                             foreach (var item in reportTask.XMLAnalyserReportObject)
                             {
                                 // A limit of zero loads every line. Otherwise loading stops once
-                                // the counter passes the limit. CurrentItemsCount is then set to
+                                // the counter reaches the limit. CurrentItemsCount is then set to
                                 // the limit, and a load-more entry is appended. With a limit of
-                                // 100, entries 0 to 100 are added first.
-                                if (i > SharedConfig.UserSettings.LinesToLoadInAdvance &&
+                                // 100, entries 0 to 99 are added first; "load more" goes on at 100.
+                                if (i >= SharedConfig.UserSettings.LinesToLoadInAdvance &&
                                     SharedConfig.UserSettings.LinesToLoadInAdvance != 0)
                                 {
                                     currentGroup.CurrentItemsCount = SharedConfig.UserSettings.LinesToLoadInAdvance;
@@ -284,7 +284,7 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
                                 var i = 0;
                                 foreach (var item in reportTask.XmlReportDeletedObject)
                                 {
-                                    if (i > SharedConfig.UserSettings.LinesToLoadInAdvance && SharedConfig.UserSettings.LinesToLoadInAdvance != 0)
+                                    if (i >= SharedConfig.UserSettings.LinesToLoadInAdvance && SharedConfig.UserSettings.LinesToLoadInAdvance != 0)
                                     {
                                         currentGroup.CurrentItemsCount = SharedConfig.UserSettings.LinesToLoadInAdvance;
                                         currentGroup.AddData(new DataItem(currentGroup, true));

@@ -46,6 +46,9 @@ public sealed class LogDataGridViewModel
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
     private readonly List<(EngineProgress? Progress, LogRow? Row)> _pending = [];
     private bool _flushQueued;
+    // The engine's DataGridNextRowIsNewRow tells about the row after its message: false lets the
+    // next message replace this one (a running item's row by its outcome).
+    private bool _nextRowIsNewRow = true;
 
     public ObservableCollection<LogRow> LogMessages { get; } = [];
 
@@ -91,7 +94,7 @@ public sealed class LogDataGridViewModel
             }
 
             var kind = !progress!.Result ? LogEntryKind.Error : progress.IsWarning ? LogEntryKind.Warning : LogEntryKind.Ok;
-            if (!progress.DataGridNextRowIsNewRow && LogMessages.Count > 0)
+            if (!_nextRowIsNewRow && LogMessages.Count > 0)
             {
                 var last = LogMessages[^1];
                 last.Message = progress.DataGridLogMessage;
@@ -102,6 +105,7 @@ public sealed class LogDataGridViewModel
             {
                 LogMessages.Add(new LogRow(kind, progress.DataGridLogMessage, progress.DataGridStatusMessage ?? string.Empty));
             }
+            _nextRowIsNewRow = progress.DataGridNextRowIsNewRow;
         }
     }
 
