@@ -68,5 +68,7 @@ public sealed class WinAppStartTests
         Assert.Equal((2, false), (result.Copied, result.Success));
         Assert.Equal([Path.Combine(source, "gone.log")], result.Failed);
         Assert.True(File.Exists(Path.Combine(folder, "run", "sub", "erase.log")));
+        // Nothing to copy is no success: the program then says there was nothing to save.
+        Assert.False(LogFolder.Copy([], folder).Success);
     }
 }

@@ -3,8 +3,8 @@ namespace MelsaRa.SafeErase.Function.Reporting;
 /// <summary>What copying logs to a folder came to: files copied, the sources that failed, and where.</summary>
 public sealed record LogCopyResult(string Folder, int Copied, IReadOnlyList<string> Failed)
 {
-    /// <summary>Every source was copied.</summary>
-    public bool Success => Failed.Count == 0;
+    /// <summary>Something was copied, and every source was; a copy of nothing is no success.</summary>
+    public bool Success => Copied > 0 && Failed.Count == 0;
 }
 
 /// <summary>

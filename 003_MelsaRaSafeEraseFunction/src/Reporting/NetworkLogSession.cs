@@ -137,8 +137,8 @@ public sealed class NetworkLogSession : IDisposable
         _ => NetworkShareFailure.Unexpected,
     };
 
-    /// <summary>Creates this run's log folder below the share folder.</summary>
-    public string CreateRunFolder(string machineName, DateTime started) => LogFolder.Create(Path, machineName, started);
+    /// <summary>Creates this run's log folder in the share folder's Logs folder.</summary>
+    public string CreateRunFolder(string machineName, DateTime started) => LogFolder.Create(System.IO.Path.Combine(Path, Configuration.SharedGlobals.LogsFolderName), machineName, started);
 
     public void Dispose()
     {

@@ -237,7 +237,8 @@ namespace MelsaRa.SafeErase.WinApp.UI.Sale
       CheckingHint.Visibility = Visibility.Collapsed;
       ShowCheck(check);
 
-      return check?.AllMet == true;
+      // As Next allows: a share may go without a password.
+      return check?.CanPrepare == true;
     }
 
     private void ShowCheck(ResetForSaleCheck? check)
