@@ -580,6 +580,9 @@ public partial class DrivesView : UserControl, INavigationPage
             }
 
             details?.Apply(DiskEraseTask.Instance);
+            // A run of partitions only carries no classification from an earlier disk run.
+            if (details is null)
+                DiskEraseTask.Instance.ErasureClassification = null;
         }
 
         if (MainWindow.Instance is not null)

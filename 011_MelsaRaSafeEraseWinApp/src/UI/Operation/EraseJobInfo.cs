@@ -65,6 +65,8 @@ internal static class EraseJobInfo
         new Constants.TMethod(EraseMethod.Nsa7),
         new Constants.TMethod(EraseMethod.Gutmann),
         new Constants.TMethod(EraseMethod.NistClear),
+        // Offered where the picker includes solid erase; the screens choose it for an SSD.
+        new Constants.TMethod(EraseMethod.Solid) { IsSolidErase = true },
     ];
 
     public static string EstimateDuration(

@@ -55,6 +55,8 @@ public partial class QuickEraseWindow : IEraseOperationHost
     private bool _licenseChecked;
     private LicenseState _licenseState;
     private bool _isSsd;
+    // The SSD check started once the items are read; a continued erase waits for it.
+    private Task? _ssdDetection;
     private long _dataSize;
     private long _fileCount;
     /// <summary>
@@ -318,8 +320,8 @@ public partial class QuickEraseWindow : IEraseOperationHost
             UpdateState();
         }
 
-        // Runs after a failed load too. It is not awaited.
-        _ = DetectSsdAsync();
+        // Runs after a failed load too. Only a continued erase awaits it.
+        _ssdDetection = DetectSsdAsync();
     }
 
     /// <summary>
@@ -480,7 +482,12 @@ public partial class QuickEraseWindow : IEraseOperationHost
         LoggingService.WriteToLog("QuickEraseWindow: restarted as administrator, continuing the confirmed erase");
         // ApplicationIdle lets pending layout and rendering finish first. Passing false means this
         // continued run offers no further restart.
-        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => StartErase(confirmed, false));
+        // The SSD check is awaited first, so the run's solid-erase override sees the drive type.
+        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, async () =>
+        {
+            if (_ssdDetection != null) await _ssdDetection;
+            StartErase(confirmed, false);
+        });
     }
 
     private void MethodPicker_MethodChanged(object sender, EventArgs e)
