@@ -66,6 +66,8 @@ public class SafeEraseCore
     /// </summary>
     private static bool WipeFileInternal(string fileName, List<IFillMethod> fillMethods, EraseProgressCallback? progressCallback)
     {
+        // Errors are told under the name the caller knows, not the scrambled one.
+        var originalName = fileName;
         try
         {
             var fileInfo = new FileInfo(fileName);
@@ -132,7 +134,6 @@ public class SafeEraseCore
 
             // Renaming after overwriting means the scrambled name refers to wiped content; on
             // failure the original path is returned and still deleted.
-            var originalName = fileName;
             fileName = ScrambleFileName(fileName);
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -159,8 +160,8 @@ public class SafeEraseCore
         }
         catch (System.Exception ex)
         {
-            ErrorHandler?.Invoke(ex, "Failed to wipe file: " + fileName);
-            ReportError(progressCallback, fileName, ex);
+            ErrorHandler?.Invoke(ex, "Failed to wipe file: " + originalName);
+            ReportError(progressCallback, originalName, ex);
             return false;
         }
     }

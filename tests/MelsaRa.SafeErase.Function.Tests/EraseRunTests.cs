@@ -153,15 +153,31 @@ public sealed class EraseRunTests : IDisposable
     }
 
     [Fact]
+    public void A_folder_that_cannot_be_copied_whole_is_not_wiped_by_a_secure_move()
+    {
+        string source = MakeFile("folder/keep.txt", 10);
+        // A folder stands where the file's copy would go.
+        Directory.CreateDirectory(Path.Combine(_root, "target", "folder", "keep.txt"));
+
+        Run(false, new SecureMoveTask { Name = Strings.SecureMoveFiles, DoNotResolveTargetObjects = true, TargetForFileMove = Path.Combine(_root, "target"),
+            UserSelectedEraseTargets = new Collection<EraseTarget>([new FolderTarget(Path.Combine(_root, "folder"), false)]) });
+
+        Assert.True(File.Exists(source));
+    }
+
+    [Fact]
     public void Cancelling_stops_the_run_and_reports_it_as_cancelled()
     {
         string[] files = Enumerable.Range(0, 20).Select(i => MakeFile($"many/{i}.bin", 200000)).ToArray();
+        File.WriteAllBytes(files[^1], Enumerable.Repeat((byte)0x5A, 200000).ToArray());
 
         var (_, finished) = Run(false, FilesAndFolders(files.Select(f => (EraseTarget)new FileTarget(f, 200000)).ToArray()),
             p => { if (p.CurrentObject?.Length > 0) Controller.CancelOperation(false); });
 
         Assert.Equal(Strings.CancelledByUser, finished.CurrentStatus);
         Assert.Contains(files, File.Exists);
+        // The items after the stop are left untouched.
+        Assert.All(File.ReadAllBytes(files[^1]), b => Assert.Equal(0x5A, b));
         Assert.Contains("Aborted", SavedReport());
     }
 

@@ -614,6 +614,8 @@ namespace MelsaRa.SafeErase.Function.Platform
             // entries of which one is blank, ItemCurrent ends at 2 while ItemTotal stays 3.
             int totalItems = list.Length;
             var success = true;
+            // Set once a callback answers false: the items after it are left as they are.
+            bool stopped = false;
 
             // Call start callback
             callback?.Invoke(new ListEraseCallbackData
@@ -625,6 +627,8 @@ namespace MelsaRa.SafeErase.Function.Platform
 
             foreach (var item in list)
             {
+                if (stopped)
+                    break;
                 var trimmedPath = item?.Trim();
                 if (string.IsNullOrEmpty(trimmedPath))
                     continue;
@@ -656,12 +660,15 @@ namespace MelsaRa.SafeErase.Function.Platform
                                     Progress = data.Progress,
                                     IsItemFound = true,
                                     IsItemDone = data.IsItemDone,
+                                    ItemDoneSize = data.ItemDoneSize,
                                     IsErrorOccurred = data.IsError,
                                     Win32Error = (uint)data.Win32Error
                                 };
                                 // With no callback the erase continues. Otherwise the caller's
-                                // return value decides whether to go on.
-                                return callback?.Invoke(cbData) ?? true;
+                                // return value decides whether to go on, with this item and the rest.
+                                bool go = callback?.Invoke(cbData) ?? true;
+                                stopped |= !go;
+                                return go;
                             }));
                         itemSuccess &= linksHandled;
                     }
@@ -682,10 +689,13 @@ namespace MelsaRa.SafeErase.Function.Platform
                                     Progress = data.Progress,
                                     IsItemFound = true,
                                     IsItemDone = data.IsItemDone,
+                                    ItemDoneSize = data.ItemDoneSize,
                                     IsErrorOccurred = data.IsError,
                                     Win32Error = (uint)data.Win32Error
                                 };
-                                return callback?.Invoke(cbData) ?? true;
+                                bool go = callback?.Invoke(cbData) ?? true;
+                                stopped |= !go;
+                                return go;
                             }));
                     }
 
@@ -770,6 +780,8 @@ namespace MelsaRa.SafeErase.Function.Platform
             int totalItems = list.Length;
             var success = true;
             bool allowAlways = false;
+            // Set once a callback answers false: the items after it are left as they are.
+            bool stopped = false;
 
             // Call start callback
             callback?.Invoke(new ListMoveCallbackData
@@ -781,6 +793,8 @@ namespace MelsaRa.SafeErase.Function.Platform
 
             foreach (var item in list)
             {
+                if (stopped)
+                    break;
                 var trimmedPath = item.Trim();
                 if (string.IsNullOrEmpty(trimmedPath))
                     continue;
@@ -822,8 +836,10 @@ namespace MelsaRa.SafeErase.Function.Platform
                                 Win32Error = (uint)data.Win32Error
                             };
                             // With no callback the wipe continues. Otherwise the caller's return
-                            // value decides whether to go on.
-                            return callback?.Invoke(cbData) ?? true;
+                            // value decides whether to go on, with this item and the rest.
+                            bool go = callback?.Invoke(cbData) ?? true;
+                            stopped |= !go;
+                            return go;
                         })))
                         {
                             success = false;
@@ -859,7 +875,9 @@ namespace MelsaRa.SafeErase.Function.Platform
                                 IsErrorOccurred = data.IsError,
                                 Win32Error = (uint)data.Win32Error
                             };
-                            return callback?.Invoke(cbData) ?? true;
+                            bool go = callback?.Invoke(cbData) ?? true;
+                            stopped |= !go;
+                            return go;
                         })))
                         {
                             success = false;
@@ -889,6 +907,9 @@ namespace MelsaRa.SafeErase.Function.Platform
         /// </summary>
         private static void CopyDirectory(string sourceDir, string destDir)
         {
+            // Set when an entry could not be copied; the folder then counts as not copied, so its
+            // original is not wiped.
+            bool failed = false;
             try
             {
                 // Creating a folder that already exists is allowed, so copying into an existing
@@ -907,6 +928,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                     catch (Exception ex)
                     {
                         MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error(ex, $"CopyDirectory: Failed to copy file: {file}");
+                        failed = true;
                     }
                 }
 
@@ -923,14 +945,17 @@ namespace MelsaRa.SafeErase.Function.Platform
                     catch (Exception ex)
                     {
                         MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error(ex, $"CopyDirectory: Failed to copy directory: {subDir}");
+                        failed = true;
                     }
                 }
+                if (failed)
+                    throw new IOException($"Not everything in {sourceDir} could be copied to {destDir}");
             }
             catch (Exception ex)
             {
                 MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error(ex, $"CopyDirectory: Failed to process sourceDir: {sourceDir} to destDir: {destDir}");
-                // Only failures at this level are rethrown, such as creating the destination or
-                // listing the source. Per-entry failures above are swallowed.
+                // Rethrown: creating the destination or listing the source failed, or an entry
+                // above could not be copied (after the others were).
                 throw;
             }
         }

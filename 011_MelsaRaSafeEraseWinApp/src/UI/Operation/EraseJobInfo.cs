@@ -78,11 +78,12 @@ internal static class EraseJobInfo
         // the per-GB rate and show a "less than" estimate instead.
         if (bytes * cycles > 1000000000)
         {
+            // The estimator's rate covers all of the method's passes.
             var msPerGb = EraseTimeEstimator.GetMillisecondsForGigabyteDeletion(method);
-            // Size is converted to GB before scaling, e.g. 2 GB with 3 passes at 1000 ms per GB
+            // Size is converted to GB before scaling, e.g. 2 GB at 3000 ms per GB (three passes)
             // gives 6000 ms, shown as about 6 seconds.
             var estimated = TimeSpan.FromMilliseconds(
-                CommonUtilities.ConvertSize((double)bytes, "GB") * cycles * msPerGb);
+                CommonUtilities.ConvertSize((double)bytes, "GB") * msPerGb);
             return FormatEstimate(estimated);
         }
 
