@@ -14,7 +14,7 @@ public static class ErasePolicy
     public static bool IsAllowed(Kind kind, string? target) => kind switch
     {
         Kind.FreeSpace => SharedConfig.GlobalSettings.Policy_AllowFreeSpaceWiping,
-        _ => ReadAllow("AllowDiskErase"),
+        _ => ReadAllow(SharedGlobals.Policy_Allow_DriveEraseRegKeyName) && ReadAllow(SharedGlobals.Policy_Allow_TotalEraseRegKeyName),
     };
 
     private static bool ReadAllow(string valueName)

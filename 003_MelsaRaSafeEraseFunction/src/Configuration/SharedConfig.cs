@@ -41,7 +41,8 @@ public static class SharedConfig
     public static UserSettingsData UserSettings { get; private set; } = New<UserSettingsData>(UserSettingsFilename);
 
     public static string GlobalSettingsFilename => Path.Combine(CommonApplicationData, SharedGlobals.AppConfigFilename);
-    public static string UserSettingsFilename => Path.Combine(LocalApplicationData, SharedGlobals.AppConfigFilename);
+    // A name of its own, so the two files can lie in one folder (Fortress mode copies them together).
+    public static string UserSettingsFilename => Path.Combine(LocalApplicationData, "User" + SharedGlobals.AppConfigFilename);
 
     /// <summary>The installer's language (the product key's Language value), or null.</summary>
     public static string? InstallLanguage
