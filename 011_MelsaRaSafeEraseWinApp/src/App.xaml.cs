@@ -380,6 +380,11 @@ namespace MelsaRa.SafeErase.WinApp
             // Initialise global options
             SharedGlobals.Init();
 
+            // The run state: started in Windows PE/RE, this is an offline session: BlueCon for that
+            // edition's build, otherwise Fortress mode (its boot entry starts the program there).
+            SharedConfig.IsBlueCon = Edition.IsBlueCon && SharedConfig.IsRecoveryEnvironment;
+            SharedConfig.IsFortressMode = !Edition.IsBlueCon && SharedConfig.IsRecoveryEnvironment;
+
             // A BlueCon edition binary launched anywhere other than a BlueCon
             // build stops here, before any licence, log or UI initialisation.
             if (!IsBlueConEditionAllowedHere())

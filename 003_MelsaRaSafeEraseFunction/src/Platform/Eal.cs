@@ -90,8 +90,8 @@ namespace MelsaRa.SafeErase.Function.Platform
                     // above, so this indexer cannot miss.
                     var volumeInfo = volumeCache[Tuple.Create(partition.DiskNumber, partition.PartitionNumber)];
 
-                    // Every cached region is classified as Allocated. The page-file, offline and
-                    // indestructible flags are always false on this path.
+                    // Every cached region is classified as Allocated. The offline and indestructible
+                    // flags are always false on this path.
                     RegionProperty region = new RegionProperty
                     {
                         Type = RegionType.Allocated,
@@ -107,7 +107,8 @@ namespace MelsaRa.SafeErase.Function.Platform
                         RegionId = partition.PartitionNumber,
                         IsActive = partition.IsActive,
                         IsSystem = partition.IsSystem || partition.IsBoot,
-                        HasPageFile = false,  // PageFile detection not available via WMI
+                        // WMI doesn't tell; the page file lies in the volume's root.
+                        HasPageFile = partition.DriveLetter != 0 && File.Exists($"{(char)partition.DriveLetter}:\\pagefile.sys"),
                         DestructiblyOfflineOnly = false,  // No offline classification available via WMI
                         IsIndestructible = false,  // No immutability data available via WMI
                         Freespace = volumeInfo.FreeBytes

@@ -271,7 +271,8 @@ namespace MelsaRa.SafeErase.Function.Utilities
                         IsSystemDrive = region.IsSystem,
                         IsPageFileDrive = region.HasPageFile,
                         IsActive = region.IsActive,
-                        IsOnlyDestructableOffline = !Configuration.SharedConfig.IsBlueCon &&
+                        // In an offline session (BlueCon, Fortress mode) everything can be erased now.
+                        IsOnlyDestructableOffline = !Configuration.SharedConfig.IsBlueCon && !Configuration.SharedConfig.IsFortressMode &&
                                                     (region.DestructiblyOfflineOnly || IsSystemReserved(region)),
                         SerialNumber = drive.SerialNumber,
                         DiskId = (int)drive.DiskNumber,
