@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using Microsoft.Extensions.Hosting;
@@ -38,8 +39,13 @@ namespace MelsaRa.SafeErase.Agent.Communication
             _logger.LogInformation("Agent listening on pipe {PipeName}", _pipeName);
             while (!stoppingToken.IsCancellationRequested)
             {
-                var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                                                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                // On Windows every signed-in user may talk to the agent (the default lets them only read);
+                // what a caller may do is decided per request.
+                var pipe = OperatingSystem.IsWindows()
+                    ? NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                                                      PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, PipeAccess())
+                    : new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                                                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
                     await pipe.WaitForConnectionAsync(stoppingToken).ConfigureAwait(false);
@@ -153,6 +159,13 @@ namespace MelsaRa.SafeErase.Agent.Communication
                     return;
             }
 
+            // A recycle bin handled with the client's rights is the client's own.
+            if (access == AgentAccess.AsClient && callerSid != null && request.MessageType is "ProcessTrash" or "EnumerateTrashFiles")
+            {
+                request.Payload ??= [];
+                request.Payload["userSid"] = callerSid;
+            }
+
             BaseAgentOperation? operation = Create(request);
             if (operation == null)
             {
@@ -166,7 +179,17 @@ namespace MelsaRa.SafeErase.Agent.Communication
             }
 
             operation.Logger = _loggerFactory.CreateLogger(operation.GetType());
-            using var registration = _cancellation.Register(request.RequestId, connection.Token, callerSid);
+            AgentRequestCancellation.Registration registration;
+            try
+            {
+                registration = _cancellation.Register(request.RequestId, connection.Token, callerSid);
+            }
+            catch (Exception ex)
+            {
+                send(Error(request.RequestId, "InvalidRequest", ex.Message));
+                return;
+            }
+            using var registrationScope = registration;
             var heartbeat = new ProgressHeartbeat(p => send(p),
                                                   () => new ProgressUpdate { RequestId = request.RequestId, OperationType = request.MessageType });
             operation.Progress = heartbeat.Send;
@@ -176,12 +199,17 @@ namespace MelsaRa.SafeErase.Agent.Communication
             {
                 // A request limited to the client's rights runs as the client (Windows impersonation).
                 result = access == AgentAccess.AsClient && OperatingSystem.IsWindows()
-                    ? RunAsClient(pipe, () => operation.ExecuteAsync(registration.Token).GetAwaiter().GetResult())
+                    ? RunImpersonatingClient(pipe, () => operation.ExecuteAsync(registration.Token).GetAwaiter().GetResult())
                     : await operation.ExecuteAsync(registration.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
                 result = OperationResult.Failed("Cancelled");
+            }
+            catch (Exception ex)
+            {
+                // E.g. the client could not be impersonated; the client gets an answer all the same.
+                result = OperationResult.Failed(ex.Message);
             }
             finally
             {
@@ -262,6 +290,26 @@ namespace MelsaRa.SafeErase.Agent.Communication
             {
                 return (null, false);
             }
+        }
+
+        /// <summary>
+        /// Runs the work as the client: the pipe impersonates on the calling thread only, so the client's
+        /// token is taken under it and the work runs impersonated with it, which carries into its tasks.
+        /// </summary>
+        private static T RunImpersonatingClient<T>(NamedPipeServerStream pipe, Func<T> work)
+        {
+            using WindowsIdentity client = RunAsClient(pipe, () => WindowsIdentity.GetCurrent(TokenAccessLevels.Query | TokenAccessLevels.Impersonate | TokenAccessLevels.Duplicate));
+            return WindowsIdentity.RunImpersonated(client.AccessToken, work);
+        }
+
+        /// <summary>Signed-in users may read and write the pipe; the system and administrators hold it fully.</summary>
+        private static PipeSecurity PipeAccess()
+        {
+            var security = new PipeSecurity();
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            return security;
         }
 
         private static T RunAsClient<T>(NamedPipeServerStream pipe, Func<T> work)
