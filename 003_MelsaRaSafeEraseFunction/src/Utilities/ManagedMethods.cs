@@ -298,6 +298,8 @@ namespace MelsaRa.SafeErase.Function.Utilities
                     {
                         diskObject.IsDisabled = true;
                     }
+                    // A disk holding a region that can only be erased offline can itself only be erased offline.
+                    diskObject.IsOnlyDestructableOffline |= regionObject.IsOnlyDestructableOffline;
                 }
                 ServiceInterface.WriteToLog("Add disk target");
                 fileSystemObjectList.Add(diskObject);
