@@ -352,8 +352,10 @@ namespace MelsaRa.SafeErase.WinApp
 
             // update all Cultures
             UICulture.SetCurrentCulture(language, null, false);
-
             FortressModeLanguage.Apply();
+
+            // The engine sets its worker threads to this culture.
+            SharedConfig.CurrentCulture = CultureInfo.CurrentUICulture;
 
             // Replacements once at startup of the program instead of each time they are called
             AppResourceManager.ReplacementTexts replacements = new AppResourceManager.ReplacementTexts();
@@ -450,9 +452,9 @@ namespace MelsaRa.SafeErase.WinApp
             if (IsContextMenuStart)
                 ShowStartHint();
 
-            // Why the process is starting, decided once.
-            if (IsContextMenuStart)
-                LaunchOrigin.Determine(rawCmdLine);
+            // Why the process is starting, decided once (a restart of this program waits for the
+            // process that started it).
+            LaunchOrigin.Determine(rawCmdLine);
 
             // Show Splash-Window only for non-context-menu start
             if (!IsContextMenuStart)

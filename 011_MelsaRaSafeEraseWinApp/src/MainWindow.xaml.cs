@@ -754,8 +754,13 @@ public partial class MainWindow : IEraseOperationHost
 	/// <summary>
 	/// Lets the erase operation keep running while the window is minimized to the tray.
 	/// </summary>
-	public void RunInBackground() =>
+	public void RunInBackground()
+	{
+		// Offline (Fortress Mode, BlueCon) there is no tray to come back from; the window stays.
+		if (SharedConfig.IsFortressMode || SharedConfig.IsBlueCon)
+			return;
 		HideToTray(Strings.Op_TrayRunning);
+	}
 
 	bool IEraseOperationHost.CloseWhenFinished => CloseMeWhenFinishClicked;
 

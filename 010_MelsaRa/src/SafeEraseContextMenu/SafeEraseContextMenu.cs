@@ -136,7 +136,15 @@ public class SecureDeleteCommand : IExplorerCommand
         {
             IShellItem item = psiItemArray.GetItemAt((uint)i);
             string filePath;
-            filePath = item.GetDisplayName(SIGDN.SIGDN_FILESYSPATH);
+            try
+            {
+                filePath = item.GetDisplayName(SIGDN.SIGDN_FILESYSPATH);
+            }
+            catch (COMException)
+            {
+                // An item without a file-system path (This PC, a library) is skipped.
+                continue;
+            }
             // A trailing '\' (a drive root such as C:\) is doubled, or it would escape the closing
             // quote and join the next paths into one broken argument.
             filePath += new string('\\', filePath.Length - filePath.TrimEnd('\\').Length);

@@ -56,9 +56,17 @@ class AppLicensing
             // reach the log here.
             using (new WaitCursor())
             {
-                if (ValidateSilently(_license) is not null)
+                var state = ValidateSilently(_license);
+                if (state is not null)
                 {
                     UpdateLicenseInMainWindow();
+                }
+
+                // Without a usable licence the silent start ends here, as the interactive one does.
+                if (state?.IsLocked != false)
+                {
+                    SharedConfig.IsTrialExpired = SharedConfig.IsTrial = true;
+                    ((App)Application.Current).SafeShutdown();
                 }
 
                 return;
