@@ -136,6 +136,8 @@ public sealed class EraseRunTests : IDisposable
         string target = Path.Combine(_root, "target");
         File.WriteAllText(MakeFile("target/same.txt", 10), "old");
         var asked = new List<string>();
+        // Another command's prompt handler may be in place from an earlier run.
+        ServiceInterface._userPrompt = null;
         QuestionEvent onQuestion = (_, e) => { asked.Add(e.QuestionParameters.MessageText); MessageChannel.SendAnswer(yes ? Strings.Yes : Strings.No); };
         MessageChannel.QuestionEvent += onQuestion;
         try
@@ -163,6 +165,23 @@ public sealed class EraseRunTests : IDisposable
             UserSelectedEraseTargets = new Collection<EraseTarget>([new FolderTarget(Path.Combine(_root, "folder"), false)]) });
 
         Assert.True(File.Exists(source));
+    }
+
+    [Fact]
+    public void A_task_whose_engine_call_fails_ends_with_errors_and_leaves_no_handlers_behind()
+    {
+        string first = MakeFile("first.doc", 100), second = MakeFile("second.doc", 100);
+        var engine = System.Reflection.DispatchProxy.Create<IOperationExecutor, ErasureRecordTests.DiskOneFailsExecutor>();
+        ((ErasureRecordTests.DiskOneFailsExecutor)(object)engine).Inner = new LocalOperationExecutor();
+        ((ErasureRecordTests.DiskOneFailsExecutor)(object)engine).ListsThrow = true;
+        ServiceInterface.Initialize(engine);
+
+        var (progress, _) = Run(false, FilesAndFolders(new FileTarget(first, 100)));
+        Assert.Contains(progress, p => p.TaskExecutionFinished && !p.Result);
+
+        ServiceInterface.Initialize(new LocalOperationExecutor());
+        (progress, _) = Run(false, FilesAndFolders(new FileTarget(second, 100)));
+        Assert.Single(progress, p => p.DataGridLogMessage == string.Format(Strings.DeletedObject, second));
     }
 
     [Fact]

@@ -197,8 +197,11 @@ public sealed class ErasureRecordTests : IDisposable
     {
         public IOperationExecutor Inner = null!;
         public ErasureRecordEnd? End;
+        public bool ListsThrow;
         protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
         {
+            if (ListsThrow && method!.Name == nameof(IOperationExecutor.RunList))
+                throw new IOException("The agent refused the request");
             if (method!.Name is nameof(IOperationExecutor.EraseDisk) && (uint)args![0]! == 1)
                 ((Platform.Eal.DiskCallback)args[3]!)(new Platform.Eal.DiskEraseCallbackData { DiskId = 1, PassCurrent = 1, SectorCurrent = 1000, SectorTotal = 2000 });
             if (method.Name is nameof(IOperationExecutor.EraseFreespace) or nameof(IOperationExecutor.EraseDisk))

@@ -296,6 +296,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
 
             // Open the per-run rotating erase log and write its header eagerly, so the
             // log carries the user and start time even if the run dies mid-flight.
+            _eraseLogError = string.Empty;
             if (SharedConfig.UserSettings.WriteCompleteLog) {
                 // An explicit report folder takes precedence. Otherwise the reports folder from
                 // the settings is used.
@@ -373,15 +374,36 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                     // The token is checked only between tasks. A task that has already started
                     // runs until its own handler stops it; only EraseDisk receives the token.
                     cancellationToken.ThrowIfCancellationRequested();
+                    BaseTask task = _tasksToDo.Dequeue();
                     try {
-                        ProcessTask(_tasksToDo.Dequeue(), cancellationToken);
+                        ProcessTask(task, cancellationToken);
                     }
                     catch(Exception ex) {
                         Internals.Log?.Error(ex, "Error processing task in DoWork");
                         Helper.LogException(ex);
+                        // The command that threw left this run's handlers on its events; the task
+                        // finishes as failed.
+                        DetachCommandHandlers();
+                        _recordedTargets = [];
+                        ReportProgress(100, new WorkProgress(task, WorkState.TaskFinished, Math.Max(_errorCount, 1)));
                     }
                 }
             }
+        }
+
+        private void DetachCommandHandlers() {
+            FileFoldersWiping.FileFoldersWipingChangedState -= Task_ReportProgress;
+            FileFoldersWiping.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
+            SecureMove.SecureMoveChangedState -= Task_ReportProgress;
+            SecureMove.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
+            DeleteTrash.DeleteTrashChangedState -= Task_ReportProgress;
+            DeleteTrash.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
+            FreeSpaceWiping.FreeSpaceWipingChangedState -= Task_ReportProgress;
+            FreeSpaceWiping.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
+            EraseDisk.DiskEraseChangedState -= Task_ReportProgress;
+            EraseDisk.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
+            SqLiteDBDelete.ChangedState -= Task_ReportProgress;
+            SqLiteDBDelete.InsertItemsIntoReport -= Task_InsertItemsIntoReport;
         }
 
         private void ProcessTask(BaseTask task, CancellationToken cancellationToken = default) {
@@ -914,8 +936,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
             retVal.Result = true;
             try {
                 // The report goes into the given folder under its dated name. SaveReport(string)
-                // returns an empty string rather than throwing when there is no report or the
-                // folder setting is empty.
+                // returns an empty string when there is no report or (Fortress mode) no reports
+                // folder, and throws when the report can't be written.
                 retVal.SavedReportPath = SaveReport(string.IsNullOrEmpty(_saveReportFolder) ? _saveReportFolder : XmlReport.CreateFullReportNameWithPath(_saveReportFolder));
             } catch(Exception ex) {
                 retVal.Result =  false;
@@ -972,7 +994,8 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 return retval;
             }
             catch(Exception) {
-                return string.Empty;
+                // The callers tell the user that the report could not be saved.
+                throw;
             }
         }
     }

@@ -114,6 +114,8 @@ internal class SecureMove
         // The callback is assigned before MoveFiles so that no progress report from this run is
         // missed.
         ServiceInterface._listMoveCallback = SecureMoveCallback;
+        // Other commands put their own prompt handler in place; the move's questions are answered here.
+        ServiceInterface._userPrompt = PromptCallback;
         ServiceInterface.MoveFiles(filesFolders, targetForMove, (int)engineMethod);
     }
 
