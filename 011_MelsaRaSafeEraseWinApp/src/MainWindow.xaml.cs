@@ -327,6 +327,8 @@ public partial class MainWindow : IEraseOperationHost
 		Register(NavTarget.Reports, TabItem_Reports, ReportsContent);
 		Register(NavTarget.FortressMode, TabItem_FortressMode, FortressModeContent);
 		Register(NavTarget.Tools, TabItem_Tools, ToolsContent);
+		// The reports page's import, delete-all and filter buttons sit in its header.
+		ReportsContent.ToolbarContent = ReportsView.ToolbarActions;
 
 		if (SharedConfig.IsFortressMode || SharedConfig.IsBlueCon)
 			TabItem_Privacy.Visibility = Visibility.Collapsed;

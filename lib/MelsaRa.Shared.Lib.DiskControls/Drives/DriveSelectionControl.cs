@@ -31,6 +31,9 @@ public class DriveSelectionControl : UserControl
 
     public bool ShowPartitionMap { get => (bool)GetValue(ShowPartitionMapProperty); set => SetValue(ShowPartitionMapProperty, value); }
 
+    /// <summary>Which rows the simple view shows as tiles; by default every choosable row.</summary>
+    public Predicate<IDriveRow>? TileFilter { get; set; }
+
     private void Rebuild()
     {
         if (IsSimpleView)
@@ -38,7 +41,7 @@ public class DriveSelectionControl : UserControl
             var tiles = new ListBox { ItemsSource = ItemsSource, BorderThickness = new Thickness(0), ItemTemplate = TileTemplate() };
             ScrollViewer.SetHorizontalScrollBarVisibility(tiles, ScrollBarVisibility.Disabled);
             tiles.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
-            tiles.Items.Filter = row => row is IDriveRow r && !r.IsHidden && r.HasCheckBox && !r.IsEmptyRegion;
+            tiles.Items.Filter = row => row is IDriveRow r && !r.IsHidden && (TileFilter?.Invoke(r) ?? r.HasCheckBox && !r.IsEmptyRegion);
             Content = tiles;
             return;
         }

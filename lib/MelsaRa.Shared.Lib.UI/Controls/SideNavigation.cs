@@ -106,6 +106,7 @@ public class TabItemContentControl : ContentControl
     public static readonly DependencyProperty ShowDescriptionProperty = DependencyProperty.Register(nameof(ShowDescription), typeof(bool), typeof(TabItemContentControl), new PropertyMetadata(true));
     public static readonly DependencyProperty BackCommandProperty = DependencyProperty.Register(nameof(BackCommand), typeof(ICommand), typeof(TabItemContentControl));
     public static readonly DependencyProperty HeaderCornerContentProperty = DependencyProperty.Register(nameof(HeaderCornerContent), typeof(object), typeof(TabItemContentControl));
+    public static readonly DependencyProperty ToolbarContentProperty = DependencyProperty.Register(nameof(ToolbarContent), typeof(object), typeof(TabItemContentControl));
 
     static TabItemContentControl()
     {
@@ -123,6 +124,9 @@ public class TabItemContentControl : ContentControl
 
     /// <summary>Content at the header's right end, e.g. a banner.</summary>
     public object? HeaderCornerContent { get => GetValue(HeaderCornerContentProperty); set => SetValue(HeaderCornerContentProperty, value); }
+
+    /// <summary>The page's own actions (e.g. a row of toolbar buttons), in the header before the corner content.</summary>
+    public object? ToolbarContent { get => GetValue(ToolbarContentProperty); set => SetValue(ToolbarContentProperty, value); }
 }
 
 /// <summary>

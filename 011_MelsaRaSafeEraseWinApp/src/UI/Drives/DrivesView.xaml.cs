@@ -59,6 +59,8 @@ public partial class DrivesView : UserControl, INavigationPage
     public DrivesView()
     {
         InitializeComponent();
+        // The simple view shows the rows DriveRowViewModel counts as tiles (ClearSelectionWithoutTile relies on it).
+        DrivesGrid.TileFilter = DriveRowViewModel.TileFilter;
         _componentsCreated = true;
         DrivesGrid.ItemsSource = _rows;
         Footer.MovePreviousCallback = () => MainWindow.Instance?.NavigateTo(NavTarget.Start, null, askToLeave: true);
