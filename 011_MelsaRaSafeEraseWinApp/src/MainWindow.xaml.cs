@@ -329,6 +329,15 @@ public partial class MainWindow : IEraseOperationHost
 		Register(NavTarget.Tools, TabItem_Tools, ToolsContent);
 		// The reports page's import, delete-all and filter buttons sit in its header.
 		ReportsContent.ToolbarContent = ReportsView.ToolbarActions;
+		// Each item, and the page it shows, is named by the text Strings.Nav_<key>.
+		foreach (var item in NavTabControl.Items.OfType<SideNavigationTabItem>())
+		{
+			if (Strings.ResourceManager.GetString("Nav_" + item.NavKey, Strings.Culture) is not { } text)
+				continue;
+			item.Header = text;
+			if (item.Content is TabItemContentControl page)
+				page.Title ??= text;
+		}
 
 		if (SharedConfig.IsFortressMode || SharedConfig.IsBlueCon)
 			TabItem_Privacy.Visibility = Visibility.Collapsed;
