@@ -329,6 +329,8 @@ public partial class MainWindow : IEraseOperationHost
 		Register(NavTarget.Tools, TabItem_Tools, ToolsContent);
 		// The reports page's import, delete-all and filter buttons sit in its header.
 		ReportsContent.ToolbarContent = ReportsView.ToolbarActions;
+		// Its summary (and a gap in the erasure-record chain) is the page's description.
+		ReportsContent.SetBinding(TabItemContentControl.DescriptionProperty, new System.Windows.Data.Binding(nameof(ReportsView.StatusText)) { Source = ReportsView });
 		// Each item, and the page it shows, is named by the text Strings.Nav_<key>.
 		foreach (var item in NavTabControl.Items.OfType<SideNavigationTabItem>())
 		{

@@ -88,6 +88,7 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
         {
             if (_vm == null || _vm.InfoRows == null) return;
 
+            AnonymizedHint.Text = Strings.ReportAnonymizedHint;
             AnonymizedHint.Visibility = _vm.IsAnonymized ? Visibility.Visible : Visibility.Collapsed;
             // Evaluates the signature against the erasure record chain each time the window loads.
             Signature.Text = DescribeSignature(_pathToReport);
