@@ -346,6 +346,8 @@ public partial class MainWindow : IEraseOperationHost
 		if (!ToolsView.HasTools)
 			TabItem_Tools.Visibility = Visibility.Collapsed;
 		ShutDownButton.Visibility = SharedConfig.IsFortressMode ? Visibility.Visible : Visibility.Collapsed;
+		ShutDownButton.Content = new System.Windows.Controls.Image { Source = UI.UiIcons.Get(UI.UiIcons.NavShutDown), Width = 24, Height = 24 };
+		ShutDownButton.ToolTip = Strings.Nav_ShutDown;
 
 		// Apply the pane state remembered from the last run and persist later changes.
 		NavTabControl.IsCollapsed = SharedConfig.UserSettings.NavigationPaneCollapsed;

@@ -53,6 +53,7 @@ namespace MelsaRa.SafeErase.WinApp
 
       if (_parameter.ShowRememberchk)
       {
+        chkRememberDecision.Content = MelsaRa.SafeErase.Resources.Properties.Strings.RememberDecision;
         chkRememberDecision.Visibility = Visibility.Visible;
       }
       else

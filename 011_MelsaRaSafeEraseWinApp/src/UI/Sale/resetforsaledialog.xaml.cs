@@ -66,6 +66,12 @@ namespace MelsaRa.SafeErase.WinApp.UI.Sale
       ActionButton.Content = Strings.ResetForSale_Action;
       RefreshButton.Content = Strings.TotalErase_Refresh;
       CodePanel.Warning = Strings.ResetForSale_LastWarning;
+      TargetLabel.Text = Strings.TotalErase_LogTarget;
+      SharePathLabel.Text = Strings.TotalErase_Share_Path;
+      ShareUserLabel.Text = Strings.TotalErase_Share_User;
+      SharePasswordLabel.Text = Strings.TotalErase_Share_Password;
+      RequirementsLabel.Text = Strings.ResetForSale_Requirements;
+      BackupBox.Content = Strings.ResetForSale_BackupConfirm;
 
       var defaults = Function.Configuration.NetworkLogDefaults.ForThisComputer();
       SharePathBox.Text = defaults.Share ?? string.Empty;
