@@ -77,7 +77,8 @@ public sealed class AgentTests : IAsyncLifetime
     public void A_stop_during_a_list_stops_the_agent_as_well()
     {
         AgentMode();
-        string[] files = [Write("stop/a.doc", 8_000_000), Write("stop/b.doc", 8_000_000), Write("stop/c.doc", 8_000_000)];
+        // Large enough that the run can't end before the agent hears of the stop.
+        string[] files = [Write("stop/a.doc", 48_000_000), Write("stop/b.doc", 48_000_000), Write("stop/c.doc", 48_000_000)];
         // The engine stops a job by answering its progress with false.
         ServiceInterface._listCallback = _ => false;
 
