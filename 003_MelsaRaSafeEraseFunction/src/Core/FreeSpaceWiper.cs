@@ -163,6 +163,10 @@ namespace MelsaRa.SafeErase.Function.Core
                     }
                 }
 
+                // Windows is told what became free (retrim); a failure is only logged.
+                if (options.TrimFreeSpace?.Invoke(region.DeviceName) is { } trimError)
+                    Logging.Internals.Log?.Warning("Retrim of {0} failed: {1}", region.DeviceName, trimError);
+
                 // Report completion
                 var completeData = new EraseProgressData
                 {

@@ -1217,7 +1217,8 @@ namespace MelsaRa.SafeErase.Function.Platform
                 WipeClusterTips = param.DoClusterTips,
                 WipeFileSystemRecords = param.DoFsRecords,
                 WipeFreeSpace = param.DoFreeSpace,
-                AdvancedWiping = param.AdvancedWiping
+                AdvancedWiping = param.AdvancedWiping,
+                TrimFreeSpace = OperatingSystem.IsWindows() ? VolumeReTrim.Run : null
             };
 
             // Create callback adapter to bridge from FreeSpaceWiper to Eal callback signature

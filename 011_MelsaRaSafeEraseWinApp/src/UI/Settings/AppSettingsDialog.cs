@@ -718,7 +718,7 @@ public sealed class AppSettingsDialog
                 Setter = value => { if (!byPolicy) _companyCertificate = value.Trim(); },
 
                 EnabledWhen = () => !byPolicy && _signing != null && _signing.Signer?.Storage != RecordSigningKeyStorage.BsiHmac128Builtin,
-                Explain = () => byPolicy ? Strings.Settings_SetByPolicy : null
+                Explain = () => byPolicy ? Strings.Settings_SetByPolicy : RecordSigningTexts.WhyServiceSettingLocked(_signing)
             },
             new SettingsToggle
             {
