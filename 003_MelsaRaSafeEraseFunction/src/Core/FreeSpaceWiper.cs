@@ -164,8 +164,15 @@ namespace MelsaRa.SafeErase.Function.Core
                 }
 
                 // Windows is told what became free (retrim); a failure is only logged.
-                if (options.TrimFreeSpace?.Invoke(region.DeviceName) is { } trimError)
-                    Logging.Internals.Log?.Warning("Retrim of {0} failed: {1}", region.DeviceName, trimError);
+                try
+                {
+                    if (options.TrimFreeSpace?.Invoke(region.DeviceName) is { } trimError)
+                        Logging.Internals.Log?.Warning("Retrim of {0} failed: {1}", region.DeviceName, trimError);
+                }
+                catch (Exception ex)
+                {
+                    Logging.Internals.Log?.Warning("Retrim of {0} failed: {1}", region.DeviceName, ex.Message);
+                }
 
                 // Report completion
                 var completeData = new EraseProgressData

@@ -385,6 +385,11 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                         // finishes as failed.
                         DetachCommandHandlers();
                         _recordedTargets = [];
+                        // Told as a failed item, so the run and its report count the error.
+                        ReportProgress(0, new ExecutionEventArgs(task) {
+                            Result = false, ExecutionFinished = true, ObjectName = task.Name, ErrMsg = ex.Message,
+                            DatagridViewLogRowMessage = task.Name + " " + Strings.EraseRequestFailed
+                        });
                         ReportProgress(100, new WorkProgress(task, WorkState.TaskFinished, Math.Max(_errorCount, 1)));
                     }
                 }

@@ -140,7 +140,7 @@ public class SecureDeleteCommand : IExplorerCommand
             {
                 filePath = item.GetDisplayName(SIGDN.SIGDN_FILESYSPATH);
             }
-            catch (COMException)
+            catch (Exception exception) when (exception is COMException or ArgumentException)
             {
                 // An item without a file-system path (This PC, a library) is skipped.
                 continue;

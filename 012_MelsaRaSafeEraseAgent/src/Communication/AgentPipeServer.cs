@@ -302,13 +302,16 @@ namespace MelsaRa.SafeErase.Agent.Communication
             return WindowsIdentity.RunImpersonated(client.AccessToken, work);
         }
 
-        /// <summary>Signed-in users may read and write the pipe; the system and administrators hold it fully.</summary>
+        /// <summary>Signed-in users may read and write the pipe; the system, administrators and the agent's account hold it fully.</summary>
         private static PipeSecurity PipeAccess()
         {
             var security = new PipeSecurity();
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            // The agent's own account opens the further instances of the pipe.
+            using (var self = WindowsIdentity.GetCurrent())
+                security.AddAccessRule(new PipeAccessRule(self.User!, PipeAccessRights.FullControl, AccessControlType.Allow));
             return security;
         }
 

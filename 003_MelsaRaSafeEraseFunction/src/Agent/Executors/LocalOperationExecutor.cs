@@ -570,8 +570,17 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                 });
 
                 // "Format afterwards": a format failure is logged; the erasure itself stands.
-                if (result && formatAfterErase && !analyzeOnly && OperatingSystem.IsWindows()
-                    && DiskFormat.Run(dwDriveId) is { } formatError)
+                string formatError = null;
+                try
+                {
+                    if (result && formatAfterErase && !analyzeOnly && OperatingSystem.IsWindows())
+                        formatError = DiskFormat.Run(dwDriveId);
+                }
+                catch (Exception ex)
+                {
+                    formatError = ex.Message;
+                }
+                if (formatError != null)
                 {
                     Internals.Log?.Error($"Formatting disk {dwDriveId} after its erasure failed: {formatError}");
                     ServiceInterface.CallServiceCallback(ServiceInterface.ServiceAction.Logging, 0, formatError);

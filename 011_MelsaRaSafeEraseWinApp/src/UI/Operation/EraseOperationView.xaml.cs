@@ -430,12 +430,13 @@ public partial class EraseOperationView : UserControl, INavigationPage
                          _card.IsProgressIndeterminate = false;
                          _card.ProgressValue = progress;
                          _factProgress.Value = progress + " %";
-                         if (totalItems > 0)
+                         // The engine's closing summary names no task; it leaves the item and pass facts as they are.
+                         if (totalItems > 0 && p.Task != null)
                          {
                              _factItems.Value = string.Format(Strings.Op_XOfY, itemNumber.Value + 1, totalItems);
                          }
 
-                         if (!string.IsNullOrEmpty(p.Pass))
+                         if (!string.IsNullOrEmpty(p.Pass) && p.Task != null)
                          {
                              _factPass.Value = p.Pass;
                          }
@@ -567,7 +568,9 @@ public partial class EraseOperationView : UserControl, INavigationPage
             // state switches the log to problems only.
             _log.FlushPendingUpdates();
 
-            _tracker?.SetFinished();
+            // A cancelled run keeps the progress where it stopped.
+            if (!UserCancelOperation)
+                _tracker?.SetFinished();
             _duration.Stop();
             IsRunning = false;
             // Keep the report path the engine names.

@@ -90,6 +90,8 @@ public sealed class LogDataGridViewModel
             if (row != null)
             {
                 LogMessages.Add(row);
+                // A row of its own is never replaced by the engine's next message.
+                _nextRowIsNewRow = true;
                 continue;
             }
 

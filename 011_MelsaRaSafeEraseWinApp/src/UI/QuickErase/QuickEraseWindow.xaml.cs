@@ -483,11 +483,18 @@ public partial class QuickEraseWindow : IEraseOperationHost
         // ApplicationIdle lets pending layout and rendering finish first. Passing false means this
         // continued run offers no further restart.
         // The SSD check is awaited first, so the run's solid-erase override sees the drive type.
-        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, async () =>
+        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(async () =>
         {
-            if (_ssdDetection != null) await _ssdDetection;
+            try
+            {
+                if (_ssdDetection != null) await _ssdDetection;
+            }
+            catch (Exception exception)
+            {
+                LoggingService.WriteToLog("QuickEraseWindow: the SSD check failed: " + exception.Message);
+            }
             StartErase(confirmed, false);
-        });
+        }));
     }
 
     private void MethodPicker_MethodChanged(object sender, EventArgs e)
