@@ -178,6 +178,7 @@ public sealed class EraseRunTests : IDisposable
 
         var (progress, _) = Run(false, FilesAndFolders(new FileTarget(first, 100)));
         Assert.Contains(progress, p => p.TaskExecutionFinished && !p.Result);
+        Assert.Contains(progress, p => p.CountsAsFailedItem);
 
         ServiceInterface.Initialize(new LocalOperationExecutor());
         (progress, _) = Run(false, FilesAndFolders(new FileTarget(second, 100)));
