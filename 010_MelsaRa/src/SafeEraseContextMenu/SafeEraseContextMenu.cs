@@ -140,7 +140,7 @@ public class SecureDeleteCommand : IExplorerCommand
             {
                 filePath = item.GetDisplayName(SIGDN.SIGDN_FILESYSPATH);
             }
-            catch (Exception exception) when (exception is COMException or ArgumentException)
+            catch (Exception)
             {
                 // An item without a file-system path (This PC, a library) is skipped.
                 continue;

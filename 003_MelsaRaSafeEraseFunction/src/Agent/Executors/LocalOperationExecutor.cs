@@ -570,7 +570,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                 });
 
                 // "Format afterwards": a format failure is logged; the erasure itself stands.
-                string formatError = null;
+                string? formatError = null;
                 try
                 {
                     if (result && formatAfterErase && !analyzeOnly && OperatingSystem.IsWindows())
