@@ -18,8 +18,12 @@ public sealed class WinAppStartTests
         => Assert.Equal(expected, ContextMenuStart.Determine(args, lockedMode));
 
     [Fact]
-    public void Context_menu_start_hands_over_its_files()
-        => Assert.Equal([@"C:\a.txt", @"C:\b"], ContextMenuStart.FilePaths(["OOSafeErase.exe", "/SILENT", "/FILE", @"C:\a.txt|C:\b"]));
+    public void Context_menu_start_hands_over_its_files_but_no_drive_root()
+    {
+        string a = Path.Combine(Path.GetTempPath(), "a.txt"), b = Path.Combine(Path.GetTempPath(), "b");
+        string root = Path.GetPathRoot(Path.GetTempPath())!;
+        Assert.Equal([a, b], ContextMenuStart.FilePaths(["OOSafeErase.exe", "/SILENT", "/FILE", $"{a}|{b}|{root}"]));
+    }
 
     [Fact]
     public void A_ticked_disk_takes_its_partitions_and_a_ticked_partition_of_an_unticked_disk_goes_alone()

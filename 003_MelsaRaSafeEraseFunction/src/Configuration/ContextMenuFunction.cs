@@ -36,10 +36,13 @@ public static class ContextMenuStart
         return result.IsSilentMode && result.FileShredder ? ContextMenuFunction.Files : ContextMenuFunction.None;
     }
 
-    /// <summary>The paths given with /FILE (or in the list file it names); empty when none.</summary>
+    /// <summary>
+    /// The paths given with /FILE (or in the list file it names) that may be erased, as the command
+    /// line's own task takes them (no drive roots, device paths or protected locations); empty when none.
+    /// </summary>
     public static IReadOnlyList<string> FilePaths(IReadOnlyList<string> commandLineArgs)
     {
         CommandLineParseResult result = CommandLineInitializer.ParseArguments([.. commandLineArgs]);
-        return result.Success ? result.FilePaths : [];
+        return result.Success ? result.FilePaths.Where(CommandLinePaths.IsUsable).ToArray() : [];
     }
 }

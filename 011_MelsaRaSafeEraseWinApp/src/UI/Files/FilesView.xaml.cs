@@ -185,7 +185,8 @@ namespace MelsaRa.SafeErase.WinApp.UI.Files {
                 for (int i = 0; i < paths.Count; i++) {
                     string path = paths[i];
                     BusyText.Text = string.Format(Properties.Strings.Files_Adding, i + 1, paths.Count);
-                    if (MelsaRa.SafeErase.Function.Configuration.ProtectedLocations.IsProtected(path)) {
+                    // A drive root is refused like a protected location (as on the command line).
+                    if (MelsaRa.SafeErase.Function.Configuration.ProtectedLocations.IsProtected(path) || MelsaRa.SafeErase.Function.Configuration.CommandLinePaths.IsRoot(path)) {
                         refused.Add(path);
                         continue;
                     }
