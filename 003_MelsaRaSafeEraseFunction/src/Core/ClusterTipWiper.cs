@@ -86,9 +86,15 @@ namespace MelsaRa.SafeErase.Function.Core
                 File.SetAttributes(file, attributes & ~FileAttributes.ReadOnly);
             try
             {
-                var buffer = new byte[clusterSize - tip];
                 using (var stream = new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None, 1, FileOptions.WriteThrough))
                 {
+                    // The length is taken again under the exclusive open: a file that grew since is
+                    // wiped past its new end, not over its new data.
+                    length = stream.Length;
+                    tip = (int)(length % clusterSize);
+                    if (tip == 0)
+                        return false;
+                    var buffer = new byte[clusterSize - tip];
                     foreach (var fillMethod in fillMethods)
                     {
                         fillMethod.Fill(buffer, 0, buffer.Length);
