@@ -617,6 +617,30 @@ namespace MelsaRa.SafeErase.Function.Platform
             var success = true;
             // Set once a callback answers false: the items after it are left as they are.
             bool stopped = false;
+            // A file's or a folder's progress, as the current item of the list.
+            EraseProgressCallback itemProgress = data =>
+            {
+                var cbData = new ListEraseCallbackData
+                {
+                    ProcessStep = ListEraseProcessingStep.Erase,
+                    ItemName = data.ItemName,
+                    ItemCurrent = currentItem,
+                    ItemTotal = totalItems,
+                    PassCurrent = data.PassCurrent,
+                    PassTotal = data.PassTotal,
+                    Progress = data.Progress,
+                    IsItemFound = true,
+                    IsItemDone = data.IsItemDone,
+                    ItemDoneSize = data.ItemDoneSize,
+                    IsErrorOccurred = data.IsError,
+                    Win32Error = (uint)data.Win32Error
+                };
+                // With no callback the erase continues. Otherwise the caller's return value decides
+                // whether to go on, with this item and the rest.
+                bool go = callback?.Invoke(cbData) ?? true;
+                stopped |= !go;
+                return go;
+            };
 
             // Call start callback
             callback?.Invoke(new ListEraseCallbackData
@@ -647,57 +671,13 @@ namespace MelsaRa.SafeErase.Function.Platform
                         // The links inside are handled first, so the wipe below never overwrites what they lead to.
                         bool linksHandled = ProcessLinksInFolder(trimmedPath, method, followLinks, currentItem, totalItems, callback);
                         // Erase directory
-                        itemSuccess = SafeErase.Function.Core.SafeEraseCore.WipeDirectory(trimmedPath, method,
-                            new EraseProgressCallback(data =>
-                            {
-                                var cbData = new ListEraseCallbackData
-                                {
-                                    ProcessStep = ListEraseProcessingStep.Erase,
-                                    ItemName = data.ItemName,
-                                    ItemCurrent = currentItem,
-                                    ItemTotal = totalItems,
-                                    PassCurrent = data.PassCurrent,
-                                    PassTotal = data.PassTotal,
-                                    Progress = data.Progress,
-                                    IsItemFound = true,
-                                    IsItemDone = data.IsItemDone,
-                                    ItemDoneSize = data.ItemDoneSize,
-                                    IsErrorOccurred = data.IsError,
-                                    Win32Error = (uint)data.Win32Error
-                                };
-                                // With no callback the erase continues. Otherwise the caller's
-                                // return value decides whether to go on, with this item and the rest.
-                                bool go = callback?.Invoke(cbData) ?? true;
-                                stopped |= !go;
-                                return go;
-                            }));
+                        itemSuccess = SafeErase.Function.Core.SafeEraseCore.WipeDirectory(trimmedPath, method, itemProgress);
                         itemSuccess &= linksHandled;
                     }
                     else if (File.Exists(trimmedPath))
                     {
                         // Erase file
-                        itemSuccess = SafeErase.Function.Core.SafeEraseCore.WipeFile(trimmedPath, method,
-                            new EraseProgressCallback(data =>
-                            {
-                                var cbData = new ListEraseCallbackData
-                                {
-                                    ProcessStep = ListEraseProcessingStep.Erase,
-                                    ItemName = data.ItemName,
-                                    ItemCurrent = currentItem,
-                                    ItemTotal = totalItems,
-                                    PassCurrent = data.PassCurrent,
-                                    PassTotal = data.PassTotal,
-                                    Progress = data.Progress,
-                                    IsItemFound = true,
-                                    IsItemDone = data.IsItemDone,
-                                    ItemDoneSize = data.ItemDoneSize,
-                                    IsErrorOccurred = data.IsError,
-                                    Win32Error = (uint)data.Win32Error
-                                };
-                                bool go = callback?.Invoke(cbData) ?? true;
-                                stopped |= !go;
-                                return go;
-                            }));
+                        itemSuccess = SafeErase.Function.Core.SafeEraseCore.WipeFile(trimmedPath, method, itemProgress);
                     }
 
                     // One failed item does not stop the run. The remaining items are still
@@ -783,6 +763,30 @@ namespace MelsaRa.SafeErase.Function.Platform
             bool allowAlways = false;
             // Set once a callback answers false: the items after it are left as they are.
             bool stopped = false;
+            // A file's or a folder's wipe, reported as the current item of the move.
+            EraseProgressCallback itemProgress = data =>
+            {
+                var cbData = new ListMoveCallbackData
+                {
+                    ProcessStep = ListMoveProcessingStep.Move,
+                    ItemCurrent = currentItem,
+                    ItemTotal = totalItems,
+                    PassCurrent = data.PassCurrent,
+                    PassTotal = data.PassTotal,
+                    Progress = data.Progress,
+                    // A wiped original is reported as moved, by its name.
+                    IsItemDone = data.IsItemDone,
+                    ItemDoneName = data.ItemName,
+                    ItemDoneSize = data.ItemDoneSize,
+                    IsErrorOccurred = data.IsError,
+                    Win32Error = (uint)data.Win32Error
+                };
+                // With no callback the wipe continues. Otherwise the caller's return value decides
+                // whether to go on, with this item and the rest.
+                bool go = callback?.Invoke(cbData) ?? true;
+                stopped |= !go;
+                return go;
+            };
 
             // Call start callback
             callback?.Invoke(new ListMoveCallbackData
@@ -818,30 +822,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                         File.Copy(trimmedPath, newFilePath, true);
 
                         // Now erase the original file securely
-                        if (!SafeErase.Function.Core.SafeEraseCore.WipeFile(trimmedPath, method,
-                        new EraseProgressCallback(data =>
-                        {
-                            var cbData = new ListMoveCallbackData
-                            {
-                                ProcessStep = ListMoveProcessingStep.Move,
-                                ItemCurrent = currentItem,
-                                ItemTotal = totalItems,
-                                PassCurrent = data.PassCurrent,
-                                PassTotal = data.PassTotal,
-                                Progress = data.Progress,
-                                // A wiped original is reported as moved, by its name.
-                                IsItemDone = data.IsItemDone,
-                                ItemDoneName = data.ItemName,
-                                ItemDoneSize = data.ItemDoneSize,
-                                IsErrorOccurred = data.IsError,
-                                Win32Error = (uint)data.Win32Error
-                            };
-                            // With no callback the wipe continues. Otherwise the caller's return
-                            // value decides whether to go on, with this item and the rest.
-                            bool go = callback?.Invoke(cbData) ?? true;
-                            stopped |= !go;
-                            return go;
-                        })))
+                        if (!SafeErase.Function.Core.SafeEraseCore.WipeFile(trimmedPath, method, itemProgress))
                         {
                             success = false;
                         }
@@ -858,28 +839,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                         CopyDirectory(trimmedPath, targetDirPath);
 
                         // Now erase the original directory securely
-                        if (!SafeErase.Function.Core.SafeEraseCore.WipeDirectory(trimmedPath, method,
-                        new EraseProgressCallback(data =>
-                        {
-                            var cbData = new ListMoveCallbackData
-                            {
-                                ProcessStep = ListMoveProcessingStep.Move,
-                                ItemCurrent = currentItem,
-                                ItemTotal = totalItems,
-                                PassCurrent = data.PassCurrent,
-                                PassTotal = data.PassTotal,
-                                Progress = data.Progress,
-                                // A wiped original is reported as moved, by its name.
-                                IsItemDone = data.IsItemDone,
-                                ItemDoneName = data.ItemName,
-                                ItemDoneSize = data.ItemDoneSize,
-                                IsErrorOccurred = data.IsError,
-                                Win32Error = (uint)data.Win32Error
-                            };
-                            bool go = callback?.Invoke(cbData) ?? true;
-                            stopped |= !go;
-                            return go;
-                        })))
+                        if (!SafeErase.Function.Core.SafeEraseCore.WipeDirectory(trimmedPath, method, itemProgress))
                         {
                             success = false;
                         }
