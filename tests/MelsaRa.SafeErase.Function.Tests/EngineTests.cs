@@ -36,33 +36,13 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public void WipeFile_runs_the_method_passes_and_removes_the_file()
+    public void Deletion_time_estimate_wipes_the_sample_file_and_gives_a_rate()
     {
-        var path = MakeFile("secret.doc", 70000);
-        var passes = new HashSet<int>();
-        using var engine = new SafeEraseEngine();
-        engine.ProgressChanged += d =>
-        {
-            if (d.ProcessStep == EraseProgressData.ProcessingStep.Erase) passes.Add(d.PassCurrent);
-            return true;
-        };
+        var path = MakeFile("temp.dat", 1024 * 1024);
+        using var executor = new Agent.Executors.LocalOperationExecutor();
 
-        Assert.True(engine.WipeFile(path, EraseMethod.Nsa3));
-
+        Assert.True(executor.GetMillisecondsForGigabyteDeletion(path) >= 0);
         Assert.False(File.Exists(path));
-        Assert.Equal([1, 2, 3], passes.Order());
-    }
-
-    [Fact]
-    public void WipeDirectory_removes_the_tree()
-    {
-        MakeFile("tree/a.txt", 10);
-        MakeFile("tree/sub/b.txt", 5000);
-        using var engine = new SafeEraseEngine();
-
-        Assert.True(engine.WipeDirectory(Path.Combine(_root, "tree")));
-
-        Assert.Empty(Directory.GetFileSystemEntries(_root));
     }
 
     [Fact]

@@ -640,8 +640,8 @@ public class AgentOperationExecutor : IOperationExecutor, IDisposable
     public ShadowCopySummary? GetShadowCopies(uint diskId, uint regionNumber, EraseTargetIdentity identity) =>
         RecordRequest<ShadowCopySummary>("GetShadowCopies", new() { ["diskId"] = diskId, ["regionNumber"] = regionNumber, ["identity"] = identity }, "shadowCopies");
 
-    /// <summary>The agent protocol has no message to move the agent's log; the answer says so.</summary>
-    public string SetAgentLogFolder(string folder) => "The agent does not take a log folder";
+    /// <summary>The agent protocol has no message to move the agent's log: null, so the caller copies the agent's files.</summary>
+    public string SetAgentLogFolder(string folder) => null;
 
     // Erasure records: the agent keeps them; each call is one message, its answer under one key.
     public Guid? BeginErasureRecord(ErasureRecordStart start) => RecordRequest<Guid?>("BeginErasureRecord", new() { ["start"] = start }, "recordId");

@@ -609,9 +609,10 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
                 var startTime = DateTime.Now;
                 if (System.IO.File.Exists(tempfile))
                 {
+                    // The length is read before the wipe, which deletes the file.
+                    var fileSize = new System.IO.FileInfo(tempfile).Length;
                     _engine.WipeFile(tempfile, EraseMethod.Zeros);
                     var elapsed = (DateTime.Now - startTime).TotalMilliseconds;
-                    var fileSize = new System.IO.FileInfo(tempfile).Length;
                     // An absent file, an empty file or any exception gives -1, so callers must
                     // treat negative values as "unknown".
                     if (fileSize > 0)
