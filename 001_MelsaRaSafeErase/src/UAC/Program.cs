@@ -40,7 +40,7 @@ namespace MelsaRa.SafeErase.UAC
 
     #endregion
 
-    private const string ContextMenuDllName = "MelsaRa.SafeErase.ContextMenu.Native.dll";
+    private const string ContextMenuDllName = "MelsaRa.SafeErase.ContextMenu.comhost.dll";
     private const int RestartFailedExitCode = 2;
     private const string AgentServiceName = "VelmeLioAgent";
     private static bool? _isAdministrator;

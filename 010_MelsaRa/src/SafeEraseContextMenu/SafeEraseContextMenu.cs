@@ -17,8 +17,22 @@ public class SafeEraseExplorerCommand : IExplorerCommand
 {
     private const uint S_OK = 0;
     private const uint S_FALSE = 1;
+    // The classic verb for all files that names this command (the settings page reads it).
+    private const string FileVerbKey = @"SOFTWARE\Classes\*\shell\VelmeLio";
 
     private FileObject.FileObjectType? FileObjectType = null;
+
+    /// <summary>Run by the COM host under regsvr32: the file verb Explorer loads this command for.</summary>
+    [ComRegisterFunction]
+    public static void RegisterFileVerb(Type type)
+    {
+        using var verb = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(FileVerbKey);
+        verb.SetValue("ExplorerCommandHandler", type.GUID.ToString("B"));
+    }
+
+    /// <summary>Run by the COM host under regsvr32 /u: removes the file verb.</summary>
+    [ComUnregisterFunction]
+    public static void UnregisterFileVerb(Type type) => Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(FileVerbKey, throwOnMissingSubKey: false);
     public uint GetTitle(IShellItemArray psiItemArray, out string ppszName)
     {
         ppszName = "Contoso SafeErase";
