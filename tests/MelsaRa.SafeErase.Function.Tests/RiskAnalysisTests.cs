@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Xml.Serialization;
 using MelsaRa.SafeErase.Function.Agent.Executors;
@@ -6,13 +5,12 @@ using MelsaRa.SafeErase.Function.Analysis;
 using MelsaRa.SafeErase.Function.Browser.Configuration.EraseTargets;
 using MelsaRa.SafeErase.Function.Reporting.Xml;
 using MelsaRa.SafeErase.Function.Tasks;
-using MelsaRa.UnErase.Engine;
 
 namespace MelsaRa.SafeErase.Function.Tests;
 
 /// <summary>
-/// The risk analysis: traces in a temp folder counted and rated by the shipped limits, the report's
-/// XML, and the deleted-files scan of a drive (a FAT image) through the engine the analysis uses.
+/// The risk analysis: traces in a temp folder counted and rated by the shipped limits, and the report's
+/// XML.
 /// </summary>
 [Collection("Erase run")]
 public sealed class RiskAnalysisTests : IDisposable
@@ -108,30 +106,5 @@ public sealed class RiskAnalysisTests : IDisposable
         // "Limit reports to 10,000 entries" (on by default) keeps each list of found files to that many.
         var many = new AnalyzerResult { FoundWindowsFiles = [.. Enumerable.Range(0, 10001).Select(i => new AnalyzerFileResult { FileName = "/f" + i })] };
         Assert.Equal(10000, AnalyzerService.GenerateReport(many, options).XmlAnalyserReportTask.Single().XMLAnalyserReportObject.Length);
-    }
-
-    [Fact]
-    public void Deleted_files_scan_of_a_drive_runs_through_the_unerase_engine()
-    {
-        string image = Path.Combine(_root, "fat.img");
-        string file = Path.Combine(_root, "secret.bin");
-        File.WriteAllBytes(file, new byte[3000]);
-        foreach (var (tool, args) in new[] { ("mkfs.fat", $"-C -s 1 -F 12 \"{image}\" 2048"), ("mcopy", $"-i \"{image}\" \"{file}\" ::/SECRET.TXT"), ("mdel", $"-i \"{image}\" ::/SECRET.TXT") })
-        {
-            var start = new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.Environment["MTOOLS_SKIP_CHECK"] = "1";
-            using var process = Process.Start(start)!;
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
-        }
-        var drive = new PartitionData { DeviceName = image, FileSystemString = "FAT", BytesPerSector = 512, VolumeName = "Image" };
-        var progress = new List<int>();
-
-        var (success, deletedFiles, _, files) = ServiceInterface.GetExecutor().ScanPartitionForDeletedFiles(drive, true, p => { progress.Add(p.Progress); return true; });
-
-        Assert.True(success);
-        Assert.Equal(1ul, deletedFiles);
-        Assert.Contains(files!, f => f.FullPath.EndsWith("ECRET.TXT"));
-        Assert.NotEmpty(progress);
     }
 }

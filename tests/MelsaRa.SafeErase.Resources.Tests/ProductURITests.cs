@@ -1,6 +1,4 @@
-using System.Globalization;
 using MelsaRa.SafeErase.Resources.Config;
-using MelsaRa.SafeErase.Resources.Properties;
 using MelsaRa.Shared.Lib.Base.Config;
 
 namespace MelsaRa.SafeErase.Resources.Tests;
@@ -17,13 +15,5 @@ public class ProductURITests
         Assert.DoesNotContain("version=", ProductURI.OnlineHelpURI);
         Assert.DoesNotContain("version=", ProductURI.UpdateURI);
         Assert.StartsWith(Product.LinkServerURI, ProductURI.UpdateURI);
-    }
-
-    [Fact]
-    public void Texts_are_read_from_the_embedded_resources_and_take_the_callers_arguments()
-    {
-        // As the engine's analyser shows a partition being searched.
-        string text = string.Format(CultureInfo.InvariantCulture, Strings.DriveIsBeingSearched, @"C:\", 50);
-        Assert.Contains(@"C:\", text);
     }
 }

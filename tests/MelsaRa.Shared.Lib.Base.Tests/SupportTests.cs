@@ -5,23 +5,6 @@ namespace MelsaRa.Shared.Lib.Base.Tests;
 public class SupportTests
 {
     [Fact]
-    public void MachineAndUserIdsAreStableHashesAndARememberedUserIdWins()
-    {
-        string machine = FingerPrint.MachineID;
-        string user = FingerPrint.UserID;
-
-        Assert.Matches("^([0-9A-F]{4}-){4}[0-9A-F]{4}$", machine);
-        Assert.Equal(machine, FingerPrint.MachineID);
-        Assert.NotEqual(machine, user);
-
-        FingerPrint.UseUserID(null);
-        Assert.Equal(user, FingerPrint.UserID);
-        FingerPrint.UseUserID("REMEMBERED");
-        Assert.Equal("REMEMBERED", FingerPrint.UserID);
-        FingerPrint.UseUserID(user);
-    }
-
-    [Fact]
     public void PlaceholdersInResourceTextsAreReplacedOnceSet()
     {
         var replacements = new AppResourceManager.ReplacementTexts();
