@@ -33,6 +33,7 @@ public class SafeEraseExplorerCommand : IExplorerCommand
     /// <summary>Run by the COM host under regsvr32 /u: removes the file verb.</summary>
     [ComUnregisterFunction]
     public static void UnregisterFileVerb(Type type) => Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(FileVerbKey, throwOnMissingSubKey: false);
+
     public uint GetTitle(IShellItemArray psiItemArray, out string ppszName)
     {
         ppszName = "Contoso SafeErase";
