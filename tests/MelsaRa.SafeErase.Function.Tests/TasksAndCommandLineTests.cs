@@ -83,6 +83,14 @@ public sealed class TasksAndCommandLineTests
     }
 
     [Fact]
+    public void A_switch_after_the_context_menu_list_is_still_read()
+    {
+        CommandLineArgs.ResetArgs();
+        CommandLineArgs.SetArgs(["OOSafeErase.exe", "/FILELIST:/tmp/VelmeLio-1.lst", "/SILENT", "/FILELISTSHA256:" + new string('0', 64)]);
+        Assert.True(CommandLineArgs.Success && CommandLineArgs.StartedFromFileShredder && CommandLineArgs.StartInSilentMode);
+    }
+
+    [Fact]
     public void Tasks_resolve_their_folders_into_the_files_to_erase()
     {
         Assert.True(Tree.Value);

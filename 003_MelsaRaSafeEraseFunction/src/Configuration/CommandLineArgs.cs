@@ -229,7 +229,7 @@ namespace MelsaRa.SafeErase.Function.Configuration
                     {
                         StartedFromFileShredder = true;
                         //skip the paths
-                        if (i + 1 < argList.Count()) i++;
+                        if (arg.Equals(FileShredderCommandLineArgument, StringComparison.CurrentCultureIgnoreCase) && i + 1 < argList.Count()) i++;
                     }
                     else if (LaunchOrigin.IsOriginArgument(arg) || ConfirmedErase.IsConfirmedArgument(arg))
                     {
