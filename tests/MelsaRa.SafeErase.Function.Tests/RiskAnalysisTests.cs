@@ -107,4 +107,39 @@ public sealed class RiskAnalysisTests : IDisposable
         var many = new AnalyzerResult { FoundWindowsFiles = [.. Enumerable.Range(0, 10001).Select(i => new AnalyzerFileResult { FileName = "/f" + i })] };
         Assert.Equal(10000, AnalyzerService.GenerateReport(many, options).XmlAnalyserReportTask.Single().XMLAnalyserReportObject.Length);
     }
+
+    [Fact]
+    public void A_report_save_retried_after_a_write_error_counts_as_saved()
+    {
+        // The reports folder cannot be made while a file holds its name; the question's Retry comes
+        // after that file is gone.
+        string blocker = Path.Combine(_root, "reports");
+        File.WriteAllText(blocker, "x");
+        string path = Path.Combine(blocker, "analysis.xml");
+        Orchestration.QuestionEvent onQuestion = (_, _) => { File.Delete(blocker); Orchestration.MessageChannel.SendAnswer(Resources.Properties.Strings.Retry); };
+        Orchestration.MessageChannel.QuestionEvent += onQuestion;
+        string reportsFolder = Configuration.SharedConfig.UserSettings.ReportsFolder;
+        Configuration.SharedConfig.UserSettings.ReportsFolder = _root;
+        try
+        {
+            Assert.True(XmlAnalyserReport.ToFileSystem(new XmlAnalyserReport { XmlAnalyserReportTask = [] }, path));
+        }
+        finally
+        {
+            Orchestration.MessageChannel.QuestionEvent -= onQuestion;
+            Configuration.SharedConfig.UserSettings.ReportsFolder = reportsFolder;
+        }
+        Assert.True(File.Exists(path));
+    }
+
+    [Fact]
+    public void A_report_that_cannot_be_serialized_is_not_saved()
+    {
+        // A found name with a lone surrogate, which NTFS allows, cannot be written as XML.
+        var report = new XmlAnalyserReport
+        {
+            XmlAnalyserReportTask = [new XmlAnalyserReportTask { Name = "Cache", XMLAnalyserReportObject = ["/p/Cache/a\uD800b"] }]
+        };
+        Assert.False(XmlAnalyserReport.ToFileSystem(report, Path.Combine(_root, "analysis.xml")));
+    }
 }

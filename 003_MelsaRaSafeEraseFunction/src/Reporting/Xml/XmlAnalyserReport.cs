@@ -144,7 +144,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
 
                         if (MessageChannel.PressedButtonResult == Strings.Retry)
                         {
-                            ToFileSystem(report);
+                            return ToFileSystem(report, path);
                         }
                         else if (MessageChannel.PressedButtonResult == Strings.Yes)
                         {
@@ -161,6 +161,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
                     else
                         throw;
                 }
+                return false;
             }
             return true;
         }
@@ -190,6 +191,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml
             catch (Exception ex)
             {
                 Helper.LogException(ex);
+                throw;
             }
             finally
             {
