@@ -364,6 +364,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml {
                 Helper.LogException(new InvalidOperationException(
                     $"Failed to serialize XmlReport. Tasks count: {o.XmlReportTask?.Length ?? -1}, " +
                     $"Status: {o.Status}, Product: {o.ProductName}", ex));
+                throw;
             }
             finally
             {
