@@ -36,6 +36,10 @@ public class DeleteInternetFilesTask : BaseTask
             // in the restricted mode.
             _instance.UpdateEnabledState();
             AllTasks.Add(TaskGuid, _instance);
+            foreach (var t in _instance.ChildTasks)
+            {
+                if (t != null) t.Parent = _instance;
+            }
             inProgress = false;
             return _instance;
         }
@@ -62,7 +66,7 @@ public class DeleteInternetFilesTask : BaseTask
         };
         _instance.UpdateEnabledState();
         AllTasks.Add(TaskGuid, _instance);
-        // Only this path sets Parent on the children; the Instance getter leaves it unset.
+        // This path and the Instance getter both set Parent on the children.
         if (_instance != null)
         {
             foreach (var t in _instance.ChildTasks)
