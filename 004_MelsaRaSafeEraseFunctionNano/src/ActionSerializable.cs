@@ -145,7 +145,7 @@ namespace MelsaRa.SafeErase.FunctionNano
             {
                 // DTD processing is prohibited and there is no resolver, so the file cannot pull
                 // in external entities.
-                using (Stream s = File.Open(path, FileMode.Open))
+                using (Stream s = File.Open(path, FileMode.Open, FileAccess.Read))
                 using (XmlReader reader = XmlReader.Create(s, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(List<ActionSerializable>));
