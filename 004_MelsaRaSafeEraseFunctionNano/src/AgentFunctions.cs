@@ -244,7 +244,6 @@ namespace MelsaRa.SafeErase.FunctionNano
                 // each run.
                 wimMountDir = driveLetter + @":\" + "mount";
                 wimFile = workWim;
-                PrepareWinRE();
                 return true;
             }
             catch (Exception ex)
@@ -444,6 +443,7 @@ namespace MelsaRa.SafeErase.FunctionNano
             catch (Exception ex)
             {
                 LogClass.WriteToLog(ex.ToString());
+                throw;
             }
         }
 
@@ -850,6 +850,8 @@ namespace MelsaRa.SafeErase.FunctionNano
 
                 if (CancelPePrepare)
                     throw new OperationCanceledException();
+
+                PrepareWinRE();
 
                 ServiceInterface._interfaceCallback?.Invoke(ServiceInterface.ServiceAction.RecoveryReady, 0,
                     @"PrepareBootEnvironment9");

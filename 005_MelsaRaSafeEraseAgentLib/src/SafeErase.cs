@@ -95,6 +95,8 @@ namespace MelsaRa.SafeErase.AgentLib
                 if (CancelPePrepare)
                     throw new OperationCanceledException();
 
+                PrepareWinRE();
+
                 SafeEraseAgent.Callback.Callback(ServiceAction.None, 0, "PrepareBootEnvironment9");
                 return true;
             }
