@@ -1173,6 +1173,8 @@ namespace MelsaRa.SafeErase.FunctionNano
             {
                 _report.EndTime = DateTime.Now.ToString();
                 _report.AdditionalErrorMessage = _currentAnalyserResult?.AdditionalErrorMessage;
+                if(e.Error != null)
+                    _report.Status = XmlAnalyserReportStatus.Aborted;
             }
             if(_currentAnalyserResult != null)
             {
@@ -1180,7 +1182,7 @@ namespace MelsaRa.SafeErase.FunctionNano
                 // Replaces NoAnalysisTakenPlace or AnalysisWasAborted with a level, except where
                 // GetAnalyserState keeps the abort. After this, CancelAnalyzeProcess no longer
                 // acts on this run.
-                result.SetState(GetAnalyserState());
+                result.SetState(e.Error != null ? AnalyserState.AnalysisWasAborted : GetAnalyserState());
                 _currentAnalyserResult = result;
             }
             CacheReport();
