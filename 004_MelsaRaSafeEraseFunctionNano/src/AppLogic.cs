@@ -28,6 +28,9 @@ namespace MelsaRa.SafeErase.FunctionNano
 
 		public static bool creatingInstances { get; set; }
 
+		// Task creations still running; the last one to finish clears creatingInstances.
+		private static int pendingCreations;
+
 		public static BackgroundWorker backgroundWorker = new BackgroundWorker();
 		public static BackgroundWorker backgroundWorkerInstances = new BackgroundWorker();
 
@@ -141,12 +144,14 @@ namespace MelsaRa.SafeErase.FunctionNano
 			if (!SharedConfig.IsFortressMode && !backgroundWorkerInstances.IsBusy)
 			{
 				creatingInstances = true;
+				Interlocked.Increment(ref pendingCreations);
 				backgroundWorkerInstances.RunWorkerAsync();
 			}
 
 			if (!backgroundWorker.IsBusy)
 			{
 				creatingInstances = true;
+				Interlocked.Increment(ref pendingCreations);
 				backgroundWorker.RunWorkerAsync();
 			}
 		}
@@ -157,12 +162,18 @@ namespace MelsaRa.SafeErase.FunctionNano
 			{
 				DeleteWindowsAndAppFilesTask.Create();
 				DeleteInternetFilesTask.Create();
-				creatingInstances = false;
+				if (Interlocked.Decrement(ref pendingCreations) <= 0)
+				{
+					creatingInstances = false;
+				}
 			}
 			catch (Exception ex)
 			{
 				Helper.LogException(ex);
-				creatingInstances = false;
+				if (Interlocked.Decrement(ref pendingCreations) <= 0)
+				{
+					creatingInstances = false;
+				}
 			}
 		}
 
@@ -185,9 +196,8 @@ namespace MelsaRa.SafeErase.FunctionNano
 					DiskEraseTask.Create();
 				}
 
-				// Both workers share creatingInstances, so it is cleared here only when the
-				// instance worker has already finished. Otherwise that worker clears it.
-				if (!backgroundWorkerInstances.IsBusy)
+				// Both workers share creatingInstances; whichever finishes its creation last clears it.
+				if (Interlocked.Decrement(ref pendingCreations) <= 0)
 				{
 					creatingInstances = false;
 				}
@@ -196,9 +206,8 @@ namespace MelsaRa.SafeErase.FunctionNano
 			{
 				Helper.LogException(ex);
 
-				// The same rule applies on failure, so a partial creation never leaves the flag
-				// set while the other worker is still idle.
-				if (!backgroundWorkerInstances.IsBusy)
+				// The same rule applies on failure.
+				if (Interlocked.Decrement(ref pendingCreations) <= 0)
 				{
 					creatingInstances = false;
 				}
