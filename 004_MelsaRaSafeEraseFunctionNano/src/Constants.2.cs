@@ -321,7 +321,7 @@ namespace MelsaRa.SafeErase.FunctionNano
     /// nothing. Each value lists pairs of resource texts for that message. The field is not
     /// readonly and can be replaced as a whole.
     /// </summary>
-    public static Dictionary<string, List<Tuple<string, string>>> ActionsForMessages = new Dictionary<string, List<Tuple<string, string>>>
+    public static Dictionary<string, List<Tuple<string, string>>> ActionsForMessages = new MessageActionTable
                                                                                        {
                                                                                          {
                                                                                            Strings.ConfigurationException,
@@ -583,6 +583,17 @@ namespace MelsaRa.SafeErase.FunctionNano
     /// application rather than of this library. Controller writes it into each report.
     /// </summary>
     public static string ProductName => Application.ProductName;
+
+    private sealed class MessageActionTable : Dictionary<string, List<Tuple<string, string>>>
+    {
+      public new void Add(string key, List<Tuple<string, string>> value)
+      {
+        if (!ContainsKey(key))
+        {
+          base.Add(key, value);
+        }
+      }
+    }
     /// <summary>
     /// These are plain English texts, not resource strings, so they do not follow the UI culture.
     /// The fields are not readonly and can be reassigned by any code.
