@@ -842,9 +842,15 @@ namespace MelsaRa.SafeErase.FunctionNano
       retVal.Result             = true;
       try
       {
-        // SaveReport(string) returns an empty string instead of throwing when it fails, so such
-        // failures arrive here with Result true and an empty SavedReportPath.
+        // SaveReport(string) returns an empty string instead of throwing when it fails, so an empty
+        // path is reported as a failure unless fortress mode has no reports folder set.
         retVal.SavedReportPath = SaveReport(_saveReportFolder);
+        if (string.IsNullOrEmpty(retVal.SavedReportPath) &&
+            !(SharedConfig.IsFortressMode && SharedConfig.UserSettings.ReportsFolder == String.Empty))
+        {
+          retVal.Result             = false;
+          retVal.DataGridLogMessage = Strings.ReportCannotWriteToGivenPath;
+        }
       }
       catch (Exception ex)
       {
@@ -912,8 +918,9 @@ namespace MelsaRa.SafeErase.FunctionNano
         // save it
         return XmlReport.ToFileSystem(_report, path);
       }
-      catch(Exception)
+      catch(Exception ex)
       {
+        Helper.LogException(ex);
         return string.Empty;
       }
     }
