@@ -28,16 +28,16 @@ namespace MelsaRa.SafeErase.FunctionNano
                     return _instance;
 
                 // Parent resolves DeleteWindowsAndAppFilesTask.Instance, which in turn requests
-                // this task as a child; _instance is still null at that moment, so this getter is
-                // entered twice.
+                // this task as a child; _instance is assigned before that, so the nested request
+                // returns the existing instance.
                 _instance = new DeleteLastOpenedFilesTask
                 {
                     Id = guid,
                     Name = Resources.Properties.Strings.DeleteLastOpenedFilesTaskName,
                     NameForAnalyser = Resources.Properties.Strings.DeleteLastOpenedFilesTaskNameForAnalyser,
-                    Description = Resources.Properties.Strings.DeleteLastOpenedFilesTaskDescription,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Resources.Properties.Strings.DeleteLastOpenedFilesTaskDescription
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
                 // A missing or unreadable Recent folder leaves the task without predefined objects
                 // instead of failing construction.
@@ -50,8 +50,7 @@ namespace MelsaRa.SafeErase.FunctionNano
                 }
                 catch { }
 
-                // On re-entry from the parent this line is reached twice for the same guid, and
-                // AllTasks.Add rejects duplicates.
+                // This line is reached once for this guid, as AllTasks.Add rejects duplicates.
                 AllTasks.Add(guid, _instance);
                 return _instance;
             }
