@@ -28,8 +28,8 @@ namespace MelsaRa.SafeErase.FunctionNano
                 if (_instance != null)
                     return _instance;
 
-                // Parent construction asks for this task as a child; with no re-entry flag the
-                // getter can be entered again before _instance is set.
+                // Parent construction asks for this task as a child; _instance is set before the
+                // parent is resolved, so a re-entered getter returns it.
                 _instance = new DeleteRecyclerTask
                 {
                     Id = guid,
@@ -37,9 +37,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                     NameForAnalyser = Resources.Properties.Strings.DeleteRecyclerTaskNameForAnalyser,
                     Description = Resources.Properties.Strings.DeleteRecyclerTaskDescription,
                     IsNotAvailibleInBlueCon = true,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
 
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
                 AllTasks.Add(guid, _instance);
                 return _instance;
