@@ -48,8 +48,11 @@ namespace MelsaRa.SafeErase.FunctionNano
 
             // Runs after the engine has processed the trash, so the shell empties what is left and
             // refreshes the desktop recycle-bin icon without asking for confirmation.
-            NativeMethods.SHEmptyRecycleBin(IntPtr.Zero, null, NativeTypes.RecycleFlag.FlagNoConfirmation);
-            ServiceInterface.WriteToLog("Resetted Desktop icon of recycle bin");
+            if (!analyzeOnly && !MessageChannel.StopProcessingRequested)
+            {
+                NativeMethods.SHEmptyRecycleBin(IntPtr.Zero, null, NativeTypes.RecycleFlag.FlagNoConfirmation);
+                ServiceInterface.WriteToLog("Resetted Desktop icon of recycle bin");
+            }
         }
 
         /// <summary>
