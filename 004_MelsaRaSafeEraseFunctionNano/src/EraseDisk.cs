@@ -159,6 +159,12 @@ namespace MelsaRa.SafeErase.FunctionNano
         {
             foreach (XmlFileSystemObject fileToDelete in objectsToDelete)
             {
+                // A disk that has already received its normal stop answer starts no further regions.
+                if (MessageChannel.StopProcessingRequested && _stopProcessingSentToDisk?.Contains(fileToDelete.DiskId) == true)
+                {
+                    continue;
+                }
+
                 string reportfullname = string.Empty;
 
                 // Offline erases get a full report file path to write to. Online erases get only
