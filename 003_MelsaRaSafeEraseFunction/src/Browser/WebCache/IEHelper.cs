@@ -70,7 +70,16 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache
 				foreach(SysProcess proc in localAll)
 				{
 					if(proc.ProcessName == "dllhost")
-						proc.Kill();
+					{
+						try
+						{
+							proc.Kill();
+						}
+						catch(Exception)
+						{
+							// ignored
+						}
+					}
 				}
 				status = ESENTHelper.DeleteTablesFromDB(filename, "Cookie", logFunc);
 				StartEdgeTask();
@@ -119,7 +128,16 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache
 				foreach(SysProcess proc in localAll)
 				{
 					if(proc.ProcessName == "dllhost")
-						proc.Kill();
+					{
+						try
+						{
+							proc.Kill();
+						}
+						catch(Exception)
+						{
+							// ignored
+						}
+					}
 				}
 				status = ESENTHelper.DeleteTablesFromDB(filename, "Blob", logFunc);
 				StartEdgeTask();
@@ -139,7 +157,16 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache
 				foreach(SysProcess proc in localAll)
 				{
 					if(proc.ProcessName == "dllhost")
-						proc.Kill();
+					{
+						try
+						{
+							proc.Kill();
+						}
+						catch(Exception)
+						{
+							// ignored
+						}
+					}
 				}
 				status = ESENTHelper.DeleteTablesFromDB(filename, "Cache", logFunc);
 				StartEdgeTask();
