@@ -42,9 +42,8 @@ namespace MelsaRa.SafeErase.FunctionNano
                     partition.ObjectIsDisabled = true;
                 }
 
-                // The lambda checks every entry in the list, so this only holds when the list
-                // contains nothing but this same unerasable disk.
-                if (partition.ObjectType == XmlFileSystemObjectType.Disk && partitions.All(d => d.ObjectPath == partition.ObjectPath && d.ObjectType == XmlFileSystemObjectType.Disk&& d.IsUneraseable))
+                // The lambda looks for an entry for this same disk that is marked unerasable.
+                if (partition.ObjectType == XmlFileSystemObjectType.Disk && partitions.Any(d => d.ObjectPath == partition.ObjectPath && d.ObjectType == XmlFileSystemObjectType.Disk&& d.IsUneraseable))
                 {
                     partition.ObjectIsDisabled = true;
                     partition.CommentText = Strings.RegionsWithBootOrSystemExistWarning;
