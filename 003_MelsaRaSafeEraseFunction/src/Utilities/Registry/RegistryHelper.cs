@@ -50,7 +50,15 @@ namespace MelsaRa.SafeErase.Function.Utilities.Registry
                     installLocation = GetProgramPathFromAppRegistryPath(hkeyProgamX32, executableName);
                 }
 
-                installedVersion = IEHelper.RetrieveIEVersion();
+                if (executableName.Equals("iexplore.exe", StringComparison.OrdinalIgnoreCase))
+                {
+                    installedVersion = IEHelper.RetrieveIEVersion();
+                }
+                else
+                {
+                    var fileInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(installLocation, executableName));
+                    installedVersion = new System.Version(fileInfo.FileMajorPart, fileInfo.FileMinorPart, fileInfo.FileBuildPart, fileInfo.FilePrivatePart);
+                }
                 versionIsSupported = supportedMajorVersions.Contains(installedVersion.Major);
             }
             catch (Exception ex)
