@@ -141,6 +141,39 @@ public sealed class PrivacyTracesTests : IDisposable
         Assert.DoesNotContain("b.example", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(history)));
     }
 
+    [Fact]
+    public void A_database_that_fails_does_not_stop_the_next_database_of_the_task()
+    {
+        string broken = Path.Combine(_root, "Other.sqlite");
+        Sql(broken, "CREATE TABLE other(x TEXT);");
+        string history = Path.Combine(_root, "History");
+        Sql(history, "CREATE TABLE urls(id INTEGER PRIMARY KEY, url TEXT); INSERT INTO urls(url) VALUES ('https://a.example/');");
+        var task = new DeleteInternetFilesTask
+        {
+            Id = Guid.NewGuid(), Name = "History", ProgramName = "Test", PrivacyCategory = XmlPrivacyCategory.History,
+            SqLiteModifikationObjects =
+            [
+                new XmlSqLiteToModifyObject { Path = broken, Script = "DELETE FROM urls;" },
+                new XmlSqLiteToModifyObject { Path = history, Script = "DELETE FROM urls;" },
+            ],
+        };
+
+        using var done = new ManualResetEventSlim();
+        EngineFinished handler = (_, _) => done.Set();
+        Controller.EngineFinished += handler;
+        try
+        {
+            Controller.Start([task], EraseMethod.Zeros, false, false, null!, false);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+        }
+        finally
+        {
+            Controller.EngineFinished -= handler;
+        }
+
+        Assert.Equal(0, Count(history, "SELECT COUNT(*) FROM urls"));
+    }
+
     [Theory]
     [InlineData("keep.example", false, ".keep.example", true)]
     [InlineData("keep.example", false, "mail.keep.example", false)]

@@ -127,9 +127,9 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
                                     }
                                 }
 
-                                // After any failure this method returns, so the remaining database
-                                // entries in the task are not processed.
-                                return;
+                                // After any failure this entry is skipped and the remaining database
+                                // entries in the task are still processed.
+                                continue;
                             }
                             finally
                             {
