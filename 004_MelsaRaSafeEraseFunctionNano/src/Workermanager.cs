@@ -23,7 +23,10 @@ namespace MelsaRa.SafeErase.FunctionNano
             worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
             worker.WorkerSupportsCancellation = true;
 
-            Workers.Add(worker);
+            lock (Workers)
+            {
+                Workers.Add(worker);
+            }
             // Each worker handles at most one item and then completes; the loop starts new workers
             // for the rest.
             worker.RunWorkerAsync();
@@ -44,8 +47,19 @@ namespace MelsaRa.SafeErase.FunctionNano
             }
 
             // Workers removes completed workers here while StartExecution reads its count; the
-            // list has no lock.
-            Workers.Remove((BackgroundWorker)sender);
+            // list is locked for every access.
+            lock (Workers)
+            {
+                Workers.Remove((BackgroundWorker)sender);
+            }
+        }
+
+        private static int WorkerCount()
+        {
+            lock (Workers)
+            {
+                return Workers.Count;
+            }
         }
 
         internal static void StartExecution(int maxWorkers, IEnumerable<IWorkerItem> workToDo)
@@ -71,14 +85,14 @@ namespace MelsaRa.SafeErase.FunctionNano
                     }
                 }
 
-                if (WorkItems.Count > 0 && Workers.Count < maxWorkers)
+                if (WorkItems.Count > 0 && WorkerCount() < maxWorkers)
                 {
                     AddWorker();
                 }
 
                 if (WorkItems.Count == 0)
                 {
-                    if (Workers.Count == 0)
+                    if (WorkerCount() == 0)
                     {
                         break;
                     }
