@@ -370,7 +370,7 @@ namespace MelsaRa.SafeErase.FunctionNano
 						if (MessageChannel.PressedButtonResult == MelsaRa.SafeErase.Resources.Properties.Strings.Retry)
 						{
 							// call save again
-							ToFileSystem(report);
+							return ToFileSystem(report, path);
 						}
 						else if (MessageChannel.PressedButtonResult == MelsaRa.SafeErase.Resources.Properties.Strings.Yes)
 						{
@@ -460,6 +460,10 @@ namespace MelsaRa.SafeErase.FunctionNano
 		{
 			lock (_lockobject)
 			{
+				if (this.XmlAnalyserReportTask == null)
+				{
+					this.XmlAnalyserReportTask = new XmlAnalyserReportTask[0];
+				}
 				XmlAnalyserReportTask[] tmpArr = new XmlAnalyserReportTask[this.XmlAnalyserReportTask.Length];
 				this.XmlAnalyserReportTask.CopyTo(tmpArr, 0);
 				this.XmlAnalyserReportTask = new XmlAnalyserReportTask[tmpArr.Length + 1];
@@ -525,9 +529,10 @@ namespace MelsaRa.SafeErase.FunctionNano
 				int reportEntryCount = this.XmlAnalyserReportTask.Length - 1;
 				if (this.XmlAnalyserReportTask[reportEntryCount].XMLAnalyserReportObject == null)
 				{
-					this.XmlAnalyserReportTask[reportEntryCount].XMLAnalyserReportObject = new String[tmpList.Count];
+					this.XmlAnalyserReportTask[reportEntryCount].XMLAnalyserReportObject = new String[0];
 				}
-				tmpList.CopyTo(this.XmlAnalyserReportTask[reportEntryCount].XMLAnalyserReportObject, 0);
+				tmpList.InsertRange(0, this.XmlAnalyserReportTask[reportEntryCount].XMLAnalyserReportObject);
+				this.XmlAnalyserReportTask[reportEntryCount].XMLAnalyserReportObject = tmpList.ToArray();
 			}
 		}
 	}
