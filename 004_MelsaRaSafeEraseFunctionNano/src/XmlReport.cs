@@ -367,6 +367,10 @@ namespace MelsaRa.SafeErase.FunctionNano
         public void InsertNewReportTask(BaseTask task)
         {
             //Fill the report
+            if (XmlReportTask == null)
+            {
+                XmlReportTask = new XmlReportTask[0];
+            }
             XmlReportTask[] allTasks = new XmlReportTask[XmlReportTask.Length];
             XmlReportTask.CopyTo(allTasks, 0);
             XmlReportTask = new XmlReportTask[allTasks.Length + 1];
