@@ -280,6 +280,8 @@ namespace MelsaRa.SafeErase.AgentLib
         {
             try
             {
+                using (File.OpenRead(tempfile)) { }
+
                 if (File.Exists(target))
                     File.Delete(target);
 
