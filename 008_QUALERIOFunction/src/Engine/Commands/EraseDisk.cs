@@ -98,8 +98,8 @@ namespace QUALERIO.Function.Engine.Commands
         private static Collection<XmlFileSystemObject> GetDeleteableObjects(IEnumerable<XmlFileSystemObject> objectsToGetFrom, DeletableObjectsToGet objectTypeToGet)
         {
             // Splits the targets into two groups, and each object lands in at most one of them.
-            // For the offline group, partitions are added as they are, while a disk is replaced by
-            // its first offline-deletable region and dropped if it has none.
+            // For the offline group, partitions are added as they are, while a disk is added as it is
+            // when it is itself flagged offline-only, and is otherwise replaced by all its regions.
             var collection = new Collection<XmlFileSystemObject>();
 
             foreach (XmlFileSystemObject obj in objectsToGetFrom)
@@ -110,12 +110,15 @@ namespace QUALERIO.Function.Engine.Commands
                     {
                         collection.Add(obj);
                     }
+                    else if (obj.IsOnlyDestructableOffline)
+                    {
+                        collection.Add(obj);
+                    }
                     else
                     {
-                        List<XmlFileSystemObject> regions = ManagedMethods.GetOfflineDeletableRegionsOfDisk(obj.DiskId);
-                        if (regions.Count > 0)
+                        foreach (var region in ManagedMethods.GetRegionsOfDisk(obj.DiskId))
                         {
-                            collection.Add(regions[0]);
+                            collection.Add(region);
                         }
                     }
                 }
