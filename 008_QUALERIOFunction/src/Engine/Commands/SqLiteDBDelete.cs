@@ -52,7 +52,7 @@ namespace QUALERIO.Function.Engine.Commands
                 var newpath = mof.Path + "_QUALERIO";                
 
                 // ReSharper disable once AssignNullToNotNullAttribute
-                using (var cmd = new SqliteConnection($"Data Source={mof.Path};Read Only={analyzeOnly};FailIfMissing=True"))
+                using (var cmd = new SqliteConnection($"Data Source={mof.Path};Mode={(analyzeOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite)}"))
                 {
                     try
                     {
