@@ -28,7 +28,7 @@ namespace QUALERIO.Function.Engine.Commands
             worker.DoWork += Worker_DoWork;
             worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
             worker.WorkerSupportsCancellation = true;
-            Workers.Add(worker);
+            lock (Workers) { Workers.Add(worker); }
             // Each worker takes at most one item and then completes; the loop in StartExecution
             // starts new ones.
             worker.RunWorkerAsync();
@@ -51,7 +51,7 @@ namespace QUALERIO.Function.Engine.Commands
                 FunctionCore.ServiceInterface.WriteToLog("An exception occurred.");
             }
             // We're done with this worker...
-            Workers.Remove((BackgroundWorker)sender);
+            lock (Workers) { Workers.Remove((BackgroundWorker)sender); }
         }
 
         /// <summary>
@@ -75,19 +75,22 @@ namespace QUALERIO.Function.Engine.Commands
                 // immediate stop leaves the queue as it is.
                 if (MessageChannel.StopProcessingRequested && !MessageChannel.ImmediateStopRequested)
                 {
-                    WorkItems.Clear();
+                    lock (WorkItems) { WorkItems.Clear(); }
                 }
-                // At most one worker is added per pass, so the pool grows by one every 500 ms.
-                if (WorkItems.Count > 0 && Workers.Count < maxWorkers)
+                lock (Workers)
                 {
-                    // there is still work to do, and there are not enough workers
-                    AddWorker();
-                }
-                // Also returns at once when workToDo is empty.
-                if (WorkItems.Count == 0 && Workers.Count == 0)
-                {
-                    // all items started and all workers are idle
-                    break;
+                    // At most one worker is added per pass, so the pool grows by one every 500 ms.
+                    if (WorkItems.Count > 0 && Workers.Count < maxWorkers)
+                    {
+                        // there is still work to do, and there are not enough workers
+                        AddWorker();
+                    }
+                    // Also returns at once when workToDo is empty.
+                    if (WorkItems.Count == 0 && Workers.Count == 0)
+                    {
+                        // all items started and all workers are idle
+                        break;
+                    }
                 }
                 Thread.Sleep(500);
             }
@@ -103,7 +106,7 @@ namespace QUALERIO.Function.Engine.Commands
         {
             IWorkerItem work = null;
             // The dequeue and the Clear in StartExecution must not overlap; StartExecution clears
-            // without taking this lock.
+            // while holding this lock.
             lock (WorkItems)
             {
                 // lock all access to Queue, specifically on queue access -
