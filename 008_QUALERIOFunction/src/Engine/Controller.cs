@@ -78,6 +78,7 @@ namespace QUALERIO.Function.Engine
 
             _autoSaveReportAfterExecution = autoSaveReportAfterExecution;
             _saveReportFolder = reportSaveFolder;
+            _errorCount = 0;
             _isSolidErase = isSolidErase;
 
             _engineMethod = method;
@@ -740,6 +741,12 @@ namespace QUALERIO.Function.Engine
                 try
                 {
                     retVal.SavedReportPath = Controller.SaveReport(_saveReportFolder);
+                    if (string.IsNullOrEmpty(retVal.SavedReportPath) &&
+                        !(Helper.AmIPE() && Settings.Default.ReportsFolder == string.Empty))
+                    {
+                        retVal.Result = false;
+                        retVal.DataGridLogMessage = Strings.ReportCannotWriteToGivenPath;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -806,8 +813,9 @@ namespace QUALERIO.Function.Engine
                 }
                 return XmlReport.ToFileSystem(_report, path);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Helper.LogException(e);
                 return string.Empty;
             }
         }
