@@ -48,20 +48,20 @@ namespace QUALERIO.Function.Task {
 
 
         /// <summary>
-        /// Every branch returns CheckResult true, so this task is always reported as deletable
-        /// whatever the drive lookup finds.
+        /// Returns CheckResult false when the system drive or its region cannot be found,
+        /// otherwise true.
         /// </summary>
         public override FunctionCore.XmlFileSystemObject.SecureDeletionCheckResult CanBeSecurelyDeleted {
             get {
                 string systemDrive = Environment.GetEnvironmentVariable("SystemDrive");
                 if (String.IsNullOrEmpty(systemDrive))
                     return new FunctionCore.XmlFileSystemObject.SecureDeletionCheckResult {
-                        CheckResult = true,
+                        CheckResult = false,
                     };
 
                 if (FunctionCore.XmlFileSystemObject.GetRegionByDriveLetter(systemDrive[0]) == null)
                     return new FunctionCore.XmlFileSystemObject.SecureDeletionCheckResult {
-                        CheckResult = true,
+                        CheckResult = false,
                     };
                 return new FunctionCore.XmlFileSystemObject.SecureDeletionCheckResult { CheckResult = true };
             }
