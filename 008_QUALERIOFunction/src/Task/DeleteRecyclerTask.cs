@@ -44,11 +44,11 @@ namespace QUALERIO.Function.Task {
                         Name = Strings.DeleteRecyclerTaskName,
                         NameForAnalyser = Strings.DeleteRecyclerTaskNameForAnalyser,
                         Description = Strings.DeleteRecyclerTaskDescription,
-                        IsNotAvailibleInBlueCon = true,
-                        Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null
+                        IsNotAvailibleInBlueCon = true
                     };
 
                     FunctionCore.BaseTask.AllTasks.Add(guid, _instance);
+                    _instance.Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null;
                 }
                 return _instance;
             }
