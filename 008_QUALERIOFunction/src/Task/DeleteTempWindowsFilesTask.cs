@@ -24,9 +24,9 @@ namespace QUALERIO.Function.Task {
                             Name = Strings.DeleteTempWindowsFilesTaskName,
                             NameForAnalyser = Strings.DeleteTempWindowsFilesTaskNameForAnalyser,
                             Description = Strings.DeleteTempWindowsFilesTaskDescription,
-                            IsNotAvailibleInBlueCon = true,
-                            Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null
+                            IsNotAvailibleInBlueCon = true
                         };
+                        _instance.Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null;
 
 
                         long size = 0;
