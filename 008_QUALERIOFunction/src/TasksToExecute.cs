@@ -160,8 +160,8 @@ namespace QUALERIO.Function
                         e.QuestionParameters.DefaultDialogResult = Strings.OK;
 
                         MessageChannel.SendQuestionEvent(e, true);
-                        // Any answer other than No, including Yes, lets the task through.
-                        if (MessageChannel.PressedButtonResult == Strings.No)
+                        // Only Yes lets the task through; any other answer refuses it.
+                        if (MessageChannel.PressedButtonResult != Strings.Yes)
                             return false;
                     }
                     else
