@@ -360,7 +360,7 @@ namespace QUALERIO.Function.Xml {
 
                         if (MessageChannel.PressedButtonResult == Strings.Retry)
                         {
-                            ToFileSystem(report);
+                            return ToFileSystem(report, path);
                         }
                         else if (MessageChannel.PressedButtonResult == Strings.Yes)
                         {
@@ -441,6 +441,10 @@ namespace QUALERIO.Function.Xml {
             lock (this._lockobject)
             {
 
+                if (this.XmlAnalyserReportTask == null)
+                {
+                    this.XmlAnalyserReportTask = new XmlAnalyserReportTask[0];
+                }
                 XmlAnalyserReportTask[] copyTask = new XmlAnalyserReportTask[this.XmlAnalyserReportTask.Length];
                 this.XmlAnalyserReportTask.CopyTo(copyTask, 0);
                 this.XmlAnalyserReportTask = new XmlAnalyserReportTask[copyTask.Length + 1];
@@ -512,9 +516,13 @@ namespace QUALERIO.Function.Xml {
                 var maxIndex = this.XmlAnalyserReportTask.Length - 1;
                 if (this.XmlAnalyserReportTask[maxIndex].XMLAnalyserReportObject == null)
                 {
-                    this.XmlAnalyserReportTask[maxIndex].XMLAnalyserReportObject = new string[firstColListNew.Count];
+                    this.XmlAnalyserReportTask[maxIndex].XMLAnalyserReportObject = new string[0];
                 }
-                firstColListNew.CopyTo(this.XmlAnalyserReportTask[maxIndex].XMLAnalyserReportObject, 0);
+                var existingObjects = this.XmlAnalyserReportTask[maxIndex].XMLAnalyserReportObject;
+                var combinedObjects = new string[existingObjects.Length + firstColListNew.Count];
+                existingObjects.CopyTo(combinedObjects, 0);
+                firstColListNew.CopyTo(combinedObjects, existingObjects.Length);
+                this.XmlAnalyserReportTask[maxIndex].XMLAnalyserReportObject = combinedObjects;
             }
         }
 
