@@ -322,7 +322,7 @@ namespace FunctionCore
 
         public static bool InitDiskImageBaseLog2(string path)
         {
-            return ServiceInterface.InitDiskImageBaseLog2(path);
+            return AgentFunctions.InitDiskImageBaseLog2(path);
         }
 
         public static bool InitQUALERIOEngineLog2(string path)
