@@ -144,6 +144,7 @@ namespace FunctionCore
             }
             set
             {
+                _eraseMftRecords = value;
                 Settings.Default.EraseMFT = value;
                 Settings.Default.Save();
             }
@@ -177,6 +178,7 @@ namespace FunctionCore
             }
             set
             {
+                _eraseClusterTips = value;
                 Settings.Default.EraseClusterTips = value;
                 Settings.Default.Save();
             }
@@ -221,6 +223,7 @@ namespace FunctionCore
             }
             set
             {
+                _eraseFreeSpace = value;
                 Settings.Default.EraseFreeSpace = value;
                 Settings.Default.Save();
             }
@@ -231,7 +234,8 @@ namespace FunctionCore
             get
             {
                 if (!string.IsNullOrEmpty(_language)) return _language;
-                string regResult = ReadFromRegistry(HKLMRegistryPath, Resources.LanguageRegKeyname, false);
+                string regResult = ReadFromRegistry(Resources.LanguageRegKeyname);
+                if (string.IsNullOrEmpty(regResult)) regResult = ReadFromRegistry(HKLMRegistryPath, Resources.LanguageRegKeyname, false);
                 // Falls back to "de" when nothing is stored, and caches that fallback.
                 if (string.IsNullOrEmpty(regResult)) regResult = "de";
                 _language = regResult;
