@@ -858,6 +858,7 @@ public partial class App : Application
   /// </summary>
   private static void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
   {
+    e.Handled = true;
     // Once a power action has been requested the field stays set. From then on no dialog is shown
     // and no further Shutdown call is made from here.
     if (_PendingPowerAction != null) return; // a restart or shutdown is pending
