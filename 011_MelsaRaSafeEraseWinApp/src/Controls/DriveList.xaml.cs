@@ -94,7 +94,10 @@ namespace MelsaRa.SafeErase.WinApp.Controls
             // earlier, so matching runs against the freshly loaded rows. Unsaved user changes take
             // priority over the first marked task's targets.
             if(MainWindow.Instance?.IsDirty == true)
-                this.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, (Action)(() =>  ReSelect(drives?.SelectedDrivesAndPartitions)));
+            {
+                Collection<EraseTarget> userSelection = drives?.SelectedDrivesAndPartitions;
+                this.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, (Action)(() =>  ReSelect(userSelection)));
+            }
             else if (TasksToExecute.Count > 0) 
                 this.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, (Action)(() =>  ReSelect(TasksToExecute.MarkedForExecution[0].PredefinedAndUserEraseTargets)));
 
