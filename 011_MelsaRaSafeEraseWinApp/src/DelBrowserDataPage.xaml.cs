@@ -132,7 +132,7 @@ public partial class DelBrowserDataPage : Page
             if (browser.Key.Name.Contains(GlobalsBrowser.BrowserGoogleChromeName))
             {
                 DelChrome.Visibility = Visibility.Visible;
-                if (TasksToExecute.Count == 0 || MainWindow.Instance?.IsDirty == false)
+                if (TasksToExecute.Count == 0 || MainWindow.Instance?.IsDirty == true)
                     DelChrome.IsChecked = SharedConfig.UserSettings.DelChrome;
 
                 DelChrome.Content = browser.Key.Name;
