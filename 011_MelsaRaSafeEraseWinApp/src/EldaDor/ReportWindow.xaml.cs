@@ -244,6 +244,12 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
         {
             // Runs after DoWork returns and restores the opacity dimmed at the start of the work.
             Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() => { MainContent.Opacity = 1; }));
+            if (e.Error != null)
+            {
+                CommonUtilities.LogException(e.Error);
+                ErrorForm efor = new ErrorForm(Strings.ErrorOccured);
+                efor.Show();
+            }
             _vm.IsNotProcessing = true;
             printItNow = false;
         }
@@ -477,8 +483,8 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
                                 // the cast.
                                 li.AddData(li.Type == DataGroup.DataGroupType.XmlAnalyserReportTask ? DataItem.CreateAnalyserItem(li, (string)li.AllItems[li.CurrentItemsCount])
                                                                                   : DataItem.CreateDeletedItem(li, (XmlReportDeletedObject)li.AllItems[li.CurrentItemsCount]));
-                                li.CurrentItemsCount++;
                             }
+                            li.CurrentItemsCount++;
                         }
                         // Appended only while items remain, so the final batch leaves no load-more
                         // row.
