@@ -117,7 +117,7 @@ namespace MelsaRa.SafeErase.WinApp.Pages
                     dataVolume += drive.Size;
             }
 
-            this.ToDeleteAmountInByte += (long)dataVolume;
+            this.ToDeleteAmountInByte = (long)dataVolume;
 
             if (SharedConfig.UserSettings.TotalErase)
             {
