@@ -29,14 +29,15 @@ namespace MelsaRa.SafeErase.WinApp
         {
             InitializeComponent();
             // The page registers itself so other code can reach it; the finalizer clears the
-            // reference again.
+            // reference again if it still points to this page.
             MainWindow.StartPageInstance = this;
         }
 
         [SuppressMessage("Style", "IDE0022:Use expression body for methods", Justification = "Destructor")]
         ~StartPage()
         {
-            MainWindow.StartPageInstance = null;
+            if (ReferenceEquals(MainWindow.StartPageInstance, this))
+                MainWindow.StartPageInstance = null;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
