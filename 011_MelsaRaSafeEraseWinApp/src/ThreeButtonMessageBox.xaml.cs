@@ -36,11 +36,12 @@ namespace MelsaRa.SafeErase.WinApp
     }
 
     /// <summary>
-    /// Reads the static _parameter, which the constructor set moments before, so it normally
-    /// matches _ownParameter.
+    /// Reads this window's own question through a local _parameter, since the static _parameter
+    /// may already belong to a later dialog.
     /// </summary>
     void Window_Loaded(object sender, RoutedEventArgs e)
     {
+      var _parameter = _ownParameter;
       Title = _parameter.Caption;
       if (_parameter.SecondMessageText == null)
       {
