@@ -23,12 +23,13 @@ namespace MelsaRa.SafeErase.WinApp
         {
             InitializeComponent();
             // The page registers itself in a static field so MainWindow can reach the current
-            // instance, and the finalizer clears it again.
+            // instance, and the finalizer clears it again if it still refers to this page.
             MainWindow.ToolsPageInstance = this;
         }
         ~ToolsPage()
         {
-            MainWindow.ToolsPageInstance = null;
+            if (ReferenceEquals(MainWindow.ToolsPageInstance, this))
+                MainWindow.ToolsPageInstance = null;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
