@@ -265,8 +265,9 @@ namespace MelsaRa.SafeErase.WinApp.UI.Controls
             else
             {
                 Visibility = Visibility.Visible;
-                // HideTimer_Tick leaves the control's own Opacity at 0; without this reset it
-                // would become visible but still transparent.
+                // HideTimer_Tick's storyboard holds the control's own Opacity at 0; without
+                // removing it and this reset it would become visible but still transparent.
+                BeginAnimation(OpacityProperty, null);
                 Opacity = 1.0; // Reset opacity when showing
             }
         }
