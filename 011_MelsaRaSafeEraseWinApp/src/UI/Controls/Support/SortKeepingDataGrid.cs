@@ -54,7 +54,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Controls.Support
                 searchString += c;
                 // Each prefix of the typed text is searched in turn. A longer prefix that finds
                 // nothing keeps the row found by a shorter one. There is no wrap to the top.
-                for (int i = SelectedIndex + offset; i < Items.Count; i++)
+                for (int i = Math.Max(SelectedIndex + offset, 0); i < Items.Count; i++)
                 {
                     object newObj = Items[i];
                     // Rows are cast to string, so this search assumes the grid's items are
