@@ -93,6 +93,9 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
         private void SaveSettings()
         {
             //General settings
+            // In BlueCon mode these boxes are never loaded, so the stored values are kept.
+            if (!SharedConfig.IsBlueCon)
+            {
             SharedConfig.GlobalSettings.UpdateCheck.DoCheckOnline = LiveUpdate.IsChecked ?? false;
             SharedConfig.GlobalSettings.UpdateCheck.IgnoreThisUpdate = IgnoreCurrentUpdate.IsChecked ?? false;
             SharedConfig.GlobalSettings.UpdateCheck.IgnoreAllUpdates = IgnoreAllUpdates.IsChecked ?? false;
@@ -105,6 +108,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
             SharedConfig.UserSettings.AnalyseBrowserData = DelBrowserdata.IsChecked ?? false;
             SharedConfig.UserSettings.AnalyseTempWinData = DelTempWinData.IsChecked ?? false;
             SharedConfig.GlobalSettings.LogEnabled = Logging.IsChecked ?? false;
+            }
 
             //Default settings
             if (SetStandardMethod != null && SetStandardMethod.SelectedItem != null)
@@ -129,9 +133,13 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
 
             SharedConfig.UserSettings.ScanFreeSpace = ScanFreeSpace.IsChecked ?? false;
 
+            // The browser boxes are never loaded in BlueCon mode either.
+            if (!SharedConfig.IsBlueCon)
+            {
             SharedConfig.UserSettings.DelEdge = DelEdge.IsChecked ?? false;
             SharedConfig.UserSettings.DelChrome = DelChrome.IsChecked ?? false;
             SharedConfig.UserSettings.DelFirefox = DelFirefox.IsChecked ?? false;
+            }
 
             SharedConfig.UserSettings.EraseFreeSpace = DelFreeSpace.IsChecked ?? false;
             // The stored user setting keeps the user's choice. The task only gets it while running
@@ -393,14 +401,14 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
             {
                 // An indeterminate state becomes unchecked, but an existing true or false is kept.
                 ScanFreeSpace.IsChecked = ScanFreeSpace.IsChecked ?? false;
-                ScanFreeSpace.IsEnabled = true;
-                AnalysisFreeSpaceWarning.Visibility = Visibility.Collapsed;
+                ScanFreeSpace.IsEnabled = SharedConfig.IsBlueCon || CommonUtilities.UserIsAdministrator;
+                AnalysisFreeSpaceWarning.Visibility = ScanFreeSpace.IsEnabled ? Visibility.Collapsed : Visibility.Visible;
             }
             else
             {
                 ScanFreeSpace.IsChecked = ScanFreeSpace.IsChecked ?? false;
-                ScanFreeSpace.IsEnabled = true;
-                AnalysisFreeSpaceWarning.Visibility = Visibility.Collapsed;
+                ScanFreeSpace.IsEnabled = SharedConfig.IsBlueCon || CommonUtilities.UserIsAdministrator;
+                AnalysisFreeSpaceWarning.Visibility = ScanFreeSpace.IsEnabled ? Visibility.Collapsed : Visibility.Visible;
             }
         }
 
