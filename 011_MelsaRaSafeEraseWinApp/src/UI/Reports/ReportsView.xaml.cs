@@ -424,8 +424,13 @@ namespace MelsaRa.SafeErase.WinApp.UI.Reports
                 }
             }
             // Verification is done once per batch, off the UI thread.
-            if (imported.Count > 0)
-                ShowImportResult(await Task.Run(() => ImportResult(imported)));
+            if (imported.Count > 0) {
+                try {
+                    ShowImportResult(await Task.Run(() => ImportResult(imported)));
+                } catch (Exception exception) {
+                    CommonUtilities.LogException(exception);
+                }
+            }
             // The list is reloaded even when nothing was imported, for example when every file
             // failed.
             await LoadAsync();
