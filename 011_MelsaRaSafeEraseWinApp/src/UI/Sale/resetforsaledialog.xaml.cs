@@ -46,6 +46,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Sale
     private int _secondsLeft;
     private bool _busy;
     private bool _started;
+    private bool _closing;
     private int _checkVersion;
 
     public ResetForSaleDialog()
@@ -87,8 +88,9 @@ namespace MelsaRa.SafeErase.WinApp.UI.Sale
       Closing += (_, e) =>
       {
         // A reset that was prepared but not yet started is taken back when the window closes. Once
-        // the start succeeded, closing leaves it alone.
-        if (_jobId != null && !_started)
+        // the start request went out, closing leaves it alone.
+        _closing = true;
+        if (_jobId != null && !_started && _secondsLeft > 0)
         {
           CancelPreparation();
         }
@@ -350,6 +352,11 @@ namespace MelsaRa.SafeErase.WinApp.UI.Sale
       LoggingService.WriteToLog("Reset for sale prepared: " + jobId);
 
       _jobId = jobId;
+      if (_closing)
+      {
+        CancelPreparation();
+        return;
+      }
       ShowStep(2);
       _secondsLeft = CountdownSeconds;
       UpdateCountdown();
