@@ -41,20 +41,20 @@ public sealed class UnEraseEngineTests : IDisposable
         return image;
     }
 
-    private string NtfsImage()
+    private string NtfsImage(uint bytesPerSector = 512)
     {
         string image = Path.Combine(_dir, "ntfs.img");
         using (var stream = File.Create(image))
             stream.SetLength(8 << 20);
-        Run("mkntfs", $"-q -F -Q -s 512 -c 4096 \"{image}\"");
+        Run("mkntfs", $"-q -F -Q -s {bytesPerSector} -c 4096 \"{image}\"");
         return image;
     }
 
-    private static PartitionData Partition(string image, string fileSystem, uint sectorsPerCluster) => new()
+    private static PartitionData Partition(string image, string fileSystem, uint sectorsPerCluster, uint bytesPerSector = 512) => new()
     {
         DeviceName = image,
         FileSystemString = fileSystem,
-        BytesPerSector = 512,
+        BytesPerSector = bytesPerSector,
         SectorsPerCluster = sectorsPerCluster,
     };
 
@@ -86,10 +86,13 @@ public sealed class UnEraseEngineTests : IDisposable
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(target, file.Name)));
     }
 
-    [Fact]
-    public void NtfsScanListsFiles()
+    [Theory]
+    [InlineData(512u)]
+    [InlineData(4096u)]
+    public void NtfsScanListsFiles(uint bytesPerSector)
     {
-        string image = NtfsImage();
+        // The update sequence fixups lie every 512 bytes of a record, whatever the sector size.
+        string image = NtfsImage(bytesPerSector);
         string source = Write("data.bin", 20000);
         Run("ntfscp", $"-q \"{image}\" \"{source}\" report.dat");
         // A named stream is not the file's content; a small file lies inside its MFT record.
@@ -97,7 +100,7 @@ public sealed class UnEraseEngineTests : IDisposable
         string small = Write("small.bin", 300);
         Run("ntfscp", $"-q \"{image}\" \"{small}\" small.dat");
 
-        using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "NTFS", 8))!;
+        using IPartition partition = UnEraseEngine.OpenPartition(Partition(image, "NTFS", 4096 / bytesPerSector, bytesPerSector))!;
         Assert.True(partition.Scan());
 
         FileInfo file = Assert.Single(partition.GetFileList(), f => f.Name == "report.dat");

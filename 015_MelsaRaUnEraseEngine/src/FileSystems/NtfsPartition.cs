@@ -764,9 +764,9 @@ internal unsafe class NtfsPartition : PartitionBase
 			// Restore bytes at offsets
 			for (int i = 1; i < updateSequenceSizeInWords; i++)
 			{
-				// Example: with 512-byte sectors, entry 1 restores bytes 510-511 and entry 2
-				// restores bytes 1022-1023.
-				int bufferOffset = (int)(i * (long)_partitionData.BytesPerSector) - 2;
+				// The update sequence stride is always 512 bytes, so entry 1 restores bytes
+				// 510-511 and entry 2 restores bytes 1022-1023.
+				int bufferOffset = i * 512 - 2;
 				if (bufferOffset + 2 > buffer.Length)
 				{
 					break;
@@ -1479,6 +1479,7 @@ internal unsafe class NtfsPartition : PartitionBase
 			ulong remainingByteLength = byteLength;
 			Run? lastRun = null;
 			int currentRunIndex = 0;
+			ulong runClusterOffset = 0;
 
 			// Process the runs in chunks of up to 16 clusters (one compression unit)
 			while (remainingByteLength > 0 && currentRunIndex < file.Runs.Count)
@@ -1490,19 +1491,34 @@ internal unsafe class NtfsPartition : PartitionBase
 
 				while (currentRunIndex < file.Runs.Count)
 				{
-					lastRun = file.Runs[currentRunIndex];
+					Run fileRun = file.Runs[currentRunIndex];
+					// Take only the part of the run that fits in the current 16-cluster unit
+					ulong take = Math.Min(fileRun.Count - runClusterOffset, 16 - clusterAccumulator);
+					lastRun = new Run
+					{
+						Vcn = fileRun.Vcn + runClusterOffset,
+						Start = fileRun.IsSparse ? 0 : fileRun.Start + runClusterOffset,
+						Count = take,
+						IsSparse = fileRun.IsSparse,
+						IsCompressed = fileRun.IsCompressed,
+						IsResident = fileRun.IsResident,
+					};
+					runClusterOffset += take;
+					if (runClusterOffset >= fileRun.Count)
+					{
+						currentRunIndex++;
+						runClusterOffset = 0;
+					}
 
 					// Treat sparse runs specially - they end a compressed chunk
 					if (lastRun.IsSparse && clusterAccumulator > 0)
 					{
 						sparseRun = lastRun;
-						currentRunIndex++;
 						break;
 					}
 
 					chunkRuns.Add(lastRun);
 					clusterAccumulator += lastRun.Count;
-					currentRunIndex++;
 
 					if (clusterAccumulator >= 16)
 					{
