@@ -158,8 +158,11 @@ namespace MelsaRa.UnErase.Engine
             public uint HiddenSectors;
             public uint PartitionNumber;
             public byte PartitionType;
+            [MarshalAs(UnmanagedType.U1)]
             public bool BootIndicator;
+            [MarshalAs(UnmanagedType.U1)]
             public bool RecognizedPartition;
+            [MarshalAs(UnmanagedType.U1)]
             public bool RewritePartition;
         }
 
