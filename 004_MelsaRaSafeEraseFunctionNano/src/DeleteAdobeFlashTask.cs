@@ -24,9 +24,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                     Id = guid,
                     Name = Strings.DeleteFlashTempFilesTaskName,
                     NameForAnalyser = Strings.DeleteFlashTempFilesTaskNameForAnalyser,
-                    Description = Strings.DeleteFlashTempFilesTaskDescription,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Strings.DeleteFlashTempFilesTaskDescription
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
                 // Both the Adobe and Macromedia Flash Player folders under roaming AppData are
                 // targeted, and their roots are kept.
                 try

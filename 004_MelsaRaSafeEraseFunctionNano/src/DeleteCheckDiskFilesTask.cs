@@ -26,9 +26,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                     Id = Guid,
                     Name = Strings.DeleteCheckDiskFilesTaskName,
                     NameForAnalyser = Strings.DeleteCheckDiskFilesTaskNameForAnalyser,
-                    Description = Strings.DeleteCheckDiskFilesTaskName,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Strings.DeleteCheckDiskFilesTaskName
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
                 long length = 0;
                 try
                 {

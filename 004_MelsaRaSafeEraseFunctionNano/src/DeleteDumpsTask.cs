@@ -26,9 +26,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                     Id = guid,
                     Name = Strings.DeleteDumpsTaskName,
                     NameForAnalyser = Strings.DeleteDumpsTaskNameForAnalyser,
-                    Description = Strings.DeleteDumpsTaskName,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Strings.DeleteDumpsTaskName
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
                 // Registry.LocalMachine formats as its hive name, giving a full key path for the
                 // reader.
                 string regSubKey = string.Format(@"{0}\{1}", Registry.LocalMachine,

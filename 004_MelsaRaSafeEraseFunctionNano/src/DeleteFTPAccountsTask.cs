@@ -21,10 +21,10 @@ namespace MelsaRa.SafeErase.FunctionNano
                     Id = guid,
                     Name = Strings.DeleteFTPAccountsTaskName,
                     NameForAnalyser = Strings.DeleteFTPAccountsTaskNameForAnalyser,
-                    Description = Strings.DeleteFTPAccountsTaskName,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Strings.DeleteFTPAccountsTaskName
 
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
                 // The target is the registry key holding FTP accounts, not a file path.
                 XmlFileSystemObject foo = new XmlFileSystemObject(@"HKEY_CURRENT_USER\Software\Microsoft\FTP\", XmlFileSystemObjectType.RegistryKey, true);
                 _instance.PredefinedFileSystemObjects?.Add(foo);

@@ -66,9 +66,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                     Id = guid,
                     Name = Resources.Properties.Strings.DeletePicturePreviewCacheTaskName,
                     NameForAnalyser = Resources.Properties.Strings.DeletePicturePreviewCacheTaskNameForAnalyser,
-                    Description = Resources.Properties.Strings.DeletePicturePreviewCacheTaskDescription,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Resources.Properties.Strings.DeletePicturePreviewCacheTaskDescription
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
                 // Must run after _instance is assigned, because AddPredefinedObject writes through
                 // the static field.

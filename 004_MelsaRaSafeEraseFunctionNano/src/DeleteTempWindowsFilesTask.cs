@@ -37,9 +37,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                         Name = Resources.Properties.Strings.DeleteTempWindowsFilesTaskName,
                         NameForAnalyser = Resources.Properties.Strings.DeleteTempWindowsFilesTaskNameForAnalyser,
                         Description = Resources.Properties.Strings.DeleteTempWindowsFilesTaskDescription,
-                        IsNotAvailibleInBlueCon = true,
-                        Parent = DeleteWindowsAndAppFilesTask.Instance
+                        IsNotAvailibleInBlueCon = true
                     };
+                    _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
                     long size = 0;
                     string directoryName = string.Empty;

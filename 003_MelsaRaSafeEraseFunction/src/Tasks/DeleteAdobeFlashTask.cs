@@ -28,9 +28,9 @@ namespace MelsaRa.SafeErase.Function.Tasks
                     Id = TaskGuid,
                     Name = Strings.DeleteFlashTempFilesTaskName,
                     NameForAnalyser = Strings.DeleteFlashTempFilesTaskNameForAnalyser,
-                    Description = Strings.DeleteFlashTempFilesTaskDescription,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Strings.DeleteFlashTempFilesTaskDescription
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
                 try
                 {
                     var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);

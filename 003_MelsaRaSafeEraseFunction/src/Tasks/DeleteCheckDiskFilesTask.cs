@@ -24,9 +24,9 @@ namespace MelsaRa.SafeErase.Function.Tasks
                     Id = TaskGuid,
                     Name = Strings.DeleteCheckDiskFilesTaskName,
                     NameForAnalyser = Strings.DeleteCheckDiskFilesTaskNameForAnalyser,
-                    Description = Strings.DeleteCheckDiskFilesTaskName,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    Description = Strings.DeleteCheckDiskFilesTaskName
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
                 // Stays 0 whenever the pattern's size cannot be read.
                 long size = 0;
 

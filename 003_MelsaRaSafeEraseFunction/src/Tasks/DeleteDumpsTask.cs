@@ -28,9 +28,9 @@ public class DeleteDumpsTask : BaseTask
                 Id = TaskGuid,
                 Name = Resources.Properties.Strings.DeleteDumpsTaskName,
                 NameForAnalyser = Resources.Properties.Strings.DeleteDumpsTaskNameForAnalyser,
-                Description = Resources.Properties.Strings.DeleteDumpsTaskName,
-                Parent = DeleteWindowsAndAppFilesTask.Instance
+                Description = Resources.Properties.Strings.DeleteDumpsTaskName
             };
+            _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
             // Registry.LocalMachine renders as its hive name, so this forms a full key path
             // starting with the hive.

@@ -22,9 +22,9 @@ public class DeleteFTPAccountsTask : BaseTask
                 Id = TaskGuid,
                 Name = Resources.Properties.Strings.DeleteFTPAccountsTaskName,
                 NameForAnalyser = Resources.Properties.Strings.DeleteFTPAccountsTaskNameForAnalyser,
-                Description = Resources.Properties.Strings.DeleteFTPAccountsTaskName,
-                Parent = DeleteWindowsAndAppFilesTask.Instance
+                Description = Resources.Properties.Strings.DeleteFTPAccountsTaskName
             };
+            _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
             // The trailing backslash is part of the key path passed to the registry target.
             const string ftpRegKey = "HKEY_CURRENT_USER\\Software\\Microsoft\\FTP\\";

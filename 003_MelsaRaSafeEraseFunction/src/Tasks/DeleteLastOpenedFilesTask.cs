@@ -23,9 +23,9 @@ public class DeleteLastOpenedFilesTask : BaseTask
                 Id = TaskGuid,
                 Name = Resources.Properties.Strings.DeleteLastOpenedFilesTaskName,
                 NameForAnalyser = Resources.Properties.Strings.DeleteLastOpenedFilesTaskNameForAnalyser,
-                Description = Resources.Properties.Strings.DeleteLastOpenedFilesTaskDescription,
-                Parent = DeleteWindowsAndAppFilesTask.Instance
+                Description = Resources.Properties.Strings.DeleteLastOpenedFilesTaskDescription
             };
+            _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
             //Last Opened Files
             try

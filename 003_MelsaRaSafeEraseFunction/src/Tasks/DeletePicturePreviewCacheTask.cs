@@ -63,9 +63,9 @@ public class DeletePicturePreviewCacheTask : BaseTask
                 Id = TaskGuid,
                 Name = Resources.Properties.Strings.DeletePicturePreviewCacheTaskName,
                 NameForAnalyser = Resources.Properties.Strings.DeletePicturePreviewCacheTaskNameForAnalyser,
-                Description = Resources.Properties.Strings.DeletePicturePreviewCacheTaskDescription,
-                Parent = DeleteWindowsAndAppFilesTask.Instance
+                Description = Resources.Properties.Strings.DeletePicturePreviewCacheTaskDescription
             };
+            _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
             //Picture Preview
             AddPredefinedObject("thumbcache_*.db");

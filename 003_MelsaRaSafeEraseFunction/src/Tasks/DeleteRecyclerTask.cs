@@ -26,9 +26,9 @@ public class DeleteRecyclerTask : BaseTask
                 Name = Resources.Properties.Strings.DeleteRecyclerTaskName,
                 NameForAnalyser = Resources.Properties.Strings.DeleteRecyclerTaskNameForAnalyser,
                 Description = Resources.Properties.Strings.DeleteRecyclerTaskDescription,
-                IsNotAvailibleInBlueCon = true,
-                Parent = DeleteWindowsAndAppFilesTask.Instance
+                IsNotAvailibleInBlueCon = true
             };
+            _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
             AllTasks.Add(TaskGuid, _instance);
             return _instance;

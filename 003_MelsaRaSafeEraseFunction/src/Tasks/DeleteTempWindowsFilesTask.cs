@@ -29,9 +29,9 @@ public class DeleteTempWindowsFilesTask : BaseTask
                     Name = Resources.Properties.Strings.DeleteTempWindowsFilesTaskName,
                     NameForAnalyser = Resources.Properties.Strings.DeleteTempWindowsFilesTaskNameForAnalyser,
                     Description = Resources.Properties.Strings.DeleteTempWindowsFilesTaskDescription,
-                    IsNotAvailibleInBlueCon = true,
-                    Parent = DeleteWindowsAndAppFilesTask.Instance
+                    IsNotAvailibleInBlueCon = true
                 };
+                _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
 
                 // User Temp Folder
                 long folderSize = 0;

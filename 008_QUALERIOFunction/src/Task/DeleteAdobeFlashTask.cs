@@ -20,9 +20,9 @@ namespace QUALERIO.Function.Task {
                         Id = guid,
                         Name = Strings.DeleteFlashTempFilesTaskName,
                         NameForAnalyser = Strings.DeleteFlashTempFilesTaskNameForAnalyser,
-                        Description = Strings.DeleteFlashTempFilesTaskDescription,
-                        Parent = DeleteWindowsAndAppFilesTask.Instance
+                        Description = Strings.DeleteFlashTempFilesTaskDescription
                     };
+                    _instance.Parent = DeleteWindowsAndAppFilesTask.Instance;
                     long size = 0;
                     // Both Flash folders share one try, so if sizing the first throws, the second
                     // is never added.

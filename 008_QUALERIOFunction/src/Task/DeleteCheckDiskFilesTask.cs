@@ -19,9 +19,9 @@ namespace QUALERIO.Function.Task {
                         Id = Guid,
                         Name = Strings.DeleteCheckDiskFilesTaskName,
                         NameForAnalyser = Strings.DeleteCheckDiskFilesTaskNameForAnalyser,
-                        Description = Strings.DeleteCheckDiskFilesTaskName,
-                        Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null
+                        Description = Strings.DeleteCheckDiskFilesTaskName
                     };
+                    _instance.Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null;
 
                     long size = 0;
                     try {

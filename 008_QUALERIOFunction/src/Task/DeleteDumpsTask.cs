@@ -21,12 +21,12 @@ namespace QUALERIO.Function.Task {
                         Id = guid,
                         Name = Strings.DeleteDumpsTaskName,
                         NameForAnalyser = Strings.DeleteDumpsTaskNameForAnalyser,
-                        Description = Strings.DeleteDumpsTaskName,
-                        Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains
+                        Description = Strings.DeleteDumpsTaskName
+                    };
+                    _instance.Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains
     ("alnotia")
                                      ? DeleteWindowsAndAppFilesTask.Instance
-                                     : null
-                    };
+                                     : null;
                     // Registry.LocalMachine formats as "HKEY_LOCAL_MACHINE", giving a full key
                     // path for ReadFromRegistry. ControlSet001 is read directly, not
                     // CurrentControlSet.

@@ -17,11 +17,11 @@ namespace QUALERIO.Function.Task {
                         Id = guid,
                         Name = Strings.DeleteLastOpenedFilesTaskName,
                         NameForAnalyser = Strings.DeleteLastOpenedFilesTaskNameForAnalyser,
-                        Description = Strings.DeleteLastOpenedFilesTaskDescription,
-                        Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia")
-                            ? DeleteWindowsAndAppFilesTask.Instance
-                            : null
+                        Description = Strings.DeleteLastOpenedFilesTaskDescription
                     };
+                    _instance.Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia")
+                            ? DeleteWindowsAndAppFilesTask.Instance
+                            : null;
 
                     // On a sizing failure the Recent folder is not added at all, leaving the task
                     // with no predefined objects.

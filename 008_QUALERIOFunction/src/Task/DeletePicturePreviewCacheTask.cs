@@ -41,9 +41,9 @@ namespace QUALERIO.Function.Task {
                         Id = guid,
                         Name = Strings.DeletePicturePreviewCacheTaskName,
                         NameForAnalyser = Strings.DeletePicturePreviewCacheTaskNameForAnalyser,
-                        Description = Strings.DeletePicturePreviewCacheTaskDescription,
-                        Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null
+                        Description = Strings.DeletePicturePreviewCacheTaskDescription
                     };
+                    _instance.Parent = System.Reflection.Assembly.GetCallingAssembly().FullName.Contains("alnotia") ? DeleteWindowsAndAppFilesTask.Instance : null;
 
 
 
