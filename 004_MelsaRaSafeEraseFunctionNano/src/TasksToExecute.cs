@@ -172,8 +172,8 @@ namespace MelsaRa.SafeErase.FunctionNano
 
                             MessageChannel.SendQuestionEvent(questionEventArgs, true);
 
-                            // Any answer other than No, including the OK default, allows the task.
-                            if (MessageChannel.PressedButtonResult == Resources.Properties.Strings.No)
+                            // Only Yes allows the task; any other answer refuses it.
+                            if (MessageChannel.PressedButtonResult != Resources.Properties.Strings.Yes)
                             {
                                 return false;
                             }
