@@ -1252,6 +1252,7 @@ namespace MelsaRa.SafeErase.WinApp
 
         private static void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
+            e.Handled = true;
             // During a requested reboot or shutdown, exceptions get no dialog at all.
             if (_PendingPowerAction != null)
                 return;
