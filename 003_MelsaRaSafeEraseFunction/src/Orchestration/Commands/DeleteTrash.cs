@@ -56,9 +56,12 @@ internal class DeleteTrash
 
 		ServiceInterface.WriteToLog("Successfully processed trash. Use now EmptyRecycleBin function of windows to reset desktop icon.");
 
-		SHEmptyRecycleBin(0,null,RecycleFlag.NoConfirmation|RecycleFlag.NoSound);
+		if(!analyzeOnly&&!MessageChannel.StopProcessingRequested)
+		{
+			SHEmptyRecycleBin(0,null,RecycleFlag.NoConfirmation|RecycleFlag.NoSound);
 
-		ServiceInterface.WriteToLog("Resetted Desktop icon of recycle bin");
+			ServiceInterface.WriteToLog("Resetted Desktop icon of recycle bin");
+		}
 	}
 
 	/// <summary>

@@ -123,9 +123,12 @@ namespace QUALERIO.Function.Engine.Commands
             ServiceInterface.WriteToLog("Successfully processed trash. Use now EmptyRecycleBin function of windows to reset desktop icon.");
 
             // Call EmpytyRecycleBin
-            SHEmptyRecycleBin(IntPtr.Zero, null, RecycleFlag.SHERB_NOCONFIRMATION | RecycleFlag.SHERB_NOPROGRESSUI | RecycleFlag.SHERB_NOSOUND);
+            if (!analyzeOnly && !MessageChannel.StopProcessingRequested)
+            {
+                SHEmptyRecycleBin(IntPtr.Zero, null, RecycleFlag.SHERB_NOCONFIRMATION | RecycleFlag.SHERB_NOPROGRESSUI | RecycleFlag.SHERB_NOSOUND);
 
-            ServiceInterface.WriteToLog("Resetted Desktop icon of recycle bin");
+                ServiceInterface.WriteToLog("Resetted Desktop icon of recycle bin");
+            }
         }
 
         /// <summary>
