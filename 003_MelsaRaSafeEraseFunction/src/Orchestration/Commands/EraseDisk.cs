@@ -148,6 +148,9 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 		{
 			foreach (EraseTarget objectToDelete in objectsToDelete)
 			{
+				// After a stop no further disk or region of this worker is started.
+				if (cancellationToken.IsCancellationRequested)
+					break;
 				EraseMethod selectedErasureMethod = methode;
 				// the user wants to use SSD erasure method
 				//           IS this a disk object    IS the disk an SSD           IS this a partition object   IS the partition an SSD

@@ -208,6 +208,12 @@ namespace QUALERIO.Function.Engine.Commands
             // ones get the reports folder. The disk branch passes neither.
             foreach (XmlFileSystemObject objectToDelete in objectsToDelete)
             {
+                // A disk that has already received its normal stop answer starts no further regions.
+                if (MessageChannel.StopProcessingRequested && _stopProcessingSentToDisk.Contains(objectToDelete.DiskId))
+                {
+                    continue;
+                }
+
                 string reportFileForOfflineDeletion = string.Empty;
                 reportFileForOfflineDeletion = IsOfflineDeletable(objectToDelete)
                                                    ? Xml.XmlReport.CreateFullReportNameWithPath(reportFileForOfflineDeletion)
