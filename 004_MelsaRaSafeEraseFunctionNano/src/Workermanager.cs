@@ -81,7 +81,10 @@ namespace MelsaRa.SafeErase.FunctionNano
                     {
                         // A normal stop drops only queued items; running items finish. An
                         // immediate stop leaves the queue as it is.
-                        WorkItems.Clear();
+                        lock (WorkItems)
+                        {
+                            WorkItems.Clear();
+                        }
                     }
                 }
 

@@ -23,7 +23,8 @@ internal class WorkerManager
 		var bw=new BackgroundWorker { WorkerSupportsCancellation=true };
 		bw.DoWork+=Worker_DoWork;
 		bw.RunWorkerCompleted+=Worker_RunWorkerCompleted;
-		Workers.Add(bw);
+		lock(Workers)
+			Workers.Add(bw);
 		bw.RunWorkerAsync();
 	}
 
@@ -37,7 +38,8 @@ internal class WorkerManager
 		var bw=sender as BackgroundWorker;
 		if(bw!=null)
 		{
-			Workers.Remove(bw);
+			lock(Workers)
+				Workers.Remove(bw);
 		}
 	}
 
