@@ -1263,8 +1263,9 @@ const int bufferSize = 1073741824;
         {
             try
             {
-                // The old target is removed before copying, so a failed copy leaves no target at
-                // all.
+                // A missing or locked temp file fails here, before the old target is removed.
+                using (File.OpenRead(tempfile)) { }
+
                 if (File.Exists(target))
                 {
                     File.Delete(target);

@@ -64,8 +64,8 @@ namespace MelsaRa.SafeErase.FunctionNano
         internal static event EventHandler<InsertItemsIntoReportEventArgs> InsertItemsIntoReport;
 
         /// <summary>
-        /// For the offline set, a non-region target is swapped for only the first offline-deletable
-        /// region of its disk. A disk with none of these regions adds nothing.
+        /// For the offline set, a disk flagged as only destructible offline is added as it is, and
+        /// any other disk is replaced by all its regions.
         /// </summary>
         private static Collection<XmlFileSystemObject> GetDeleteableObjects(IEnumerable<XmlFileSystemObject> objectsToGetFrom,DeletableObjectsToGet objectTypeToGet)
         {
@@ -79,13 +79,15 @@ namespace MelsaRa.SafeErase.FunctionNano
                     {
                         retVal.Add(xmlObject);
                     }
+                    else if (xmlObject.IsOnlyDestructableOffline)
+                    {
+                        retVal.Add(xmlObject);
+                    }
                     else
                     {
-                        List<XmlFileSystemObject> offlineDeletableRegions = ManagedMethods.GetOfflineDeletableRegionsOfDisk(xmlObject.DiskId);
-
-                        if (offlineDeletableRegions.Count > 0)
+                        foreach (XmlFileSystemObject region in ManagedMethods.GetRegionsOfDisk(xmlObject.DiskId))
                         {
-                            retVal.Add(offlineDeletableRegions[0]);
+                            retVal.Add(region);
                         }
                     }
                 }
