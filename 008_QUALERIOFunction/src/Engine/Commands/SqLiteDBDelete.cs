@@ -105,9 +105,9 @@ namespace QUALERIO.Function.Engine.Commands
                             }
                         }
 
-                        // Any failure ends the whole call, so the databases after this one are not
+                        // After any failure this database is skipped and the ones after it are still
                         // processed.
-                        return;
+                        continue;
                     }
                     finally
                     {
