@@ -391,6 +391,7 @@ namespace MelsaRa.SafeErase.FunctionNano
 					}
 					throw;
 				}
+				return false;
 			}
 			#endregion
 
@@ -421,6 +422,7 @@ namespace MelsaRa.SafeErase.FunctionNano
 			catch (Exception e)
 			{
 				Helper.LogException(e);
+				throw;
 			}
 			finally
 			{

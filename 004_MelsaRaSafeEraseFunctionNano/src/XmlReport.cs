@@ -342,6 +342,7 @@ namespace MelsaRa.SafeErase.FunctionNano
             catch (Exception ex)
             {
                 Helper.LogException(ex);
+                throw;
             }
             finally
             {

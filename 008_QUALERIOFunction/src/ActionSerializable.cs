@@ -189,7 +189,7 @@ namespace QUALERIO.Function
 
             try
             {
-                using (Stream stream = File.Open(path, FileMode.Open))
+                using (Stream stream = File.Open(path, FileMode.Open, FileAccess.Read))
                 {
                     BinaryFormatter bformatter = new BinaryFormatter();
 

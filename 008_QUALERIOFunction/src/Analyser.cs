@@ -627,10 +627,12 @@ namespace QUALERIO.Function
 
             _report.EndTime = DateTime.Now.ToString();
             _report.AdditionalErrorMessage = _currentAnalyserResult.AdditionalErrorMessage;
+            if (e.Error != null)
+                _report.Status = XmlAnalyserReportStatus.Aborted;
             // The state is recomputed only after the report's error message is taken, and
             // GetAnalyserState still sees AnalysisWasAborted at this point, so an aborted run
             // keeps that state for levels zero to two.
-            _currentAnalyserResult.State = GetAnalyserState();
+            _currentAnalyserResult.State = e.Error != null ? AnalyserState.AnalysisWasAborted : GetAnalyserState();
             
             // Order matters: SaveAnalyserResult reads the state just set, CacheReport writes and
             // caches _report before it is nulled below, and CleanToDeleteList relies on the final

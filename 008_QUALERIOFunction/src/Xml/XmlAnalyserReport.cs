@@ -382,6 +382,7 @@ namespace QUALERIO.Function.Xml {
                         throw;
                     }
                 }
+                return false;
             }
             return true;
         }
@@ -412,6 +413,7 @@ namespace QUALERIO.Function.Xml {
             catch (Exception e)
             {
                 Helper.LogException(e);
+                throw;
             }
             finally
             {

@@ -391,6 +391,7 @@ namespace QUALERIO.Function.Xml {
             catch (Exception e)
             {
                 Helper.LogException(e);
+                throw;
             }
             finally
             {
@@ -417,6 +418,10 @@ namespace QUALERIO.Function.Xml {
         #region Methods to save data to report
         public void InsertNewReportTask(BaseTask task)
         {
+            if (this.XmlReportTask == null)
+            {
+                this.XmlReportTask = new XmlReportTask[0];
+            }
             XmlReportTask[] copyTask = new XmlReportTask[this.XmlReportTask.Length];
             this.XmlReportTask.CopyTo(copyTask, 0);
             this.XmlReportTask = new XmlReportTask[copyTask.Length + 1];

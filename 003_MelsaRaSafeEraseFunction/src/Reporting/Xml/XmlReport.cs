@@ -395,8 +395,8 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml {
         {
             lock (_lockObject)
             {
-                var alteBasis = new XmlReportTask[this.XmlReportTask.Length];
-                this.XmlReportTask.CopyTo(alteBasis, 0);
+                var alteBasis = new XmlReportTask[this.XmlReportTask?.Length ?? 0];
+                this.XmlReportTask?.CopyTo(alteBasis, 0);
 
                 this.XmlReportTask = new XmlReportTask[alteBasis.Length + 1];
                 alteBasis.CopyTo(this.XmlReportTask, 0);
