@@ -687,7 +687,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                 _rootDirCluster = bootSector.RootCluster;
                 // With bit 7 set only one FAT is active, numbered by the low four bits; an
                 // out-of-range number falls back to the first FAT.
-                if ((bootSector.ExtFlags & 0x80) != 0)
+                if ((bootSector.ExtFlags & Fat32Flags.FAT_MIRRORING) != 0)
                 {
                     _usingFAT = bootSector.ExtFlags & 0x0Fu;
                     if (_usingFAT >= _fatCount)

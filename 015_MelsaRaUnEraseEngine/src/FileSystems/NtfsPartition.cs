@@ -274,7 +274,7 @@ internal unsafe class NtfsPartition : PartitionBase
 				header = Marshal.PtrToStructure<MftRecordHeader>((IntPtr)pRecordBuffer);
 			}
 
-			if (header.Magic != 0x454C4946)
+			if (header.Magic != MftRecordHeader.MAGIC_FILE)
 			{
 				Console.Error.WriteLine($"Invalid MFT record magic: 0x{header.Magic:X8}");
 				return false;
@@ -292,12 +292,12 @@ internal unsafe class NtfsPartition : PartitionBase
 					attrHeader = Marshal.PtrToStructure<AttributeHeader>((IntPtr)pRecordBuffer);
 				}
 
-				if (attrHeader.Type == 0xFFFFFFFF)
+				if (attrHeader.Type == AttributeHeader.TYPE_END)
 				{
 					break; // End of attributes
 				}
 
-				if (attrHeader.Type == 0x80) // DATA attribute
+				if (attrHeader.Type == AttributeHeader.TYPE_DATA) // DATA attribute
 				{
 					if (attrHeader.NonResident == 0)
 					{
@@ -742,7 +742,7 @@ internal unsafe class NtfsPartition : PartitionBase
 				header = Marshal.PtrToStructure<MftRecordHeader>((IntPtr)pBuffer);
 			}
 
-			if (header.Magic != 0x454C4946)
+			if (header.Magic != MftRecordHeader.MAGIC_FILE)
 			{
 				return false;
 			}
@@ -967,7 +967,7 @@ internal unsafe class NtfsPartition : PartitionBase
 			}
 
 			// Check MFT record signature
-			if (header.Magic != 0x454C4946)
+			if (header.Magic != MftRecordHeader.MAGIC_FILE)
 			{
 				// Normal for unused records in MFT
 				return true;
@@ -983,8 +983,8 @@ internal unsafe class NtfsPartition : PartitionBase
 
 			// Check deleted flag (bit 0 of Flags)
 			// Note: This can also be a directory in rare cases
-			bool isDeleted = (header.Flags & 1) == 0;
-			bool isDirectory = (header.Flags & 2) != 0;
+			bool isDeleted = (header.Flags & MftRecordHeader.FLAG_IN_USE) == 0;
+			bool isDirectory = (header.Flags & MftRecordHeader.FLAG_DIRECTORY) != 0;
 
 			// Filter based on deletedRecordsOnly parameter
 			// isDeleted is false even for a deleted folder that accidentally still has children
@@ -1100,7 +1100,7 @@ internal unsafe class NtfsPartition : PartitionBase
 				}
 
 				// End of attributes marker
-				if (attrHeader.Type == 0xFFFFFFFF)
+				if (attrHeader.Type == AttributeHeader.TYPE_END)
 				{
 					break;
 				}
@@ -1115,11 +1115,11 @@ internal unsafe class NtfsPartition : PartitionBase
 				// Parse specific attributes we need
 				switch (attrHeader.Type)
 				{
-					case 0x10: // $STANDARD_INFORMATION
+					case AttributeHeader.TYPE_STANDARD_INFORMATION:
 						ParseStandardInformation(currentOffset, attrHeader, fileInfo);
 						break;
 
-					case 0x30: // $FILE_NAME
+					case AttributeHeader.TYPE_FILE_NAME:
 						if (ParseFileName(currentOffset, attrHeader, fileInfo, out ulong parentRec, out ushort parentSeq))
 						{
 							foundName = true;
@@ -1128,7 +1128,7 @@ internal unsafe class NtfsPartition : PartitionBase
 						}
 						break;
 
-					case 0x80: // $DATA
+					case AttributeHeader.TYPE_DATA:
 						// Only the unnamed stream is the file's content; named streams (e.g. Zone.Identifier) are not.
 						if (attrHeader.NameLength == 0)
 							ParseDataAttribute(currentOffset, attrHeader, fileInfo);
@@ -1192,13 +1192,13 @@ internal unsafe class NtfsPartition : PartitionBase
 			fileInfo.LastAccessTime = attr.ReadTime;
 
 			// Read file attributes
-			fileInfo.ReadOnly = (attr.Flags & 0x0001) != 0;
-			fileInfo.Hidden = (attr.Flags & 0x0002) != 0;
-			fileInfo.System = (attr.Flags & 0x0004) != 0;
-			fileInfo.Archive = (attr.Flags & 0x0020) != 0;
-			fileInfo.Temporary = (attr.Flags & 0x0100) != 0;
-			fileInfo.Sparse = (attr.Flags & 0x0200) != 0;
-			fileInfo.IsCompressed = (attr.Flags & 0x0800) != 0;
+			fileInfo.ReadOnly = (attr.Flags & StandardInformationAttribute.FLAG_READONLY) != 0;
+			fileInfo.Hidden = (attr.Flags & StandardInformationAttribute.FLAG_HIDDEN) != 0;
+			fileInfo.System = (attr.Flags & StandardInformationAttribute.FLAG_SYSTEM) != 0;
+			fileInfo.Archive = (attr.Flags & StandardInformationAttribute.FLAG_ARCHIVE) != 0;
+			fileInfo.Temporary = (attr.Flags & StandardInformationAttribute.FLAG_TEMP) != 0;
+			fileInfo.Sparse = (attr.Flags & StandardInformationAttribute.FLAG_SPARSE) != 0;
+			fileInfo.IsCompressed = (attr.Flags & StandardInformationAttribute.FLAG_COMPRESSED) != 0;
 		}
 		catch
 		{
@@ -1328,9 +1328,9 @@ internal unsafe class NtfsPartition : PartitionBase
 				fileInfo.Clusters = (nonResidentInfo.AllocatedAttributeSize + clusterSize - 1) / clusterSize;
 				// The attribute flags override the compressed and sparse values taken from
 				// $STANDARD_INFORMATION, and they also choose how runs are parsed below.
-				fileInfo.IsCompressed = (attrHeader.Flags & 0x0001) != 0;
-				fileInfo.IsEncrypted = (attrHeader.Flags & 0x4000) != 0;
-				fileInfo.Sparse = (attrHeader.Flags & 0x8000) != 0;
+				fileInfo.IsCompressed = (attrHeader.Flags & AttributeHeader.FLAG_COMPRESSED) != 0;
+				fileInfo.IsEncrypted = (attrHeader.Flags & AttributeHeader.FLAG_ENCRYPTED) != 0;
+				fileInfo.Sparse = (attrHeader.Flags & AttributeHeader.FLAG_SPARSE) != 0;
 
 				// Parse data runs
 				int runOffset = offset + nonResidentInfo.OffsetDataRuns;
@@ -1401,11 +1401,11 @@ internal unsafe class NtfsPartition : PartitionBase
 			{
 				attrHeader = Marshal.PtrToStructure<AttributeHeader>((IntPtr)pAttr);
 			}
-			if (attrHeader.Type == 0xFFFFFFFF || attrHeader.Length == 0)
+			if (attrHeader.Type == AttributeHeader.TYPE_END || attrHeader.Length == 0)
 			{
 				return 0;
 			}
-			if (attrHeader.Type == 0x80 && attrHeader.NameLength == 0 && attrHeader.NonResident == 0)
+			if (attrHeader.Type == AttributeHeader.TYPE_DATA && attrHeader.NameLength == 0 && attrHeader.NonResident == 0)
 			{
 				ResidentAttributeInfo info;
 				fixed (byte* pInfo = &_recordBuffer[offset + Marshal.SizeOf<AttributeHeader>()])
