@@ -277,7 +277,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                             Level = dir.Level + 1,
                             Clusters = 0,
                             Id = _nextFileId++,
-                            Size = (entry.Attribute & 0x10) != 0 ? 0 : (uint)entry.FileSize
+                            Size = (entry.Attribute & 0x10) != 0 ? 0 : entry.FileSize
                         };
 
                         // Convert timestamps
@@ -458,7 +458,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                                     Level = file.Level + 1,
                                     Clusters = cluster,
                                     Id = _nextFileId++,
-                                    Size = (entry.Attribute & 0x10) != 0 ? 0 : (uint)entry.FileSize
+                                    Size = (entry.Attribute & 0x10) != 0 ? 0 : entry.FileSize
                                 };
 
                                 childFile.WriteTime = ConvertFATDateTime(entry.WriteDate, entry.WriteTime);
@@ -809,8 +809,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             try
             {
-                T structure = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T))!;
-                return structure;
+                return (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T))!;
             }
             finally
             {

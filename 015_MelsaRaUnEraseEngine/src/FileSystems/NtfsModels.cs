@@ -56,8 +56,7 @@ internal struct NtfsBootSector
             try
             {
                 IntPtr ptr = handle.AddrOfPinnedObject();
-                var result = Marshal.PtrToStructure<NtfsBootSector>(ptr);
-                return result;
+                return Marshal.PtrToStructure<NtfsBootSector>(ptr);
             }
             finally
             {
