@@ -981,7 +981,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                 for (int passIndex = 0; passIndex < fillMethods.Count; passIndex++)
                 {
                     var fillMethod = fillMethods[passIndex];
-                    long bytesProcessed = 0;
+                    long sectorsProcessed = 0;
                     long totalSectors = drive.Size / 512;
                     int lastReportedProgress = -1;
 
@@ -1003,21 +1003,20 @@ namespace MelsaRa.SafeErase.Function.Platform
                             return false;
                         }
 
-                        // Despite its name, this variable counts 512-byte sectors, not bytes. A
-                        // full 64 KB chunk adds 128.
-                        bytesProcessed += bytesToFill / 512; // whole drive has 512 bytes per sector on HD
+                        // Counts 512-byte sectors, not bytes. A full 64 KB chunk adds 128.
+                        sectorsProcessed += bytesToFill / 512; // whole drive has 512 bytes per sector on HD
 
                         // Progress is in tenths of a percent, used only to decide when to call
                         // back. The callback receives the whole percentage computed below.
-                        int progress = (int)((bytesProcessed * 1000.0) / totalSectors);
+                        int progress = (int)((sectorsProcessed * 1000.0) / totalSectors);
                         if (callback != null && progress > lastReportedProgress)
                         {
                             lastReportedProgress = progress;
-                            var percentage = (int)((bytesProcessed * 100.0) / totalSectors);
+                            var percentage = (int)((sectorsProcessed * 100.0) / totalSectors);
                             if (!callback(new DiskEraseCallbackData
                             {
                                 DiskId = (int)driveId,
-                                SectorCurrent = bytesProcessed,
+                                SectorCurrent = sectorsProcessed,
                                 SectorTotal = totalSectors,
                                 PassCurrent = passIndex + 1,
                                 PassTotal = fillMethods.Count,
