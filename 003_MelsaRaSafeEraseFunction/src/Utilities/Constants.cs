@@ -29,10 +29,10 @@ namespace MelsaRa.SafeErase.Function.Utilities
             public readonly int HelpId;
             public readonly int Cycles;
 
-            private bool sp;
+            private bool _isSolidErase;
             public TMethod(EraseMethod method)
             {
-                sp = false;
+                _isSolidErase = false;
                 Description = MethodBriefDescriptions[method];
                 Method = method;
                 HelpId = 11;
@@ -41,8 +41,8 @@ namespace MelsaRa.SafeErase.Function.Utilities
 
             public bool IsSolidErase
             {
-                get { return sp; }
-                set { sp = value; }
+                get { return _isSolidErase; }
+                set { _isSolidErase = value; }
             }
 
             public string Name
