@@ -46,7 +46,7 @@ public interface IOperationExecutor : IDisposable
     (bool success, ulong deletedFileCount, ulong deletedFolderCount, List<UnEraseFileInfo>? files) ScanPartitionForDeletedFiles(
         PartitionData partitionData, bool deletedRecordsOnly, UnEraseScanCallback? callback = null);
 
-    // Erasure records (issue "Erasure records").
+    // Erasure records.
     Guid? BeginErasureRecord(ErasureRecordStart start);
     void SetErasureRecordTask(string task);
     ErasureRecordResult CompleteErasureRecord(Guid recordId, ErasureRecordEnd end);
@@ -57,7 +57,7 @@ public interface IOperationExecutor : IDisposable
     int StampPendingErasureRecords();
     void SetErasureRecordSigningCertificate(string thumbprint, out string message);
 
-    // Reset for sale (issue "Reset for sale").
+    // Reset for sale.
     ResetForSaleCheck CheckResetForSale(ResetForSaleRequest request);
     ResetForSaleCheck PrepareResetForSale(ResetForSaleRequest request);
     bool CancelResetForSale();
