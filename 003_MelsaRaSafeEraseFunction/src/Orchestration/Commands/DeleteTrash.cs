@@ -151,7 +151,7 @@ internal class DeleteTrash
 			eventArgs.ExecutionFinished=true;
 
 			// Check if error msg is actually a custom message
-			if((ptArgs.Win32Error&0x60000000)==0x60000000)
+			if((ptArgs.Win32Error&ManagedMethods.userDefinedErrorMessageFlag)==ManagedMethods.userDefinedErrorMessageFlag)
 				eventArgs.ErrMsg=ManagedMethods.GetUserDefinedErrorMessage(ptArgs.Win32Error);
 			else
 				eventArgs.ErrMsg=ManagedMethods.GetWin32ErrMsg(ptArgs.Win32Error);

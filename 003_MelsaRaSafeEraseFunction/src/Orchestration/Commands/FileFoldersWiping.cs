@@ -446,7 +446,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
         progressArgs.ExecutionFinished = true;
 
         // Both bits of 0x60000000 must be set for the user-defined message.
-        if((listEventArgs.Win32Error & 0x60000000u) == 0x60000000u)
+        if((listEventArgs.Win32Error & ManagedMethods.userDefinedErrorMessageFlag) == ManagedMethods.userDefinedErrorMessageFlag)
         {
           progressArgs.ErrMsg = ManagedMethods.GetUserDefinedErrorMessage(listEventArgs.Win32Error);
         }

@@ -185,7 +185,7 @@ internal class SecureMove
         {
             // Codes with both 0x40000000 and 0x20000000 set are the service's own codes and get
             // its own message text; all other codes are read as Win32 errors.
-            if ((args.Win32Error & 0x60000000) == 0x60000000)
+            if ((args.Win32Error & ManagedMethods.userDefinedErrorMessageFlag) == ManagedMethods.userDefinedErrorMessageFlag)
                 e.ErrMsg = ManagedMethods.GetUserDefinedErrorMessage(args.Win32Error);
             else
                 e.ErrMsg = ManagedMethods.GetWin32ErrMsg(args.Win32Error);
