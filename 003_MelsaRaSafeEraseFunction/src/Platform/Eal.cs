@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using MelsaRa.SafeErase.Function.Core;
+using MelsaRa.SafeErase.Function.Reporting.Records;
 
 namespace MelsaRa.SafeErase.Function.Platform
 {
@@ -967,7 +968,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                 callback?.Invoke(new DiskEraseCallbackData
                 {
                     DiskId = (int)driveId,
-                    SectorTotal = drive.Size / 512,
+                    SectorTotal = drive.Size / ErasureRecordCollector.EngineSectorSize,
                     Progress = 0
                 });
 
@@ -982,7 +983,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                 {
                     var fillMethod = fillMethods[passIndex];
                     long sectorsProcessed = 0;
-                    long totalSectors = drive.Size / 512;
+                    long totalSectors = drive.Size / ErasureRecordCollector.EngineSectorSize;
                     int lastReportedProgress = -1;
 
                     for (long currentByte = 0; currentByte < totalBytes; currentByte += buffer.Length)
@@ -1004,7 +1005,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                         }
 
                         // Counts 512-byte sectors, not bytes. A full 64 KB chunk adds 128.
-                        sectorsProcessed += bytesToFill / 512; // whole drive has 512 bytes per sector on HD
+                        sectorsProcessed += bytesToFill / ErasureRecordCollector.EngineSectorSize; // whole drive has 512 bytes per sector on HD
 
                         // Progress is in tenths of a percent, used only to decide when to call
                         // back. The callback receives the whole percentage computed below.
