@@ -10,7 +10,7 @@ namespace MelsaRa.SafeErase.Function.Progress
         /// of wrapping null.
         /// </summary>
         public DiskProgressReporter(DiskCallback callback)
-            : base(callback != null ? (data) => callback(data) : (Func<DiskEraseCallbackData, bool>)null)
+            : base(callback != null ? (data) => callback(data) : null)
         {
         }
 

@@ -9,7 +9,7 @@ namespace MelsaRa.SafeErase.Function.Progress
         /// A null delegate becomes a null Func, making this a no-op reporter that never cancels.
         /// </summary>
         public FreeSpaceProgressReporter(FreeSpaceCallback callback)
-            : base(callback != null ? (data) => callback(data) : (Func<FreeSpaceWipingCallbackData, bool>)null)
+            : base(callback != null ? (data) => callback(data) : null)
         {
         }
 

@@ -10,7 +10,7 @@ namespace MelsaRa.SafeErase.Function.Progress
         /// false.
         /// </summary>
         public ListProgressReporter(ListCallback callback)
-            : base(callback != null ? (data) => callback(data) : (Func<ListEraseCallbackData, bool>)null)
+            : base(callback != null ? (data) => callback(data) : null)
         {
         }
 

@@ -9,7 +9,7 @@ namespace MelsaRa.SafeErase.Function.Progress
         /// A null delegate becomes a null Func, making this reporter a no-op that never cancels.
         /// </summary>
         public MoveProgressReporter(MoveCallback callback)
-            : base(callback != null ? (data) => callback(data) : (Func<ListMoveCallbackData, bool>)null)
+            : base(callback != null ? (data) => callback(data) : null)
         {
         }
 

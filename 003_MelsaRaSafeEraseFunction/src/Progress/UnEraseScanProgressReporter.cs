@@ -10,7 +10,7 @@ namespace MelsaRa.SafeErase.Function.Progress
         /// cancels.
         /// </summary>
         public UnEraseScanProgressReporter(Platform.Eal.UnEraseScanCallback callback)
-            : base(callback != null ? (data) => callback(data) : (Func<UnEraseScanCallbackData, bool>)null)
+            : base(callback != null ? (data) => callback(data) : null)
         {
         }
 
