@@ -29,7 +29,7 @@ internal class FileObject
                 var psi = psiItemArray.GetItemAt(i);
 
                 // get the associated attributes
-                var attributes = psi.GetAttributes((SFGAO)(SFGAO.SFGAO_STORAGE | SFGAO.SFGAO_FOLDER | SFGAO.SFGAO_STREAM));
+                var attributes = psi.GetAttributes(SFGAO.SFGAO_STORAGE | SFGAO.SFGAO_FOLDER | SFGAO.SFGAO_STREAM);
 
                 // based on the attributes, we will set the individual flags
                 if ((attributes & SFGAO.SFGAO_STORAGE) != 0)
