@@ -138,7 +138,7 @@ namespace MelsaRa.SafeErase.Function.Core
                 {
                     using (disk)
                     {
-                        if ((uint)disk.Number == driveNumber)
+                        if (disk.Number == driveNumber)
                         {
                             return (long)disk.Size;
                         }

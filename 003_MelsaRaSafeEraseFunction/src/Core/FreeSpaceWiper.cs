@@ -237,7 +237,7 @@ namespace MelsaRa.SafeErase.Function.Core
                 long availableSpace = region.Freespace > 0 ? region.Freespace : region.Size;
                 // Freespace is used when it is positive; a zero or negative value falls back to
                 // the whole volume size, and disk-full then ends the pass.
-                long reserveBytes = (long)Math.Max(region.Size * ReserveSpacePercentage, (double)MinimumReserveBytes);
+                long reserveBytes = (long)Math.Max(region.Size * ReserveSpacePercentage, MinimumReserveBytes);
                 
                 // When free space is no larger than the reserve, nothing is written and the step
                 // counts as a success.
@@ -500,7 +500,7 @@ namespace MelsaRa.SafeErase.Function.Core
                     int availableUserDataPerFile = bytesPerFileRecord - FileMetadataOverhead;
 
                     // Reserve 5% for filesystem overhead
-                    long reserveBytes = (long)Math.Max(region.Size * ReserveSpacePercentage, (double)MinimumReserveBytes);
+                    long reserveBytes = (long)Math.Max(region.Size * ReserveSpacePercentage, MinimumReserveBytes);
                     
                     // Uses only Freespace, with no fall-back to Size, so zero free space ends the
                     // step straight away.

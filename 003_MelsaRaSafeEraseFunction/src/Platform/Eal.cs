@@ -109,7 +109,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                         IsActive = partition.IsActive,
                         IsSystem = partition.IsSystem || partition.IsBoot,
                         // WMI doesn't tell; the page file lies in the volume's root.
-                        HasPageFile = partition.DriveLetter != 0 && File.Exists($"{(char)partition.DriveLetter}:\\pagefile.sys"),
+                        HasPageFile = partition.DriveLetter != 0 && File.Exists($"{partition.DriveLetter}:\\pagefile.sys"),
                         DestructiblyOfflineOnly = false,  // No offline classification available via WMI
                         IsIndestructible = false,  // No immutability data available via WMI
                         Freespace = volumeInfo.FreeBytes

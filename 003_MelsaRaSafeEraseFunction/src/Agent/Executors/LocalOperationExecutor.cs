@@ -732,7 +732,7 @@ namespace MelsaRa.SafeErase.Function.Agent.Executors
             // value of 67 becomes "C:".
             if (regionProp.DriveLetter != 0)
             {
-                return char.ConvertFromUtf32((int)regionProp.DriveLetter) + ":";
+                return char.ConvertFromUtf32(regionProp.DriveLetter) + ":";
             }
 
             if (!string.IsNullOrEmpty(regionProp.DeviceName))

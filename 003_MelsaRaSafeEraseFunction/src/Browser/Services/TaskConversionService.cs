@@ -444,7 +444,7 @@ public class TaskConversionService
                         Comment = registryTarget.Comment,
                         ReadableSizeString = registryTarget.ReadableSizeString
                     },
-                    _ => (EraseTarget?)null
+                    _ => null
                 };
 
                 if (resolvedTarget is not null)

@@ -448,7 +448,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 					callBackArgs.Result = true; // random pass on the entire drive can return errmsgid:6 (also IF USER CLICK STOP IN VIEW FRMLOG)
 				callBackArgs.ExecutionFinished = true;
 				callBackArgs.ErrMsg = ManagedMethods.GetWin32ErrMsg(args.Win32Error);
-				callBackArgs.ErrorCode = (uint)args.Win32Error;
+				callBackArgs.ErrorCode = args.Win32Error;
 				callBackArgs.DatagridViewLogRowMessage = callBackArgs.ErrMsg;
 				string serialNum = xMLFileSystemObject switch
 				{

@@ -464,7 +464,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
 
         progressArgs.DatagridViewLogRowMessage = progressArgs.ObjectName + " " + progressArgs.ErrMsg;
 
-        var reportEventArgs1 = new InsertItemsIntoReportEventArgs(progressArgs.ObjectName, (long)listEventArgs.ItemDoneSize, progressArgs.ErrMsg);
+        var reportEventArgs1 = new InsertItemsIntoReportEventArgs(progressArgs.ObjectName, listEventArgs.ItemDoneSize, progressArgs.ErrMsg);
         InsertItemsIntoReport?.Invoke(null, reportEventArgs1);
 
         FileFoldersWipingChangedState?.Invoke(null, progressArgs);
@@ -476,7 +476,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
       // error.
       if(listEventArgs.IsItemFound && _analyseOnly)
       {
-        var reportEventArgs1 = new InsertItemsIntoReportEventArgs(progressArgs.ObjectName, (long)listEventArgs.ItemDoneSize, Strings.CanSecurelyDeleted);
+        var reportEventArgs1 = new InsertItemsIntoReportEventArgs(progressArgs.ObjectName, listEventArgs.ItemDoneSize, Strings.CanSecurelyDeleted);
         InsertItemsIntoReport?.Invoke(null, reportEventArgs1);
 
         progressArgs.DatagridViewLogRowMessage = string.Format(CultureInfo.CurrentCulture,
@@ -505,7 +505,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration.Commands
         progressArgs.ObjectName = EraseOutcomeTexts.ObjectName(progressArgs.ObjectName, listEventArgs.Outcome,
           listEventArgs.LinkTarget);
 
-        var reportEventArgs1 = new InsertItemsIntoReportEventArgs(progressArgs.ObjectName, (long)listEventArgs.ItemDoneSize,
+        var reportEventArgs1 = new InsertItemsIntoReportEventArgs(progressArgs.ObjectName, listEventArgs.ItemDoneSize,
           EraseOutcomeTexts.ReportResult(listEventArgs.Outcome));
         progressArgs.DatagridViewLogRowMessage = EraseOutcomeTexts.LogLine(listEventArgs.Outcome, progressArgs.ObjectName);
 
