@@ -995,8 +995,7 @@ namespace MelsaRa.SafeErase.Function.Orchestration {
                 if (SharedConfig.IsFortressMode == true) {
                     if(SharedConfig.UserSettings.ReportsFolder == string.Empty) return string.Empty;
                 }
-                string retval = XmlReport.ToFileSystem(_report, path);
-                return retval;
+                return XmlReport.ToFileSystem(_report, path);
             }
             catch(Exception) {
                 // The callers tell the user that the report could not be saved.

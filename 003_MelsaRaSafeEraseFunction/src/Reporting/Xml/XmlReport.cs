@@ -235,8 +235,7 @@ namespace MelsaRa.SafeErase.Function.Reporting.Xml {
             }
             var reportName = string.Format(Resources.Properties.Strings.TotalEraseReportWithDate,
                                            DateTime.Now.ToString("yyyyMMdd_HHmmss"));
-            var fullPath = Path.Combine(path, reportName);
-            return fullPath;
+            return Path.Combine(path, reportName);
         }
 
         public static string ToFileSystem(XmlReport report, string path)
