@@ -62,7 +62,7 @@ namespace MelsaRa.SafeErase.Function.Platform
                         FileName = $"\\\\.\\PhysicalDrive{disk.Number}",
                         VendorName = string.IsNullOrWhiteSpace(disk.Manufacturer) ? disk.FriendlyName : disk.Manufacturer,
                         SerialNumber = disk.SerialNumber,
-                        Revision = disk.FirmwareVersion, // Use FirmwareVersion for Revision (FR23)
+                        Revision = disk.FirmwareVersion, // Use FirmwareVersion for Revision
                         Size = (long)disk.Size,
                         Type = DiskManagement.IsSolidStateDrive((int)disk.Number) ? DiskType.SSD : DiskType.Hard,
                         BusType = MapWmiBusType(disk.BusType),
@@ -2383,7 +2383,7 @@ namespace MelsaRa.SafeErase.Function.Platform
         /// <summary>
         /// Represents information about a physical drive in the system.
         /// Matches the UI expectations for drive enumeration and selection.
-        /// WMI-compliant field names and structure per NFR25.
+        /// WMI-compliant field names and structure.
         /// </summary>
         public class DriveProperty
         {
@@ -2395,15 +2395,15 @@ namespace MelsaRa.SafeErase.Function.Platform
             [Newtonsoft.Json.JsonProperty("DiskNumber")]
             public uint DiskNumber { get; set; }
 
-            /// <summary>Drive manufacturer name (WMI Manufacturer/FriendlyName per FR23).</summary>
+            /// <summary>Drive manufacturer name (WMI Manufacturer/FriendlyName).</summary>
             [Newtonsoft.Json.JsonProperty("VendorName")]
             public string VendorName { get; set; } = string.Empty;
 
-            /// <summary>Drive serial number from WMI Disk.SerialNumber (FR23).</summary>
+            /// <summary>Drive serial number from WMI Disk.SerialNumber.</summary>
             [Newtonsoft.Json.JsonProperty("SerialNumber")]
             public string SerialNumber { get; set; } = string.Empty;
 
-            /// <summary>Drive firmware version from WMI Disk.FirmwareVersion (FR23).</summary>
+            /// <summary>Drive firmware version from WMI Disk.FirmwareVersion.</summary>
             [Newtonsoft.Json.JsonProperty("Revision")]
             public string Revision { get; set; } = string.Empty;
 
@@ -2453,23 +2453,23 @@ namespace MelsaRa.SafeErase.Function.Platform
 
         /// <summary>
         /// Represents a logical region/partition on a drive.
-        /// WMI-compliant field names and structure per NFR25.
+        /// WMI-compliant field names and structure.
         /// </summary>
         public class RegionProperty
         {
-            /// <summary>Region type classification (Allocated/Free) per FR23/FR24.</summary>
+            /// <summary>Region type classification (Allocated/Free).</summary>
             [Newtonsoft.Json.JsonProperty("Type")]
             public RegionType Type { get; set; }
 
-            /// <summary>Device name mapping from WMI Partition.AccessPaths (FR23/FR24).</summary>
+            /// <summary>Device name mapping from WMI Partition.AccessPaths.</summary>
             [Newtonsoft.Json.JsonProperty("DeviceName")]
             public string DeviceName { get; set; } = string.Empty;
 
-            /// <summary>Volume GUID path from WMI Volume.VolumePath (FR23/FR24).</summary>
+            /// <summary>Volume GUID path from WMI Volume.VolumePath.</summary>
             [Newtonsoft.Json.JsonProperty("VolumeName")]
             public string VolumeName { get; set; } = string.Empty;
 
-            /// <summary>Volume label from WMI Volume.FileSystemLabel (FR23/FR24).</summary>
+            /// <summary>Volume label from WMI Volume.FileSystemLabel.</summary>
             [Newtonsoft.Json.JsonProperty("Label")]
             public string Label { get; set; } = string.Empty;
 
@@ -2489,7 +2489,7 @@ namespace MelsaRa.SafeErase.Function.Platform
             [Newtonsoft.Json.JsonProperty("Size")]
             public long Size { get; set; }
 
-            /// <summary>Available free space in bytes from WMI Volume.FreeSpace (FR26).</summary>
+            /// <summary>Available free space in bytes from WMI Volume.FreeSpace.</summary>
             [Newtonsoft.Json.JsonProperty("Freespace")]
             public long Freespace { get; set; }
 
