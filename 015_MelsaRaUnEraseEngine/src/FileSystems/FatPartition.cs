@@ -395,7 +395,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                 }
             }
 
-            // Phase 4.3: Reconstruct missing file data from deleted entries
+            // Reconstruct missing file data from deleted entries
             Console.WriteLine("\nPhase 4.3: Reconstructing cluster chains for deleted files...");
             // Deleted entries are rebuilt oldest write time first so older files claim contested
             // clusters before newer ones.
