@@ -80,7 +80,7 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
             SetInfoRows();
             // Must be assigned before the first ScrollChanged, because IsRowVisible measures rows
             // against this field.
-            scrollViewer = MainContent as ScrollViewer;
+            scrollViewer = MainContent;
             scrollViewer.ScrollChanged += ScrollViewer_ScrollChanged;
         }
 
@@ -243,7 +243,7 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Runs after DoWork returns and restores the opacity dimmed at the start of the work.
-            Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() => { MainContent.Opacity = 1; }));
+            Dispatcher.BeginInvoke(DispatcherPriority.Render, () => { MainContent.Opacity = 1; });
             if (e.Error != null)
             {
                 CommonUtilities.LogException(e.Error);
@@ -260,14 +260,14 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
 
             // DoWork runs off the UI thread, so every change to controls goes through the
             // dispatcher.
-            Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() => { MainContent.Opacity = 0.1; }));
+            Dispatcher.BeginInvoke(DispatcherPriority.Render, () => { MainContent.Opacity = 0.1; });
 
             if (printItNow)
             {
                 if (backgroundWorker.CancellationPending) return; //user clicked cancel
                 // PrintFile creates dialogs and WPF elements, so it is queued to the UI thread;
                 // DoWork returns right after queueing it.
-                Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)PrintFile);
+                Dispatcher.BeginInvoke(DispatcherPriority.Render, PrintFile);
             }
             else if (!printItNow && !string.IsNullOrEmpty(Filename))
             {
@@ -277,7 +277,7 @@ namespace MelsaRa.SafeErase.WinApp.EldaDor
                 ReportExport.Export(_vm,
                     _pathToTemplate ?? ReportExport.TemplateFolder,
                     Filename,
-                    text => { Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() => { ProgressText.Text = text; })); },
+                    text => { Dispatcher.BeginInvoke(DispatcherPriority.Render, () => { ProgressText.Text = text; }); },
                     () => { return backgroundWorker.CancellationPending; });
             }
             else
