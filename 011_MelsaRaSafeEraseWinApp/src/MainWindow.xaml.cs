@@ -298,7 +298,7 @@ public partial class MainWindow : IEraseOperationHost
 		{
 			// Invoke blocks the raising thread until the dialog is closed, so the sender waits for
 			// the user's answer.
-			Dispatcher.Invoke((Action)(() => QuestionEvent_Occurred(sender, e)));
+			Dispatcher.Invoke(() => QuestionEvent_Occurred(sender, e));
 			return;
 		}
 
@@ -471,7 +471,7 @@ public partial class MainWindow : IEraseOperationHost
 			// before the queued action runs, and the action restores it so the files page gets the
 			// same leave check the caller asked for.
 			bool skip = _skipLeaveCheck;
-			Dispatcher.BeginInvoke((Action)(() =>
+			Dispatcher.BeginInvoke(() =>
 			{
 				_skipLeaveCheck = skip;
 				try
@@ -482,7 +482,7 @@ public partial class MainWindow : IEraseOperationHost
 				{
 					_skipLeaveCheck = false;
 				}
-			}));
+			});
 			return;
 		}
 
@@ -493,7 +493,7 @@ public partial class MainWindow : IEraseOperationHost
 		if (oldItem != null && !_skipLeaveCheck && !CanLeave(oldItem))
 		{
 			// Revert: the TabControl already switched the tab itself
-			Dispatcher.BeginInvoke((Action)(() =>
+			Dispatcher.BeginInvoke(() =>
 			{
 				// Guards the revert, so re-selecting the old tab is not treated as a new
 				// navigation that would leave and re-enter it.
@@ -507,7 +507,7 @@ public partial class MainWindow : IEraseOperationHost
 				{
 					_suppressSelectionChanged = false;
 				}
-			}));
+			});
 			return;
 		}
 
@@ -693,7 +693,7 @@ public partial class MainWindow : IEraseOperationHost
 		EraseOperationView view = new(request, this);
 		// Progress is marshalled to the dispatcher so the banners and taskbar are updated on the
 		// UI thread, whatever thread raises the event.
-		view.ProgressChanged += (_, _) => Dispatcher.BeginInvoke((Action)UpdateOperationBanners);
+		view.ProgressChanged += (_, _) => Dispatcher.BeginInvoke(UpdateOperationBanners);
 		view.Finished += (_, _) => OnEraseOperationFinished();
 		view.CloseRequested += (_, _) => CloseEraseOperation();
 		_operation = view;
