@@ -481,7 +481,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
         {
             // The UI update is queued at Render priority and runs after the current handler
             // returns.
-            Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
             {
                 ShowProgress(false);
 
@@ -495,7 +495,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
                     // or cancel.
                     MessageBoxEx.Show(Strings.RestartServiceFailed, SharedGlobals.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
-            }));
+            });
         }
         
         private void ShowProgress(bool value)

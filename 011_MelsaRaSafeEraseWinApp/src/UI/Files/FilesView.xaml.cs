@@ -43,7 +43,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Files {
 
             // wizard buttons keep track of the list as well
             _model.Files.CollectionChanged += (_, _) =>
-                Dispatcher.BeginInvoke((Action)UpdateSelectionState);
+                Dispatcher.BeginInvoke(UpdateSelectionState);
 
             // Previous on the selection step goes back to the start page;
             // Next moves on to step 2
