@@ -348,7 +348,7 @@ namespace MelsaRa.SafeErase.WinApp.UI.Controls
             SharedConfig.UserSettings.LastRiskInfoIndex = _currentIndex;
             try
             {
-                ((SettingsBase)SharedConfig.UserSettings).Save(false);
+                SharedConfig.UserSettings.Save(false);
             }
             catch (Exception)
             {
