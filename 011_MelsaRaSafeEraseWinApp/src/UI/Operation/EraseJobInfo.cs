@@ -83,7 +83,7 @@ internal static class EraseJobInfo
             // Size is converted to GB before scaling, e.g. 2 GB at 3000 ms per GB (three passes)
             // gives 6000 ms, shown as about 6 seconds.
             var estimated = TimeSpan.FromMilliseconds(
-                CommonUtilities.ConvertSize((double)bytes, "GB") * msPerGb);
+                CommonUtilities.ConvertSize(bytes, "GB") * msPerGb);
             return FormatEstimate(estimated);
         }
 
