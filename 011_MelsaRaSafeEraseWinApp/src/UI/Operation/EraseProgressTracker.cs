@@ -425,15 +425,14 @@ internal sealed class EraseProgressTracker
         if (_lastReportedProgress == 100)
         {
             _lastReportedProgress = 0;
-            _progressPercentageTotal = (int)Math.Min(100, currentProgress);
+            _progressPercentageTotal = Math.Min(100, currentProgress);
         }
 
-        // Within a task only increases count: 60 followed by 40 stays 60. The int cast truncates,
-        // so 99.7 becomes 99.
+        // Within a task only increases count: 60 followed by 40 stays 60.
         if (currentProgress > _lastReportedProgress)
         {
             _lastReportedProgress = currentProgress;
-            _progressPercentageTotal = (int)Math.Min(100, currentProgress);
+            _progressPercentageTotal = Math.Min(100, currentProgress);
         }
     }
 
