@@ -62,7 +62,7 @@ namespace MelsaRa.SafeErase.WinApp.UI
                 var layers = uri.Split(OverlaySeparator);
                 if (layers.Length == 1)
                 {
-                    return (ImageSource)Load(uri);
+                    return Load(uri);
                 }
 
                 var composite = new DrawingGroup();
@@ -81,7 +81,7 @@ namespace MelsaRa.SafeErase.WinApp.UI
                 var drawing = new DrawingImage(composite);
                 // Frozen so the cached image can be shared across threads and elements.
                 drawing.Freeze();
-                return (ImageSource)drawing;
+                return drawing;
             });
 
         private static BitmapImage Load(string uri)
