@@ -66,21 +66,7 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache
 			int status = 1;
 			if(EndEdgeTask())
 			{
-				SysProcess[] localAll = SysProcess.GetProcesses();
-				foreach(SysProcess proc in localAll)
-				{
-					if(proc.ProcessName == "dllhost")
-					{
-						try
-						{
-							proc.Kill();
-						}
-						catch(Exception)
-						{
-							// ignored
-						}
-					}
-				}
+				EndDllHostProcesses();
 				status = ESENTHelper.DeleteTablesFromDB(filename, "Cookie", logFunc);
 				StartEdgeTask();
 			}
@@ -124,25 +110,33 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache
 			int status = 1;
 			if(EndEdgeTask())
 			{
-				SysProcess[] localAll = SysProcess.GetProcesses();
-				foreach(SysProcess proc in localAll)
-				{
-					if(proc.ProcessName == "dllhost")
-					{
-						try
-						{
-							proc.Kill();
-						}
-						catch(Exception)
-						{
-							// ignored
-						}
-					}
-				}
+				EndDllHostProcesses();
 				status = ESENTHelper.DeleteTablesFromDB(filename, "Blob", logFunc);
 				StartEdgeTask();
 			}
 			return status;
+		}
+
+		/// <summary>
+		/// Ends every dllhost process, so none holds the WebCache database open. A process that
+		/// cannot be ended (protected, or already gone) is passed over.
+		/// </summary>
+		private static void EndDllHostProcesses()
+		{
+			foreach(SysProcess proc in SysProcess.GetProcesses())
+			{
+				if(proc.ProcessName == "dllhost")
+				{
+					try
+					{
+						proc.Kill();
+					}
+					catch(Exception)
+					{
+						// ignored
+					}
+				}
+			}
 		}
 
 		/// <summary>
@@ -153,21 +147,7 @@ namespace MelsaRa.SafeErase.Function.Browser.WebCache
 			int status = 1;
 			if(EndEdgeTask())
 			{
-				SysProcess[] localAll = SysProcess.GetProcesses();
-				foreach(SysProcess proc in localAll)
-				{
-					if(proc.ProcessName == "dllhost")
-					{
-						try
-						{
-							proc.Kill();
-						}
-						catch(Exception)
-						{
-							// ignored
-						}
-					}
-				}
+				EndDllHostProcesses();
 				status = ESENTHelper.DeleteTablesFromDB(filename, "Cache", logFunc);
 				StartEdgeTask();
 			}
