@@ -19,28 +19,9 @@ public class DeleteInternetFilesTask : BaseTask
     {
         get
         {
-            // Handle Task is used for Selection Lists
-            if (_instance != null || inProgress) return _instance;
-            inProgress = true;
-
-            _instance = new DeleteInternetFilesTask
-            {
-                Id = TaskGuid,
-                Name = Resources.Properties.Strings.DeleteTempInternetFilesTaskName,
-                NameForAnalyser = string.Empty,
-                Description = Resources.Properties.Strings.DeleteTempInternetFilesTaskDescription,
-                ChildTasks = new TaskConversionService().ToTaskList(),
-                IsNotAvailibleInBlueCon = true
-            };
-            // The enabled state is set before registration so the task is never listed as enabled
-            // in the restricted mode.
-            _instance.UpdateEnabledState();
-            AllTasks.Add(TaskGuid, _instance);
-            foreach (var t in _instance.ChildTasks)
-            {
-                if (t != null) t.Parent = _instance;
-            }
-            inProgress = false;
+            // Handle Task is used for Selection Lists. A call re-entering while the child list is
+            // being built gets null.
+            Create();
             return _instance;
         }
     }
@@ -64,9 +45,10 @@ public class DeleteInternetFilesTask : BaseTask
             ChildTasks = new TaskConversionService().ToTaskList(),
             IsNotAvailibleInBlueCon = true
         };
+        // The enabled state is set before registration so the task is never listed as enabled
+        // in the restricted mode.
         _instance.UpdateEnabledState();
         AllTasks.Add(TaskGuid, _instance);
-        // This path and the Instance getter both set Parent on the children.
         if (_instance != null)
         {
             foreach (var t in _instance.ChildTasks)
