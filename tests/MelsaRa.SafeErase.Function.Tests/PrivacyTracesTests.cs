@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Globalization;
 using MelsaRa.SafeErase.Function.Agent.Executors;
 using MelsaRa.SafeErase.Function.Browser;
@@ -32,6 +33,23 @@ public sealed class PrivacyTracesTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     private static XmlProgram Chrome => TaskConversionService.LoadCatalog().Programs.Single(p => p.Key == "Chrome");
+
+    /// <summary>Runs the tasks through the engine and waits for its end.</summary>
+    private static void RunToEnd(Collection<BaseTask> tasks)
+    {
+        using var done = new ManualResetEventSlim();
+        EngineFinished handler = (_, _) => done.Set();
+        Controller.EngineFinished += handler;
+        try
+        {
+            Controller.Start(tasks, EraseMethod.Zeros, false, false, null!, false);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+        }
+        finally
+        {
+            Controller.EngineFinished -= handler;
+        }
+    }
 
     private static void Sql(string path, string script)
     {
@@ -114,18 +132,7 @@ public sealed class PrivacyTracesTests : IDisposable
         SharedConfig.UserSettings.CookiesToKeep = [new CookieKeepEntry("keep.example", includeSubdomains: true)];
         try
         {
-            using var done = new ManualResetEventSlim();
-            EngineFinished handler = (_, _) => done.Set();
-            Controller.EngineFinished += handler;
-            try
-            {
-                Controller.Start([.. tasks], EraseMethod.Zeros, false, false, null!, false);
-                Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
-            }
-            finally
-            {
-                Controller.EngineFinished -= handler;
-            }
+            RunToEnd([.. tasks]);
         }
         finally
         {
@@ -158,18 +165,7 @@ public sealed class PrivacyTracesTests : IDisposable
             ],
         };
 
-        using var done = new ManualResetEventSlim();
-        EngineFinished handler = (_, _) => done.Set();
-        Controller.EngineFinished += handler;
-        try
-        {
-            Controller.Start([task], EraseMethod.Zeros, false, false, null!, false);
-            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
-        }
-        finally
-        {
-            Controller.EngineFinished -= handler;
-        }
+        RunToEnd([task]);
 
         Assert.Equal(0, Count(history, "SELECT COUNT(*) FROM urls"));
     }
