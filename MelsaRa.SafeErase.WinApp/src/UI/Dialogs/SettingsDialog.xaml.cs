@@ -96,18 +96,18 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
             // In BlueCon mode these boxes are never loaded, so the stored values are kept.
             if (!SharedConfig.IsBlueCon)
             {
-            SharedConfig.GlobalSettings.UpdateCheck.DoCheckOnline = LiveUpdate.IsChecked ?? false;
-            SharedConfig.GlobalSettings.UpdateCheck.IgnoreThisUpdate = IgnoreCurrentUpdate.IsChecked ?? false;
-            SharedConfig.GlobalSettings.UpdateCheck.IgnoreAllUpdates = IgnoreAllUpdates.IsChecked ?? false;
-            SharedConfig.UserSettings.MinimizedToTray = TrayMinimize.IsChecked ?? false;
-            SharedConfig.UserSettings.AutomaticClose = AutoClose.IsChecked ?? false;
-            SharedConfig.UserSettings.AutomaticSaveReports = AutoSave.IsChecked ?? false;
-            SharedConfig.UserSettings.AnonymizeReports = Anonymize.IsChecked ?? false;
-            SharedConfig.UserSettings.WriteCompleteLog = WriteCompleteLog.IsChecked ?? false;
-            SharedConfig.UserSettings.Max10000Files = MaxFiles.IsChecked ?? false;
-            SharedConfig.UserSettings.AnalyseBrowserData = DelBrowserdata.IsChecked ?? false;
-            SharedConfig.UserSettings.AnalyseTempWinData = DelTempWinData.IsChecked ?? false;
-            SharedConfig.GlobalSettings.LogEnabled = Logging.IsChecked ?? false;
+                SharedConfig.GlobalSettings.UpdateCheck.DoCheckOnline = LiveUpdate.IsChecked ?? false;
+                SharedConfig.GlobalSettings.UpdateCheck.IgnoreThisUpdate = IgnoreCurrentUpdate.IsChecked ?? false;
+                SharedConfig.GlobalSettings.UpdateCheck.IgnoreAllUpdates = IgnoreAllUpdates.IsChecked ?? false;
+                SharedConfig.UserSettings.MinimizedToTray = TrayMinimize.IsChecked ?? false;
+                SharedConfig.UserSettings.AutomaticClose = AutoClose.IsChecked ?? false;
+                SharedConfig.UserSettings.AutomaticSaveReports = AutoSave.IsChecked ?? false;
+                SharedConfig.UserSettings.AnonymizeReports = Anonymize.IsChecked ?? false;
+                SharedConfig.UserSettings.WriteCompleteLog = WriteCompleteLog.IsChecked ?? false;
+                SharedConfig.UserSettings.Max10000Files = MaxFiles.IsChecked ?? false;
+                SharedConfig.UserSettings.AnalyseBrowserData = DelBrowserdata.IsChecked ?? false;
+                SharedConfig.UserSettings.AnalyseTempWinData = DelTempWinData.IsChecked ?? false;
+                SharedConfig.GlobalSettings.LogEnabled = Logging.IsChecked ?? false;
             }
 
             //Default settings
@@ -136,9 +136,9 @@ namespace MelsaRa.SafeErase.WinApp.UI.Dialogs
             // The browser boxes are never loaded in BlueCon mode either.
             if (!SharedConfig.IsBlueCon)
             {
-            SharedConfig.UserSettings.DelEdge = DelEdge.IsChecked ?? false;
-            SharedConfig.UserSettings.DelChrome = DelChrome.IsChecked ?? false;
-            SharedConfig.UserSettings.DelFirefox = DelFirefox.IsChecked ?? false;
+                SharedConfig.UserSettings.DelEdge = DelEdge.IsChecked ?? false;
+                SharedConfig.UserSettings.DelChrome = DelChrome.IsChecked ?? false;
+                SharedConfig.UserSettings.DelFirefox = DelFirefox.IsChecked ?? false;
             }
 
             SharedConfig.UserSettings.EraseFreeSpace = DelFreeSpace.IsChecked ?? false;
