@@ -141,6 +141,31 @@ public sealed class UnEraseEngineTests : IDisposable
     }
 
     [Fact]
+    public void ScanFallsBackToTheBackupBootSectorOnlyWhenItCanBeRead()
+    {
+        // FAT32 keeps a copy of its boot sector in sector 6; a damaged signature fails sector 0.
+        string fat32 = FatImage(32);
+        Damage(fat32, 510, 0);
+        using (IPartition partition = UnEraseEngine.OpenPartition(Partition(fat32, "FAT", 0))!)
+            Assert.True(partition.Scan());
+
+        // A backup sector past the volume's end can't be read, so the damaged sector is not used.
+        File.Delete(fat32);
+        string fat12 = FatImage();
+        Damage(fat12, 510, 0);
+        Damage(fat12, 50, 0xFF, 0xFF);
+        using (IPartition partition = UnEraseEngine.OpenPartition(Partition(fat12, "FAT", 0))!)
+            Assert.False(partition.Scan());
+    }
+
+    private static void Damage(string image, long offset, params byte[] bytes)
+    {
+        using var stream = File.OpenWrite(image);
+        stream.Position = offset;
+        stream.Write(bytes);
+    }
+
+    [Fact]
     public void ScanRefusesBootSectorOfAnotherFileSystem()
     {
         using (IPartition fatAsNtfs = UnEraseEngine.OpenPartition(Partition(FatImage(), "NTFS", 1))!)

@@ -602,6 +602,7 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                 return true;
 
             byte[] sectorData = new byte[_partitionData.BytesPerSector];
+            bool backupRead = false;
             if (!ReadSectors(0, 1, sectorData))
             {
                 Console.WriteLine("Failed to read boot sector at sector 0");
@@ -613,13 +614,14 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                     return false;
                 }
                 Console.WriteLine("Successfully read backup boot sector at sector 6");
+                backupRead = true;
             }
 
             FatBootSector bootSector = BytesToStructure<FatBootSector>(sectorData);
             if (!CheckBootSector(ref bootSector))
             {
                 // If primary boot sector check failed, try the backup boot sector
-                if (bootSector.BkBootSector != 6) // 6 is the location we already tried
+                if (!backupRead || bootSector.BkBootSector != 6) // sector 6 is skipped only when it was read above
                 {
                     if (ReadSectors(bootSector.BkBootSector, 1, sectorData))
                     {
@@ -629,6 +631,11 @@ namespace MelsaRa.UnErase.Engine.FileSystems
                             Console.WriteLine($"Boot sector validation failed (tried backup at sector {bootSector.BkBootSector})");
                             return false;
                         }
+                    }
+                    else
+                    {
+                        Console.WriteLine($"Boot sector validation failed; backup at sector {bootSector.BkBootSector} not readable");
+                        return false;
                     }
                 }
                 else
