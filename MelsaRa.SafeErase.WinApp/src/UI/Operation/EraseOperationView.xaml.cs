@@ -420,11 +420,10 @@ public partial class EraseOperationView : UserControl, INavigationPage
             rawProgress = _tracker.Progress;
             p = e.Progress;
 
-            // Progress is marshalled synchronously while LockObject is held, so counters, log rows
-            // and support tracking stay in step with what the card shows. The UI thread must
-            // therefore never wait on LockObject while an engine callback is blocked in this
-            // Invoke.
-            Dispatcher.Invoke(
+            // Progress is queued to the UI thread in order while LockObject is held, so counters,
+            // log rows and support tracking stay in step with what the card shows. It is not
+            // waited for: the finish handler takes LockObject on the UI thread.
+            Dispatcher.BeginInvoke(
                      new Action(() =>
                      {
                          _card.IsProgressIndeterminate = false;
