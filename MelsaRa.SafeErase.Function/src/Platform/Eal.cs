@@ -933,8 +933,9 @@ namespace MelsaRa.SafeErase.Function.Platform
         /// <returns>True if operation was successful.</returns>
         public static bool EraseDisk(uint driveId, EraseMethod method, bool analyzeOnly, DiskCallback callback, System.Threading.CancellationToken cancellationToken = default)
         {
+            // An unknown drive comes back as an empty DriveProperty, without a device name.
             var drive = GetDriveProperty(driveId);
-            if (drive == null)
+            if (drive == null || string.IsNullOrEmpty(drive.FileName))
                 return false;
 
             // Analysis touches nothing on the disk and reports the cached size as both the total
