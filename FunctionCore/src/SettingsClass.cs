@@ -125,7 +125,8 @@ namespace FunctionCore
         {
             // Returns 10000 when the setting is on, and -1 otherwise.
             get { return Settings.Default.Max10000Files ? 10000 : -1; }
-            set { WriteToRegistry(Resources.MaxNumberOfFoundUneraserFilesPerDriveSavedInReportRegKey, value.ToString()); }
+            // A positive maximum turns the 10000-file limit on; the getter reads the same setting.
+            set { Settings.Default.Max10000Files = value > 0; Settings.Default.Save(); }
         }
 
         public delegate void SetBoolSettingDelegate(bool newState);
