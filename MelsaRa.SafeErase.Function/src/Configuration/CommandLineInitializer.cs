@@ -155,6 +155,13 @@ namespace MelsaRa.SafeErase.Function.Configuration
                 if (string.IsNullOrEmpty(path))
                     continue;
 
+                // A root, device path or protected folder is refused even when it exists.
+                if (!CommandLinePaths.IsUsable(path))
+                {
+                    ServiceInterface.WriteToLog("CommandLineInitializer: Path is not fully qualified or a root: " + path);
+                    continue;
+                }
+
                 // Paths that do not exist are logged and left out, so the task gets only entries
                 // that existed when checked.
                 if (File.Exists(path) || Directory.Exists(path))
