@@ -13,6 +13,7 @@ namespace MelsaRa.SafeErase.FunctionNano
     using MelsaRa.SafeErase.Resources.Properties;
 
     [Serializable]
+    [KnownType(typeof(Collection<XmlFileSystemObject>))]
     public class ActionSerializable : ISerializable
     {
         /// <summary>
@@ -148,8 +149,10 @@ namespace MelsaRa.SafeErase.FunctionNano
                 using (Stream s = File.Open(path, FileMode.Open, FileAccess.Read))
                 using (XmlReader reader = XmlReader.Create(s, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
-                    XmlSerializer serializer = new XmlSerializer(typeof(List<ActionSerializable>));
-                    objects = (List<ActionSerializable>)serializer.Deserialize(reader);
+                    // The list goes through ISerializable (GetObjectData and the serialization
+                    // constructor), which the data contract serializer uses and XmlSerializer can't.
+                    DataContractSerializer serializer = new DataContractSerializer(typeof(List<ActionSerializable>));
+                    objects = (List<ActionSerializable>)serializer.ReadObject(reader);
                     s.Close();
                 }
             }
@@ -244,9 +247,9 @@ namespace MelsaRa.SafeErase.FunctionNano
                 {
 
 
-                    XmlSerializer serializer = new XmlSerializer(typeof(List<ActionSerializable>));
+                    DataContractSerializer serializer = new DataContractSerializer(typeof(List<ActionSerializable>));
 
-                    serializer.Serialize(file, objects);
+                    serializer.WriteObject(file, objects);
                     file.Close();
                 }               
 
