@@ -191,7 +191,7 @@ namespace QUALERIO.Function
             {
                 using (Stream stream = File.Open(path, FileMode.Open, FileAccess.Read))
                 {
-                    BinaryFormatter bformatter = new BinaryFormatter();
+                    BinaryFormatter bformatter = new BinaryFormatter { Binder = new DeleteListBinder() };
 
                     obj = (List<ActionSerializable>)bformatter.Deserialize(stream);
                     stream.Close();
@@ -293,6 +293,24 @@ namespace QUALERIO.Function
                 LogException(exeption);
 
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Binds only the types that SaveDeleteList writes, so the list file can't name others.
+        /// </summary>
+        private sealed class DeleteListBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type != null && (type.IsEnum || type == typeof(Guid) || type == typeof(ActionSerializable) || type == typeof(XmlFileSystemObject)
+                    || type == typeof(List<ActionSerializable>) || type == typeof(Collection<XmlFileSystemObject>) || type == typeof(List<XmlFileSystemObject>)))
+                {
+                    return type;
+                }
+
+                throw new SerializationException("The delete list names a type it never holds: " + typeName);
             }
         }
 
