@@ -5,7 +5,6 @@ namespace MelsaRa.SafeErase.FunctionNano
     using System.IO;
     using System.Runtime.Serialization;
     using System.Xml;
-    using System.Xml.Serialization;
     using System.Collections.Generic;
 
     using MelsaRa.SafeErase.FunctionNano.Configuration;
